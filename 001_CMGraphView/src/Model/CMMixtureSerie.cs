@@ -1,0 +1,10 @@
+using System;
+
+namespace CMGraphView.Model
+{
+    [Serializable()]
+    class CMMixtureSerie : CMLinearSerie
+    {
+        public CMMixtureSerie() { }
+    }
+}

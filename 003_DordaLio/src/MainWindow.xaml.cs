@@ -1,0 +1,147 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Linq;
+using System.Windows.Interop;
+using System.Runtime.InteropServices;
+using DordaLio.ModelMath.PatternHandlingLibrary;
+using DordaLio.Model;
+using System.Threading;
+using System.Windows.Input;
+using CymeTec;
+using System.Runtime.Serialization.Formatters.Binary;
+using DordaLio.Wpf;
+using DordaLio.View;
+using System.Collections.Concurrent;
+using DordaLio.ViewModel;
+
+namespace DordaLio
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow
+    {
+        private VMMainWindow ViewModel
+        {
+            get { return DataContext as VMMainWindow; }
+        }
+
+        private bool IsActivated;
+
+        #region Live Diffraction
+        ConcurrentQueue<CrystalDiffractSyncRec> CrystalDiffractSyncMessages = new ConcurrentQueue<CrystalDiffractSyncRec>();
+        private AutoResetEvent LiveDiffractionEvent = new AutoResetEvent(false);
+
+        #endregion
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            IsActivated = false;
+
+            Activated += (s, e) =>
+                {
+                    if (!IsActivated)
+                    {
+                        ViewModel.Activate();
+                        IsActivated = true;
+                    }
+                };
+
+            Closed += MainWindow_Closed;
+            Loaded += MainWindow_Loaded;
+        }
+
+        void MainWindow_Closed(object sender, EventArgs e)
+        {
+            ViewModel.End();
+        }
+
+        private void DataGrid_LoadingRow(object sender, DataGridRowEventArgs e)
+        {
+            // Add the correct index to each row
+            DataGridIndexExtended.SetCMIndex(e.Row, e.Row.GetIndex() + 1);
+        }
+
+        private void patternsSearcher_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            patternsSearcher.IsChecked = false;
+        }
+
+        private void patternsSearcher_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            patternsSearcher.IsChecked = false;
+        }
+
+        void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Message reception
+            HwndSource source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+            source.AddHook(WndProc);
+
+            // Live Diffraction Message Processing thread
+            var thread = new Thread(OnLiveDiffractionThread) { IsBackground = true, Name = "LiveDiffractionThread" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            // Process recipt of a Live Diffraction synchronization message
+
+            var win = Application.Current.MainWindow as MainWindow;
+
+            if (msg == CMWin32.WM_COPYDATA)
+            {
+                try
+                {
+                    CopyDataStruct cds = (CopyDataStruct)Marshal.PtrToStructure(lParam, typeof(CopyDataStruct));
+
+                    // not full buffer received
+                    if (cds.cbData <= 0)
+                        return IntPtr.Zero;
+
+                    byte[] buffer = new byte[cds.cbData];
+                    Marshal.Copy(cds.lpData, buffer, 0, cds.cbData);
+                    var stream = new System.IO.MemoryStream(buffer);
+                    var formatter = new BinaryFormatter();
+                    var data = (CymeTec.CrystalDiffractSyncRec)formatter.Deserialize(stream);
+
+                    win.CrystalDiffractSyncMessages.Enqueue(data);
+                    win.LiveDiffractionEvent.Set();
+                    handled = true;
+                    return new IntPtr(1);
+                }
+                catch (Exception e)
+                {
+                    DordaLio.Utils.Logger.Instance.WarnFormat("Could not process AddDiffractionPattern: {0}", e.ToString());
+                }
+            }
+            return IntPtr.Zero;
+        }
+
+        private void OnLiveDiffractionThread()
+        {
+            // Process Live Diffraction Synchronization message from CrystalDraw
+
+            CrystalDiffractSyncRec crystalDiffractSync = new CrystalDiffractSyncRec();
+
+            while (true)
+            {
+                LiveDiffractionEvent.WaitOne();
+
+                CrystalDiffractSyncRec temp;
+                while (CrystalDiffractSyncMessages.TryDequeue(out temp))
+                {
+                    crystalDiffractSync = temp;
+                }
+                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    ViewModel.AddDiffractionPattern(crystalDiffractSync.data, crystalDiffractSync.title, crystalDiffractSync.replace);
+                })).Wait();
+                Thread.Sleep(10);
+            }
+        }
+    }
+}

@@ -1,0 +1,972 @@
+using Prism.Commands;
+using Prism.Events;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Diagnostics;
+using System.IO;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+using CymeTec;
+using CymeTec.Extensions;
+using DordaLio.Model;
+using DordaLio.View;
+using CMControlLibrary;
+using System.Printing;
+using System.Windows.Media;
+using System.Windows.Controls;
+using System.Windows.Xps;
+using AutoMapper;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Collections.ObjectModel;
+using CMDragDrop.Wpf;
+using CMGraphView;
+using CMGraphView.ResourceUtils;
+using Microsoft.Practices.Unity;
+using CMGraphView.Model;
+using CMGraphView.Transform;
+using CymeTec.Threading;
+using log4net;
+using CMGraphView.Extensions;
+using DordaLio.Controller;
+using System.Windows.Threading;
+using CymeTec.Resources;
+
+namespace DordaLio.ViewModel
+{
+    public partial class VMMainWindow : DefaultDropHandler, INotifyPropertyChanged
+    {
+        #region Members
+        private static readonly string CMWebSiteURL = "http://www.vendor.example";
+        private static readonly string HelpReleaseNotesHTML = "{0}/{1}/release-notes/win/{2}/index.html";
+        private static readonly string HelpWebSupportResources = "{0}/support/";
+        private static readonly string HelpTutorial = "{0} Tutorial.pdf";
+        private static readonly string HelpUserGuide = "{0} User's Guide.pdf";
+        private static readonly string WhatsNewPage = "WhatsNew.html";
+        private static readonly string CreditsPage = "Credits.html";
+        private static readonly string ScatteringFactorsPage = "EditFactors.html";
+        private static readonly string HelpPage = "Index.html";
+        public static readonly string HelpDirectory = "CrystalDiffract Help";
+        private static readonly string WebRegisterURLString = "{0}/support/register/index.html{1}";
+        private static readonly string WebRequestURLString = "{0}/contact/support.html{1}";
+        private static readonly string HelpInstallationInfo = "?platform={0}&osversion={1}.{2}({3})/{4}.{5}&product={6}&version={7}&serial={8}";
+        private static readonly string WebSalesURLString = "{0}/sales";
+
+        private static string AssemblyName;
+        private static string ProductName;
+        public static string VersionString;
+        public static int Version;
+        private static Guid ProductGuid;
+        public static string AssemblyDirectory;
+
+        private ILog _Log;
+
+        private CymeTec.Preferences<CDPreferences> _preferences;
+        private CDPreferences _userPreferences;
+        private CMIGraphModel _graphModel;
+        private ObservableCollection<FamilyTypeface> _fontStyles;
+        private CMToolbar _toolbar;
+        private String _search;
+        private ObservableCollection<String> _history;
+        private IEnumerable<CDPattern> _selectionPatterns;
+        private bool _isDemoVersion;
+        private bool _saved;
+        private String _documentName;
+        private ImageSource _printingImage;
+
+        private ICommand _addBackgroundCommand;
+        private ICommand _deleteBackgroundCommand;
+        private ICommand _addPointCommand;
+        private ICommand _deletePointCommand;
+        private ICommand _addMarkerCommand;
+        private ICommand _deleteMarkerCommand;
+        private ICommand _addCurveCommand;
+        private ICommand _deleteCurveCommand;
+        private ICommand _cloneCurveCommand;
+        private ICommand _cutCommand;
+        private ICommand _copyCommand;
+        private ICommand _pasteCommand;
+        private ICommand _exportCommand;
+        private ICommand _openDocumentCommand;
+        private ICommand _exportDataCommand;
+        private ICommand _exportDataQuietCommand;
+        private ICommand _importDataCommand;
+        private ICommand _printCommand;
+        private ICommand _saveDocumentCommand;
+        private ICommand _saveDocumentAsCommand;
+        private ICommand _closeCommand;
+        private ICommand _selectAllCommand;
+        private ICommand _deleteCommand;
+        private ICommand _undoCommand;
+        private ICommand _redoCommand;
+        private ICommand _tutorialCommand;
+        private ICommand _usersGuideCommand;
+        private ICommand _releaseNotesCommand;
+        private ICommand _whatsNewCommand;
+        private ICommand _technicalSupportCommand;
+        private ICommand _webSupportResourcesCommand;
+        private ICommand _requestTechnicalSupportCommand;
+        private ICommand _checkForUpdateCommand;
+        private ICommand _registerCommand;
+        private ICommand _scatteringFactorsHelpCommand;
+        private ICommand _helpCommand;
+        private ICommand _zoomInCommand;
+        private ICommand _zoomOutCommand;
+        private ICommand _showInfoPanelCommand;
+        private ICommand _showInspectorWindowCommand;
+        private ICommand _showWavelengthWindowCommand;
+        private ICommand _showPreferencesWindowCommand;
+        private ICommand _showAtomWindowCommand;
+        private ICommand _aboutCommand;
+        private ICommand _getDiffractionCommand;
+        private ICommand _getStructureReportCommand;
+        private ICommand _getHklReportCommand;
+        private ICommand _showFullRangesCommand;
+        private ICommand _showGraticulesCommand;
+        private ICommand _showPeakAnnotationsCommand;
+        private ICommand _showPeakMarkersCommand;
+        private ICommand _showLegendCommand;
+        private ICommand _addNobCommand;
+        private ICommand _showMillerIndicesCommand;
+        private ICommand _showTrueTypeFontsCommand;
+        private ICommand _showDspacingAsTextCommand;
+        private ICommand _showTwoThetaCommand;
+        private ICommand _show2ThetaCommand;
+        private ICommand _showXRayIntensitiesCommand;
+        private ICommand _showEhklNumbersCommand;
+        private ICommand _showXScaleAsDspaceCommand;
+        private ICommand _showXScaleAsTwoThetaCommand;
+        private ICommand _showBondsCommand;
+        private ICommand _showHklIndicesCommand;
+        private ICommand _gotoAnnotationAndMarkersCommand;
+        private ICommand _gotoAxisCommand;
+        private ICommand _gotoBackgroundCommand;
+        private ICommand _gotoCurveLabelsCommand;
+        private ICommand _gotoFullRangesCommand;
+        private ICommand _gotoGraticulesCommand;
+        private ICommand _gotoGraticulesLabelCommand;
+        private ICommand _gotoTopicCommand;
+        private String _helpFilter;
+        private ICommand _openAboutCommand;
+        private ICommand _openCreateCustomPatternCommand;
+        private ICommand _openAddPointCommand;
+        private ICommand _openDeletePointCommand;
+        private ICommand _openAddMarkerCommand;
+        private ICommand _openHklMarkersCommand;
+        private ICommand _openAddCurveCommand;
+        private ICommand _openDeleteCurveCommand;
+        private ICommand _openFreeCurvesHelpCommand;
+        private ICommand _openPointCommand;
+        private ICommand _openDeleteMarkerCommand;
+        private ICommand _openDemoCommand;
+        private ICommand _openDoCommand;
+        private ICommand _openDspacingCommand;
+        private ICommand _openExportCommand;
+        private ICommand _openBackgroundCommand;
+        private ICommand _openAxesCommand;
+        private ICommand _openFontsCommand;
+        private ICommand _openFormulaCommand;
+        private ICommand _openHelpTopicCommand;
+        private ICommand _openHelpIndexCommand;
+
+        private ICommand _editFactorsCommand;
+
+        private ICommand _deleteCustomAtomCommand;
+
+        private ICommand _saveFactorsCommand;
+
+        private ICommand _undoFactorCommand;
+
+        private ICommand _redoFactorCommand;
+
+        private ICommand _revertFactorCommand;
+
+        private ICommand _revertAllFactorsCommand;
+
+        private CDReflexion _selectedReflexion;
+
+        private ICommand _toggleSelectedAtomicSymbolFactorSetCommand;
+
+        private ICommand _nobUpCommand;
+        private ICommand _nobDownCommand;
+        private ICommand _nobRevertToDefaultCommand;
+
+        private DispatcherTimer FastModeTimer;
+
+        private bool Updating;
+
+        private RecentFilesManager RecentFilesManager;
+
+        private string DocumentPath;
+
+        private IPatternFactory PatternFactory;
+
+        /// <summary>
+        /// Null commands are skipped. Any non-null command must be a Prism DelegateCommandBase,
+        /// otherwise the cast throws.
+        /// </summary>
+        private static readonly Action<ICommand> RaiseCanExecuteChanged = c =>
+        {
+            if (c != null)
+                ((DelegateCommandBase)c).RaiseCanExecuteChanged();
+        };
+
+        #region Private managedpatterns
+        private ObservableCollection<CDPattern> _managedPatterns;
+        private ObservableCollection<CDPattern> _displayedPatterns;
+        private CDPattern _currentPattern;
+        #endregion
+
+        /// <summary>
+        /// The handler is excluded from serialization, so listeners are never saved with the
+        /// object.
+        /// </summary>
+        [NonSerialized]
+        private PropertyChangedEventHandler _propertyChanged;
+        #endregion
+
+        static VMMainWindow()
+        {
+            var assembly = Assembly.GetExecutingAssembly();
+            var info = FileVersionInfo.GetVersionInfo(assembly.Location);
+            AssemblyDirectory = System.Uri.UnescapeDataString(assembly.CodeBase);
+
+            AssemblyName = assembly.GetName().Name;
+            ProductName = info.ProductName;
+            // Only the major version number is kept. It is used both in the release-notes URL and
+            // for licence authentication, so a minor release shares both with its major.
+            Version = assembly.GetName().Version.Major;
+            VersionString = VersionUtils.GetStringCMVersion(assembly.GetName().Version);
+
+            // Reads the first GuidAttribute on the assembly. Indexing [0] throws if the assembly
+            // carries none, so the type initializer fails and the class can't be used.
+            var guidAttribute = (GuidAttribute)assembly.GetCustomAttributes(typeof(GuidAttribute), true)[0];
+            ProductGuid = new Guid(guidAttribute.Value);
+        }
+
+        private void OnTutorialCommand()
+        {
+            // This file name has no directory and is handed to the shell as is. Whether it opens
+            // depends on the current working directory and on a registered PDF handler.
+            Process.Start(String.Format(HelpTutorial, ProductName));
+        }
+
+        private void OnUsersGuideCommand()
+        {
+            Process.Start(String.Format(HelpUserGuide, ProductName));
+        }
+
+        private void OnReleaseNotesCommand()
+        {
+            // The product name is lowercased for the URL path. For "CrystalDiffract" with major
+            // version 6 this gives "<site>/crystaldiffract/release-notes/win/6/index.html".
+            Process.Start(String.Format(HelpReleaseNotesHTML, CMWebSiteURL, ProductName.ToLower(), Version));
+        }
+
+        private void OpenWebSupportResources()
+        {
+            Process.Start(String.Format(HelpWebSupportResources, CMWebSiteURL));
+        }
+
+        private void OpenWebSales()
+        {
+            Process.Start(String.Format(WebSalesURLString, CMWebSiteURL));
+        }
+
+        private void OpenHelp(String uri)
+        {
+            // Help pages are resolved against the assembly's folder, not the working directory, so
+            // help opens however the program was started.
+            var directory = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            var page = System.IO.Path.Combine(directory, uri);
+            var source = CymeTec.PathUtilities.GetLocalPath(page);
+            var vm = new VMHelpViewer { Source = source };
+            HelpViewer dlg = new HelpViewer { DataContext = vm, Owner = Application.Current.MainWindow };
+            dlg.Show();
+        }
+
+        private void OnHelpCommand()
+        {
+            OpenHelp(Path.Combine(HelpDirectory, HelpPage));
+        }
+
+        private void OnWhatsNewCommand()
+        {
+            // The path is built with backslashes, so it resolves only on Windows. It points into
+            // the pages subfolder of the help directory.
+            OpenHelp(string.Format(@"{0}\{1}", HelpDirectory, "pages\\" + WhatsNewPage));
+        }
+
+        private void OnScatteringFactorsHelpCommand()
+        {
+            OpenHelp(string.Format(@"{0}\{1}", HelpDirectory, "pages\\" + ScatteringFactorsPage));
+        }
+
+        private void OnWebSupportResourcesCommand()
+        {
+            OpenWebSupportResources();
+        }
+
+        private void OnRequestTechnicalSupportCommand()
+        {
+            // The installation details are appended as a query string, so the support form
+            // receives platform, OS version, product, version and serial number.
+            Process.Start(String.Format(WebRequestURLString, CMWebSiteURL, BuildHelpInfo()));
+        }
+
+        private void OnRegisterCommand()
+        {
+            Process.Start(String.Format(WebRegisterURLString, CMWebSiteURL, BuildHelpInfo()));
+        }
+
+        private void OnAboutCommand()
+        {
+            var vm = new VMAbout(new DelegateCommand(() =>
+            {
+                ShowLicenceAgreement();
+            }),
+new DelegateCommand(() =>
+{
+    OpenHelp(String.Format(@"{0}\{1}", HelpDirectory, "pages\\" + CreditsPage));
+}),
+new DelegateCommand(() =>
+{
+    Process.Start(CMWebSiteURL);
+}),
+new DelegateCommand(OnLogFileCommand)) { Version = VersionString };
+
+            var license = VerifyLicense();
+
+            if (!IsDemoVersion)
+            {
+                // Licence details are filled in only for a licensed copy. In demo mode the About
+                // box shows just the version.
+                vm.LicenceType = license.LicenceLimitString();
+                vm.LicenceDescription = license.LicenceWarningString();
+                vm.UserName = Preferences.LicenceName;
+                vm.UserAddress = Preferences.LicenceAddress;
+                vm.SerialNumber = license.SerialNumber.ToString();
+            }
+
+            About aboutDlg = new About { DataContext = vm, Owner = Application.Current.MainWindow };
+            aboutDlg.ShowDialog();
+        }
+
+        private void OnResetLicenceCommand()
+        {
+            // In demo mode the name and address fields start empty rather than showing the reset
+            // placeholder values. The dialog calls SaveLicenceData when it completes.
+            var vm = new VMPersonalize(SaveLicenceData)
+            {
+                UserName = (IsDemoVersion) ? null : Preferences.LicenceName,
+                UserAddress = (IsDemoVersion) ? null : Preferences.LicenceAddress,
+                Version = VersionString,
+                MajorVersion = Version,
+                BlackList = Preferences.BlackList
+            };
+
+            Personalize pdlg = new Personalize { DataContext = vm, Owner = Application.Current.MainWindow };
+            pdlg.ShowDialog();
+
+        }
+
+        private void OnAcceptLicensingCommand()
+        {
+            Preferences.LastProgramVersion = VersionString;
+            Preferences.Save();
+        }
+
+        private void OnDeclineLicensingCommand()
+        {
+            // Declining only clears stored data for a licensed user. In demo mode there is nothing
+            // to remove.
+            if (!IsDemoVersion)
+            {
+                // Passing nulls forces the demo branch of SaveLicenceData. That branch resets and
+                // saves preferences, and this reset then runs a second time.
+                SaveLicenceData(null, null, null);
+                Preferences.Reset(true);
+            }
+        }
+
+        private void OnCheckForUpdateCommand(bool autoCheck)
+        {
+            var license = VerifyLicense();
+
+            if (!IsDemoVersion)
+            {
+                var updater = new CymeTec.CMUpdater
+                {
+                    Preferences = Preferences,
+                    Product = ProductName,
+                    SerialNumber = license.SerialNumber.ToString(),
+                    Version = VersionString,
+                    OnNotifyUser = OnNotifyUserUpdate
+                };
+
+                updater.CheckForUpdate(autoCheck);
+
+                // Saves after the check so any settings the updater changed on the shared
+                // Preferences object are persisted. Demo users never reach the updater.
+                Preferences.Save();
+            }
+        }
+
+        private void SaveLicenceData(string userName, string userAddress, string licence)
+        {
+            // Demo mode is chosen when the name or the licence key is empty. An empty address
+            // alone still counts as licensed.
+            if (String.IsNullOrEmpty(userName) || String.IsNullOrEmpty(licence))
+            {
+                IsDemoVersion = true;
+            }
+            else
+            {
+                IsDemoVersion = false;
+            }
+
+            string encryptedLicence = String.Empty;
+
+            if (IsDemoVersion)
+            {
+                userName = "";
+                userAddress = "";
+                encryptedLicence = "";
+                // Preferences are reset before the licence fields are assigned below. In this
+                // order the empty values written next are the ones that get saved.
+                Preferences.Reset(true);
+            }
+            else
+            {
+                // Only the encrypted form of the key is stored. The plain key passed in is never
+                // written to preferences.
+                var license = new CymeTec.CMLicense(licence);
+                encryptedLicence = license.EncryptLicence;
+            }
+
+            Preferences.LicenceName = userName;
+            Preferences.LicenceAddress = userAddress;
+            Preferences.LicenceEncrypted = encryptedLicence;
+            // Recording the current version with the licence marks the licence agreement as
+            // accepted for this version, as the accept command does.
+            Preferences.LastProgramVersion = VersionString;
+
+            Preferences.Save();
+
+            // Both graph models get the same demo flag, so the main plot and the
+            // scattering-factors plot stay consistent.
+            GraphModel.DemoMode = IsDemoVersion;
+            VMScatteringFactors.Instance.GraphModel.DemoMode = IsDemoVersion;
+        }
+
+        private void ShowLicenceAgreement(bool canCancel = false)
+        {
+            // The dialog is owned by the main window only while that window is active. Otherwise
+            // it opens without an owner.
+            var owner = (Application.Current.MainWindow.IsActive) ? Application.Current.MainWindow : null;
+
+            var dlg = new MenuWindow { DataContext = new VMLicenseAgreement(), Owner = owner };
+            var result = dlg.ShowDialog();
+
+            if (result == true)
+            {
+                // Accept and decline only act when the dialog was opened with canCancel. From the
+                // About box the agreement is shown for reading only, and its result is ignored.
+                if (canCancel)
+                    OnAcceptLicensingCommand();
+            }
+            else
+            {
+                if (canCancel)
+                    OnDeclineLicensingCommand();
+            }
+        }
+
+        private void ShowDemo()
+        {
+            var vm = new VMDemo(new DelegateCommand(() =>
+            {
+                OpenWebSales();
+            }),
+                new DelegateCommand(OnResetLicenceCommand));
+
+            // Same ownership rule as the licence agreement: no owner unless the main window is
+            // active.
+            var owner = (Application.Current.MainWindow.IsActive) ? Application.Current.MainWindow : null;
+
+            Demo dlg = new Demo { DataContext = vm, Owner = owner };
+
+            dlg.ShowDialog();
+        }
+
+        private void OnLogFileCommand()
+        {
+            try
+            {
+                var directory = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                var path = System.IO.Path.Combine(directory, "crystaldiffract.log");
+                // Explorer's /select argument opens the folder with the log file highlighted. The
+                // path is quoted so spaces in the install path survive.
+                string argument = @"/e, /select, " + "\"" + path + "\"";
+
+                System.Diagnostics.Process.Start(new ProcessStartInfo()
+                {
+                    FileName = "explorer",
+                    Arguments = argument
+                });
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private string BuildHelpInfo()
+        {
+            var os = Environment.OSVersion;
+            var product = CymeTec.SystemInfo.OSInfo();
+            int servicePack = 0, buildNum = 0;
+
+            // Both values start at 0 and are passed by ref, so the query string reports 0 for any
+            // value the call leaves unset.
+            CymeTec.PathUtilities.GetServicePack(ref servicePack, ref buildNum);
+
+            var license = VerifyLicense();
+
+            // The product field is the last two characters of the assembly name, lowercased. An
+            // assembly named "WinCD" gives "cd". A name shorter than two characters makes
+            // Substring throw. The result starts with '?', so it is appended straight after a page
+            // URL.
+            var postRequest = String.Format(HelpInstallationInfo, product, os.Version.Major, os.Version.Minor, os.Version.Build, servicePack, buildNum, AssemblyName.Substring(AssemblyName.Count() - 2, 2).ToLower(), VersionString, license.SerialNumber);
+
+            return postRequest;
+        }
+
+        private CymeTec.CMLicense VerifyLicense()
+        {
+            // A licence object is always returned, even when invalid, so callers can read
+            // SerialNumber without a null check.
+            var license = new CymeTec.CMLicense("");
+
+            if (!String.IsNullOrEmpty(Preferences.LicenceEncrypted))
+            {
+                license.EncryptLicence = Preferences.LicenceEncrypted;
+            }
+
+            // Side effect: this sets IsDemoVersion. Callers such as the About and update commands
+            // read IsDemoVersion right after calling this, so it must run first. With no stored
+            // licence the licence is built from an empty string, and authentication alone decides
+            // demo mode.
+            IsDemoVersion = !license.Authenticate(ProductCode.CrystalDiffract, PlatformType.Windows, Version, Preferences.BlackList).Valid;
+
+            return license;
+        }
+
+        #region Private Proterties
+
+        private ILog Logger
+        {
+            get
+            {
+                if (_Log == null)
+                {
+                    // The logger is created on first use and then reused.
+                    _Log = LogManager.GetLogger(typeof(VMMainWindow));
+                }
+                return _Log;
+            }
+        }
+        #endregion
+
+        #region Properties
+
+        #region Preferences
+
+
+        public CymeTec.Preferences<CDPreferences> Preferences
+        {
+            get { return _preferences; }
+            private set
+            {
+                // A notification is raised only when a different object is assigned. Changes
+                // inside the same preferences object do not raise one.
+                if (Equals(_preferences, value)) return;
+                _preferences = value;
+                OnPropertyChanged("Preferences");
+            }
+        }
+
+        #endregion
+
+
+
+        #region User Preferences
+        public CDPreferences UserPreferences
+        {
+            get
+            {
+                return _userPreferences;
+            }
+
+            set
+            {
+                if (Equals(_userPreferences, value))
+                {
+                    return;
+                }
+
+                _userPreferences = value;
+                OnPropertyChanged("UserPreferences");
+            }
+        }
+        #endregion
+
+        #region PlotSpecs
+
+        public CDPlotSpecs PlotSpecs
+        {
+            // Always returns the shared singleton, so every window instance binds to the same plot
+            // specs.
+            get { return CDPlotSpecs.Instance; }
+        }
+        #endregion
+
+        #region GraphModel
+
+        /// <summary>
+        /// The Graph Model.
+        /// </summary>
+        public CMIGraphModel GraphModel
+        {
+            get
+            {
+                return _graphModel;
+            }
+
+            private set
+            {
+                if (Equals(_graphModel, value)) return;
+                _graphModel = value;
+                OnPropertyChanged("GraphModel");
+            }
+        }
+        #endregion
+
+
+        /// <summary>
+        /// Static and shared by every instance. It is only assigned from inside this class.
+        /// </summary>
+        public static IList<String> Fonts
+        {
+            get;
+            private set;
+        }
+
+        public ObservableCollection<FamilyTypeface> FontStyles
+        {
+            get
+            {
+                return _fontStyles;
+            }
+
+            private set
+            {
+                if (Equals(_fontStyles, value)) return;
+                _fontStyles = value;
+                OnPropertyChanged("FontStyles");
+            }
+        }
+
+        #region WindowState
+        public CDWindowState WindowState
+        {
+            // Always returns the shared singleton, so every window instance shares one window
+            // state.
+            get { return CDWindowState.Instance; }
+        }
+        #endregion
+
+        #region Toolbar
+
+        /// <summary>
+        /// Gets or sets the Toolbar
+        /// </summary>
+        /// <value>
+        /// The Toolbar.
+        /// </value>
+        public CMToolbar Toolbar
+        {
+            get
+            {
+                return _toolbar;
+            }
+
+            private set
+            {
+                if (Equals(_toolbar, value))
+                {
+                    return;
+                }
+                _toolbar = value;
+                OnPropertyChanged("Toolbar");
+            }
+        }
+
+        #endregion
+
+        #region Search
+        public String Search
+        {
+            get
+            {
+                return _search;
+            }
+            set
+            {
+                // There is no equality check here, unlike the other setters. Assigning the same
+                // text still runs the search again and raises a change notification.
+                _search = value;
+                OnSearchChanged();
+                OnPropertyChanged("Search");
+            }
+        }
+
+        public ObservableCollection<String> History
+        {
+            get
+            {
+                return _history;
+            }
+
+            set
+            {
+                if (Equals(_history, value))
+                {
+                    return;
+                }
+                _history = value;
+                OnPropertyChanged("History");
+            }
+        }
+        #endregion
+
+        #region Selection Patterns
+
+        public IEnumerable<CDPattern> SelectionPatterns
+        {
+            get
+            {
+                return _selectionPatterns;
+            }
+
+            private set
+            {
+                if (Equals(_selectionPatterns, value))
+                {
+                    return;
+                }
+                _selectionPatterns = value;
+                OnPropertyChanged("SelectionPatterns");
+            }
+        }
+
+        #endregion
+
+        #region Recent Files
+
+        /// <summary>
+        /// Gets the list of recently used files.
+        /// </summary>
+        public IList<String> RecentFiles
+        {
+            get
+            {
+                // This reads straight from RecentFilesManager, which must be assigned before
+                // anything binds to this property.
+                return RecentFilesManager.Files;
+            }
+        }
+
+        #endregion
+
+        #region IsDemoVersion
+        public bool IsDemoVersion
+        {
+            get
+            {
+                return _isDemoVersion;
+            }
+
+            private set
+            {
+                // A notification is raised only on a real change, so repeated licence checks don't
+                // repeatedly refresh demo-dependent bindings.
+                if (_isDemoVersion == value)
+                {
+                    return;
+                }
+
+                _isDemoVersion = value;
+                OnPropertyChanged("IsDemoVersion");
+            }
+        }
+
+        #endregion
+
+        #region Saved
+
+        public bool Saved
+        {
+            get
+            {
+                return _saved;
+            }
+
+            private set
+            {
+                if (_saved == value)
+                {
+                    return;
+                }
+
+                _saved = value;
+                OnPropertyChanged("Saved");
+            }
+        }
+        #endregion
+
+        #region DocumentName
+
+        public string DocumentName
+        {
+            get
+            {
+                return _documentName;
+            }
+
+            set
+            {
+                // Names are compared ordinally, so a change of letter case alone still raises a
+                // notification.
+                if (string.Equals(_documentName, value, StringComparison.Ordinal))
+                {
+                    return;
+                }
+
+                _documentName = value;
+                OnPropertyChanged("DocumentName");
+            }
+        }
+        #endregion
+
+        #region Printing Image
+
+        public ImageSource PrintingImage
+        {
+            get
+            {
+                return _printingImage;
+            }
+
+            private set
+            {
+                if (Equals(_printingImage, value))
+                {
+                    return;
+                }
+
+                _printingImage = value;
+                OnPropertyChanged("PrintingImage");
+            }
+        }
+
+        #endregion
+
+        #region CommandsAddBackgroundCommand
+        public ICommand AddBackgroundCommand
+        {
+            get
+            {
+                return _addBackgroundCommand;
+            }
+
+            private set
+            {
+                if (Equals(_addBackgroundCommand, value))
+                {
+                    return;
+                }
+
+                _addBackgroundCommand = value;
+                OnPropertyChanged("AddBackgroundCommand");
+            }
+        }
+        #endregion
+
+        #region DeleteBackgroundCommand
+        public ICommand DeleteBackgroundCommand
+        {
+            get
+            {
+                return _deleteBackgroundCommand;
+            }
+
+            private set
+            {
+                if (Equals(_deleteBackgroundCommand, value))
+                {
+                    return;
+                }
+
+                _deleteBackgroundCommand = value;
+                OnPropertyChanged("DeleteBackgroundCommand");
+            }
+        }
+        #endregion
+
+        #region AddPointCommand
+        public ICommand AddPointCommand
+        {
+            get
+            {
+                return _addPointCommand;
+            }
+
+            private set
+            {
+                if (Equals(_addPointCommand, value))
+                {
+                    return;
+                }
+
+                _addPointCommand = value;
+                OnPropertyChanged("AddPointCommand");
+            }
+        }
+        #endregion
+
+        #region DeletePointCommand
+        public ICommand DeletePointCommand
+        {
+            get
+            {
+                return _deletePointCommand;
+            }
+
+            private set
+            {
+                if (Equals(_deletePointCommand, value))
+                {
+                    return;
+                }
+
+                _deletePointCommand = value;
+                OnPropertyChanged("DeletePointCommand");
+            }
+        }
+        #endregion
+
+        #endregion
+    }
+}
