@@ -7,4 +7,11 @@ namespace CymeTec
     /// </summary>
     public delegate void NetEventHandler(Object sender , NetEventArgs e);
 
+    /// <summary>
+    /// Arguments of a NetCheck.NetEvent.
+    /// </summary>
+    public class NetEventArgs : EventArgs
+    {
+    }
+
 }
