@@ -3,8 +3,9 @@ using System.Windows;
 using log4net.Config;
 using CymeTec;
 using DordaLio.ViewModel;
-using Microsoft.Practices.Unity;
-using Microsoft.Practices.ServiceLocation;
+using Unity;
+using CommonServiceLocator;
+using Prism.Ioc;
 using DordaLio.Services;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -35,13 +36,16 @@ namespace DordaLio
            
             //AutoMapper definition
             //Default don't copy Points. They are copied on the SerieCopyHelper class
-            Mapper.CreateMap<CMGraphView.Model.CMISerie, CMGraphView.Model.CMISerie>()
-                .ForMember(s => s.DataPoints, opt => opt.Ignore())
-                .ForMember(s => s.Name, opt => opt.Ignore()); //We don't want to rename the datasources when we change the serie
+            Mapper.Initialize(cfg =>
+            {
+                cfg.CreateMap<CMGraphView.Model.CMISerie, CMGraphView.Model.CMISerie>()
+                    .ForMember(s => s.DataPoints, opt => opt.Ignore())
+                    .ForMember(s => s.Name, opt => opt.Ignore()); //We don't want to rename the datasources when we change the serie
 
-            //Copy the nodes because the copy sould be independent of the original thus or the copy or the original can be changed and seen independently
-            Mapper.CreateMap<CMGraphView.Model.CMIObservedSerie, CMGraphView.Model.CMIObservedSerie>()
-                .ForMember(s => s.BackgroundNodes, opt => opt.Ignore());
+                //Copy the nodes because the copy sould be independent of the original thus or the copy or the original can be changed and seen independently
+                cfg.CreateMap<CMGraphView.Model.CMIObservedSerie, CMGraphView.Model.CMIObservedSerie>()
+                    .ForMember(s => s.BackgroundNodes, opt => opt.Ignore());
+            });
 
             Mapper.AssertConfigurationIsValid();
         }
@@ -143,6 +147,7 @@ namespace DordaLio
 
             var locator = new UnityServiceLocator(container);
             ServiceLocator.SetLocatorProvider(() => locator);
+            ContainerLocator.SetContainerExtension(() => locator);
 
             string fileOpenAtStart = "";
             if (e.Args.Length > 0)

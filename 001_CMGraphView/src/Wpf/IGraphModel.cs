@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using CMWpfUtils;
 using CymeTec;
 
 namespace CMGraphView.Wpf {

@@ -2,7 +2,7 @@ using DordaLio.Model;
 using DordaLio.Services;
 using DordaLio.Utils;
 using CymeTec;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.Generic;
 using System.IO;
 

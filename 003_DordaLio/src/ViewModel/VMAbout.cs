@@ -1,7 +1,6 @@
 using DordaLio.Services;
 using DordaLio.Utils;
 using CymeTec;
-using DryIoc;
 using Prism.Commands;
 using Prism.Ioc;
 using System;

@@ -8,8 +8,6 @@ using CMGraphView;
 using CMGraphView.Model;
 using CymeTec;
 using CMWpfUtils;
-using CMWpfUtils.Commands;
-using Microsoft.Xaml.Behaviors.Media;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;

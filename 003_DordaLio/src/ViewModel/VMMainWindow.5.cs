@@ -24,7 +24,6 @@ using System.Collections.ObjectModel;
 using CMDragDrop.Wpf;
 using CMGraphView;
 using CMGraphView.ResourceUtils;
-using Microsoft.Practices.Unity;
 using CMGraphView.Model;
 using CMGraphView.Transform;
 using CymeTec.Threading;

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using CymeTec;
 using CMGraphView.Model;
 using CMWpfUtils;
-using CMWpfUtils.ViewModel;
 using DordaLio;
 using DordaLio.Model;
 using DordaLio.Utilities;

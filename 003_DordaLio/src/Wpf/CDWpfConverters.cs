@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 
-using Xceed.Wpf.Toolkit;
 
 using CMControlLibrary;
 using CMControlLibrary.Converters;
