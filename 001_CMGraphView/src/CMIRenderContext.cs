@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using CymeTec;
 
 namespace CMGraphView {
     /// <summary>

@@ -5,7 +5,7 @@ namespace CymeTec
     /// reuse old ones.
     /// </summary>
     public enum ProductCode { None=0, ZalsaTor=1, CrystalDiffract=2,SingleCrystal=3};
-    public enum PlatformType { None = 0, Mac = 1, Win = 2 };
+    public enum PlatformType { None = 0, Mac = 1, Win = 2, Windows = Win };
     /// <summary>
     /// The numbers are explicit, so reordering the entries never changes the stored licence kinds.
     /// </summary>

@@ -28,7 +28,7 @@ namespace CymeTec
         /// </summary>
         /// <param name="degrees">inital degrees</param>
         /// <returns>returns radian conversion into degrees</returns>
-        public static double DegreesToRadians(double degrees)
+        public static double DegreesToRadians(this double degrees)
         {
             return (Math.PI * degrees) / 180;
         }
@@ -38,7 +38,7 @@ namespace CymeTec
         /// </summary>
         /// <param name="x">Input double from which to perform operation</param>
         /// <returns>Rounded Int returned.</returns>
-        public static int NearestInteger(double x)
+        public static int NearestInteger(this double x)
         {
             // Rounds halves away from zero: 2.5 gives 3, -2.5 gives -3 and 2.4 gives 2. Math.Round
             // by default gives 2 for 2.5.

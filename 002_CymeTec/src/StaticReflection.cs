@@ -181,7 +181,7 @@ namespace CymeTec
         /// <param name="src">src to set value to</param>
         /// <param name="property">property to set</param>
         /// <param name="value">value to set properpty to</param>
-        public static void SetValue(object src, string property, object value)
+        public static void SetValue(this object src, string property, object value)
         {
             BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic
                         | BindingFlags.GetField | BindingFlags.SetField | BindingFlags.GetProperty | BindingFlags.SetProperty;

@@ -30,14 +30,16 @@ namespace CymeTec
         /// </summary>
         /// <param name="s">the string to format.</param> 
         /// <param name="trim">indicates whether or not white space will be trimmed  </param>
+        /// <param name="addQuotes">indicates whether the result is put in double quotes, as a CSV field</param>
         /// <returns>a UTF8 string equivalent of the input string</returns>
-        public static string ToUTF8(this string s, bool trim = true)
+        public static string ToUTF8(this string s, bool trim = true, bool addQuotes = false)
         {            
             // Re-reads the system ANSI bytes as UTF-8, which repairs text that was decoded with
             // the wrong code page: under code page 1252, "Ã©" becomes "é". Trimming happens before
-            // the conversion.
+            // the conversion. Quotes inside a quoted result are doubled.
             byte[] bytes = System.Text.Encoding.Default.GetBytes(trim ? s.Trim() : s);
-            return System.Text.Encoding.UTF8.GetString(bytes);
+            string utf8 = System.Text.Encoding.UTF8.GetString(bytes);
+            return addQuotes ? "\"" + utf8.Replace("\"", "\"\"") + "\"" : utf8;
         }
 
         /// <summary>
@@ -64,6 +66,23 @@ namespace CymeTec
             string.Empty +
             ((char)(num >> 8)).ToString() +
             ((char)(num & 0xFF)).ToString();
+        }
+
+        /// <summary>
+        /// Converts a four character tag to a number, the first character in the high byte:
+        /// "ABCD" gives 0x41424344.
+        /// </summary>
+        /// <param name="chars">the tag</param>
+        /// <returns>the number of the tag</returns>
+        public static long FourCharsToLong(string chars)
+        {
+            long value = 0;
+            for (int i = 0; i < 4; i++)
+            {
+                value = (value << 8) | (byte)chars[i];
+            }
+
+            return value;
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using DordaLio.Utils;
 using CMGraphView;
 using CMGraphView.Model;
 using CymeTec;
-using CymeTec.Extensions;
 using CymeTec.Internal;
 using System;
 using System.Collections.Generic;
@@ -121,7 +120,7 @@ namespace DordaLio.Files {
 
         private void LoadWinState () {
             var data = DataDictionary["WINS"];
-            var dictionary = DataToDictionary(data);
+            var dictionary = CMDataDictionary.FromData(data);
 
             // Main window
             CDWindowState.Instance.ShowPatterns = dictionary.ReadBoolean("*PAT");
@@ -160,7 +159,7 @@ namespace DordaLio.Files {
             float fwhmn = 0f;
 
             var data = DataDictionary["PLOT"];
-            var dictionary = DataToDictionary (data);
+            var dictionary = CMDataDictionary.FromData(data);
 
             //' Graph settings from CMGraphModel
             GraphModel.FontColor = dictionary.ReadColor("TXCL");
@@ -282,7 +281,7 @@ namespace DordaLio.Files {
 
             // Each element of the pattern data is a length-prefixed block that is parsed into its
             // own tag dictionary.
-            foreach (var dictionary in SplitData(data)) { 
+            foreach (var dictionary in CMDataDictionary.SplitData(data)) { 
 
                 string xtype = dictionary.ReadString("TYPE");
 
@@ -325,7 +324,7 @@ namespace DordaLio.Files {
             // straight into pattern.InternalSerie.
             pattern.InternalSerie = GraphModel.AddObservedSerie("", points);
 
-            var basedata = DataToDictionary(dictionary["BASE"]);
+            var basedata = CMDataDictionary.FromData(dictionary["BASE"]);
             LoadBasePattern(basedata, pattern);
 
             pattern.InternalSerie.AutoSetYScale = dictionary.ReadBoolean("ASYS");
@@ -366,7 +365,7 @@ namespace DordaLio.Files {
 
         private CDPattern LoadCrystalPattern (Dictionary<string, byte[]> dictionary) {
 
-            var crystal = LoadCrystalData(DataToDictionary(dictionary["CRYS"]));
+            var crystal = LoadCrystalData(CMDataDictionary.FromData(dictionary["CRYS"]));
 
             if (crystal != null) {
 
@@ -375,7 +374,7 @@ namespace DordaLio.Files {
                 // settings are applied.
                 pattern.InternalSerie = GraphModel.AddSimulatedSerie("", pattern.CalculateProfile()); // Create serie first
 
-                var basedata = DataToDictionary(dictionary["BASE"]);
+                var basedata = CMDataDictionary.FromData(dictionary["BASE"]);
 
                 LoadBasePattern(basedata, pattern);
 
@@ -410,7 +409,7 @@ namespace DordaLio.Files {
         private CDPattern LoadMixturePattern (Dictionary<string, byte[]> dictionary) {
 
             // First load children
-            var basedata = DataToDictionary(dictionary["BASE"]);
+            var basedata = CMDataDictionary.FromData(dictionary["BASE"]);
 
             List<CDPattern> children = null;
 
@@ -588,7 +587,7 @@ namespace DordaLio.Files {
         }
 
         private List<CDSymmetryOperator> ReadSymmetryOperators(byte[] data) {
-            var reader = ByteArrayToBinaryReader(data);
+            var reader = CMDataDictionary.ByteArrayToBinaryReader(data);
 
             var symops = new List<CDSymmetryOperator>();
 
@@ -621,7 +620,7 @@ namespace DordaLio.Files {
 
 
         private List<CDSite> ReadSites(byte[] data) {
-            var reader = ByteArrayToBinaryReader(data);
+            var reader = CMDataDictionary.ByteArrayToBinaryReader(data);
             var sites = new List<CDSite>();
 
             // Array length
@@ -705,7 +704,7 @@ namespace DordaLio.Files {
 
 
         private List<CDReflexion> ReadRefs(byte[] data) {
-            var reader = ByteArrayToBinaryReader(data);
+            var reader = CMDataDictionary.ByteArrayToBinaryReader(data);
 
             var refs = new List<CDReflexion>();
 
@@ -740,7 +739,7 @@ namespace DordaLio.Files {
                 return null;
             }
 
-            var reader = ByteArrayToBinaryReader(data);
+            var reader = CMDataDictionary.ByteArrayToBinaryReader(data);
 
             var index = reader.ReadUInt32();
 
@@ -808,7 +807,7 @@ namespace DordaLio.Files {
 
             var points = new List<DataPoint>();
 
-            var reader = ByteArrayToBinaryReader(data);
+            var reader = CMDataDictionary.ByteArrayToBinaryReader(data);
 
             // Note: For some reason the file stores an additional value prefix the actual point data. Just ignore it.
             reader.ReadInt32();

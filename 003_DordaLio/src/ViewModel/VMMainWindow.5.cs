@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using CymeTec;
-using CymeTec.Extensions;
 using DordaLio.Model;
 using DordaLio.View;
 using CMControlLibrary;
@@ -26,12 +25,10 @@ using CMGraphView;
 using CMGraphView.ResourceUtils;
 using CMGraphView.Model;
 using CMGraphView.Transform;
-using CymeTec.Threading;
 using log4net;
 using CMGraphView.Extensions;
 using DordaLio.Controller;
 using System.Windows.Threading;
-using CymeTec.Resources;
 
 namespace DordaLio.ViewModel
 {

@@ -3318,7 +3318,7 @@ namespace DordaLio.ViewModel {
             if (aRefinementType == RefinementType.kRefinementTypeTimeOfFlightNeutrons) {
                 // ThetaTOF is converted from radians to 2θ in degrees, so 0.7854 rad gives 90°.
                 // dtt1 is the flight time for d = 1 scaled by 1000, so 5.0 becomes 5000.
-                aProfile.twoThetaTOF = PlotSpecs.ThetaTOF * 2.0 * CymeTec.CMMath.RadToDeg;
+                aProfile.twoThetaTOF = PlotSpecs.ThetaTOF * 2.0 * CymeTec.MathExtension.RadToDeg;
                 aProfile.dtt1 = PlotSpecs.TOFForDSpacing(1) * 1000;
             }
             Marshal.StructureToPtr(aProfile, aProfilePtr, false);

@@ -475,7 +475,7 @@ namespace DordaLio.Wpf
 			if (value == null)
 				return double.NaN;
 			var thetaRadians = System.Convert.ToDouble(value, culture);
-			var twoTheta = 2.0 * CMMath.RadToDeg * thetaRadians;
+			var twoTheta = 2.0 * MathExtension.RadToDeg * thetaRadians;
 			return twoTheta;
 		}
 		static ThetaRadiansToTwoThetaConverter _converter;

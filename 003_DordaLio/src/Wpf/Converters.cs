@@ -422,7 +422,7 @@ namespace DordaLio.Wpf
             // and ConvertBack turns 60 back into 0.5236.
             if (value == null) { return Double.NaN; }
             double theta = System.Convert.ToDouble(value, culture);
-            return 2 * CMMath.RadToDeg * theta;
+            return 2 * MathExtension.RadToDeg * theta;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
