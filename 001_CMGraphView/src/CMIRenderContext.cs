@@ -29,13 +29,16 @@ namespace CMGraphView {
 
     /// <summary>
     /// None is listed first, so it is the default value of a LineStyle field that is never set.
+    /// Dashed is the legacy documents' name of Dash. Spike draws each point as a vertical stick
+    /// from the baseline.
     /// </summary>
-    public enum LineStyle { None, Solid, Dash, Dot, DashDot };
+    public enum LineStyle { None, Solid, Dash, Dot, DashDot, Spike, Dashed = Dash };
     /// <summary>
     /// Numbering starts at 1, so default(FilmType), which is 0, matches no named member. Fire, Ice
-    /// and Rainbow continue from 2 and take the values 3, 4 and 5.
+    /// and Rainbow continue from 2 and take the values 3, 4 and 5. Debye, the dark lines on light
+    /// film of a Debye-Scherrer camera, is the legacy documents' name of Negative.
     /// </summary>
-    public enum FilmType { Negative = 1, Positive = 2, Fire, Ice, Rainbow }
+    public enum FilmType { Negative = 1, Positive = 2, Fire, Ice, Rainbow, Debye = Negative }
     /// <summary>
     /// The values are -1, 0 and 1, so the sign gives the side: negative is left, zero is centred
     /// and positive is right.
