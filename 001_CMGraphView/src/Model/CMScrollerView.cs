@@ -181,6 +181,22 @@ namespace CMGraphView.Model
             Visible = true;
         }
 
+        /// <summary>
+        /// Sets what the drawing needs: the x axis, the scroller's frame (its own coordinates,
+        /// from 0), the y range drawn, and whether the overview bitmap is to be drawn again (it
+        /// always is the first time).
+        /// </summary>
+        public void Update(CMAxis xAxis, CMRect frame, double yMin, double yMax, bool redraw)
+        {
+            XAxis = xAxis;
+            Frame = frame;
+            YAxisMin = yMin;
+            YAxisMax = yMax;
+            XScale = xAxis.AbsoluteMax > xAxis.AbsoluteMin ? frame.Width / (xAxis.AbsoluteMax - xAxis.AbsoluteMin) : 1;
+            YScale = yMax > yMin ? frame.Height / (yMax - yMin) : 1;
+            Redraw = redraw || ForceRedraw || ScrollerViewer == null;
+        }
+
         public void MoveThumb()
         {
             DrawThumb();

@@ -22,11 +22,8 @@ using System.Runtime.InteropServices;
 using System.Collections.ObjectModel;
 using CMDragDrop.Wpf;
 using CMGraphView;
-using CMGraphView.ResourceUtils;
 using CMGraphView.Model;
-using CMGraphView.Transform;
 using log4net;
-using CMGraphView.Extensions;
 using DordaLio.Controller;
 using System.Windows.Threading;
 
