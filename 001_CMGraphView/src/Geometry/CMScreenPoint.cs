@@ -110,8 +110,6 @@ namespace CMGraphView
 
         public double Bottom => Top + Height;
 
-        public CMScreenPoint Center => new CMScreenPoint(Left + (Width / 2), Top + (Height / 2));
-
         public bool Contains(CMScreenPoint p)
         {
             return p.X >= Left && p.X <= Right && p.Y >= Top && p.Y <= Bottom;
