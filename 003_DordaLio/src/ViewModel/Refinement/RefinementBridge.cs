@@ -216,7 +216,7 @@ namespace DordaLio.ViewModel.Refinement
                 // element. Element i's pointer sits at objects + i * IntPtr.Size, which is offset
                 // 24 for index 3 in a 64-bit process. Going through ToInt64 keeps the arithmetic
                 // valid in both 32-bit and 64-bit processes. A count of zero yields an empty list.
-                IntPtr p = Marshal.ReadIntPtr(new IntPtr(arrayRec.objects.ToInt64() + index * IntPtr.Size));
+                IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)arrayRec.objects).ToInt64() + index * IntPtr.Size));
                 RefinementSiteOccupant refinementOccupant = Marshal.PtrToStructure<RefinementSiteOccupant>(p);
                 CDSiteOccupant occupant = convertRefinementSiteOccupant(refinementOccupant);
                 occupants.Add(occupant);
@@ -228,7 +228,7 @@ namespace DordaLio.ViewModel.Refinement
             int atomSize = Marshal.SizeOf(typeof(RefinementAtom));
             for (int index = 0; index < atomsRec.count; index++)
             {
-                IntPtr p = Marshal.ReadIntPtr(new IntPtr(atomsRec.objects.ToInt64() + index * IntPtr.Size));
+                IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)atomsRec.objects).ToInt64() + index * IntPtr.Size));
                 RefinementAtom refinementAtom = Marshal.PtrToStructure<RefinementAtom>(p);
                 CDAtom atom = convertRefinementAtom(refinementAtom);
                 atoms.Add(atom);
@@ -308,7 +308,7 @@ namespace DordaLio.ViewModel.Refinement
             int cSize = Marshal.SizeOf(typeof(RefinementSymmetryOperator));
             for (int index = 0; index < arrayRec.count; index++)
             {
-                IntPtr p = Marshal.ReadIntPtr(new IntPtr(arrayRec.objects.ToInt64() + index * IntPtr.Size));
+                IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)arrayRec.objects).ToInt64() + index * IntPtr.Size));
                 RefinementSymmetryOperator refinementSymmetryOperator = Marshal.PtrToStructure<RefinementSymmetryOperator>(p);
                 CDSymmetryOperator gep = convertRefinementSymmetryOperator(refinementSymmetryOperator);
                 gepList.Add(gep);
@@ -319,7 +319,7 @@ namespace DordaLio.ViewModel.Refinement
             int siteCSize = Marshal.SizeOf(typeof(RefinementSite));
             for (int index = 0; index < siteArrayRec.count; index++)
             {
-                IntPtr p = Marshal.ReadIntPtr(new IntPtr(siteArrayRec.objects.ToInt64() + index * IntPtr.Size));
+                IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)siteArrayRec.objects).ToInt64() + index * IntPtr.Size));
                 RefinementSite refinementSite = Marshal.PtrToStructure<RefinementSite>(p);
                 CDSite site = convertRefinementSite(refinementSite);
                 siteList.Add(site);
@@ -327,7 +327,7 @@ namespace DordaLio.ViewModel.Refinement
             // These steps act on the sites just set, so they must follow SetSites. Empty
             // ellipsoids are purged before the rest are converted.
             crystal.SetSites(siteList);
-            crystal.Reflexions = null;
+            //crystal.Reflexions = null;
             crystal.PurgeEmptyThermalEllipsoids();
             crystal.ConvertThermalEllipsoids();
             return crystal;
@@ -413,7 +413,7 @@ namespace DordaLio.ViewModel.Refinement
             {
                 for (int index = 0; index < sitesrec.count; index++)
                 {
-                    IntPtr ip = new IntPtr(sitesrec.objects.ToInt64() + index * IntPtr.Size);
+                    IntPtr ip = new IntPtr(((IntPtr)sitesrec.objects).ToInt64() + index * IntPtr.Size);
                     IntPtr siteP = Marshal.ReadIntPtr(ip);
                     RefinementSite site = Marshal.PtrToStructure<RefinementSite>(siteP);
                     site.siteConstraints = new CMIntVectorRec(constraints[index]);
@@ -426,13 +426,13 @@ namespace DordaLio.ViewModel.Refinement
 
             for (int index = 0; index < sitesrec.count; index++)
             {
-                IntPtr siteP = new IntPtr(sitesrec.objects.ToInt64() + index * IntPtr.Size);
+                IntPtr siteP = new IntPtr(((IntPtr)sitesrec.objects).ToInt64() + index * IntPtr.Size);
                 RefinementSite refinementSite = Marshal.PtrToStructure<RefinementSite>(Marshal.ReadIntPtr(siteP));
                 DynamicArrayRec atomsrec = Marshal.PtrToStructure<DynamicArrayRec>(refinementSite.atoms);
                 int cAtomSize = Marshal.SizeOf(typeof(RefinementAtom));
                 for (int aindex = 0; aindex < atomsrec.count; aindex++)
                 {
-                    IntPtr atomP = new IntPtr(atomsrec.objects.ToInt64() + aindex * IntPtr.Size);
+                    IntPtr atomP = new IntPtr(((IntPtr)atomsrec.objects).ToInt64() + aindex * IntPtr.Size);
                     RefinementAtom atom = Marshal.PtrToStructure<RefinementAtom>(Marshal.ReadIntPtr(atomP));
                     atom.symmetryOperator = RefinementWrapper.symmetryOperatorRelatingAtomToSite(p, Marshal.ReadIntPtr(atomP), Marshal.ReadIntPtr(siteP));
                     Marshal.StructureToPtr<RefinementAtom>(atom, Marshal.ReadIntPtr(atomP), false);

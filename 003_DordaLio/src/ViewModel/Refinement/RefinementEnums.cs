@@ -71,7 +71,7 @@ namespace DordaLio.ViewModel.Refinement
 		/// <summary>
 		/// newCorrelationMatrix is a native address that must remain valid while the view reads it.
 		/// </summary>
-		void RequestUpdateForMatrix(nint newCorrelationMatrix, System.Collections.Generic.List<CDRefinementParameter> parameters);
+		//void RequestUpdateForMatrix(nint newCorrelationMatrix, System.Collections.Generic.List<CDRefinementParameter> parameters);
 		void RequestClearCorrelationMatrix();
 	}
 
