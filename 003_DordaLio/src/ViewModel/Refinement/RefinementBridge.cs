@@ -301,6 +301,8 @@ namespace DordaLio.ViewModel.Refinement
             // PreferredOrientationType member passes through as is.
             crystal.PreferredOrientationType = (PreferredOrientationType)refinementCrystal.preferredOrientationType;
             crystal.PreferredOrientationAmount = refinementCrystal.preferredOrientationAmount;
+            crystal.PreferredOrientationVector = refinementCrystal.preferredOrientationVector.ToVector();
+            crystal.PreferredOrientationVectorType = refinementCrystal.preferredOrientationVectorType;
             crystal.IsCentroSymmetric = refinementCrystal.isCentrosymmetric;
             crystal.HasInversionOperator = refinementCrystal.hasInversionOperator;
             List<CDSymmetryOperator> gepList = new List<CDSymmetryOperator>();
@@ -327,7 +329,7 @@ namespace DordaLio.ViewModel.Refinement
             // These steps act on the sites just set, so they must follow SetSites. Empty
             // ellipsoids are purged before the rest are converted.
             crystal.SetSites(siteList);
-            //crystal.Reflexions = null;
+            crystal.Reflexions = null;
             crystal.PurgeEmptyThermalEllipsoids();
             crystal.ConvertThermalEllipsoids();
             return crystal;
@@ -377,6 +379,8 @@ namespace DordaLio.ViewModel.Refinement
             refinementCrystal.usePreferredOrientation = workingCrystal.UsePreferredOrientation;
             refinementCrystal.preferredOrientationType = (int)workingCrystal.PreferredOrientationType;
             refinementCrystal.preferredOrientationAmount = workingCrystal.PreferredOrientationAmount;
+            refinementCrystal.preferredOrientationVector = new CMVectorRec(workingCrystal.PreferredOrientationVector);
+            refinementCrystal.preferredOrientationVectorType = workingCrystal.PreferredOrientationVectorType;
             refinementCrystal.isCentrosymmetric = workingCrystal.IsCentroSymmetric;
             refinementCrystal.hasInversionOperator = workingCrystal.HasInversionOperator;
             refinementCrystal.crystalSystem = workingCrystal.CrystalSystem();
