@@ -985,10 +985,10 @@ namespace DordaLio.Files
 
 
             // loop through each spacegroup, looking for a match.
-            for (i = -1; CMSpaceGroups.Spacegroups[(i = i + 1)].num <= 230;)
+            for (i = -1; CDSpaceGroups.Spacegroups[(i = i + 1)].num <= 230;)
             {
-                xpTemp.SpaceGroupSymbol = new String(CMSpaceGroups.Spacegroups[i].shortIntl);
-                xpTemp.OriginChoice = CMSpaceGroups.Spacegroups[i].originChoice;
+                xpTemp.SpaceGroupSymbol = new String(CDSpaceGroups.Spacegroups[i].shortIntl);
+                xpTemp.OriginChoice = CDSpaceGroups.Spacegroups[i].originChoice;
 
                 // only look at those spacegroups that match up with either the saved spacegroup or, failing that, the lattice type
                 if (useSpacegroup)
@@ -996,7 +996,7 @@ namespace DordaLio.Files
                     if (!xpTemp.SpaceGroupSymbol.Equals(crystal.SpaceGroupSymbol))
                         continue;
                 }
-                else if (useLatticeType && (CMSpaceGroups.Spacegroups[i].shortIntl.Length < 1 || (CMSpaceGroups.Spacegroups[i].shortIntl[0] != crystal.LatticeType)))
+                else if (useLatticeType && (CDSpaceGroups.Spacegroups[i].shortIntl.Length < 1 || (CDSpaceGroups.Spacegroups[i].shortIntl[0] != crystal.LatticeType)))
                     continue;
 
                 // get the unit cell
