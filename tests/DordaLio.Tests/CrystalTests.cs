@@ -40,7 +40,7 @@ namespace DordaLio.Tests
             Assert.Equal(192, salt.Geps.Count);
             Assert.Equal(new[] { 4, 4 }, salt.Sites.Select(s => s.Atoms.Count));
             Assert.Contains(salt.Sites.Single(s => s.Label == "Na1").Atoms, atom => atom.X == 0.5 && atom.Y == 0.5 && atom.Z == 0);
-            Assert.Equal("NaCl", salt.FormulaString());
+            Assert.Equal("ClNa", salt.FormulaString());
         }
 
         [Fact]

@@ -77,6 +77,8 @@ namespace DordaLio.Tests
         [InlineData("P 21/c", 'P', new[] { "x,y,z", "-x,y+1/2,-z+1/2", "-x,-y,-z", "x,-y+1/2,z+1/2" })]
         [InlineData("C 2/c", 'C', new[] { "x,y,z", "-x,y,-z+1/2", "-x,-y,-z", "x,-y,z+1/2",
             "x+1/2,y+1/2,z", "-x+1/2,y+1/2,-z+1/2", "-x+1/2,-y+1/2,-z", "x+1/2,-y+1/2,z+1/2" })]
+        [InlineData("R 3", 'R', new[] { "x,y,z", "-y,x-y,z", "-x+y,-x,z", "x+2/3,y+1/3,z+1/3", "-y+2/3,x-y+1/3,z+1/3",
+            "-x+y+2/3,-x+1/3,z+1/3", "x+1/3,y+2/3,z+2/3", "-y+1/3,x-y+2/3,z+2/3", "-x+y+1/3,-x+2/3,z+2/3" })]
         [InlineData("P 1 1 21/a", 'P', new[] { "x,y,z", "-x+1/2,-y,z+1/2", "-x,-y,-z", "x-1/2,y,-z-1/2" })]
         public void TheGroupIsFoundFromItsFullOperatorList(string symbol, char lattice, string[] xyz)
         {

@@ -1681,8 +1681,8 @@ namespace DordaLio.Model
                     // (1/3,2/3,2/3).
                     ltrans[1, 0] = 2.0d / 3.0d;
                     ltrans[1, 1] = ltrans[1, 2] = 1.0d / 3.0d;
-                    ltrans[2, 0] = ltrans[2, 1] = 1.0d / 3.0d;
-                    ltrans[2, 2] = 2.0d / 3.0d;
+                    ltrans[2, 0] = 1.0d / 3.0d;
+                    ltrans[2, 1] = ltrans[2, 2] = 2.0d / 3.0d;
                     return;
                 default:
                     // Any unknown letter is treated as primitive, with only the identity offset.
