@@ -71,6 +71,7 @@ namespace DordaLio.ViewModel.Refinement
 		/// <summary>
 		/// newCorrelationMatrix is a native address that must remain valid while the view reads it.
 		/// </summary>
+		// Out until CDRefinementParameter builds (issue 19), which restores it:
 		//void RequestUpdateForMatrix(nint newCorrelationMatrix, System.Collections.Generic.List<CDRefinementParameter> parameters);
 		void RequestClearCorrelationMatrix();
 	}
