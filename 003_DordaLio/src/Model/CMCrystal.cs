@@ -158,7 +158,8 @@ namespace DordaLio.Model
             return Density;
         }
 
-        private static CMMatrix MetricTensor(double a, double b, double c, double alpha, double beta, double gamma)
+        /// <summary>The metric tensor of a cell; angles in degrees.</summary>
+        internal static CMMatrix MetricTensor(double a, double b, double c, double alpha, double beta, double gamma)
         {
             double ab = a * b * Math.Cos(gamma.DegreesToRadians());
             double ac = a * c * Math.Cos(beta.DegreesToRadians());
@@ -234,9 +235,9 @@ namespace DordaLio.Model
                 {
                     var op = (CDSymmetryOperator)gep.Clone();
                     op.Transformation = new CMVector(
-                        Wrap(gep.Transformation.X + offsets[i, 0]),
-                        Wrap(gep.Transformation.Y + offsets[i, 1]),
-                        Wrap(gep.Transformation.Z + offsets[i, 2]));
+                        MathExtension.MoveIntoCell(gep.Transformation.X + offsets[i, 0]),
+                        MathExtension.MoveIntoCell(gep.Transformation.Y + offsets[i, 1]),
+                        MathExtension.MoveIntoCell(gep.Transformation.Z + offsets[i, 2]));
                     if (!centred.Any(other => SameOperator(other, op)))
                     {
                         centred.Add(op);
@@ -312,7 +313,7 @@ namespace DordaLio.Model
         /// <summary>Whether the operators hold the inversion through the origin itself.</summary>
         public bool SymmetryIncludesInversion()
         {
-            return Geps != null && Geps.Any(gep => IsInversion(gep) && new CMVector(Wrap(gep.Transformation.X), Wrap(gep.Transformation.Y), Wrap(gep.Transformation.Z)).IsZero());
+            return Geps != null && Geps.Any(gep => IsInversion(gep) && new CMVector(MathExtension.MoveIntoCell(gep.Transformation.X), MathExtension.MoveIntoCell(gep.Transformation.Y), MathExtension.MoveIntoCell(gep.Transformation.Z)).IsZero());
         }
 
         /// <summary>The crystal system, as one of the CDSpaceGroups.CrystalSystem codes.</summary>
@@ -546,7 +547,7 @@ namespace DordaLio.Model
                 foreach (CDSymmetryOperator gep in Geps)
                 {
                     CMVector p = ApplyWithOrigin(gep, position);
-                    var inCell = new CMVector(Wrap(p.X), Wrap(p.Y), Wrap(p.Z));
+                    var inCell = new CMVector(MathExtension.MoveIntoCell(p.X), MathExtension.MoveIntoCell(p.Y), MathExtension.MoveIntoCell(p.Z));
                     if (!atoms.Any(atom => IsSamePosition(new CMVector(atom.X, atom.Y, atom.Z), inCell)))
                     {
                         atoms.Add(new CDAtom(inCell.X, inCell.Y, inCell.Z));
@@ -756,13 +757,6 @@ namespace DordaLio.Model
                 }
             }
             return true;
-        }
-
-        /// <summary>Moves a coordinate into [0,1).</summary>
-        private static double Wrap(double x)
-        {
-            double w = x - Math.Floor(x);
-            return w > 1 - PositionTolerance ? 0 : w;
         }
 
         private static bool SameOccupants(CDSite a, CDSite b)

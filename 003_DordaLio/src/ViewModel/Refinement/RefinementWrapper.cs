@@ -422,7 +422,8 @@ namespace DordaLio.ViewModel.Refinement
             IntPtr ltyp = FieldAddress<RefinementCrystal>(crystalPtr, "ltyp");
             char lattice = char.ToUpperInvariant((char)Marshal.ReadByte(ltyp));
             Marshal.WriteByte(ltyp, (byte)("PABCIFR".IndexOf(lattice) < 0 ? 'P' : lattice));
-            double volume = CellVolume(ReadCell(crystalPtr));
+            double[] cell = ReadCell(crystalPtr);
+            double volume = CMCrystal.CellVolume(cell[0], cell[1], cell[2], cell[3], cell[4], cell[5]);
             int count = Marshal.PtrToStructure<DynamicArrayRec>(ReadIntPtrField<RefinementCrystal>(crystalPtr, "geps")).count;
             return volume > 0 && count <= 192;
         }
@@ -472,7 +473,7 @@ namespace DordaLio.ViewModel.Refinement
                 return false;
             }
             double[] cell = ReadCell(crystalPtr);
-            double volume = CellVolume(cell);
+            double volume = CMCrystal.CellVolume(cell[0], cell[1], cell[2], cell[3], cell[4], cell[5]);
             if (!(volume > 0))
             {
                 return false;
@@ -510,8 +511,8 @@ namespace DordaLio.ViewModel.Refinement
                 ReadDoubleField<RefinementCrystal>(crystalPtr, "betaStar"),
                 ReadDoubleField<RefinementCrystal>(crystalPtr, "gammaStar"),
             };
-            Marshal.StructureToPtr(MetricTensor(cell), FieldAddress<RefinementCrystal>(crystalPtr, "directMetricTensor"), false);
-            Marshal.StructureToPtr(MetricTensor(reciprocal), FieldAddress<RefinementCrystal>(crystalPtr, "reciprocalMetricTensor"), false);
+            Marshal.StructureToPtr(new CMMatrixRec(CMCrystal.MetricTensor(cell[0], cell[1], cell[2], cell[3], cell[4], cell[5])), FieldAddress<RefinementCrystal>(crystalPtr, "directMetricTensor"), false);
+            Marshal.StructureToPtr(new CMMatrixRec(CMCrystal.MetricTensor(reciprocal[0], reciprocal[1], reciprocal[2], reciprocal[3], reciprocal[4], reciprocal[5])), FieldAddress<RefinementCrystal>(crystalPtr, "reciprocalMetricTensor"), false);
         }
 
         #endregion
@@ -1342,26 +1343,6 @@ namespace DordaLio.ViewModel.Refinement
                 ReadDoubleField<RefinementCrystal>(crystalPtr, "alpha"),
                 ReadDoubleField<RefinementCrystal>(crystalPtr, "beta"),
                 ReadDoubleField<RefinementCrystal>(crystalPtr, "gamma"),
-            };
-        }
-
-        private static double CellVolume(double[] cell)
-        {
-            double ca = Math.Cos(cell[3] * DegToRad), cb = Math.Cos(cell[4] * DegToRad), cg = Math.Cos(cell[5] * DegToRad);
-            return cell[0] * cell[1] * cell[2] * Math.Sqrt(Math.Max(0, 1 - ca * ca - cb * cb - cg * cg + 2 * ca * cb * cg));
-        }
-
-        /// <summary>The metric tensor of a cell given as a, b, c, α, β, γ (degrees).</summary>
-        private static CMMatrixRec MetricTensor(double[] cell)
-        {
-            double ab = cell[0] * cell[1] * Math.Cos(cell[5] * DegToRad);
-            double ac = cell[0] * cell[2] * Math.Cos(cell[4] * DegToRad);
-            double bc = cell[1] * cell[2] * Math.Cos(cell[3] * DegToRad);
-            return new CMMatrixRec
-            {
-                m11 = cell[0] * cell[0], m12 = ab, m13 = ac,
-                m21 = ab, m22 = cell[1] * cell[1], m23 = bc,
-                m31 = ac, m32 = bc, m33 = cell[2] * cell[2],
             };
         }
 
