@@ -1,16 +1,14 @@
+using CMGraphView.Model;
 using CymeTec;
 
 namespace DordaLio.Model
 {
 	/// <summary>
-	/// Label attached to one point of a pattern, with its own intensity and display text.
+	/// Label attached to one point of a pattern, with its own intensity and display text: the
+	/// graph model's CDLabel, which holds those members.
 	/// </summary>
-	public class CDPatternLabel
+	public class CDPatternLabel : CDLabel
 	{
-		public DataPoint Point { get; set; }
-		public double Intensity { get; set; }
-		public string Text { get; set; }
-
 		public CDPatternLabel()
 		{
 		}
