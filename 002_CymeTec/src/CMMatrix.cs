@@ -47,6 +47,15 @@ namespace CymeTec
         public double[,] Matrix { get; }
 
         /// <summary>
+        /// Gets or sets the cell at [row, column], indexed from 0.
+        /// </summary>
+        public double this[int row, int column]
+        {
+            get { return this.Matrix[row, column]; }
+            set { this.Matrix[row, column] = value; }
+        }
+
+        /// <summary>
         /// Makes a copy of the matrix.
         /// </summary>
         /// <returns>A new <see cref="CMMatrix" /> with its own copy of the cells.</returns>

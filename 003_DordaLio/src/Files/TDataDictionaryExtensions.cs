@@ -110,6 +110,44 @@ namespace DordaLio.Files
 			return Colors.Transparent;
 		}
 
+		/// <summary>
+		/// The same four floats as ReadColor, read as the device components (0 to 1) of the
+		/// older documents rather than as scRGB.
+		/// </summary>
+		public static System.Windows.Media.Color ReadLegacyColor(this Dictionary<string, byte[]> dictionary, string key)
+		{
+			if (dictionary.ContainsKey(key))
+			{
+				var valueBytes = dictionary[key];
+				var r = BitConverter.ToSingle(valueBytes, 0);
+				var g = BitConverter.ToSingle(valueBytes, 4);
+				var b = BitConverter.ToSingle(valueBytes, 8);
+				var a = BitConverter.ToSingle(valueBytes, 12);
+				return System.Windows.Media.Color.FromArgb((byte)Math.Round(255 * a), (byte)Math.Round(255 * r), (byte)Math.Round(255 * g), (byte)Math.Round(255 * b));
+			}
+			return Colors.Transparent;
+		}
+
+		public static double ReadDouble(this Dictionary<string, byte[]> dictionary, string key)
+		{
+			return dictionary.ContainsKey(key) ? BitConverter.ToDouble(dictionary[key], 0) : 0;
+		}
+
+		/// <summary>Nine doubles, row by row; a zero matrix when the key is missing.</summary>
+		public static CMMatrix ReadMatrix(this Dictionary<string, byte[]> dictionary, string key)
+		{
+			var matrix = new CMMatrix();
+			if (dictionary.ContainsKey(key))
+			{
+				var valueBytes = dictionary[key];
+				for (int i = 0; i < 9; i++)
+				{
+					matrix[i / 3, i % 3] = BitConverter.ToDouble(valueBytes, 8 * i);
+				}
+			}
+			return matrix;
+		}
+
 		public static System.Windows.Point ReadPoint(this Dictionary<string, byte[]> dictionary, string key)
 		{
 			double x = 0, y = 0;
