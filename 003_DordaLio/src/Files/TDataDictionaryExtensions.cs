@@ -116,16 +116,8 @@ namespace DordaLio.Files
 		/// </summary>
 		public static System.Windows.Media.Color ReadLegacyColor(this Dictionary<string, byte[]> dictionary, string key)
 		{
-			if (dictionary.ContainsKey(key))
-			{
-				var valueBytes = dictionary[key];
-				var r = BitConverter.ToSingle(valueBytes, 0);
-				var g = BitConverter.ToSingle(valueBytes, 4);
-				var b = BitConverter.ToSingle(valueBytes, 8);
-				var a = BitConverter.ToSingle(valueBytes, 12);
-				return System.Windows.Media.Color.FromArgb((byte)Math.Round(255 * a), (byte)Math.Round(255 * r), (byte)Math.Round(255 * g), (byte)Math.Round(255 * b));
-			}
-			return Colors.Transparent;
+			var c = dictionary.ReadColor(key);
+			return System.Windows.Media.Color.FromArgb((byte)Math.Round(255 * c.ScA), (byte)Math.Round(255 * c.ScR), (byte)Math.Round(255 * c.ScG), (byte)Math.Round(255 * c.ScB));
 		}
 
 		public static double ReadDouble(this Dictionary<string, byte[]> dictionary, string key)
