@@ -43,6 +43,9 @@ namespace DordaLio.Files
 			// Any exception, such as a truncated chunk or a missing required key, is logged and
 			// turns into a false result instead of propagating.
 			try {
+				// The file is little-endian throughout; an older big-endian import may have left the
+				// shared flag of the ReadEndianness readers set.
+				BinaryReaderExtension.FlipBytes = false;
 				using (stream)
 				using (var reader = DataFile = new BinaryReader(stream)) {
 					// The dictionary must be filled before VerifyFormat runs, because the version

@@ -639,7 +639,7 @@ namespace DordaLio.Files
                     break;
                 }
             }
-            for (int i = len - 1; i > firstNonSp; i--)
+            for (int i = len - 1; i >= firstNonSp; i--)
             {
                 if (line[i] > ' ')      // skip any <= space...
                 {
@@ -720,46 +720,25 @@ namespace DordaLio.Files
 
         public static long GetActualPosition(StreamReader reader)
         {
+            // The private fields are named "charBuffer"… in .NET Framework and "_charBuffer"… in Mono.
+            const BindingFlags flags = BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Instance;
+            Func<string, object> field = name => (reader.GetType().GetField(name, flags) ?? reader.GetType().GetField("_" + name, flags)).GetValue(reader);
+
             // The current buffer of decoded characters
-            char[] charBuffer = (char[])reader.GetType().
-                InvokeMember("charBuffer",
-                             BindingFlags.DeclaredOnly |
-                             BindingFlags.NonPublic |
-                             BindingFlags.Instance | BindingFlags.GetField,
-                             null, reader, null);
+            char[] charBuffer = (char[])field("charBuffer");
 
             // The current position in the buffer of decoded characters
-            int charPos = (int)reader.GetType().
-                InvokeMember("charPos",
-                             BindingFlags.DeclaredOnly |
-                             BindingFlags.NonPublic |
-                             BindingFlags.Instance | BindingFlags.GetField,
-                             null, reader, null);
+            int charPos = (int)field("charPos");
 
             // The total number of decoded characters read into the buffer
-            int charLen = (int)reader.GetType().
-                InvokeMember("charLen",
-                             BindingFlags.DeclaredOnly |
-                             BindingFlags.NonPublic |
-                             BindingFlags.Instance | BindingFlags.GetField,
-                             null, reader, null);
+            int charLen = (int)field("charLen");
 
             // The current buffer of read bytes (byteBuffer.Length = 1024; this is critical).
-            byte[] byteBuffer = (byte[])reader.GetType().
-                InvokeMember("byteBuffer",
-                             BindingFlags.DeclaredOnly |
-                             BindingFlags.NonPublic |
-                             BindingFlags.Instance | BindingFlags.GetField,
-                             null, reader, null);
+            byte[] byteBuffer = (byte[])field("byteBuffer");
 
             // The total number of bytes read into the buffer.
             // This is usually 1024 until EOF when it can be less.
-            int byteLen = (int)reader.GetType().
-                InvokeMember("byteLen",
-                             BindingFlags.DeclaredOnly |
-                             BindingFlags.NonPublic |
-                             BindingFlags.Instance | BindingFlags.GetField,
-                             null, reader, null);
+            int byteLen = (int)field("byteLen");
 
             // The number of bytes the remaining chars use in the original encoding.
             int numBytesLeft = reader.CurrentEncoding.GetByteCount(charBuffer, charPos, charLen - charPos);
