@@ -40,6 +40,8 @@ namespace DordaLio.Tests
             Assert.Equal("file12", manager.Files.First());
             Assert.DoesNotContain("file2", manager.Files);
             Assert.DoesNotContain("file3", manager.Files);
+            // Its finalizer would save this list over the one the other test saves and reads.
+            GC.SuppressFinalize(manager);
         }
     }
 

@@ -104,6 +104,8 @@ namespace DordaLio.Tests
         }
     }
 
+    // The byte order is a static that the binary importers set too.
+    [Collection("Container")]
     public class BinaryReaderExtensionTests
     {
         [Fact]
