@@ -406,12 +406,11 @@ namespace DordaLio.Files
                             //  SINGLE_QUOTE (=BLACK) BLACK
                             //  '          blown'          is not a totally valid token
                             // *.-- is a valid token 
-                            cc = (char)DataFile.Read();
-                            // Puts back the lookahead so the following blank is seen by the next
-                            // read.
-                            SetPosition(-1);
+                            // Peeks at the next character, so the following blank is seen by
+                            // the next read. The end of the file closes the value too.
+                            cc = (char)DataFile.Peek();
 
-                            if (char.IsWhiteSpace(cc) || IsEndOfLineCharacter(cc))
+                            if (char.IsWhiteSpace(cc) || IsEndOfLineCharacter(cc) || DataFile.EndOfStream)
                             {
                                 exitLoop = true;
                             }
@@ -447,7 +446,8 @@ namespace DordaLio.Files
                             // same logic as for single-quote
                             // *.-- is a valid token
                             // "          slap"          is not a totally valid token
-                            if (IsWhiteSpaceBefore() == true)
+                            cc = (char)DataFile.Peek();
+                            if (char.IsWhiteSpace(cc) || IsEndOfLineCharacter(cc) || DataFile.EndOfStream)
                             {
                                 exitLoop = true;
                             }
@@ -778,11 +778,11 @@ namespace DordaLio.Files
                 {
                     string symbol = StringUtils.ToUTF8(theString, true);
 
-                    // Keeps only the part from the first bracket onward, when there is one.
+                    // Keeps only the part before the first bracket, when there is one.
                     int pos = symbol.IndexOfAny (new char[]{ '{', '[', '<' });
                     if (pos != -1) 
 					{
-                        symbol = symbol.Substring(pos);
+                        symbol = symbol.Substring(0, pos);
                     }
 
                     // convert to HM format
@@ -813,6 +813,7 @@ namespace DordaLio.Files
                     if (CDSpaceGroups.CheckSymmetry(ref symbol, originChoice, 0, 0, 0, ref errPos))
                     {
                         Crystal.SpaceGroupSymbol = StringUtils.FromUTF8(symbol);
+                        HasValidSpacegroup = true;
                     }
                 }
             }
@@ -1607,8 +1608,8 @@ namespace DordaLio.Files
                     // In the value(sigma)e-exp form, the second piece is the uncertainty digits
                     // and the third is the exponent. The names are swapped relative to their use:
                     // exponent holds the sigma digits, and prefixint is the power of ten.
-                    prefixint = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
-                    exponent = Convert.ToInt32(theSplit[2], CultureInfo.InvariantCulture);
+                    exponent = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
+                    prefixint = Convert.ToInt32(theSplit[2], CultureInfo.InvariantCulture);
                 }
                 else if (hasexp)
                 {
@@ -1826,32 +1827,30 @@ namespace DordaLio.Files
 
         /// <summary>
         /// Maps the reader's decoded position back to a byte offset in the base stream by reading
-        /// the private fields of StreamReader through reflection. The field names charBuffer,
-        /// charPos, charLen, byteBuffer and byteLen belong to the .NET Framework implementation. If
-        /// any of them is renamed, InvokeMember throws and the import fails inside Import's catch.
+        /// the private fields of StreamReader through reflection. The fields are charBuffer, charPos,
+        /// charLen, byteBuffer and byteLen in the .NET Framework and the same names with a leading
+        /// underscore in Mono. If neither name exists, the import fails inside Import's catch.
         /// Every seek in this class depends on this value, so it must be correct before any rewind.
         /// </summary>
         public static long GetActualPosition(StreamReader reader)
         {
+            const BindingFlags flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic;
+            object Field(string name) => (reader.GetType().GetField(name, flags) ?? reader.GetType().GetField("_" + name, flags)).GetValue(reader);
+
             // The current buffer of decoded characters
-            char[] charBuffer = (char[])reader.GetType().InvokeMember("charBuffer",
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, reader, null);
+            char[] charBuffer = (char[])Field("charBuffer");
 
             // The index of current character in the buffer
-            int charPos = (int)reader.GetType().InvokeMember("charPos",
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, reader, null);
+            int charPos = (int)Field("charPos");
 
             // The number of characters read into the buffer
-            int charLen = (int)reader.GetType().InvokeMember("charLen",
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, reader, null);
+            int charLen = (int)Field("charLen");
 
             // The current buffer of read bytes
-            byte[] byteBuffer = (byte[])reader.GetType().InvokeMember("byteBuffer",
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, reader, null);
+            byte[] byteBuffer = (byte[])Field("byteBuffer");
 
             // The number of bytes read into the buffer
-            int byteLen = (int)reader.GetType().InvokeMember("byteLen",
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, reader, null);
+            int byteLen = (int)Field("byteLen");
 
             // The number of bytes the remaining chars use in the original encoding.
             int numBytesLeft = reader.CurrentEncoding.GetByteCount(charBuffer, charPos, charLen - charPos);
