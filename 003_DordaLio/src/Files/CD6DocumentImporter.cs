@@ -98,12 +98,12 @@ namespace DordaLio.Files
         private bool CheckVersion()
         {
             int version = BitConverter.ToInt32(DataDictionary["FVER"], 0);
-            // Versions up to 6 are accepted. Only newer formats are refused, with Error and
-            // ErrorDetail set for the caller.
-            if (version > 6)
+            // Versions up to SessionFile.FileFormatVersion, the one this program writes, are
+            // accepted. Only newer formats are refused, with Error and ErrorDetail set for the caller.
+            if (version > SessionFile.FileFormatVersion)
             {
                 Error = "Unexpected file format encountered";
-                ErrorDetail = String.Format("Sorry, this file was saved in a different file format ({0}) than expected ({1}).", version, 6u);
+                ErrorDetail = String.Format("Sorry, this file was saved in a different file format ({0}) than expected ({1}).", version, SessionFile.FileFormatVersion);
                 return false;
             }
             return true;

@@ -107,6 +107,22 @@ namespace DordaLio.Files
             return imported;
         }
 
+        /// <summary>The importer of each kind of file by its extension, given the file's path.</summary>
+        private static readonly Dictionary<string, Func<string, FileImporter>> Importers = new Dictionary<string, Func<string, FileImporter>>
+        {
+            { ".cif", path => new CIFFileImporter(ContainerLocator.Container.Resolve<IPatternFactory>()) },
+            { ".cmtx", path => new CMTXFileImporter(ContainerLocator.Container.Resolve<IPatternFactory>()) },
+            { ".cmdx", path => new CMDXFileImporter(ContainerLocator.Container.Resolve<IPatternFactory>()) },
+            { ".xy", path => new ObservedFileImporter(path) },
+            { ".xye", path => new ObservedFileImporter(path) },
+            { ".dat", path => new ObservedFileImporter(path) },
+            { ".txt", path => new ObservedFileImporter(path) },
+            { ".csv", path => new ObservedFileImporter(path) },
+            { ".asc", path => new ASCIIFileImporter(path) },
+            { ".crd6", path => new CD6DocumentImporter(path) },
+            { ".crd5", path => new CD5DocumentImporter(path) },
+        };
+
         /// <summary>
         /// The importer for the file at path, chosen by its extension, or for the older binary
         /// structure files by their first bytes; null for a file of no known kind, or an observed
@@ -116,31 +132,13 @@ namespace DordaLio.Files
         {
             string extension = Path.GetExtension(path).ToLowerInvariant();
             FileImporter importer = null;
-            if (extension == ".cif")
+            if ((!acceptObservedPatterns && ObservedExtensions.Contains(extension)) || (!acceptDocuments && DocumentExtensions.Contains(extension)))
             {
-                importer = new CIFFileImporter(ContainerLocator.Container.Resolve<IPatternFactory>());
+                return null;
             }
-            else if (extension == ".cmtx")
+            if (Importers.TryGetValue(extension, out Func<string, FileImporter> create))
             {
-                importer = new CMTXFileImporter(ContainerLocator.Container.Resolve<IPatternFactory>());
-            }
-            else if (extension == ".cmdx")
-            {
-                importer = new CMDXFileImporter(ContainerLocator.Container.Resolve<IPatternFactory>());
-            }
-            else if (ObservedExtensions.Contains(extension))
-            {
-                if (acceptObservedPatterns)
-                {
-                    importer = extension == ".asc" ? (FileImporter)new ASCIIFileImporter(path) : new ObservedFileImporter(path);
-                }
-            }
-            else if (DocumentExtensions.Contains(extension))
-            {
-                if (acceptDocuments)
-                {
-                    importer = DocumentImporter(path, extension);
-                }
+                importer = create(path);
             }
             else if (BinaryStructureSignatures.Contains(Signature(path)))
             {
@@ -151,12 +149,6 @@ namespace DordaLio.Files
                 importer.FilePath = path;
             }
             return importer;
-        }
-
-        /// <summary>The importer of a session document of this version or of the older one.</summary>
-        private static FileImporter DocumentImporter(string path, string extension)
-        {
-            return extension == ".crd6" ? (FileImporter)new CD6DocumentImporter(path) : new CD5DocumentImporter(path);
         }
 
         /// <summary>The first four bytes of the file as characters, empty when it has fewer or cannot be read.</summary>
