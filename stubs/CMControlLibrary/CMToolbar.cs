@@ -1,5 +1,6 @@
 // Stand-in for CMControlLibrary (the maker's control library, not in the tree): the bindable
-// toolbar model, its plain command items and its two-state (toggle) items.
+// toolbar model, its plain command items, its two-state (toggle) items and the items that group
+// others (the diffraction cursors, as buttons or as a popup, and the overlays).
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -147,6 +148,45 @@ namespace CMControlLibrary
         {
             get { return _isChecked; }
             set { SetField(ref _isChecked, value, nameof(IsChecked)); }
+        }
+    }
+
+    /// <summary>A toolbar item that holds other items, shown together as one group.</summary>
+    public class CMToolbarGroupItem : CMToolbarItem
+    {
+        public CMToolbarGroupItem(string title, IEnumerable<CMToolbarItem> items, string toolTip = null)
+            : base(title, null, toolTip)
+        {
+            Items = new ObservableCollection<CMToolbarItem>(items);
+        }
+
+        public ObservableCollection<CMToolbarItem> Items { get; }
+    }
+
+    /// <summary>The cursor, ruler and loupe items, side by side.</summary>
+    public class CMToolbarDiffractionCursorsItem : CMToolbarGroupItem
+    {
+        public CMToolbarDiffractionCursorsItem(string title, IEnumerable<CMToolbarItem> items, string toolTip = null)
+            : base(title, items, toolTip)
+        {
+        }
+    }
+
+    /// <summary>The cursor, ruler and loupe items, in a popup that opens from one button.</summary>
+    public class CMToolbarDiffractionCursorsPopupItem : CMToolbarGroupItem
+    {
+        public CMToolbarDiffractionCursorsPopupItem(string title, IEnumerable<CMToolbarItem> items, string toolTip = null)
+            : base(title, items, toolTip)
+        {
+        }
+    }
+
+    /// <summary>The overlay items (peak overlay, labels), side by side.</summary>
+    public class CMToolbarOverlaysItem : CMToolbarGroupItem
+    {
+        public CMToolbarOverlaysItem(string title, IEnumerable<CMToolbarItem> items, string toolTip = null)
+            : base(title, items, toolTip)
+        {
         }
     }
 }

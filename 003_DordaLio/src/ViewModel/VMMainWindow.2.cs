@@ -7,18 +7,14 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Forms;
 using System.Windows.Input;
-using DordaLio.Command;
-using DordaLio.Dialog;
 using DordaLio.View;
 using CMWpfUtils;
 using Point = System.Windows.Point;
 using Binding = System.Windows.Data.Binding;
-using DordaLio.Service;
 using System.Windows;
 using System.Windows.Threading;
 using CMDragDrop.Wpf;
 using CymeTec;
-using Point3D = DordaLio.Point3D;
 
 namespace DordaLio.ViewModel
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using AutoMapper;
-using DordaLio.Control;
-using DordaLio.Helper;
 using DordaLio.Model;
 using CMDragDrop.Wpf;
 using System.Collections.Generic;
@@ -13,14 +11,12 @@ using System.ComponentModel;
 using CMControlLibrary;
 using CMGraphView.Model;
 using CymeTec;
-using DordaLio.Popups;
 using CMWpfUtils;
 using System.Drawing;
 using System.Timers;
 using System.Threading;
 using System.Windows.Threading;
 using log4net;
-using DordaLio.Printing;
 using System.Printing;
 using Prism.Events;
 
@@ -56,18 +52,6 @@ namespace DordaLio.ViewModel
             }
         }
 
-        public ICommand PatternsCommand
-        {
-            get { return gu; }
-            private set
-            {
-                if (object.Equals(gu, value))
-                    return;
-                gu = value;
-                OnPropertyChanged("PatternsCommand");
-            }
-        }
-
         public ICommand FactorsCommand
         {
             get { return gv; }
@@ -77,102 +61,6 @@ namespace DordaLio.ViewModel
                     return;
                 gv = value;
                 OnPropertyChanged("FactorsCommand");
-            }
-        }
-
-        public ICommand InspectorCommand
-        {
-            get { return gw; }
-            private set
-            {
-                if (object.Equals(gw, value))
-                    return;
-                gw = value;
-                OnPropertyChanged("InspectorCommand");
-            }
-        }
-
-        public ICommand LogScaleCommand
-        {
-            get { return gx; }
-            private set
-            {
-                if (object.Equals(gx, value))
-                    return;
-                gx = value;
-                OnPropertyChanged("LogScaleCommand");
-            }
-        }
-
-        public ICommand LoupeCommand
-        {
-            get { return gy; }
-            private set
-            {
-                if (object.Equals(gy, value))
-                    return;
-                gy = value;
-                OnPropertyChanged("LoupeCommand");
-            }
-        }
-
-        public ICommand RulerCommand
-        {
-            get { return gz; }
-            private set
-            {
-                if (object.Equals(gz, value))
-                    return;
-                gz = value;
-                OnPropertyChanged("RulerCommand");
-            }
-        }
-
-        public ICommand CursorCommand
-        {
-            get { return ha; }
-            private set
-            {
-                if (object.Equals(ha, value))
-                    return;
-                ha = value;
-                OnPropertyChanged("CursorCommand");
-            }
-        }
-
-        public ICommand PeakTipsCommand
-        {
-            get { return hb; }
-            private set
-            {
-                if (object.Equals(hb, value))
-                    return;
-                hb = value;
-                OnPropertyChanged("PeakTipsCommand");
-            }
-        }
-
-        public ICommand AutoScaleYCommand
-        {
-            get { return hc; }
-            private set
-            {
-                if (object.Equals(hc, value))
-                    return;
-                hc = value;
-                OnPropertyChanged("AutoScaleYCommand");
-            }
-        }
-
-        public ICommand AutoScaleXYCommand
-        {
-            get { return hd; }
-            private set
-            {
-                if (object.Equals(hd, value))
-                    return;
-                hd = value;
-                OnPropertyChanged("AutoScaleXYCommand");
             }
         }
 

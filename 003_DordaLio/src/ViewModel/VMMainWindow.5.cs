@@ -24,7 +24,6 @@ using CMDragDrop.Wpf;
 using CMGraphView;
 using CMGraphView.Model;
 using log4net;
-using DordaLio.Controller;
 using System.Windows.Threading;
 
 namespace DordaLio.ViewModel
@@ -41,7 +40,6 @@ namespace DordaLio.ViewModel
         private static readonly string CreditsPage = "Credits.html";
         private static readonly string ScatteringFactorsPage = "EditFactors.html";
         private static readonly string HelpPage = "Index.html";
-        public static readonly string HelpDirectory = "CrystalDiffract Help";
         private static readonly string WebRegisterURLString = "{0}/support/register/index.html{1}";
         private static readonly string WebRequestURLString = "{0}/contact/support.html{1}";
         private static readonly string HelpInstallationInfo = "?platform={0}&osversion={1}.{2}({3})/{4}.{5}&product={6}&version={7}&serial={8}";
@@ -54,25 +52,18 @@ namespace DordaLio.ViewModel
         private static Guid ProductGuid;
         public static string AssemblyDirectory;
 
-        private ILog _Log;
-
         private CymeTec.Preferences<CDPreferences> _preferences;
         private CDPreferences _userPreferences;
         private CMIGraphModel _graphModel;
-        private ObservableCollection<FamilyTypeface> _fontStyles;
-        private CMToolbar _toolbar;
-        private String _search;
         private ObservableCollection<String> _history;
         private IEnumerable<CDPattern> _selectionPatterns;
         private bool _isDemoVersion;
         private bool _saved;
         private String _documentName;
-        private ImageSource _printingImage;
 
         private ICommand _addBackgroundCommand;
         private ICommand _deleteBackgroundCommand;
         private ICommand _addPointCommand;
-        private ICommand _deletePointCommand;
         private ICommand _addMarkerCommand;
         private ICommand _deleteMarkerCommand;
         private ICommand _addCurveCommand;
@@ -185,26 +176,6 @@ namespace DordaLio.ViewModel
         private ICommand _nobUpCommand;
         private ICommand _nobDownCommand;
         private ICommand _nobRevertToDefaultCommand;
-
-        private DispatcherTimer FastModeTimer;
-
-        private bool Updating;
-
-        private RecentFilesManager RecentFilesManager;
-
-        private string DocumentPath;
-
-        private IPatternFactory PatternFactory;
-
-        /// <summary>
-        /// Null commands are skipped. Any non-null command must be a Prism DelegateCommandBase,
-        /// otherwise the cast throws.
-        /// </summary>
-        private static readonly Action<ICommand> RaiseCanExecuteChanged = c =>
-        {
-            if (c != null)
-                ((DelegateCommandBase)c).RaiseCanExecuteChanged();
-        };
 
         #region Private managedpatterns
         private ObservableCollection<CDPattern> _managedPatterns;
@@ -477,23 +448,6 @@ new DelegateCommand(OnLogFileCommand)) { Version = VersionString };
             }
         }
 
-        private void ShowDemo()
-        {
-            var vm = new VMDemo(new DelegateCommand(() =>
-            {
-                OpenWebSales();
-            }),
-                new DelegateCommand(OnResetLicenceCommand));
-
-            // Same ownership rule as the licence agreement: no owner unless the main window is
-            // active.
-            var owner = (Application.Current.MainWindow.IsActive) ? Application.Current.MainWindow : null;
-
-            Demo dlg = new Demo { DataContext = vm, Owner = owner };
-
-            dlg.ShowDialog();
-        }
-
         private void OnLogFileCommand()
         {
             try
@@ -558,18 +512,6 @@ new DelegateCommand(OnLogFileCommand)) { Version = VersionString };
 
         #region Private Proterties
 
-        private ILog Logger
-        {
-            get
-            {
-                if (_Log == null)
-                {
-                    // The logger is created on first use and then reused.
-                    _Log = LogManager.GetLogger(typeof(VMMainWindow));
-                }
-                return _Log;
-            }
-        }
         #endregion
 
         #region Properties
@@ -577,209 +519,38 @@ new DelegateCommand(OnLogFileCommand)) { Version = VersionString };
         #region Preferences
 
 
-        public CymeTec.Preferences<CDPreferences> Preferences
-        {
-            get { return _preferences; }
-            private set
-            {
-                // A notification is raised only when a different object is assigned. Changes
-                // inside the same preferences object do not raise one.
-                if (Equals(_preferences, value)) return;
-                _preferences = value;
-                OnPropertyChanged("Preferences");
-            }
-        }
-
         #endregion
 
 
 
         #region User Preferences
-        public CDPreferences UserPreferences
-        {
-            get
-            {
-                return _userPreferences;
-            }
-
-            set
-            {
-                if (Equals(_userPreferences, value))
-                {
-                    return;
-                }
-
-                _userPreferences = value;
-                OnPropertyChanged("UserPreferences");
-            }
-        }
         #endregion
 
         #region PlotSpecs
 
-        public CDPlotSpecs PlotSpecs
-        {
-            // Always returns the shared singleton, so every window instance binds to the same plot
-            // specs.
-            get { return CDPlotSpecs.Instance; }
-        }
         #endregion
 
         #region GraphModel
 
-        /// <summary>
-        /// The Graph Model.
-        /// </summary>
-        public CMIGraphModel GraphModel
-        {
-            get
-            {
-                return _graphModel;
-            }
-
-            private set
-            {
-                if (Equals(_graphModel, value)) return;
-                _graphModel = value;
-                OnPropertyChanged("GraphModel");
-            }
-        }
         #endregion
 
 
-        /// <summary>
-        /// Static and shared by every instance. It is only assigned from inside this class.
-        /// </summary>
-        public static IList<String> Fonts
-        {
-            get;
-            private set;
-        }
-
-        public ObservableCollection<FamilyTypeface> FontStyles
-        {
-            get
-            {
-                return _fontStyles;
-            }
-
-            private set
-            {
-                if (Equals(_fontStyles, value)) return;
-                _fontStyles = value;
-                OnPropertyChanged("FontStyles");
-            }
-        }
-
         #region WindowState
-        public CDWindowState WindowState
-        {
-            // Always returns the shared singleton, so every window instance shares one window
-            // state.
-            get { return CDWindowState.Instance; }
-        }
         #endregion
 
         #region Toolbar
 
-        /// <summary>
-        /// Gets or sets the Toolbar
-        /// </summary>
-        /// <value>
-        /// The Toolbar.
-        /// </value>
-        public CMToolbar Toolbar
-        {
-            get
-            {
-                return _toolbar;
-            }
-
-            private set
-            {
-                if (Equals(_toolbar, value))
-                {
-                    return;
-                }
-                _toolbar = value;
-                OnPropertyChanged("Toolbar");
-            }
-        }
-
         #endregion
 
         #region Search
-        public String Search
-        {
-            get
-            {
-                return _search;
-            }
-            set
-            {
-                // There is no equality check here, unlike the other setters. Assigning the same
-                // text still runs the search again and raises a change notification.
-                _search = value;
-                OnSearchChanged();
-                OnPropertyChanged("Search");
-            }
-        }
 
-        public ObservableCollection<String> History
-        {
-            get
-            {
-                return _history;
-            }
-
-            set
-            {
-                if (Equals(_history, value))
-                {
-                    return;
-                }
-                _history = value;
-                OnPropertyChanged("History");
-            }
-        }
         #endregion
 
         #region Selection Patterns
 
-        public IEnumerable<CDPattern> SelectionPatterns
-        {
-            get
-            {
-                return _selectionPatterns;
-            }
-
-            private set
-            {
-                if (Equals(_selectionPatterns, value))
-                {
-                    return;
-                }
-                _selectionPatterns = value;
-                OnPropertyChanged("SelectionPatterns");
-            }
-        }
-
         #endregion
 
         #region Recent Files
-
-        /// <summary>
-        /// Gets the list of recently used files.
-        /// </summary>
-        public IList<String> RecentFiles
-        {
-            get
-            {
-                // This reads straight from RecentFilesManager, which must be assigned before
-                // anything binds to this property.
-                return RecentFilesManager.Files;
-            }
-        }
 
         #endregion
 
@@ -809,155 +580,26 @@ new DelegateCommand(OnLogFileCommand)) { Version = VersionString };
 
         #region Saved
 
-        public bool Saved
-        {
-            get
-            {
-                return _saved;
-            }
-
-            private set
-            {
-                if (_saved == value)
-                {
-                    return;
-                }
-
-                _saved = value;
-                OnPropertyChanged("Saved");
-            }
-        }
         #endregion
 
         #region DocumentName
 
-        public string DocumentName
-        {
-            get
-            {
-                return _documentName;
-            }
-
-            set
-            {
-                // Names are compared ordinally, so a change of letter case alone still raises a
-                // notification.
-                if (string.Equals(_documentName, value, StringComparison.Ordinal))
-                {
-                    return;
-                }
-
-                _documentName = value;
-                OnPropertyChanged("DocumentName");
-            }
-        }
         #endregion
 
         #region Printing Image
 
-        public ImageSource PrintingImage
-        {
-            get
-            {
-                return _printingImage;
-            }
-
-            private set
-            {
-                if (Equals(_printingImage, value))
-                {
-                    return;
-                }
-
-                _printingImage = value;
-                OnPropertyChanged("PrintingImage");
-            }
-        }
-
         #endregion
 
         #region CommandsAddBackgroundCommand
-        public ICommand AddBackgroundCommand
-        {
-            get
-            {
-                return _addBackgroundCommand;
-            }
-
-            private set
-            {
-                if (Equals(_addBackgroundCommand, value))
-                {
-                    return;
-                }
-
-                _addBackgroundCommand = value;
-                OnPropertyChanged("AddBackgroundCommand");
-            }
-        }
         #endregion
 
         #region DeleteBackgroundCommand
-        public ICommand DeleteBackgroundCommand
-        {
-            get
-            {
-                return _deleteBackgroundCommand;
-            }
-
-            private set
-            {
-                if (Equals(_deleteBackgroundCommand, value))
-                {
-                    return;
-                }
-
-                _deleteBackgroundCommand = value;
-                OnPropertyChanged("DeleteBackgroundCommand");
-            }
-        }
         #endregion
 
         #region AddPointCommand
-        public ICommand AddPointCommand
-        {
-            get
-            {
-                return _addPointCommand;
-            }
-
-            private set
-            {
-                if (Equals(_addPointCommand, value))
-                {
-                    return;
-                }
-
-                _addPointCommand = value;
-                OnPropertyChanged("AddPointCommand");
-            }
-        }
         #endregion
 
         #region DeletePointCommand
-        public ICommand DeletePointCommand
-        {
-            get
-            {
-                return _deletePointCommand;
-            }
-
-            private set
-            {
-                if (Equals(_deletePointCommand, value))
-                {
-                    return;
-                }
-
-                _deletePointCommand = value;
-                OnPropertyChanged("DeletePointCommand");
-            }
-        }
         #endregion
 
         #endregion

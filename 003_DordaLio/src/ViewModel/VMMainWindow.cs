@@ -10,8 +10,6 @@ using System.Windows.Threading;
 
 using DordaLio.Model;
 using DordaLio.Services;
-using DordaLio.View.Dialogs;
-using DordaLio.ViewModel.Dialogs;
 
 using CMDragDrop;
 using CMDragDrop.Wpf;
@@ -29,7 +27,6 @@ using CMWpfUtils;
 
 using CymeTec;
 using System.Drawing.Printing;
-using DordaLio.Writers;
 
 namespace DordaLio.ViewModel
 {
@@ -289,11 +286,6 @@ namespace DordaLio.ViewModel
                 return RecentFilesManager.Files;
             }
         }
-
-        /// <summary>
-        /// This is always false, so anything bound to it sees a constant.
-        /// </summary>
-        public bool IsDemoVersion { get { return false; } }
 
         public bool Saved
         {
