@@ -70,7 +70,8 @@ namespace DordaLio.ViewModel
 	{
 		RefinementCycleError = 0,
 		RefinementCycleConverged = 1,
-		RefinementCycleContinue
+		RefinementCycleContinue,
+		RefinementCycleDecreasingChi2Failed
 	}
 
 	/// <summary>

@@ -3851,7 +3851,7 @@ namespace DordaLio.ViewModel {
         /// A failed cycle is saved with zero statistics and no correlation matrix.
         /// </summary>
         private void SaveCycleWithChi2(ref Stack<double> chi2Stack, double GOF, double Rwp, double Rexp, bool saveMatrix) {
-            var correlationMatrix = saveMatrix ? RefinementCycle.correlation : IntPtr.Zero;
+            IntPtr correlationMatrix = saveMatrix ? RefinementCycle.correlation : IntPtr.Zero;
             var newCycle = new CDRefinementSavedCycle(Parameters,
             correlationMatrix, ProfilePtr, chi2Stack, GOF, Rwp, Rexp);
             RefinementTimeline?.SaveCycle(newCycle);

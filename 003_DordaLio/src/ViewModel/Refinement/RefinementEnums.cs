@@ -42,7 +42,11 @@ namespace DordaLio.ViewModel.Refinement
 		kParameterTypeUnitCell = 0x04,
 		kParameterTypeSiteXYZ = 0x05,
 		kParameterTypeSiteThermalEllipsoid = 0x06,
-		kParameterTypeSiteOccupancy = 0x07
+		kParameterTypeSiteOccupancy = 0x07,
+		kParameterTypeLength = 0x08,
+		kParameterTypeAngle = 0x09,
+		kParameterTypeCrystalOffset = 0x0A,
+		kParameterTypeCrystalUpsP = 0x0B
 	}
 
 	/// <summary>
@@ -55,7 +59,10 @@ namespace DordaLio.ViewModel.Refinement
 		kRefinementParameterRefinableFlag = 0x001,
 		kRefinementParameterAllowIncludeFlag = 0x002,
 		kRefinementParameterAllowLimitEditingFlag = 0x004,
-		kRefinementParameterAllFlags = 0x007
+		kRefinementParameterAllFlags = 0x007,
+		kRefinementParameterForbidIncludeFlag = 0x008,
+		kRefinementParameterAllowExcludeFlag = 0x010,
+		IsOptional = 0x020
 	}
 
 	public enum GraphStyle
@@ -71,8 +78,7 @@ namespace DordaLio.ViewModel.Refinement
 		/// <summary>
 		/// newCorrelationMatrix is a native address that must remain valid while the view reads it.
 		/// </summary>
-		// Out until CDRefinementParameter builds (issue 19), which restores it:
-		//void RequestUpdateForMatrix(nint newCorrelationMatrix, System.Collections.Generic.List<CDRefinementParameter> parameters);
+		void RequestUpdateForMatrix(nint newCorrelationMatrix, System.Collections.Generic.List<CDRefinementParameter> parameters);
 		void RequestClearCorrelationMatrix();
 	}
 
