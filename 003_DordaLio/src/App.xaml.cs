@@ -20,14 +20,6 @@ namespace DordaLio
     /// </summary>
     public partial class App : Application
     {
-        [DllImport("kernel32.dll")]
-        static extern bool AttachConsole(Int32 dwProcessId);
-
-        const Int32 ATTACH_PARENT_PROCESS = -1;
-
-        [DllImport("kernel32.dll")]
-        static extern bool FreeConsole();
-
         public App()
         {
             InitializeComponent();
@@ -55,77 +47,11 @@ namespace DordaLio
             base.OnStartup(e);
             DispatcherUnhandledException += App_DispatcherUnhandledException;
 
-            if (e.Args.Length > 0)
+            // The licence registration and the preferences commands run without a window.
+            if (CommandLine.Run(e.Args))
             {
-                string licenceCode = e.Args.FirstOrDefault(arg => arg.StartsWith("/Code="));
-                string licenceUser = e.Args.FirstOrDefault(arg => arg.StartsWith("/User="));
-                string licenceOrganization = e.Args.FirstOrDefault(arg => arg.StartsWith("/Org="));
-                // Register licence
-                if (licenceCode != null && licenceUser != null)
-                {
-                    AttachConsole(ATTACH_PARENT_PROCESS);
-
-                    string licence = licenceCode.Substring("/Code=".Length);
-                    string owner = licenceUser.Substring("/User=".Length);
-                    string org = licenceOrganization != null ? licenceOrganization.Substring("/Org=".Length) : null;
-
-                    CMLicense lic = new CMLicense(licence.Replace("-", ""));
-
-                    AuthenticateResult res = lic.Authenticate(ProductCode.CrystalDiffract, PlatformType.Windows, VMMainWindow.Version);
-                    if (res.Valid)
-                    {
-                        var prefs = Preferences<CDPreferences>.Load();
-                        prefs.LicenceName = owner;
-                        prefs.LicenceAddress = org;
-                        prefs.LicenceEncrypted = lic.EncryptLicence;
-                        prefs.LastProgramVersion = VMMainWindow.VersionString;//Truco para liberar la licencia de la versión de test actual
-                        prefs.Save();
-                    }
-                    else
-                    {
-                        Console.WriteLine("{0}: {1}", res.Error, res.DetailError);
-                    }
-
-                    FreeConsole();
-                    Shutdown(0);
-                    return;
-                }
-                else if (e.Args[0] == "/Preferences")
-                {
-                    CMWin32.AttachConsole(ATTACH_PARENT_PROCESS);
-                    bool okParam = false;
-
-                    if (e.Args.Length == 3)
-                    {
-                        var key = e.Args[1];
-                        bool value;
-                        var prefs = Preferences<CDPreferences>.Load();
-                        var userPrefs = prefs.UserPreferences;
-                        if (Boolean.TryParse(e.Args[2], out value))
-                        {
-                            if (key == userPrefs.GetMemberName(p => p.ShowRuler))
-                            {
-                                userPrefs.SetValue(key, value);
-                            }
-                            else if (key == prefs.GetMemberName(p => p.CheckForUpdates))
-                            {
-                                prefs.SetValue(key, value);
-                            }
-                            Console.WriteLine("Value set correctly" + Environment.NewLine);
-                            okParam = true;
-                            prefs.Save();
-                        }
-                    }
-
-                    if (!okParam)
-                    {
-                        Console.WriteLine("Preferences commmand: Invalid args");
-                    }
-
-                    CMWin32.FreeConsole();
-                    Shutdown(0);
-                    return;
-                }
+                Shutdown(0);
+                return;
             }
 
             //Change culture

@@ -177,6 +177,7 @@ namespace DordaLio.ViewModel
         {
             // Init runs first because it loads Preferences and UserPreferences, which the later
             // InitXxxWithUserPreferences calls and CDPatternFactory depend on.
+            ResolveServices();
             Init();
 
             Updating = false;
@@ -312,10 +313,9 @@ namespace DordaLio.ViewModel
                                   dt.Stop();
                                   ShowDemo();
                               };
-                // The timer is created and given its handler and interval here, but Start is never
-                // called in this method, so the demo notice only appears if something else starts
-                // it.
+                // The demo notice appears once, five seconds after the start.
                 Timer.Interval = new TimeSpan(0, 0,5 );
+                Timer.Start();
 
                 // Demo copies return here, so they skip the update check, the network licence
                 // check and the licence agreement.
