@@ -29,5 +29,14 @@ namespace DordaLio.View
                 OldSelectedIndex = tab.SelectedIndex;
             }
         }
+
+        /// <summary>
+        /// Enter and Esc press the Close button without moving the focus; taking the focus here
+        /// makes the text box being edited write its value to the preferences before they are saved.
+        /// </summary>
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            ((UIElement)sender).Focus();
+        }
     }
 }

@@ -27,17 +27,20 @@ namespace DordaLio.View.Utils
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>  { FindTextbox(); }));
             // Flush is queued before the new message, and both BeginInvoke calls go to the same
             // dispatcher, so saved messages appear first.
-            if (_RichTextBox != null)
+            // The textbox is read once into a local: the field is cleared when the log window
+            // closes, and the queued actions must not see it change.
+            var textBox = _RichTextBox;
+            if (textBox != null)
             {
                 //Display any saved messages
                 Flush();
                     
                 //Add our message to the window textbox
-                _RichTextBox.Dispatcher.BeginInvoke(
+                textBox.Dispatcher.BeginInvoke(
                     new Action(() =>
                     {
-                        _RichTextBox.AppendText(RenderLoggingEvent(loggingEvent));
-                        _RichTextBox.ScrollToEnd();
+                        textBox.AppendText(RenderLoggingEvent(loggingEvent));
+                        textBox.ScrollToEnd();
                     }));
             }
             else
@@ -56,17 +59,18 @@ namespace DordaLio.View.Utils
         public void Flush()
         {
             FindTextbox();
-            if (_RichTextBox != null && _StringWriter != null)
+            var textBox = _RichTextBox;
+            if (textBox != null && _StringWriter != null)
             {
                 string savedContent = _StringWriter.ToString();
                 _StringWriter.Dispose();
                 _StringWriter = null;
                 //Add our messages to the window textbox if we have any saved
-                _RichTextBox.Dispatcher.BeginInvoke(
+                textBox.Dispatcher.BeginInvoke(
                     new Action(() =>
                     {
-                        _RichTextBox.AppendText(savedContent);
-                        _RichTextBox.ScrollToEnd();
+                        textBox.AppendText(savedContent);
+                        textBox.ScrollToEnd();
                     }));
             }
         }
@@ -76,8 +80,8 @@ namespace DordaLio.View.Utils
         /// </summary>
         public void FindTextbox()
         {
-            // Once found, the textbox is kept and no further search is made. The window title must
-            // match exactly.
+            // Once found, the textbox is kept until its window closes; then it is searched for
+            // again, so a reopened log window is found. The window title must match exactly.
             if (_RichTextBox == null)
             {
                 //Find the output window by searching the window titles
@@ -85,6 +89,7 @@ namespace DordaLio.View.Utils
                 if (window != null)
                 {
                     _RichTextBox = (TextBox)window.FindName("MainWindowLogger");
+                    window.Closed += (s, e) => _RichTextBox = null;
                 }
             }
         }

@@ -1,0 +1,179 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using CymeTec;
+using DordaLio.Model;
+using DordaLio.View;
+using DordaLio.View.Utils;
+using DordaLio.ViewModel;
+using log4net;
+using Prism.Commands;
+using Prism.Regions;
+
+namespace DordaLio.Services
+{
+    /// <summary>
+    /// Opens the program's secondary windows. Dialogs are modal and owned by the active window.
+    /// </summary>
+    public class NavigationService : INavigationService
+    {
+        private const string WebSiteURL = "http://www.vendor.example";
+        private const string WebSalesURL = WebSiteURL + "/sales";
+        private const string WebRegisterURL = WebSiteURL + "/support/register/index.html";
+
+        private OutputLog outputLog;
+
+        /// <summary>
+        /// Shows the preferences as stored, and stores them again when the window closes.
+        /// </summary>
+        public void ShowPreferencesWindow()
+        {
+            var preferences = Preferences<CDPreferences>.Load(false);
+            new Preferences { DataContext = preferences, Owner = ActiveWindow() }.ShowDialog();
+            preferences.Save();
+        }
+
+        /// <returns>true if the user accepted the agreement.</returns>
+        public bool? ShowLicenceAgreement()
+        {
+            return new MenuWindow { DataContext = new VMLicenseAgreement(), Owner = ActiveWindow() }.ShowDialog();
+        }
+
+        /// <summary>The demonstration notice, from which a licence can be bought or entered.</summary>
+        public bool? ShowDemo()
+        {
+            var vm = new VMDemo(new DelegateCommand(() => OpenWebPage(WebSalesURL)), new DelegateCommand(() => ShowPersonalize()));
+            return new Demo { DataContext = vm, Owner = ActiveWindow() }.ShowDialog();
+        }
+
+        /// <summary>
+        /// The licence entry. A licence code that passes the licence check is stored in the
+        /// preferences with the licensee's name and organisation.
+        /// </summary>
+        /// <returns>true if a licence was stored.</returns>
+        public bool? ShowPersonalize()
+        {
+            var preferences = Preferences<CDPreferences>.Load(false);
+            var vm = new VMPersonalize((userName, userAddress, licence) =>
+            {
+                preferences.LicenceName = userName;
+                preferences.LicenceAddress = userAddress;
+                preferences.LicenceEncrypted = new CMLicense(licence).EncryptLicence;
+                preferences.LastProgramVersion = AppData.Version;
+                preferences.Save();
+            })
+            {
+                UserName = preferences.LicenceName,
+                UserAddress = preferences.LicenceAddress,
+                Version = AppData.Version,
+                MajorVersion = AppData.MajorVersion,
+                BlackList = preferences.BlackList
+            };
+            return new Personalize { DataContext = vm, Owner = ActiveWindow() }.ShowDialog();
+        }
+
+        /// <summary>
+        /// The About box. The licence fields are taken from inputParameters under the names of
+        /// VMAbout's properties (UserName, UserAddress, SerialNumber, LicenceType,
+        /// LicenceDescription); those not given keep VMAbout's demonstration texts.
+        /// outParameters is not used.
+        /// </summary>
+        public void ShowAbout(NavigationParameters inputParameters, NavigationParameters outParameters)
+        {
+            var vm = new VMAbout { Title = "About" };
+            if (inputParameters != null)
+            {
+                vm.UserName = Parameter(inputParameters, nameof(VMAbout.UserName)) ?? vm.UserName;
+                vm.UserAddress = Parameter(inputParameters, nameof(VMAbout.UserAddress)) ?? vm.UserAddress;
+                vm.SerialNumber = Parameter(inputParameters, nameof(VMAbout.SerialNumber)) ?? vm.SerialNumber;
+                vm.LicenceType = Parameter(inputParameters, nameof(VMAbout.LicenceType)) ?? vm.LicenceType;
+                vm.LicenceDescription = Parameter(inputParameters, nameof(VMAbout.LicenceDescription)) ?? vm.LicenceDescription;
+            }
+            new About { DataContext = vm, Owner = ActiveWindow() }.ShowDialog();
+        }
+
+        /// <summary>
+        /// Opens the maker's registration page. The parameters, if any, are passed to it as its
+        /// query string (for example platform, version and serial).
+        /// </summary>
+        public void ShowRegistration(NavigationParameters parameters)
+        {
+            string query = parameters == null || parameters.Count == 0
+                ? string.Empty
+                : "?" + string.Join("&", parameters.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(Convert.ToString(p.Value) ?? string.Empty)));
+            OpenWebPage(WebRegisterURL + query);
+        }
+
+        public bool? ShowGallery(bool inNewWindow = true, bool startup = false)
+        {
+            throw new NotImplementedException("Phase identification and the structure library");
+        }
+
+        public bool? ShowLibrary()
+        {
+            throw new NotImplementedException("Phase identification and the structure library");
+        }
+
+        public void ShowRefinementTrajectory(bool keepOpen = false)
+        {
+            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+        }
+
+        public void HideRefinementTrajectory()
+        {
+            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+        }
+
+        public void ShowRefinementCorrelationMatrix(bool keepOpen = false)
+        {
+            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+        }
+
+        public void HideRefinementCorrelationMatrix()
+        {
+            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+        }
+
+        /// <summary>
+        /// Shows the "Output Log" window, which WindowLoggerAppender writes the WindowLog logger
+        /// to; the messages logged while it was closed are shown at once.
+        /// </summary>
+        public void ShowOutputLog()
+        {
+            if (outputLog == null)
+            {
+                outputLog = new OutputLog { Owner = Application.Current.MainWindow?.IsVisible == true ? Application.Current.MainWindow : null };
+                outputLog.Closed += (s, e) => outputLog = null;
+                outputLog.Show();
+                foreach (var appender in LogManager.GetRepository().GetAppenders().OfType<WindowLoggerAppender>())
+                {
+                    appender.Flush();
+                }
+            }
+            outputLog.Activate();
+        }
+
+        private static Window ActiveWindow()
+        {
+            return Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+        }
+
+        private static string Parameter(NavigationParameters parameters, string name)
+        {
+            return parameters.TryGetValue(name, out object value) ? value as string : null;
+        }
+
+        private static void OpenWebPage(string url)
+        {
+            try
+            {
+                Process.Start(url);
+            }
+            catch (Exception e)
+            {
+                DordaLio.Utils.Logger.Instance.ErrorFormat("Web page {0} not opened: {1}", url, e.Message);
+            }
+        }
+    }
+}
