@@ -12,6 +12,8 @@ using System.Threading;
 using AutoMapper;
 using System.Linq;
 using DordaLio.Model;
+using CMGraphView.Model;
+using Prism.Events;
 
 namespace DordaLio
 {
@@ -61,19 +63,28 @@ namespace DordaLio
                 new FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage(
                 System.Globalization.CultureInfo.CurrentCulture.Name)));
 
-            //Loads Main
-            var win = new MainWindow();
-
             //Initialize Unit
+            // The container is filled before the window, whose view model resolves these services.
             var container = new UnityContainer();
 
-            container.RegisterInstance<IMessageSender>(new MessageSender(MainWindow));
             container.RegisterInstance<IDisplayMessage>(new DisplayMessage());
             container.RegisterInstance<DordaLio.Services.IPrinting>(new Printing());
+            container.RegisterInstance<IEventAggregator>(new EventAggregator());
+            container.RegisterInstance<INavigationService>(new NavigationService());
+            container.RegisterInstance<IProgressBarService>(new ProgressBarService());
 
             var locator = new UnityServiceLocator(container);
             ServiceLocator.SetLocatorProvider(() => locator);
             ContainerLocator.SetContainerExtension(() => locator);
+
+            //Loads Main
+            var win = new MainWindow();
+            var vm = win.DataContext as VMMainWindow;
+
+            // The window's graph model is the one that the patterns, importers and refinement draw on.
+            container.RegisterInstance<IMessageSender>(new MessageSender(MainWindow));
+            container.RegisterInstance<CMIGraphModel>(vm.GraphModel);
+            container.RegisterInstance<IPatternFactory>(new CDPatternFactory(vm.UserPreferences, vm.GraphModel));
 
             string fileOpenAtStart = "";
             if (e.Args.Length > 0)
@@ -95,8 +106,6 @@ namespace DordaLio
             bool fileExists = System.IO.File.Exists(fileOpenAtStart);
             if (fileExists)
             {
-                var vm = win.DataContext as VMMainWindow;                
-
                 vm.LoadPatternCommand.Execute(fileOpenAtStart);
             }
         }

@@ -21,6 +21,23 @@ namespace DordaLio
         [DllImport("kernel32.dll")]
         static extern bool FreeConsole();
 
+        /// <summary>
+        /// Attaches to or frees the console of the process that started the program, through
+        /// kernel32; where there is none (Mono off Windows) the output already goes to that console.
+        /// </summary>
+        private static bool Console32(Func<bool> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (TypeLoadException)
+            {
+                // A missing kernel32 or entry point (DllNotFoundException, EntryPointNotFoundException).
+                return false;
+            }
+        }
+
         /// <summary>The major version, which licences are for, as the main view model reads it.</summary>
         private static int Version => Assembly.GetExecutingAssembly().GetName().Version.Major;
 
@@ -37,7 +54,7 @@ namespace DordaLio
                 // Register licence
                 if (licenceCode != null && licenceUser != null)
                 {
-                    AttachConsole(ATTACH_PARENT_PROCESS);
+                    Console32(() => AttachConsole(ATTACH_PARENT_PROCESS));
 
                     string licence = licenceCode.Substring("/Code=".Length);
                     string owner = licenceUser.Substring("/User=".Length);
@@ -60,12 +77,12 @@ namespace DordaLio
                         Console.WriteLine("{0}: {1}", res.Error, res.DetailError);
                     }
 
-                    FreeConsole();
+                    Console32(FreeConsole);
                     return true;
                 }
                 else if (args[0] == "/Preferences")
                 {
-                    CMWin32.AttachConsole(ATTACH_PARENT_PROCESS);
+                    Console32(() => CMWin32.AttachConsole(ATTACH_PARENT_PROCESS));
                     bool okParam = false;
 
                     if (args.Length == 3)
@@ -95,7 +112,7 @@ namespace DordaLio
                         Console.WriteLine("Preferences commmand: Invalid args");
                     }
 
-                    CMWin32.FreeConsole();
+                    Console32(CMWin32.FreeConsole);
                     return true;
                 }
             }

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Linq;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
-using DordaLio.ModelMath.PatternHandlingLibrary;
 using DordaLio.Model;
 using System.Threading;
 using System.Windows.Input;
@@ -62,6 +61,12 @@ namespace DordaLio
         {
             // Add the correct index to each row
             DataGridIndexExtended.SetCMIndex(e.Row, e.Row.GetIndex() + 1);
+        }
+
+        private void DataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The rows selected in the pattern list are the view model's selection.
+            ViewModel.NewSelectedPatterns(((DataGrid)sender).SelectedItems.Cast<CDPattern>(), true);
         }
 
         private void patternsSearcher_SelectionChanged(object sender, SelectionChangedEventArgs e)

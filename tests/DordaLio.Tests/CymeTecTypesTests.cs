@@ -14,7 +14,7 @@ namespace DordaLio.Tests
         public string DiffractionDatabaseFilePath { get; set; }
     }
 
-    [Collection("Preferences file")]
+    [Collection("Container")]
     public class PreferencesTests
     {
         [Fact]

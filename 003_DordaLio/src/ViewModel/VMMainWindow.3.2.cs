@@ -211,6 +211,7 @@ namespace DordaLio.ViewModel
 
             /******************************        Initialize Commands      *********************************/
             BuildCommands();
+            BuildHelpCommands();
             BuildToolbar();
             // This reads GraphModel.FontFamily, so it must run after
             // InitGraphModelWithUserPreferences has applied the stored font.

@@ -287,19 +287,7 @@ namespace DordaLio.ViewModel
 
         private void OnAboutCommand()
         {
-            var vm = new VMAbout(new DelegateCommand(() =>
-            {
-                ShowLicenceAgreement();
-            }),
-new DelegateCommand(() =>
-{
-    OpenHelp(String.Format(@"{0}\{1}", HelpDirectory, "pages\\" + CreditsPage));
-}),
-new DelegateCommand(() =>
-{
-    Process.Start(CMWebSiteURL);
-}),
-new DelegateCommand(OnLogFileCommand)) { Version = VersionString };
+            var vm = new VMAbout();
 
             var license = VerifyLicense();
 

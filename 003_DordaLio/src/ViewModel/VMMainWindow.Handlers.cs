@@ -57,6 +57,7 @@ namespace DordaLio.ViewModel
         private void OnXScaleCommand() => throw new NotImplementedException(Issue14);
         private void OnAutoSetYScaleCommand() => throw new NotImplementedException(Issue14);
 
+        private void OnFactorsCommand() => throw new NotImplementedException(Issue15);
         private void OnWavelengthCommand() => throw new NotImplementedException(Issue15);
         private void OnReflexionsLimitCommand() => throw new NotImplementedException(Issue15);
         private void OnInstrumentalBroadeningCommand() => throw new NotImplementedException(Issue15);

@@ -11,6 +11,7 @@ using CMControlLibrary;
 using CymeTec;
 using DordaLio.Model;
 using DordaLio.Services;
+using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
 
@@ -142,6 +143,16 @@ namespace DordaLio.ViewModel
         /// <summary>Gets or sets whether opening an inspector group closes the others.</summary>
         public bool AutoCloseDisclosureGroups { get; set; }
 
+        public ICommand HelpCommand { get; private set; }
+        public ICommand UsersGuideCommand { get; private set; }
+        public ICommand TutorialCommand { get; private set; }
+        public ICommand ReleaseNotesCommand { get; private set; }
+        public ICommand WhatsNewCommand { get; private set; }
+        public ICommand WebSupportResourcesCommand { get; private set; }
+        public ICommand RequestTechnicalSupportCommand { get; private set; }
+        public ICommand RegisterCommand { get; private set; }
+        public ICommand AboutCommand { get; private set; }
+
         public ICommand AutoCloseGroupsCommand { get; private set; }
         public ICommand ExpandGroupsCommand { get; private set; }
         public ICommand CollapseGroupsCommand { get; private set; }
@@ -195,6 +206,24 @@ namespace DordaLio.ViewModel
         private void InitGraphModelWithUserPreferences()
         {
             GraphModel.ShowRuler = UserPreferences.ShowRuler;
+        }
+
+        /// <summary>The help, licence, update and scattering-factor commands, which BuildCommands leaves out.</summary>
+        private void BuildHelpCommands()
+        {
+            HelpCommand = new DelegateCommand(OnHelpCommand);
+            UsersGuideCommand = new DelegateCommand(OnUsersGuideCommand);
+            TutorialCommand = new DelegateCommand(OnTutorialCommand);
+            ReleaseNotesCommand = new DelegateCommand(OnReleaseNotesCommand);
+            WhatsNewCommand = new DelegateCommand(OnWhatsNewCommand);
+            WebSupportResourcesCommand = new DelegateCommand(OnWebSupportResourcesCommand);
+            RequestTechnicalSupportCommand = new DelegateCommand(OnRequestTechnicalSupportCommand);
+            RegisterCommand = new DelegateCommand(OnRegisterCommand);
+            AboutCommand = new DelegateCommand(OnAboutCommand);
+            ResetLicenceCommand = new DelegateCommand(OnResetLicenceCommand);
+            // The argument is unboxed as bool, so a null or non-bool CommandParameter throws.
+            CheckUpdateCommand = new DelegateCommand<object>(b => { OnCheckForUpdateCommand((bool)b); }, b => true);
+            FactorsCommand = new DelegateCommand(OnFactorsCommand);
         }
 
         /// <summary>The toolbar: file commands, the screen tools, the overlays and the plot's toggles.</summary>
