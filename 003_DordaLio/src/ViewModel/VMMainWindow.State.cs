@@ -324,13 +324,15 @@ namespace DordaLio.ViewModel
             NavigationService.ShowPreferencesWindow();
         }
 
-        /// <summary>The window closes: the timers stop and the settings and recent files are saved.</summary>
+        /// <summary>
+        /// The window closes: the timers stop and the recent files are saved. The settings are
+        /// saved where they change, so the copy loaded at the start does not overwrite them.
+        /// </summary>
         public void End()
         {
             StructurePreviewsTimer?.Stop();
             FastModeTimer?.Stop();
             RecentFilesManager.Save();
-            Preferences.Save();
         }
 
         #endregion
