@@ -498,49 +498,7 @@ namespace DordaLio.ViewModel
             return license;
         }
 
-        #region Private Proterties
-
-        #endregion
-
         #region Properties
-
-        #region Preferences
-
-
-        #endregion
-
-
-
-        #region User Preferences
-        #endregion
-
-        #region PlotSpecs
-
-        #endregion
-
-        #region GraphModel
-
-        #endregion
-
-
-        #region WindowState
-        #endregion
-
-        #region Toolbar
-
-        #endregion
-
-        #region Search
-
-        #endregion
-
-        #region Selection Patterns
-
-        #endregion
-
-        #region Recent Files
-
-        #endregion
 
         #region IsDemoVersion
         public bool IsDemoVersion
@@ -564,30 +522,6 @@ namespace DordaLio.ViewModel
             }
         }
 
-        #endregion
-
-        #region Saved
-
-        #endregion
-
-        #region DocumentName
-
-        #endregion
-
-        #region Printing Image
-
-        #endregion
-
-        #region CommandsAddBackgroundCommand
-        #endregion
-
-        #region DeleteBackgroundCommand
-        #endregion
-
-        #region AddPointCommand
-        #endregion
-
-        #region DeletePointCommand
         #endregion
 
         #endregion
