@@ -120,7 +120,7 @@ namespace DordaLio.Model
         /// </summary>
         public static IList<DataPoint> ProfileForReflexions(IList<CDReflexion> reflexions, CDPlotSpecs ps)
         {
-            var points = Enumerable.Range(0, (int)ps.NumProfilePoints).Select(i => new DataPoint(ps.XMinLimit + (i * ps.DeltaX), 0)).ToList();
+            var points = GridPoints(ps);
             foreach (CDReflexion r in reflexions ?? new List<CDReflexion>())
             {
                 foreach (DataPoint p in PeakPoints(r, ps))

@@ -70,7 +70,7 @@ namespace DordaLio.Model
         /// </summary>
         public static IList<DataPoint> MixedProfile(CDPlotSpecs ps, IList<IList<DataPoint>> profiles, IList<double> fractions)
         {
-            var points = Enumerable.Range(0, (int)ps.NumProfilePoints).Select(i => new DataPoint(ps.XMinLimit + (i * ps.DeltaX), 0)).ToList();
+            var points = GridPoints(ps);
             for (int n = 0; n < profiles.Count; n++)
             {
                 for (int i = 0; i < points.Count && i < profiles[n].Count; i++)

@@ -175,6 +175,12 @@ namespace DordaLio.Model
             return ValueAtX(InternalSerie?.PointsToPlot(), x);
         }
 
+        /// <summary>The plot grid of the plot specs at y = 0: NumProfilePoints points from XMinLimit in steps of DeltaX.</summary>
+        protected static List<DataPoint> GridPoints(CDPlotSpecs ps)
+        {
+            return Enumerable.Range(0, (int)ps.NumProfilePoints).Select(i => new DataPoint(ps.XMinLimit + (i * ps.DeltaX), 0)).ToList();
+        }
+
         /// <summary>The y of points in ascending x at x, interpolated linearly; 0 outside them.</summary>
         protected static double ValueAtX(IList<DataPoint> points, double x)
         {
