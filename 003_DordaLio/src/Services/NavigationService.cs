@@ -18,9 +18,8 @@ namespace DordaLio.Services
     /// </summary>
     public class NavigationService : INavigationService
     {
-        private const string WebSiteURL = "http://www.vendor.example";
-        private const string WebSalesURL = WebSiteURL + "/sales";
-        private const string WebRegisterURL = WebSiteURL + "/support/register/index.html";
+        /// <summary>The maker's sales page, at the web address the main view model holds.</summary>
+        private static string WebSalesURL => string.Format(VMMainWindow.WebSalesURLString, VMMainWindow.CMWebSiteURL);
 
         private OutputLog outputLog;
 
@@ -102,7 +101,7 @@ namespace DordaLio.Services
             string query = parameters == null || parameters.Count == 0
                 ? string.Empty
                 : "?" + string.Join("&", parameters.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(Convert.ToString(p.Value) ?? string.Empty)));
-            OpenWebPage(WebRegisterURL + query);
+            OpenWebPage(string.Format(VMMainWindow.WebRegisterURLString, VMMainWindow.CMWebSiteURL, query));
         }
 
         public bool? ShowGallery(bool inNewWindow = true, bool startup = false)

@@ -31,7 +31,7 @@ namespace DordaLio.ViewModel
     public partial class VMMainWindow : DefaultDropHandler, INotifyPropertyChanged
     {
         #region Members
-        private static readonly string CMWebSiteURL = "http://www.vendor.example";
+        internal static readonly string CMWebSiteURL = "http://www.vendor.example";
         private static readonly string HelpReleaseNotesHTML = "{0}/{1}/release-notes/win/{2}/index.html";
         private static readonly string HelpWebSupportResources = "{0}/support/";
         private static readonly string HelpTutorial = "{0} Tutorial.pdf";
@@ -40,10 +40,10 @@ namespace DordaLio.ViewModel
         private static readonly string CreditsPage = "Credits.html";
         private static readonly string ScatteringFactorsPage = "EditFactors.html";
         private static readonly string HelpPage = "Index.html";
-        private static readonly string WebRegisterURLString = "{0}/support/register/index.html{1}";
+        internal static readonly string WebRegisterURLString = "{0}/support/register/index.html{1}";
         private static readonly string WebRequestURLString = "{0}/contact/support.html{1}";
         private static readonly string HelpInstallationInfo = "?platform={0}&osversion={1}.{2}({3})/{4}.{5}&product={6}&version={7}&serial={8}";
-        private static readonly string WebSalesURLString = "{0}/sales";
+        internal static readonly string WebSalesURLString = "{0}/sales";
 
         private static string AssemblyName;
         private static string ProductName;
