@@ -60,12 +60,5 @@ namespace DordaLio.Tests
             Assert.Contains("IsLeaf", names);
             Assert.Contains("UseDualWavelength", names);
         }
-
-        [Fact]
-        public void PlaceholdersNameTheEngineIssue()
-        {
-            var e = Assert.Throws<NotImplementedException>(() => RefinementWrapper.makeRefinementMatrices());
-            Assert.Equal("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows", e.Message);
-        }
     }
 }

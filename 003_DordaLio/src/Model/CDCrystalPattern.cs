@@ -156,12 +156,21 @@ namespace DordaLio.Model
             for (int i = first; i <= end; i++)
             {
                 double x = ps.XMinLimit + (i * dx);
-                double u = 4 * (x - r.TwoTheta) * (x - r.TwoTheta) / (h * h);
-                double gaussian = 2 / h * Math.Sqrt(Math.Log(2) / Math.PI) * Math.Exp(-Math.Log(2) * u);
-                double lorentzian = 2 / (Math.PI * h) / (1 + u);
-                peak.Add(new DataPoint(x, r.RelativeIntensity * ((eta * lorentzian) + ((1 - eta) * gaussian))));
+                peak.Add(new DataPoint(x, r.RelativeIntensity * ((eta * LorentzianPeak(x - r.TwoTheta, h)) + ((1 - eta) * GaussianPeak(x - r.TwoTheta, h)))));
             }
             return peak;
+        }
+
+        /// <summary>The Gaussian of unit area and full width at half maximum h, at an offset from its centre.</summary>
+        internal static double GaussianPeak(double offset, double h)
+        {
+            return 2 / h * Math.Sqrt(Math.Log(2) / Math.PI) * Math.Exp(-Math.Log(2) * 4 * offset * offset / (h * h));
+        }
+
+        /// <summary>The Lorentzian of unit area and full width at half maximum h, at an offset from its centre.</summary>
+        internal static double LorentzianPeak(double offset, double h)
+        {
+            return 2 / (Math.PI * h) / (1 + (4 * offset * offset / (h * h)));
         }
 
         protected override void OnInternalSerieChanged()

@@ -1755,7 +1755,7 @@ namespace DordaLio.ViewModel {
             else if (replotPatterns) {
                 // This method runs inside Task.Run for manual and automatic cycles, and the replot
                 // touches plot series, so the replot is marshalled to the UI thread.
-                Application.Current.Dispatcher.Invoke(new Action(() => ReplotCalculatedPatternAfterRefinementCycle()));
+                ReplotCalculatedPatternOnUIThread();
             }
             return status == RefinementCycleStatus.RefinementCycleConverged;
         }
@@ -2255,9 +2255,9 @@ namespace DordaLio.ViewModel {
 
         /// <summary>
         /// Derivative of a reflexion's intensity with respect to one parameter. Site, displacement
-        /// and occupancy parameters use dedicated native functions. Instrument and unit cell
+        /// and occupancy parameters use dedicated native functions. Scale, instrument and unit cell
         /// parameters are looked up by Name in the reflexion derivative table. Every other type,
-        /// including scale and background, gives zero here. Linked parameters are folded in the
+        /// background included, gives zero here. Linked parameters are folded in the
         /// same way as in DiffProfileAtPt.
         /// </summary>
         private double DiffReflexionIntensity(IntPtr reflexion, IntPtr crystal, CDRefinementParameter parameter) {
@@ -2303,6 +2303,7 @@ namespace DordaLio.ViewModel {
                         occupancyParameter.Site, occupancyParameter.Occupant);
                 break;
             }
+            case CDParameterType.kParameterTypeScale:
             case CDParameterType.kParameterTypeInstrument:
             case CDParameterType.kParameterTypeUnitCell:
             {

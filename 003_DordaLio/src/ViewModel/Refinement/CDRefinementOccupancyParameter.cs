@@ -57,7 +57,7 @@ namespace DordaLio.ViewModel.Refinement
             }
 
             DynamicArrayRec occupants = Marshal.PtrToStructure<DynamicArrayRec>(occupantsPtr);
-            int size = Marshal.SizeOf(typeof(RefinementSiteOccupant));
+            int size = IntPtr.Size;
 
             if (occupants.count < 1)
             {

@@ -32,11 +32,12 @@ namespace DordaLio.ViewModel.Refinement
 
         /// <summary>
         /// The shift applied to the value once the parameter's Damping has acted on the shift
-        /// the least-squares step found.
+        /// the least-squares step found: shift × (1 − Damping), so kNoDamping applies it whole
+        /// and kStrongestDamping holds the value; a Damping outside [0, 1] counts as its bound.
         /// </summary>
         public double CalculateDampedShift(double shift)
         {
-            throw new NotImplementedException(RefinementWrapper.RefinementEngineIssue);
+            return shift * (1 - Math.Min(Math.Max(Damping, kNoDamping), kStrongestDamping));
         }
     }
 }

@@ -1152,6 +1152,10 @@ namespace DordaLio.ViewModel.Refinement
             {
                 switch (this.Type)
                 {
+                    case CDParameterType.kParameterTypeUnitCell:
+                    case CDParameterType.kParameterTypeSiteXYZ:
+                    case CDParameterType.kParameterTypeSiteThermalEllipsoid:
+                    case CDParameterType.kParameterTypeSiteOccupancy:
                     case CDParameterType.kParameterTypeLength:
                     case CDParameterType.kParameterTypeAngle:
                     case CDParameterType.kParameterTypeCrystalOffset:

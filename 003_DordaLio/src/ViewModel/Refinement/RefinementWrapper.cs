@@ -281,8 +281,10 @@ namespace DordaLio.ViewModel.Refinement
 
         /// <summary>
         /// Allocates a profile for one wavelength over a range of the plot. The shape parameters
-        /// start at zero; a time-of-flight profile gets a detector at 2θ = 90° and dtt1 = 0, which
-        /// the caller is expected to set.
+        /// start where a laboratory instrument has them, so that the first intensities can be
+        /// calculated: constant wavelength a width of 0.1° (GW = 0.01, LX = 0.05); time of flight
+        /// sigma1 = 40, alpha1 = 0.5, beta0 = 0.03, beta1 = 0.005, with a detector at 2θ = 90° and
+        /// dtt1 = 0, which the caller is expected to set.
         /// </summary>
         /// <param name="refinementType">Constant-wavelength X-rays or neutrons, or time-of-flight neutrons.</param>
         /// <param name="radiationType">The radiation, used where the refinement type leaves it open.</param>
@@ -307,6 +309,15 @@ namespace DordaLio.ViewModel.Refinement
             if (IsTimeOfFlight(profile))
             {
                 profile.twoThetaTOF = 90;
+                profile.sigma1 = 40;
+                profile.alpha1 = 0.5;
+                profile.beta0 = 0.03;
+                profile.beta1 = 0.005;
+            }
+            else
+            {
+                profile.GW = 0.01;
+                profile.LX = 0.05;
             }
             Marshal.StructureToPtr(profile, profilePtr, false);
             return profilePtr;

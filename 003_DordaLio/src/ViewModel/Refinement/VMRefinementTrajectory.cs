@@ -1,42 +1,115 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Ioc;
 
 namespace DordaLio.ViewModel.Refinement
 {
     /// <summary>
-    /// Singleton behind the refinement trajectory window: the goodness of fit and the residuals
-    /// of each cycle, for the observed pattern being refined.
+    /// Singleton behind the refinement trajectory window: the χ² of each least-squares iteration,
+    /// which VMRefinement publishes through RefinementTrajectoryEvent, and the goodness of fit and
+    /// the residuals of each cycle, for the observed pattern being refined. The values are handed
+    /// out as new arrays on each change, since the cycles run on a worker thread.
     /// </summary>
-    public class VMRefinementTrajectory
+    public class VMRefinementTrajectory : INotifyPropertyChanged
     {
         public static VMRefinementTrajectory Instance { get; } = new VMRefinementTrajectory();
 
+        private readonly List<double> chi2Values = new List<double>();
+        private readonly List<double[]> cycleValues = new List<double[]>();
+        private readonly object valuesLock = new object();
+
         private VMRefinementTrajectory()
         {
+            ClearGraphCommand = new DelegateCommand(Clear);
+            // Chi² values arrive newest first when a stack of them is published at once.
+            ContainerLocator.Container.Resolve<IEventAggregator>().GetEvent<RefinementTrajectoryEvent>()
+                .Subscribe(values => AddChi2Values(values.Reverse()), ThreadOption.PublisherThread, true);
         }
 
+        /// <summary>The name of the pattern whose values are collected.</summary>
+        public string PatternName { get; private set; }
+
+        /// <summary>The χ² of each iteration, oldest first.</summary>
+        public double[] Chi2Values { get; private set; } = new double[0];
+
+        /// <summary>The goodness of fit, Rwp and Rexp of each cycle, oldest first.</summary>
+        public double[][] CycleValues { get; private set; } = new double[0][];
+
         /// <summary>Clears the collected values and the graph.</summary>
-        public ICommand ClearGraphCommand
-        {
-            get { throw new NotImplementedException(RefinementWrapper.RefinementEngineIssue); }
-        }
+        public ICommand ClearGraphCommand { get; }
 
         /// <summary>Starts collecting values for a pattern, or goes on with those collected for it.</summary>
         public void StartOrResumeDataCollection(string patternName)
         {
-            throw new NotImplementedException(RefinementWrapper.RefinementEngineIssue);
+            if (PatternName != patternName)
+            {
+                Clear();
+                PatternName = patternName;
+                NotifyPropertyChanged(nameof(PatternName));
+            }
         }
 
         /// <summary>Adds the figures of merit of a cycle.</summary>
         public void UpdateValues(double goodnessOfFit, double weightedProfileResidual, double expectedProfileResidual)
         {
-            throw new NotImplementedException(RefinementWrapper.RefinementEngineIssue);
+            lock (valuesLock)
+            {
+                cycleValues.Add(new[] { goodnessOfFit, weightedProfileResidual, expectedProfileResidual });
+            }
+            Publish();
         }
 
-        /// <summary>Removes the last count values.</summary>
+        /// <summary>Removes the last count χ² values, those of a cycle that was undone.</summary>
         public void RemoveDataValues(int count)
         {
-            throw new NotImplementedException(RefinementWrapper.RefinementEngineIssue);
+            lock (valuesLock)
+            {
+                chi2Values.RemoveRange(Math.Max(chi2Values.Count - count, 0), Math.Min(Math.Max(count, 0), chi2Values.Count));
+            }
+            Publish();
+        }
+
+        private void AddChi2Values(IEnumerable<double> values)
+        {
+            lock (valuesLock)
+            {
+                chi2Values.AddRange(values);
+            }
+            Publish();
+        }
+
+        private void Clear()
+        {
+            lock (valuesLock)
+            {
+                chi2Values.Clear();
+                cycleValues.Clear();
+            }
+            Publish();
+        }
+
+        private void Publish()
+        {
+            lock (valuesLock)
+            {
+                Chi2Values = chi2Values.ToArray();
+                CycleValues = cycleValues.ToArray();
+            }
+            NotifyPropertyChanged(nameof(Chi2Values));
+            NotifyPropertyChanged(nameof(CycleValues));
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private void NotifyPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using CommonServiceLocator;
+using DordaLio.Model;
+using DordaLio.ViewModel;
+using DordaLio.ViewModel.Refinement;
+using Prism.Events;
+using Prism.Ioc;
+using Unity;
+using Xunit;
+
+namespace DordaLio.Tests
+{
+    /// <summary>
+    /// A refinement of rock salt through VMRefinement's own cycle, LeastSquaresCycleWithOptions as
+    /// the Run Cycle command calls it (without the replot, which needs WPF). VMRefinement is
+    /// loaded as PrepareForNewRefinement loads it, less the observed pattern (a WPF series): the
+    /// observed points are set directly. They are simulated by the engine from a = 5.640 Å with a
+    /// fixed pseudo-random counting noise; the refinement starts from a = 5.60 Å and a scale of
+    /// 0.8 of the true one, with the cell and the scale free, and runs a second cycle with the
+    /// background constant B0 free as well.
+    /// </summary>
+    public class RockSaltRefinement
+    {
+        public readonly VMRefinement Refinement = (VMRefinement)FormatterServices.GetUninitializedObject(typeof(VMRefinement));
+        public readonly double RwpBefore;
+        public readonly double[] CellAfterFirstCycle, CellAfterSecondCycle;
+        public readonly bool[] Converged = new bool[2];
+
+        public RockSaltRefinement()
+        {
+            var setup = new ImporterSetup();
+            setup.Import(".cif", "data_NaCl\n_cell_length_a 5.640\n_cell_length_b 5.640\n_cell_length_c 5.640\n_cell_angle_alpha 90\n_cell_angle_beta 90\n" +
+                "_cell_angle_gamma 90\n_symmetry_space_group_name_H-M 'F m -3 m'\nloop_\n_atom_site_label\n_atom_site_type_symbol\n_atom_site_fract_x\n" +
+                "_atom_site_fract_y\n_atom_site_fract_z\n_atom_site_U_iso_or_equiv\nNa1 Na 0 0 0 0.015\nCl1 Cl 0.5 0.5 0.5 0.012\n", out bool imported);
+            CMCrystal salt = setup.Crystals.Single();
+            var container = new UnityContainer();
+            var events = new EventAggregator();
+            container.RegisterInstance<IEventAggregator>(events);
+            var locator = new UnityServiceLocator(container);
+            ServiceLocator.SetLocatorProvider(() => locator);
+            ContainerLocator.SetContainerExtension(() => locator);
+
+            CDPlotSpecs.Instance.SimulationType = SimulationType.XRD;
+            CDPlotSpecs.Instance.Monochromatic = true;
+            CDPlotSpecs.Instance.Lambda = 1.5406;
+            Set("Settings", new CDRefinementSettingsRec { MaxNumberCycleIterations = 30, MaxNumberIterationsWithoutDecrease = 5, MinFractionalChi2Decrease = 1e-4 });
+            Call("ClearRefinementFlags");
+            Set("LogController", new VMRefinementResults());
+            Set("RefinementTrajectoryEvent", events.GetEvent<RefinementTrajectoryEvent>());
+            Set("RefinementCorrelationEvent", events.GetEvent<RefinementCorrelationEvent>());
+            Refinement.SelectedProfile = "Gaussian";
+            Refinement.MinX = 20;
+            Refinement.MaxX = 80;
+            var x = Enumerable.Range(0, 3001).Select(i => 20 + i * 0.02).ToList();
+            SetObserved(x, x.Select(v => 100.0).ToList());
+
+            // As PrepareForNewRefinement: the crystal, the profile, the tables, the matrices and the parameters.
+            IntPtr crystals = RefinementWrapper.makeDynamicArrayWithCapacity(1);
+            var converted = RefinementBridge.ConvertCDCrystal(salt);
+            RefinementCrystal crystal = converted.Item2;
+            RefinementWrapper.addObjectToDynamicArray(crystals, converted.Item1);
+            Set("CrystalsPtr", crystals);
+            Set("UniqueCrystalNames", new List<string> { "NaCl" });
+            Set("CrystalPtrs", new List<IntPtr> { converted.Item1 });
+            Set("Crystals", new List<RefinementCrystal> { crystal });
+            var profile = (Tuple<IntPtr, RefinementProfile>)Call("CreateRefinementProfile");
+            Set("ProfilePtr", profile.Item1);
+            Set("Profile", profile.Item2);
+            Set("IncludedParameters", new List<CDRefinementParameter>());
+            Set("ReflexionDerivativesPtr", RefinementWrapper.ReflexionDerivativesHashTable());
+            Set("ProfileDerivativesPtr", RefinementWrapper.ProfileDerivativesHashTable(profile.Item2.profileType));
+            Set("BackgroundDerivativesPtr", RefinementWrapper.BackgroundDerivativesHashTable());
+            IntPtr matrices = RefinementWrapper.makeRefinementMatrices();
+            Set("RefinementCyclePtr", matrices);
+            Set("RefinementCycle", Marshal.PtrToStructure<RefinementMatrices>(matrices));
+            Refinement.Parameters = (List<CDRefinementParameter>)Call("CreateAllParameters");
+            Call("CreateLogParameters");
+            Set("RefinementTimeline", new RefinementStack());
+
+            // The observed pattern: broader peaks (GW 0.09, a FWHM of 0.3°) on a background of 40 counts.
+            Parameter("Instrument.GW").Value = 0.09;
+            Parameter("Background.B0").Value = 40;
+            Parameter("Scale.Scale").Value = 1e-3;
+            Update(Refinement.Parameters);
+            var random = new Random(7);
+            var observed = ((List<double>)Get("CalculatedY")).Select(y => Math.Max(y + Math.Sqrt(y) * Gaussian(random), 0)).ToList();
+            SetObserved(x, observed);
+
+            Parameter("UnitCell.a").Value = 5.60;
+            Parameter("Scale.Scale").Value = 0.8e-3;
+            Update(Refinement.Parameters);
+            var calculated = (List<double>)Get("CalculatedY");
+            var weights = (List<double>)Get("Weights");
+            RwpBefore = Math.Sqrt(x.Select((v, i) => weights[i] * Math.Pow(observed[i] - calculated[i], 2)).Sum() / x.Select((v, i) => weights[i] * observed[i] * observed[i]).Sum());
+
+            Call("SetControlStateOnForParameters", new List<CDRefinementParameter> { Parameter("Scale"), Parameter("UnitCell") });
+            Converged[0] = (bool)Call("LeastSquaresCycleWithOptions", true, false, false);
+            CellAfterFirstCycle = Cell();
+            Call("SetControlStateOnForParameters", new List<CDRefinementParameter> { Parameter("Background.B0") });
+            Converged[1] = (bool)Call("LeastSquaresCycleWithOptions", true, false, false);
+            CellAfterSecondCycle = Cell();
+        }
+
+        public CDRefinementParameter Parameter(string path)
+        {
+            return ((Dictionary<string, CDRefinementParameter>)Get("ParameterDictionary"))[path];
+        }
+
+        public double[] Cell()
+        {
+            return new[] { "a", "b", "c" }.Select(p => Parameter("UnitCell." + p).Value).ToArray();
+        }
+
+        public object Get(string name)
+        {
+            return typeof(VMRefinement).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(Refinement)
+                ?? typeof(VMRefinement).GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Refinement);
+        }
+
+        public object Call(string name, params object[] arguments)
+        {
+            return typeof(VMRefinement).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Refinement, arguments);
+        }
+
+        private void Set(string name, object value)
+        {
+            FieldInfo field = typeof(VMRefinement).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            if (field != null)
+            {
+                field.SetValue(Refinement, value);
+            }
+            else
+            {
+                typeof(VMRefinement).GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(Refinement, value);
+            }
+        }
+
+        /// <summary>The observed arrays as PrepareArraysForObservedPattern fills them.</summary>
+        private void SetObserved(List<double> x, List<double> y)
+        {
+            Set("ObservedX", x);
+            Set("ObservedY", y);
+            Set("numObservedPoints", x.Count);
+            Set("BackgroundY", new double[x.Count]);
+            Set("CalculatedY", new List<double>());
+            Set("Weights", Call("WeightsForPts", y, null, x.Count));
+        }
+
+        /// <summary>Writes the values to the engine and calculates the pattern, as an edit in the list does.</summary>
+        private void Update(List<CDRefinementParameter> parameters)
+        {
+            var arguments = new object[] { parameters, null };
+            Assert.True((bool)typeof(VMRefinement).GetMethod("UpdateCrystalsAndRecalculateIntensitiesForParameters", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Refinement, arguments));
+        }
+
+        private static double Gaussian(Random random)
+        {
+            return Math.Sqrt(-2 * Math.Log(1 - random.NextDouble())) * Math.Cos(2 * Math.PI * random.NextDouble());
+        }
+    }
+
+    [Collection("Container")]
+    public class RefinementTests : IClassFixture<RockSaltRefinement>
+    {
+        private readonly RockSaltRefinement fit;
+
+        public RefinementTests(RockSaltRefinement fit)
+        {
+            this.fit = fit;
+        }
+
+        [Fact]
+        public void RockSaltCellRefinesFrom560To5640WithinItsErrorAndRwpFalls()
+        {
+            CDRefinementParameter a = fit.Parameter("UnitCell.a");
+            Assert.True(fit.Converged[0]);
+            Assert.InRange(fit.CellAfterFirstCycle[0], 5.640 - 3 * a.Error, 5.640 + 3 * a.Error);
+            Assert.InRange(a.Error, 1e-6, 1e-3);
+            // b and c follow a, as the cubic system ties them.
+            Assert.Equal(fit.CellAfterFirstCycle[0], fit.CellAfterFirstCycle[1]);
+            Assert.Equal(fit.CellAfterFirstCycle[0], fit.CellAfterFirstCycle[2]);
+            var log = (VMRefinementResults)fit.Get("LogController");
+            Assert.True(log.WeightedProfileResidual < fit.RwpBefore / 2, log.WeightedProfileResidual + " vs " + fit.RwpBefore);
+            // The noise is the counting noise of the weights, so the fit ends near its expected residual.
+            Assert.InRange(log.GoodnessOfFit, 0.8, 1.3);
+            Assert.Equal(fit.CellAfterSecondCycle[0], Marshal.PtrToStructure<RefinementCrystal>(((List<IntPtr>)fit.Get("CrystalPtrs"))[0]).a);
+        }
+
+        [Fact]
+        public void UndoRestoresTheParametersOfTheCycleBeforeAndRedoThoseAfter()
+        {
+            var timeline = (RefinementStack)fit.Get("RefinementTimeline");
+            CDRefinementParameter b0 = fit.Parameter("Background.B0");
+            double b0After = b0.Value, errorAfter = b0.Error;
+            Assert.True(fit.Converged[1]);
+
+            // As OnRevertToEarlierCycleCommand and OnRevertToLaterCycleCommand step through the cycles.
+            Assert.True(timeline.CanGoBackwards());
+            timeline.LastCycle.RestoreParameters();
+            Assert.Equal(fit.CellAfterFirstCycle, fit.Cell());
+            Assert.Equal(40, b0.Value);
+            Assert.True(b0.Include == false);
+            Assert.True(timeline.CanGoForwards());
+            timeline.NextCycle.RestoreParameters();
+            Assert.Equal(fit.CellAfterSecondCycle, fit.Cell());
+            Assert.Equal(b0After, b0.Value);
+            Assert.Equal(errorAfter, b0.Error);
+            Assert.False(timeline.CanGoForwards());
+            Assert.NotEqual(IntPtr.Zero, timeline.CurrentCycle.correlationMatrix);
+        }
+
+        [Fact]
+        public void ExportedResultsHoldEachRefinedParameterWithItsError()
+        {
+            var log = (VMRefinementResults)fit.Get("LogController");
+            var text = new MemoryStream();
+            using (var writer = new StreamWriter(text))
+            {
+                typeof(VMRefinementResults).GetMethod("WriteRefinedParametersToCSV", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(log, new object[] { writer });
+            }
+            string[] lines = System.Text.Encoding.UTF8.GetString(text.ToArray()).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal("Parameter, Value", lines[0]);
+            foreach (string path in new[] { "Scale.Scale", "UnitCell.a", "Background.B0" })
+            {
+                CDRefinementParameter parameter = fit.Parameter(path);
+                Assert.Contains("\"" + path + "\",\"" + parameter.FormattedValue + "\"", lines);
+                Assert.Contains("(", parameter.FormattedValue);
+            }
+            Assert.Contains(lines, line => line.StartsWith("\"UnitCell.Volume\","));
+        }
+        /// <summary>
+        /// Each profile type's derivative functions, as the Jacobian looks them up by parameter
+        /// name, against a central difference of its profile function, at points across a peak
+        /// (below the asymmetry cutoff for constant wavelength). A zero shift moves the peak
+        /// centre with it, and dtt1 and dtt2 move it by d and d².
+        /// </summary>
+        [Fact]
+        public void EachProfileDerivativeAgreesWithAFiniteDifference()
+        {
+            RefinementWrapper.SetAsymmetryCutoff2Theta(30);
+            string[] constantWavelength = { "GU", "GV", "GW", "LX", "LY", "Asymmetry", "Zero" };
+            string[] timeOfFlight = { "sigma0", "sigma1", "sigma2", "gamma0", "gamma1", "gamma2", "alpha0", "alpha1", "beta0", "beta1", "Zero", "dtt1", "dtt2" };
+            var fields = new Dictionary<string, double>
+            {
+                { "GU", 0.02 }, { "GV", -0.01 }, { "GW", 0.03 }, { "LX", 0.04 }, { "LY", 0.02 }, { "asym", 0.05 }, { "dtt1", 5000 }, { "dtt2", 2 },
+                { "sigma0", 5 }, { "sigma1", 40 }, { "sigma2", 1 }, { "gamma0", 2 }, { "gamma1", 3 }, { "gamma2", 1 }, { "alpha0", 0.01 }, { "alpha1", 0.5 }, { "beta0", 0.03 }, { "beta1", 0.005 },
+            };
+            foreach (RefinementProfileType type in Enum.GetValues(typeof(RefinementProfileType)))
+            {
+                bool tof = type >= RefinementProfileType.kRefinementTimeOfFlightProfile1;
+                IntPtr profile = tof
+                    ? RefinementWrapper.makeRefinementProfile(RefinementType.kRefinementTypeTimeOfFlightNeutrons, RadiationType.Neutrons, type, 0, 1000, 20000)
+                    : RefinementWrapper.makeRefinementProfile(RefinementType.kRefinementTypeConstantWavelengthXRays, RadiationType.XRays, type, 1.5406, 10, 100);
+                foreach (KeyValuePair<string, double> field in fields)
+                {
+                    Write(profile, field.Key, field.Value);
+                }
+                Write(profile, "zero", tof ? 3 : 0.02);
+                IntPtr reflexion = RefinementWrapper.makeReflexion();
+                double d = tof ? 2 : 3.5;
+                Write<RefinementReflexion>(reflexion, "dSpacing", d);
+                double centre = tof ? 5000 * d + 2 * d * d + 3 : 2 * Math.Asin(1.5406 / (2 * d)) * 180 / Math.PI + 0.02;
+                double width = tof ? 15 : 0.2;
+                var profileFunction = Marshal.GetDelegateForFunctionPointer<RefinementWrapper.ProfileFuncDelegate>(RefinementWrapper.ProfileFuncForProfileType(type));
+                IntPtr table = RefinementWrapper.ProfileDerivativesHashTable(type);
+                foreach (string name in tof ? timeOfFlight : constantWavelength)
+                {
+                    IntPtr function = RefinementWrapper.pointerForKey(table, name);
+                    bool used = tof ? type == RefinementProfileType.kRefinementTimeOfFlightProfile2 || !name.StartsWith("gamma")
+                        : name == "Zero" || name == "Asymmetry" || (name[0] == 'G' ? type != RefinementProfileType.kRefinementConstantWavelengthLorentzianProfile : type != RefinementProfileType.kRefinementConstantWavelengthGaussianProfile);
+                    Assert.True(used == (function != IntPtr.Zero), type + " " + name);
+                    if (!used)
+                    {
+                        continue;
+                    }
+                    var derivative = Marshal.GetDelegateForFunctionPointer<RefinementWrapper.ProfileDiffDelegate>(function);
+                    string field = name == "Asymmetry" ? "asym" : name == "Zero" ? "zero" : name;
+                    double value = RefinementWrapper.ToDouble(RefinementWrapper.GetPointer<RefinementProfile>(profile, field));
+                    double step = 1e-6 * Math.Max(Math.Abs(value), 1e-2);
+                    double move = name == "Zero" ? 1 : name == "dtt1" ? d : name == "dtt2" ? d * d : 0;
+                    Func<double, double, double> shifted = (x, h) =>
+                    {
+                        Write(profile, field, value + h);
+                        Write<RefinementReflexion>(reflexion, "twoTheta", centre + move * h);
+                        double p = profileFunction(x, reflexion, profile);
+                        Write(profile, field, value);
+                        Write<RefinementReflexion>(reflexion, "twoTheta", centre);
+                        return p;
+                    };
+                    double[] points = new[] { -2.1, -0.9, -0.3, 0.4, 1.2, 2.5 }.Select(offset => centre + offset * width).ToArray();
+                    double[] expected = points.Select(x => (shifted(x, step) - shifted(x, -step)) / (2 * step)).ToArray();
+                    double tolerance = 1e-4 * expected.Max(e => Math.Abs(e));
+                    for (int i = 0; i < points.Length; i++)
+                    {
+                        Assert.True(Math.Abs(derivative(points[i], IntPtr.Zero, reflexion, profile) - expected[i]) <= tolerance, type + " " + name + " at " + points[i]);
+                    }
+                }
+                RefinementWrapper.freeHashTable(table);
+                Marshal.FreeHGlobal(reflexion);
+                RefinementWrapper.freeRefinementProfile(profile);
+            }
+        }
+
+        private static void Write(IntPtr profile, string field, double value)
+        {
+            Write<RefinementProfile>(profile, field, value);
+        }
+
+        private static void Write<T>(IntPtr record, string field, double value)
+        {
+            Marshal.WriteInt64(RefinementWrapper.GetPointer<T>(record, field), BitConverter.DoubleToInt64Bits(value));
+        }
+    }
+}
