@@ -22,6 +22,8 @@ namespace DordaLio.Services
         private static string WebSalesURL => string.Format(VMMainWindow.WebSalesURLString, VMMainWindow.CMWebSiteURL);
 
         private OutputLog outputLog;
+        private RefinementTrajectory refinementTrajectory;
+        private RefinementCorrelation refinementCorrelation;
 
         /// <summary>
         /// Shows the preferences as stored, and stores them again when the window closes.
@@ -114,24 +116,57 @@ namespace DordaLio.Services
             throw new NotImplementedException("Phase identification and the structure library");
         }
 
+        /// <summary>
+        /// Opens the refinement trajectory window, or brings it forward; with keepOpen (as at the
+        /// start of a cycle) an open window is left as it is.
+        /// </summary>
         public void ShowRefinementTrajectory(bool keepOpen = false)
         {
-            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+            if (refinementTrajectory == null)
+            {
+                refinementTrajectory = new RefinementTrajectory();
+                refinementTrajectory.Closed += (s, e) => refinementTrajectory = null;
+                ShowOwned(refinementTrajectory);
+            }
+            else if (!keepOpen)
+            {
+                refinementTrajectory.Activate();
+            }
         }
 
         public void HideRefinementTrajectory()
         {
-            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+            refinementTrajectory?.Close();
         }
 
+        /// <summary>
+        /// Opens the correlation matrix window, or brings it forward; with keepOpen an open window
+        /// is left as it is.
+        /// </summary>
         public void ShowRefinementCorrelationMatrix(bool keepOpen = false)
         {
-            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+            if (refinementCorrelation == null)
+            {
+                refinementCorrelation = new RefinementCorrelation();
+                refinementCorrelation.Closed += (s, e) => refinementCorrelation = null;
+                ShowOwned(refinementCorrelation);
+            }
+            else if (!keepOpen)
+            {
+                refinementCorrelation.Activate();
+            }
         }
 
         public void HideRefinementCorrelationMatrix()
         {
-            throw new NotImplementedException("Refinement: the refinement engine behind RefinementWrapper, the least-squares cycle and the refinement windows");
+            refinementCorrelation?.Close();
+        }
+
+        /// <summary>Shows a window that is not modal, owned by the main window while that is shown.</summary>
+        private static void ShowOwned(Window window)
+        {
+            window.Owner = Application.Current.MainWindow?.IsVisible == true ? Application.Current.MainWindow : null;
+            window.Show();
         }
 
         /// <summary>
