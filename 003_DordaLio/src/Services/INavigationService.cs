@@ -21,6 +21,7 @@ namespace DordaLio.Services
 		/// <summary>
 		/// keepOpen defaults to false, and each Show here has a matching Hide.
 		/// </summary>
+		void ShowRefinement(DordaLio.ViewModel.VMRefinement refinement);
 		void ShowRefinementTrajectory(bool keepOpen = false);
 		void HideRefinementTrajectory();
 		void ShowRefinementCorrelationMatrix(bool keepOpen = false);

@@ -22,6 +22,7 @@ namespace DordaLio.Services
         private static string WebSalesURL => string.Format(VMMainWindow.WebSalesURLString, VMMainWindow.CMWebSiteURL);
 
         private OutputLog outputLog;
+        private Refinement refinementWindow;
         private RefinementTrajectory refinementTrajectory;
         private RefinementCorrelation refinementCorrelation;
 
@@ -114,6 +115,21 @@ namespace DordaLio.Services
         public bool? ShowLibrary()
         {
             throw new NotImplementedException("Phase identification and the structure library");
+        }
+
+        /// <summary>Opens the refinement window on a refinement, or brings it forward.</summary>
+        public void ShowRefinement(VMRefinement refinement)
+        {
+            if (refinementWindow == null)
+            {
+                refinementWindow = new Refinement { DataContext = refinement };
+                refinementWindow.Closed += (s, e) => refinementWindow = null;
+                ShowOwned(refinementWindow);
+            }
+            else
+            {
+                refinementWindow.Activate();
+            }
         }
 
         /// <summary>
