@@ -28,6 +28,7 @@ namespace DordaLio.Tests
     public class RockSaltRefinement
     {
         public readonly VMRefinement Refinement = (VMRefinement)FormatterServices.GetUninitializedObject(typeof(VMRefinement));
+        public readonly CMCrystal Salt;
         public readonly double RwpBefore;
         public readonly double[] CellAfterFirstCycle, CellAfterSecondCycle;
         public readonly bool[] Converged = new bool[2];
@@ -38,7 +39,7 @@ namespace DordaLio.Tests
             setup.Import(".cif", "data_NaCl\n_cell_length_a 5.640\n_cell_length_b 5.640\n_cell_length_c 5.640\n_cell_angle_alpha 90\n_cell_angle_beta 90\n" +
                 "_cell_angle_gamma 90\n_symmetry_space_group_name_H-M 'F m -3 m'\nloop_\n_atom_site_label\n_atom_site_type_symbol\n_atom_site_fract_x\n" +
                 "_atom_site_fract_y\n_atom_site_fract_z\n_atom_site_U_iso_or_equiv\nNa1 Na 0 0 0 0.015\nCl1 Cl 0.5 0.5 0.5 0.012\n", out bool imported);
-            CMCrystal salt = setup.Crystals.Single();
+            CMCrystal salt = Salt = setup.Crystals.Single();
             var container = new UnityContainer();
             var events = new EventAggregator();
             container.RegisterInstance<IEventAggregator>(events);
@@ -305,6 +306,68 @@ namespace DordaLio.Tests
                 Marshal.FreeHGlobal(reflexion);
                 RefinementWrapper.freeRefinementProfile(profile);
             }
+        }
+
+        /// <summary>
+        /// The intensity derivatives that the Jacobian takes from the engine (a site coordinate
+        /// moved off its special position, Uiso, an occupancy, the crystal's scale and the cell
+        /// length) against central differences of calculateIntensityForReflexion.
+        /// </summary>
+        [Fact]
+        public void IntensityDerivativesAgreeWithFiniteDifferences()
+        {
+            IntPtr crystal = RefinementBridge.ConvertCDCrystal(fit.Salt).Item1;
+            IntPtr profile = RefinementWrapper.makeRefinementProfile(RefinementType.kRefinementTypeConstantWavelengthXRays, RadiationType.XRays,
+                RefinementProfileType.kRefinementConstantWavelengthGaussianProfile, 1.5406, 20, 80);
+            IntPtr site = Marshal.ReadIntPtr(Marshal.PtrToStructure<DynamicArrayRec>(Marshal.PtrToStructure<RefinementCrystal>(crystal).sites).objects);
+            RefinementSite siteRecord = Marshal.PtrToStructure<RefinementSite>(site);
+            IntPtr occupant = Marshal.ReadIntPtr(Marshal.PtrToStructure<DynamicArrayRec>(siteRecord.occupants).objects);
+            Write<RefinementSite>(site, "x", siteRecord.x + 0.03);
+            RefinementWrapper.generateUnitCell(crystal);
+            IntPtr table = RefinementWrapper.ReflexionDerivativesHashTable();
+            var byCell = Marshal.GetDelegateForFunctionPointer<RefinementWrapper.DiffReflexionIntensityDelegate>(RefinementWrapper.pointerForKey(table, "a"));
+            var byScale = Marshal.GetDelegateForFunctionPointer<RefinementWrapper.DiffReflexionIntensityDelegate>(RefinementWrapper.pointerForKey(table, "Scale"));
+            IntPtr reflexion = RefinementWrapper.makeReflexion();
+            foreach (int[] hkl in new[] { new[] { 1, 1, 1 }, new[] { 2, 0, 0 }, new[] { 3, 1, 1 }, new[] { 4, 2, 0 } })
+            {
+                Func<double> intensity = () =>
+                {
+                    RefinementWrapper.calculateReciprocalCell(crystal);
+                    RefinementWrapper.calculateMetricTensor(crystal);
+                    Marshal.StructureToPtr(new RefinementReflexion { h = hkl[0], k = hkl[1], l = hkl[2], multiplicity = 8, dSpacing = RefinementWrapper.dSpacingForHKL(crystal, hkl[0], hkl[1], hkl[2]) }, reflexion, false);
+                    RefinementWrapper.generateUnitCell(crystal);
+                    RefinementWrapper.calculateIntensityForReflexion(crystal, reflexion, profile);
+                    return Marshal.PtrToStructure<RefinementReflexion>(reflexion).intensity;
+                };
+                var cases = new List<Tuple<string, IntPtr, string, Func<double>>>
+                {
+                    Tuple.Create("x", site, "x", (Func<double>)(() => RefinementWrapper.DiffReflexionIntensityWrtSiteAxis(crystal, reflexion, profile, site, 0))),
+                    Tuple.Create("Uiso", siteRecord.thermalEllipsoid, "uIso", (Func<double>)(() => RefinementWrapper.DiffReflexionIntensityWrtSiteIsotropicTempFactor(crystal, reflexion, profile, site, 0))),
+                    Tuple.Create("occupancy", occupant, "occupancy", (Func<double>)(() => RefinementWrapper.DiffReflexionIntensityWrtSiteOccupancy(crystal, reflexion, profile, site, occupant))),
+                    Tuple.Create("a", crystal, "a", (Func<double>)(() => byCell(crystal, reflexion, profile))),
+                };
+                foreach (var c in cases)
+                {
+                    IntPtr field = c.Item2 == site ? RefinementWrapper.GetPointer<RefinementSite>(site, "x")
+                        : c.Item2 == crystal ? RefinementWrapper.GetPointer<RefinementCrystal>(crystal, "a")
+                        : c.Item2 == occupant ? RefinementWrapper.GetPointer<RefinementSiteOccupant>(occupant, "occupancy")
+                        : RefinementWrapper.GetPointer<RefinementThermalEllipsoidUij>(c.Item2, "uIso");
+                    double value = RefinementWrapper.ToDouble(field), step = 1e-6 * Math.Max(Math.Abs(value), 1e-2);
+                    Marshal.WriteInt64(field, BitConverter.DoubleToInt64Bits(value + step));
+                    double up = intensity();
+                    Marshal.WriteInt64(field, BitConverter.DoubleToInt64Bits(value - step));
+                    double down = intensity();
+                    Marshal.WriteInt64(field, BitConverter.DoubleToInt64Bits(value));
+                    double centre = intensity();
+                    double expected = (up - down) / (2 * step);
+                    Assert.True(Math.Abs(c.Item4() - expected) <= 1e-5 * Math.Abs(centre / Math.Max(Math.Abs(value), 1e-2)) + 1e-6 * Math.Abs(expected), c.Item1 + " " + string.Join("", hkl) + ": " + c.Item4() + " vs " + expected);
+                }
+                intensity();
+                Assert.Equal(Marshal.PtrToStructure<RefinementReflexion>(reflexion).intensity, byScale(crystal, reflexion, profile) * Marshal.PtrToStructure<RefinementCrystal>(crystal).scale, 6);
+            }
+            RefinementWrapper.freeHashTable(table);
+            RefinementWrapper.freeRefinementProfile(profile);
+            RefinementWrapper.freeRefinementCrystal(crystal);
         }
 
         private static void Write(IntPtr profile, string field, double value)
