@@ -370,6 +370,26 @@ namespace DordaLio.Tests
             RefinementWrapper.freeRefinementCrystal(crystal);
         }
 
+        /// <summary>
+        /// The Uij codes that the site symmetry gives, as CDRefinementDisplacementParameter reads
+        /// them: at the origin of F m-3m (m-3m) U11 = U22 = U33 and no off-diagonal term; moved
+        /// along a (4mm about a) U11 is free and U22 = U33.
+        /// </summary>
+        [Fact]
+        public void SiteSymmetryConstrainsTheDisplacementTensor()
+        {
+            IntPtr crystal = RefinementBridge.ConvertCDCrystal(fit.Salt).Item1;
+            IntPtr site = Marshal.ReadIntPtr(Marshal.PtrToStructure<DynamicArrayRec>(Marshal.PtrToStructure<RefinementCrystal>(crystal).sites).objects);
+            var codes = new int[6];
+            Assert.True(RefinementWrapper.TemperatureConstraintsForASite(crystal, site, codes));
+            Assert.Equal(new[] { 1, 1, 1, 0, 0, 0 }, codes);
+            Write<RefinementSite>(site, "x", Marshal.PtrToStructure<RefinementSite>(site).x + 0.1);
+            Assert.True(RefinementWrapper.TemperatureConstraintsForASite(crystal, site, codes));
+            Assert.Equal(new[] { -1, 1, 1, 0, 0, 0 }, codes);
+            Assert.False(RefinementWrapper.TemperatureConstraintsForASite(crystal, site, new int[5]));
+            RefinementWrapper.freeRefinementCrystal(crystal);
+        }
+
         private static void Write(IntPtr profile, string field, double value)
         {
             Write<RefinementProfile>(profile, field, value);
