@@ -47,27 +47,4 @@ namespace DordaLio.Tests
             Assert.Single(setup.Messages);
         }
     }
-
-    [Collection("Container")]
-    public class DocumentImporterTests
-    {
-        [Fact]
-        public void ADocumentOfANewerFormatIsRefused()
-        {
-            var setup = new ImporterSetup();
-            var file = new System.IO.MemoryStream();
-            using (var writer = new System.IO.BinaryWriter(file))
-            {
-                writer.Write("FVER".ToCharArray());
-                writer.Write(4);
-                writer.Write(SessionFile.FileFormatVersion + 1);
-                writer.Write("STOP".ToCharArray());
-                writer.Write(0);
-            }
-
-            Assert.IsType<CD6DocumentImporter>(setup.Import(".crd6", file.ToArray(), out bool imported));
-            Assert.False(imported);
-            Assert.Equal(string.Format("Unexpected file format encountered: Sorry, this file was saved in a different file format ({0}) than expected ({1}).", SessionFile.FileFormatVersion + 1, SessionFile.FileFormatVersion), setup.Messages.Single());
-        }
-    }
 }

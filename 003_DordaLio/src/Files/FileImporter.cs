@@ -85,17 +85,27 @@ namespace DordaLio.Files
         /// </summary>
         public bool Import(bool visible)
         {
-            bool imported;
+            Stream stream;
             try
             {
-                imported = Import(new FileStream(FilePath, FileMode.Open, FileAccess.Read), FilePath, Path.GetFileNameWithoutExtension(FilePath), visible);
+                stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
             }
             catch (IOException e)
             {
                 Error = "Unable to open file!";
                 ErrorDetail = e.Message;
-                imported = false;
+                stream = null;
             }
+            return Import(stream, visible);
+        }
+
+        /// <summary>
+        /// Imports the stream of the file at FilePath, as Import(bool) does with the file; a null
+        /// stream is a file that could not be opened.
+        /// </summary>
+        public bool Import(Stream stream, bool visible)
+        {
+            bool imported = stream != null && Import(stream, FilePath, Path.GetFileNameWithoutExtension(FilePath), visible);
             if (!imported)
             {
                 Logger.Instance.WarnFormat("Cannot import {0}: {1} {2}", FilePath, Error, ErrorDetail);

@@ -190,6 +190,7 @@ namespace DordaLio.ViewModel
             // Subscribe right after creating the collection so every later change raises
             // Patterns_CollectionChanged.
             Patterns.CollectionChanged += Patterns_CollectionChanged;
+            SubscribePatternEvents();
             
             GraphModel = CMGraphViewModel.GetModel();
             GraphModel.XAxisFormat.Units = "°";

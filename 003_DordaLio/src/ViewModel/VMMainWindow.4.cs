@@ -130,9 +130,7 @@ namespace DordaLio.ViewModel
               if (item is CDObservedPattern || item is CDCrystalPattern)
               {
                 var child = item as CDPattern;
-                this.ClonePattern(child, false);
-
-                (target as CDMixturePattern).Children.Add(crystalSource);
+                (target as CDMixturePattern).Children.Add(this.ClonePattern(child, false));
               }
             }
           }

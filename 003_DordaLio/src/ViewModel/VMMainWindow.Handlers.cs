@@ -12,22 +12,11 @@ namespace DordaLio.ViewModel
     /// </summary>
     public partial class VMMainWindow
     {
-        private const string Issue13 = "File commands: new, open, load and add patterns, save and save as, recent files, drag and drop, live diffraction";
         private const string Issue14 = "Pattern list and pattern style commands";
         private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
         private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
         private const string Issue17 = "Observed patterns: background, smoothing, peak finder and peak positions";
         private const string Issue20 = "Plot, navigation, film mode, panels and windows";
-
-        private void OnNewCommand() => throw new NotImplementedException(Issue13);
-        private void OnOpenCommand(object parameter) => throw new NotImplementedException(Issue13);
-        private void OnLoadFile(object parameter) => throw new NotImplementedException(Issue13);
-        private void OnAddSerieCommand() => throw new NotImplementedException(Issue13);
-        private void LoadFile(Stream stream, string path, bool addToRoot) => throw new NotImplementedException(Issue13);
-        private void OnSaveCommand() => throw new NotImplementedException(Issue13);
-        private void OnSaveAsCommand() => throw new NotImplementedException(Issue13);
-        private void InsertPattern(CDPattern pattern, int index) => throw new NotImplementedException(Issue13);
-        public void AddDiffractionPattern(byte[] data, string title, bool replace) => throw new NotImplementedException(Issue13);
 
         private void OnDeletePatternCommand() => throw new NotImplementedException(Issue14);
         private void OnShowCommand() => throw new NotImplementedException(Issue14);
