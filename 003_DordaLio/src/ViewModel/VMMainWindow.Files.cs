@@ -229,7 +229,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         public void AddDiffractionPattern(byte[] data, string title, bool replace)
         {
-            var importer = new CMDXFileImporter(PatternFactory) { HideErrors = true };
+            var importer = new CMDXFileImporter(PatternFactory);
             if (!importer.Import(new MemoryStream(data), title, true) || !(importer.Patterns.FirstOrDefault() is CDCrystalPattern pattern))
             {
                 Logger.WarnFormat("Cannot read the structure {0} sent for live diffraction: {1} {2}", title, importer.Error, importer.ErrorDetail);
