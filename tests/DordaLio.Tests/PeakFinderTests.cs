@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
+using System.IO;
+using DordaLio.Model;
 using DordaLio.ViewModel;
 using Xunit;
 
@@ -41,39 +42,20 @@ namespace DordaLio.Tests
             return points;
         }
 
-        /// <summary>The fitted positions (or centre points when a fit fails), as CDObservedPattern.FindPeakPositions finds them.</summary>
+        /// <summary>Cu Kα1 X-rays with 2θ on the x axis.</summary>
+        private static CDPlotSpecs Specs()
+        {
+            CDPlotSpecs ps = CDPlotSpecs.Instance.Clone();
+            ps.SimulationType = SimulationType.XRD;
+            ps.AxisType = AxisType.TTH;
+            ps.Lambda = 1.5406;
+            return ps;
+        }
+
+        /// <summary>The fitted positions (or centre points when a fit fails), as CDObservedPattern.FindPeakPositions finds them with no threshold.</summary>
         private static List<double> FindPeakPositions(List<PeakFinderWrapper.CMPointRec> peakPoints)
         {
-            int numPoints = peakPoints.Count;
-            int sizeOfCMPointRec = Marshal.SizeOf(typeof(PeakFinderWrapper.CMPointRec));
-            var pointsPtr = Marshal.AllocHGlobal(sizeOfCMPointRec * numPoints);
-            for (int i = 0; i < numPoints; i++)
-            {
-                Marshal.StructureToPtr(peakPoints[i], new IntPtr(pointsPtr.ToInt64() + i * sizeOfCMPointRec), false);
-            }
-            var positions = new List<double>();
-            int peakCount = 0;
-            var peakRangePtr = PeakFinderWrapper.locatePeakRanges(pointsPtr, numPoints, 20, ref peakCount);
-            if (peakRangePtr != IntPtr.Zero)
-            {
-                foreach (var peakRange in PeakFinderWrapper.UnmarshalPeakPointsData(peakRangePtr, peakCount))
-                {
-                    var matrixPtr = PeakFinderWrapper.pseudoVoigtFit(peakRange);
-                    double x0 = 0, fwhm = 0, eta = 0, a0 = 0, a1 = 0;
-                    if (matrixPtr != IntPtr.Zero && PeakFinderWrapper.peakParametersForPseudoVoigt(matrixPtr, ref x0, ref fwhm, ref eta, ref a0, ref a1) > 0)
-                    {
-                        Assert.True(PeakFinderWrapper.pseudoVoigt(x0, matrixPtr) - eta > peakRange.height / 2);
-                        positions.Add(x0);
-                    }
-                    else
-                    {
-                        positions.Add(Marshal.PtrToStructure<PeakFinderWrapper.CMPointRec>(peakRange.centrePt).x);
-                    }
-                    PeakFinderWrapper.freeMatrix(matrixPtr);
-                }
-            }
-            Marshal.FreeHGlobal(pointsPtr);
-            return positions;
+            return CDObservedPattern.PeakPositionsForPoints(peakPoints, 20, 0, Specs()).Select(p => p.X).ToList();
         }
 
         [Fact]
@@ -111,6 +93,20 @@ namespace DordaLio.Tests
                     Assert.InRange(background[i].y, 0.97 * Line(x), 1.03 * Line(x));
                 }
             }
+        }
+
+        [Fact]
+        public void PeaksAboveTheThresholdAreKeptAndOnlyTheIncludedOnesExported()
+        {
+            var peaks = CDObservedPattern.PeakPositionsForPoints(Pattern(true), 20, 0.2, Specs());
+
+            // The weakest peak (0.15 of the strongest) is below the threshold.
+            Assert.Equal(new[] { 1.0, 0.4 }, peaks.Select(p => Math.Round(p.RelativeIntensity, 1)));
+            Assert.InRange(peaks[1].DSpacing, 2.674, 2.678);
+            peaks[0].Include = false;
+            var text = new StringWriter();
+            CDObservedPattern.WritePeakPositions(peaks, text);
+            Assert.Equal($"{peaks[1].DSpacing:F4}    {100 * peaks[1].RelativeIntensity:F1}" + Environment.NewLine, text.ToString());
         }
     }
 }

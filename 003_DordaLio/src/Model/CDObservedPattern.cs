@@ -188,7 +188,15 @@ namespace DordaLio.Model
             {
                 return;
             }
+            this.InternalObservedSerie.PeakPositions = PeakPositionsForPoints(peakPoints, this.InternalObservedSerie.NumPeakPositionsRequested, this.InternalObservedSerie.PeakPositionsThreshold, ps);
+        }
 
+        /// <summary>
+        /// The peaks of the points (x with the offset) as FindPeakPositions keeps them; it needs no
+        /// serie, so the search also runs where the graph's series can't be made.
+        /// </summary>
+        public static List<CDPeakPosition> PeakPositionsForPoints(List<PeakFinderWrapper.CMPointRec> peakPoints, int numPeakPositionsRequested, double peakPositionsThreshold, CDPlotSpecs ps)
+        {
             var numPoints = peakPoints.Count;
             int sizeOfCMPointRec = System.Runtime.InteropServices.Marshal.SizeOf(typeof(PeakFinderWrapper.CMPointRec));
             // The points are copied into one contiguous unmanaged block for the native peak
@@ -203,7 +211,7 @@ namespace DordaLio.Model
             }
             var peaks = new List<CDPeakPosition>();
             var peakCount = 0;
-            var peakRangePtr = PeakFinderWrapper.locatePeakRanges(pointsPtr, numPoints, this.InternalObservedSerie.NumPeakPositionsRequested, ref peakCount);
+            var peakRangePtr = PeakFinderWrapper.locatePeakRanges(pointsPtr, numPoints, numPeakPositionsRequested, ref peakCount);
             if(peakRangePtr != System.IntPtr.Zero)
             {
                 var peakRanges = PeakFinderWrapper.UnmarshalPeakPointsData(peakRangePtr, peakCount);
@@ -260,12 +268,12 @@ namespace DordaLio.Model
             foreach(var peak in peaks)
             {
                 // The comparison is strict, so a peak exactly at the threshold is dropped.
-                if(peak.RelativeIntensity > this.InternalObservedSerie.PeakPositionsThreshold)
+                if(peak.RelativeIntensity > peakPositionsThreshold)
                 {
                     peaksAboveThresholdList.Add(peak);
                 }
             }
-            this.InternalObservedSerie.PeakPositions = peaksAboveThresholdList;
+            return peaksAboveThresholdList;
         }
 
         private List<PeakFinderWrapper.CMPointRec> PeakPoints()
@@ -288,7 +296,12 @@ namespace DordaLio.Model
 
         public void WritePeakPositions(StreamWriter stream)
         {
-            foreach (var p in this.InternalObservedSerie.PeakPositions)
+            WritePeakPositions(this.InternalObservedSerie.PeakPositions, stream);
+        }
+
+        public static void WritePeakPositions(IEnumerable<CDPeakPosition> peakPositions, TextWriter stream)
+        {
+            foreach (var p in peakPositions)
             {
                 if(p.Include)
                 {

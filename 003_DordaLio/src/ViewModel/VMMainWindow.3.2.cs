@@ -213,6 +213,7 @@ namespace DordaLio.ViewModel
             BuildCommands();
             BuildHelpCommands();
             BuildToolbar();
+            BuildPeakPositionsPanel();
             // This reads GraphModel.FontFamily, so it must run after
             // InitGraphModelWithUserPreferences has applied the stored font.
             FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);

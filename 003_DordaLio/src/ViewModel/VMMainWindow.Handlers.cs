@@ -16,7 +16,6 @@ namespace DordaLio.ViewModel
         private const string Issue14 = "Pattern list and pattern style commands";
         private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
         private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
-        private const string Issue17 = "Observed patterns: background, smoothing, peak finder and peak positions";
         private const string Issue20 = "Plot, navigation, film mode, panels and windows";
 
         private void OnNewCommand() => throw new NotImplementedException(Issue13);
@@ -75,8 +74,6 @@ namespace DordaLio.ViewModel
         private void OnPageSetupCommand() => throw new NotImplementedException(Issue16);
         private void OnFileAssociationsCommand() => throw new NotImplementedException(Issue16);
         private void OnVisualizeCrystalStructureCommand() => throw new NotImplementedException(Issue16);
-
-        private void UpdateBackgroundCommands() => throw new NotImplementedException(Issue17);
 
         private void OnPlotRangeCommand() => throw new NotImplementedException(Issue20);
         private void OnGridLinesColorCommand() => throw new NotImplementedException(Issue20);

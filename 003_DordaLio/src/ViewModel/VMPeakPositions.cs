@@ -12,7 +12,6 @@ using CMGraphView.Model;
 using CMWpfUtils;
 using DordaLio;
 using DordaLio.Model;
-using DordaLio.Utilities;
 using Prism.Ioc;
 using Prism.Commands;
 using Prism.Events;
