@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Windows.Input;
+using DordaLio.Model;
 
 namespace DordaLio.ViewModel
 {
@@ -33,15 +35,33 @@ namespace DordaLio.ViewModel
         }
 
         /// <summary>
-        /// The panel shows while an observed pattern is selected and works on it; it keeps the last
-        /// one while another kind of pattern is selected.
+        /// The peak positions panel shows while an observed pattern is selected and works on it; it
+        /// keeps the last one while another kind of pattern is selected. The selected observed
+        /// pattern is watched, since stripping its background in the Background panel changes what
+        /// the background commands may do.
         /// </summary>
-        private void RefreshPeakPositionsPanel()
+        private void RefreshObservedPanels()
         {
-            PeakPositions.Visible = SelectedObservedPattern != null;
-            if (SelectedObservedPattern != null)
+            if (WatchedObservedPattern != null)
             {
-                PeakPositions.CurrentObservedPattern = SelectedObservedPattern;
+                WatchedObservedPattern.PropertyChanged -= ObservedPattern_PropertyChanged;
+            }
+            WatchedObservedPattern = SelectedObservedPattern;
+            PeakPositions.Visible = WatchedObservedPattern != null;
+            if (WatchedObservedPattern != null)
+            {
+                WatchedObservedPattern.PropertyChanged += ObservedPattern_PropertyChanged;
+                PeakPositions.CurrentObservedPattern = WatchedObservedPattern;
+            }
+        }
+
+        private CDObservedPattern WatchedObservedPattern;
+
+        private void ObservedPattern_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == CDPattern.ProfileChangePropertyName)
+            {
+                UpdateBackgroundCommands();
             }
         }
     }

@@ -62,7 +62,7 @@ namespace DordaLio.ViewModel
             GraphModel.ActiveSerie = SelectedPattern?.InternalSerie;
             OnPropertyChanged(nameof(SelectedPattern));
             OnPropertyChanged(nameof(SelectedObservedPattern));
-            RefreshPeakPositionsPanel();
+            RefreshObservedPanels();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();
