@@ -182,6 +182,22 @@ namespace DordaLio.Model
 
         #endregion
 
+        #region Peak tips
+
+        /// <summary>
+        /// The reflexion with some intensity whose peak is nearest x, within tolerance; of two as
+        /// near, the stronger. Null when there is none.
+        /// </summary>
+        public CDReflexion ReflexionAt(double x, double tolerance)
+        {
+            return (Crystal?.Reflexions ?? new List<CDReflexion>())
+                .Where(r => r.RelativeIntensity > 0 && Math.Abs(r.TwoTheta - x) <= tolerance)
+                .OrderBy(r => Math.Abs(r.TwoTheta - x)).ThenByDescending(r => r.RelativeIntensity)
+                .FirstOrDefault();
+        }
+
+        #endregion
+
         #region Labels
 
         public override List<CDPatternLabel> LabelsInRange(double xMin, double xMax)

@@ -22,6 +22,9 @@ namespace DordaLio.Model
 
         public bool AutoCloseInspectorGroups { get; set; }
 
+        /// <summary>Gets or sets the main window's state at the end of the last run; null before the first.</summary>
+        public CDSavedWindowState MainWindowState { get; set; }
+
         /// <summary>Gets or sets the phase library file, empty for the library the program ships.</summary>
         public string DiffractionDatabaseFilePath { get; set; }
 

@@ -357,5 +357,33 @@ public sealed class CDWindowState : BindableBase
         p.Visible = true;
         return true;
     });
+
+    /// <summary>The state to keep for the next run; a minimised window is kept as not maximised.</summary>
+    public CDSavedWindowState Save() => new CDSavedWindowState {
+        Left = Left, Top = Top, Width = Width, Height = Height, Maximized = WindowState == WindowState.Maximized,
+        ShowSidebar = ShowSidebar, ShowInspector = ShowInspector, ShowReflexions = ShowReflexions,
+        UseVerticalReflexionsList = UseVerticalReflexionsList, PatternsListWidth = PatternsListWidth.Value,
+        ReflexionsListRelativeHeight = ReflexionsListRelativeHeight, InspectorTabChoice = InspectorTabChoice,
+        ExpandedPanels = InspectorPanels.Where(p => p.IsExpanded).Select(p => p.Title).ToList()
+    };
+
+    /// <summary>Takes back the state of the last run, its frame fitted to the screen's working area.</summary>
+    public void Restore(CDSavedWindowState saved, Rect workingArea) {
+        WindowFrame = saved.FrameOn(workingArea);
+        Left = WindowFrame.Left;
+        Top = WindowFrame.Top;
+        Width = WindowFrame.Width;
+        Height = WindowFrame.Height;
+        WindowState = saved.Maximized ? WindowState.Maximized : WindowState.Normal;
+        ShowSidebar = saved.ShowSidebar;
+        ShowInspector = saved.ShowInspector;
+        ShowReflexions = saved.ShowReflexions;
+        UseVerticalReflexionsList = saved.UseVerticalReflexionsList;
+        PatternsListWidth = new GridLength(saved.PatternsListWidth);
+        ReflexionsListRelativeHeight = saved.ReflexionsListRelativeHeight;
+        InspectorTabChoice = saved.InspectorTabChoice;
+        foreach(var panel in InspectorPanels)
+            panel.IsExpanded = saved.ExpandedPanels.Contains(panel.Title);
+    }
     #endregion
 }

@@ -17,7 +17,6 @@ namespace DordaLio.ViewModel
         private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
         private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
         private const string Issue17 = "Observed patterns: background, smoothing, peak finder and peak positions";
-        private const string Issue20 = "Plot, navigation, film mode, panels and windows";
 
         private void OnNewCommand() => throw new NotImplementedException(Issue13);
         private void OnOpenCommand(object parameter) => throw new NotImplementedException(Issue13);
@@ -77,17 +76,5 @@ namespace DordaLio.ViewModel
         private void OnVisualizeCrystalStructureCommand() => throw new NotImplementedException(Issue16);
 
         private void UpdateBackgroundCommands() => throw new NotImplementedException(Issue17);
-
-        private void OnPlotRangeCommand() => throw new NotImplementedException(Issue20);
-        private void OnGridLinesColorCommand() => throw new NotImplementedException(Issue20);
-        private void OnScreenToolCommand(CDScreenTool? tool) => throw new NotImplementedException(Issue20);
-        private void ClickPeakAt(double x, CMISerie serie) => throw new NotImplementedException(Issue20);
-        private CDPeak PeakAt(double x, double y, double tolerance, CMISerie serie) => throw new NotImplementedException(Issue20);
-        private void Stack() => throw new NotImplementedException(Issue20);
-        private void Collapse() => throw new NotImplementedException(Issue20);
-        private void FilmMode() => throw new NotImplementedException(Issue20);
-        private void ExpandGroups(bool expand) => throw new NotImplementedException(Issue20);
-        private void OnTileCommand() => throw new NotImplementedException(Issue20);
-        private void OnStackCommand() => throw new NotImplementedException(Issue20);
     }
 }

@@ -193,9 +193,18 @@ namespace DordaLio.ViewModel
             EventAggregator = ContainerLocator.Container.Resolve<IEventAggregator>();
         }
 
+        /// <summary>The window state of the last run back, and the inspector groups' auto-close.</summary>
         private void InitWindowStateWithUserPreferences()
         {
             AutoCloseDisclosureGroups = UserPreferences.AutoCloseInspectorGroups;
+            if (UserPreferences.MainWindowState != null)
+            {
+                CDWindowState.Instance.Restore(UserPreferences.MainWindowState, WorkingArea());
+            }
+            foreach (VMCrystalDiffractInspector panel in CDWindowState.InspectorPanels)
+            {
+                panel.PropertyChanged += InspectorPanel_PropertyChanged;
+            }
         }
 
         private void InitPlotSpecsWithUserPreferences()
@@ -279,6 +288,10 @@ namespace DordaLio.ViewModel
             {
                 RaiseCanExecuteChanged(DeletePointCommand);
             }
+            else if (e.PropertyName == nameof(CMGraphView.Model.CMIGraphModel.FontFamily))
+            {
+                FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);
+            }
             else if (e.PropertyName == nameof(CMGraphView.Model.CMIGraphModel.FilmMode))
             {
                 RaiseCanExecuteChanged(StackCommand);
@@ -325,14 +338,16 @@ namespace DordaLio.ViewModel
         }
 
         /// <summary>
-        /// The window closes: the timers stop and the recent files are saved. The settings are
-        /// saved where they change, so the copy loaded at the start does not overwrite them.
+        /// The window closes: the timers stop, the recent files and the window state are saved.
+        /// The other settings are saved where they change, so the copy loaded at the start does not
+        /// overwrite them.
         /// </summary>
         public void End()
         {
             StructurePreviewsTimer?.Stop();
             FastModeTimer?.Stop();
             RecentFilesManager.Save();
+            Preferences.UpdateUserPreference(nameof(CDPreferences.MainWindowState), CDWindowState.Instance.Save());
         }
 
         #endregion
