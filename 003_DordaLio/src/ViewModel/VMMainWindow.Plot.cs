@@ -161,10 +161,10 @@ namespace DordaLio.ViewModel
             expandingGroups = false;
         }
 
-        /// <summary>With auto-close, a group that opens closes the others.</summary>
+        /// <summary>With auto-close, a group that opens closes the others (not while a document restores the groups open in it).</summary>
         private void InspectorPanel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (AutoCloseDisclosureGroups && !expandingGroups && e.PropertyName == nameof(VMCrystalDiffractInspector.IsExpanded) && ((VMCrystalDiffractInspector)sender).IsExpanded)
+            if (AutoCloseDisclosureGroups && !expandingGroups && !RestoringState && e.PropertyName == nameof(VMCrystalDiffractInspector.IsExpanded) && ((VMCrystalDiffractInspector)sender).IsExpanded)
             {
                 foreach (VMCrystalDiffractInspector other in CDWindowState.InspectorPanels.Where(p => p != sender))
                 {
