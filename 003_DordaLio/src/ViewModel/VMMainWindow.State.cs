@@ -197,7 +197,7 @@ namespace DordaLio.ViewModel
         private void InitWindowStateWithUserPreferences()
         {
             AutoCloseDisclosureGroups = UserPreferences.AutoCloseInspectorGroups;
-            if (UserPreferences.MainWindowState != null)
+            if (UserPreferences.MainWindowState != null && Application.Current.MainWindow != null)
             {
                 CDWindowState.Instance.Restore(UserPreferences.MainWindowState, WorkingArea());
             }
