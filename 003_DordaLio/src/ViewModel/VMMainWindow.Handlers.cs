@@ -15,7 +15,6 @@ namespace DordaLio.ViewModel
         private const string Issue14 = "Pattern list and pattern style commands";
         private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
         private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
-        private const string Issue20 = "Plot, navigation, film mode, panels and windows";
 
         private void OnDeletePatternCommand() => throw new NotImplementedException(Issue14);
         private void OnShowCommand() => throw new NotImplementedException(Issue14);
@@ -63,17 +62,5 @@ namespace DordaLio.ViewModel
         private void OnPageSetupCommand() => throw new NotImplementedException(Issue16);
         private void OnFileAssociationsCommand() => throw new NotImplementedException(Issue16);
         private void OnVisualizeCrystalStructureCommand() => throw new NotImplementedException(Issue16);
-
-        private void OnPlotRangeCommand() => throw new NotImplementedException(Issue20);
-        private void OnGridLinesColorCommand() => throw new NotImplementedException(Issue20);
-        private void OnScreenToolCommand(CDScreenTool? tool) => throw new NotImplementedException(Issue20);
-        private void ClickPeakAt(double x, CMISerie serie) => throw new NotImplementedException(Issue20);
-        private CDPeak PeakAt(double x, double y, double tolerance, CMISerie serie) => throw new NotImplementedException(Issue20);
-        private void Stack() => throw new NotImplementedException(Issue20);
-        private void Collapse() => throw new NotImplementedException(Issue20);
-        private void FilmMode() => throw new NotImplementedException(Issue20);
-        private void ExpandGroups(bool expand) => throw new NotImplementedException(Issue20);
-        private void OnTileCommand() => throw new NotImplementedException(Issue20);
-        private void OnStackCommand() => throw new NotImplementedException(Issue20);
     }
 }
