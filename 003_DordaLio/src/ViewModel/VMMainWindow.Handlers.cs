@@ -15,7 +15,6 @@ namespace DordaLio.ViewModel
         private const string Issue13 = "File commands: new, open, load and add patterns, save and save as, recent files, drag and drop, live diffraction";
         private const string Issue14 = "Pattern list and pattern style commands";
         private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
-        private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
         private const string Issue17 = "Observed patterns: background, smoothing, peak finder and peak positions";
         private const string Issue20 = "Plot, navigation, film mode, panels and windows";
 
@@ -64,17 +63,6 @@ namespace DordaLio.ViewModel
         private void OnPreserveUnitCellSymmetryChanged() => throw new NotImplementedException(Issue15);
         private void OnSelectReflexion(object parameter) => throw new NotImplementedException(Issue15);
         private void OnSelectPeakCommand(object parameter) => throw new NotImplementedException(Issue15);
-
-        private void OnExportProfileCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportReflexionsCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportStructureFactorsCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportCMTXCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportCIFCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportGraphicsCommand() => throw new NotImplementedException(Issue16);
-        private void OnPrintCommand(object parameter) => throw new NotImplementedException(Issue16);
-        private void OnPageSetupCommand() => throw new NotImplementedException(Issue16);
-        private void OnFileAssociationsCommand() => throw new NotImplementedException(Issue16);
-        private void OnVisualizeCrystalStructureCommand() => throw new NotImplementedException(Issue16);
 
         private void UpdateBackgroundCommands() => throw new NotImplementedException(Issue17);
 
