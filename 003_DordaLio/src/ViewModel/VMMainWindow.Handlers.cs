@@ -14,7 +14,6 @@ namespace DordaLio.ViewModel
     {
         private const string Issue14 = "Pattern list and pattern style commands";
         private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
-        private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
 
         private void OnDeletePatternCommand() => throw new NotImplementedException(Issue14);
         private void OnShowCommand() => throw new NotImplementedException(Issue14);
@@ -51,16 +50,5 @@ namespace DordaLio.ViewModel
         private void OnPreserveUnitCellSymmetryChanged() => throw new NotImplementedException(Issue15);
         private void OnSelectReflexion(object parameter) => throw new NotImplementedException(Issue15);
         private void OnSelectPeakCommand(object parameter) => throw new NotImplementedException(Issue15);
-
-        private void OnExportProfileCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportReflexionsCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportStructureFactorsCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportCMTXCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportCIFCommand() => throw new NotImplementedException(Issue16);
-        private void OnExportGraphicsCommand() => throw new NotImplementedException(Issue16);
-        private void OnPrintCommand(object parameter) => throw new NotImplementedException(Issue16);
-        private void OnPageSetupCommand() => throw new NotImplementedException(Issue16);
-        private void OnFileAssociationsCommand() => throw new NotImplementedException(Issue16);
-        private void OnVisualizeCrystalStructureCommand() => throw new NotImplementedException(Issue16);
     }
 }
