@@ -37,6 +37,20 @@ namespace CymeTec.Mixtures
         }
 
         /// <summary>
+        /// The fractions after the part at index joined: with the total locked it takes an equal
+        /// share (one over the number of parts) and the others share the rest.
+        /// </summary>
+        public List<double> Join(IList<double> fractions, int index)
+        {
+            var joined = fractions.ToList();
+            if (LockOccupancyTotal)
+            {
+                joined[index] = 1.0 / joined.Count;
+            }
+            return Balance(joined, index);
+        }
+
+        /// <summary>
         /// The fractions balanced to a total of one, the fraction at fixedIndex kept (within 0 to
         /// 1) unless it is the only part; with no fixed part (−1) all are scaled. Unlocked, the
         /// fractions are returned as they are.

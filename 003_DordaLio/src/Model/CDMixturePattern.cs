@@ -147,12 +147,8 @@ namespace DordaLio.Model
             {
                 Adopt(child);
                 joined = Children.IndexOf(child);
-                if (MixtureManager.LockOccupancyTotal && child.InternalSerie != null)
-                {
-                    child.InternalSerie.MixtureFraction = 1.0 / Children.Count;
-                }
             }
-            BalanceFractions(joined);
+            BalanceFractions(joined, joined >= 0);
         }
 
         private void Child_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -172,14 +168,18 @@ namespace DordaLio.Model
             BalanceFractions(-1);
         }
 
-        /// <summary>Balances the children's fractions, keeping the one at fixedIndex, and draws the mixture again.</summary>
-        private void BalanceFractions(int fixedIndex)
+        /// <summary>
+        /// Balances the children's fractions, keeping the one at fixedIndex (or giving it its
+        /// share when it joined), and draws the mixture again.
+        /// </summary>
+        private void BalanceFractions(int fixedIndex, bool joined = false)
         {
             if (Children.Any(c => c.InternalSerie == null))
             {
                 return;
             }
-            List<double> fractions = MixtureManager.Balance(Children.Select(c => c.InternalSerie.MixtureFraction).ToList(), fixedIndex);
+            List<double> current = Children.Select(c => c.InternalSerie.MixtureFraction).ToList();
+            List<double> fractions = joined ? MixtureManager.Join(current, fixedIndex) : MixtureManager.Balance(current, fixedIndex);
             balancing = true;
             try
             {

@@ -10,6 +10,8 @@ namespace DordaLio.Services
 		/// three.
 		/// </summary>
 		bool? ShowLicenceAgreement();
+		/// <summary>The OK/Cancel dialog showing the view model; true for OK.</summary>
+		bool? ShowMenuWindow(DordaLio.ViewModel.VMMenuBase viewModel);
 		bool? ShowDemo();
 		bool? ShowPersonalize();
 		void ShowAbout(NavigationParameters inputParameters, NavigationParameters outParameters);

@@ -39,6 +39,12 @@ namespace DordaLio.Services
             return new MenuWindow { DataContext = new VMLicenseAgreement(), Owner = ActiveWindow() }.ShowDialog();
         }
 
+        /// <returns>true if the dialog was closed with OK.</returns>
+        public bool? ShowMenuWindow(VMMenuBase viewModel)
+        {
+            return new MenuWindow { DataContext = viewModel, Owner = ActiveWindow() }.ShowDialog();
+        }
+
         /// <summary>The demonstration notice, from which a licence can be bought or entered.</summary>
         public bool? ShowDemo()
         {
