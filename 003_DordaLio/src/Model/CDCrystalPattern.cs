@@ -176,8 +176,15 @@ namespace DordaLio.Model
         /// <summary>Hands the graph model one overlay curve per peak, and the labels.</summary>
         private void ShowPeakOverlayAndLabels(CDPlotSpecs ps)
         {
-            GraphModel?.AddOverlayForSerie(InternalSerie, (Crystal?.Reflexions ?? new List<CDReflexion>()).Select(r => PeakPoints(r, ps)).Where(p => p.Count > 0).Cast<IList<DataPoint>>().ToList());
+            GraphModel?.AddOverlayForSerie(InternalSerie, PeakCurves(ps, 1));
             UpdateLabels();
+        }
+
+        /// <summary>One curve per peak on the grid of the plot specs, its values times factor.</summary>
+        internal List<IList<DataPoint>> PeakCurves(CDPlotSpecs ps, double factor)
+        {
+            return (Crystal?.Reflexions ?? new List<CDReflexion>()).Select(r => PeakPoints(r, ps)).Where(p => p.Count > 0)
+                .Select(p => (IList<DataPoint>)p.Select(d => new DataPoint(d.X, d.Y * factor)).ToList()).ToList();
         }
 
         #endregion

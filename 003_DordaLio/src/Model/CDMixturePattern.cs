@@ -81,12 +81,14 @@ namespace DordaLio.Model
             return points;
         }
 
-        /// <summary>Draws the mixture of the children's present points.</summary>
+        /// <summary>Draws the mixture of the children's present points, and as its peak overlay the crystal children's peaks with their shares.</summary>
         public void Replot(CDPlotSpecs ps)
         {
             if (InternalSerie != null)
             {
                 InternalSerie.DataPoints = CalculateProfile(ps);
+                GraphModel?.AddOverlayForSerie(InternalSerie, Children.OfType<CDCrystalPattern>().Where(c => c.InternalSerie != null)
+                    .SelectMany(c => c.PeakCurves(ps, c.InternalSerie.RelativeScale * c.InternalSerie.MixtureFraction)).ToList());
             }
             UpdateLabels();
         }
