@@ -181,8 +181,8 @@ namespace DordaLio.ViewModel
 
         /// <summary>
         /// A copy of the pattern with its own serie, which App's maps style as the original's;
-        /// the points and the background nodes, which the maps leave out, are copied here, so that
-        /// the copy is independent of the original. A crystal pattern's copy has a copy of the
+        /// the points, the peak positions and the background nodes are copied here, so that the
+        /// copy is independent of the original. A crystal pattern's copy has a copy of the
         /// crystal; a mixture's copy has no children yet. With insert, the copy follows the
         /// original in its list.
         /// </summary>
@@ -211,6 +211,7 @@ namespace DordaLio.ViewModel
             {
                 Mapper.Map(observed, observedCopy);
                 observedCopy.DataPoints = observed.DataPoints?.Select(p => new DataPoint(p.X, p.Y)).ToList();
+                observedCopy.PeakPositions = observed.PeakPositions?.Select(p => new CDPeakPosition { X = p.X, Y = p.Y, DSpacing = p.DSpacing, RelativeIntensity = p.RelativeIntensity, Include = p.Include }).ToList();
                 GraphModel.AddBackgroundNodes(observedCopy, observed.BackgroundNodes?.Select(n => CopyNode(n, 1)).ToList());
             }
             if (insert)
