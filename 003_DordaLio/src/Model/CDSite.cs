@@ -66,6 +66,23 @@ namespace DordaLio.Model
         /// <summary>Gets or sets the index of the site in the simulation.</summary>
         public int SimIndex { get; set; }
 
+        /// <summary>
+        /// Replaces the occupants. With LockOccupancyTotal their occupancies are scaled so that the
+        /// site keeps the total it had.
+        /// </summary>
+        public void SetOccupants(List<CDSiteOccupant> occupants)
+        {
+            double total = Occupants.Sum(o => o.Occupancy), newTotal = occupants.Sum(o => o.Occupancy);
+            if (LockOccupancyTotal && newTotal > 0)
+            {
+                foreach (CDSiteOccupant occupant in occupants)
+                {
+                    occupant.Occupancy *= total / newTotal;
+                }
+            }
+            Occupants = occupants;
+        }
+
         /// <summary>Sorts the occupants, largest occupancy first, then by symbol.</summary>
         public void SortOccupants()
         {

@@ -131,13 +131,88 @@ namespace DordaLio.Model
         {
             if (originalCell != null)
             {
-                A = originalCell[0];
-                B = originalCell[1];
-                C = originalCell[2];
-                Alpha = originalCell[3];
-                Beta = originalCell[4];
-                Gamma = originalCell[5];
-                CalculateReciprocalCell();
+                SetCell(originalCell);
+            }
+        }
+
+        /// <summary>
+        /// Sets one cell parameter (0 to 2 the edges a, b and c, 3 to 5 the angles α, β and γ) and
+        /// calculates the reciprocal cell again. With preserveSymmetry the cell keeps the metric of
+        /// its crystal system: the parameters that the system ties to the edited one take its
+        /// value, and the angles that it fixes stay at 90° (γ at 120° on hexagonal axes).
+        /// </summary>
+        public void SetCellParameter(int index, double value, bool preserveSymmetry)
+        {
+            double[] cell = { A, B, C, Alpha, Beta, Gamma };
+            cell[index] = value;
+            if (preserveSymmetry)
+            {
+                int system = CrystalSystem();
+                foreach (int[] tied in TiedCellParameters(system).Where(t => t.Contains(index)))
+                {
+                    foreach (int i in tied)
+                    {
+                        cell[i] = value;
+                    }
+                }
+                for (int i = 0; i < 3; i++)
+                {
+                    cell[3 + i] = FixedCellAngle(system, i) ?? cell[3 + i];
+                }
+            }
+            SetCell(cell);
+        }
+
+        /// <summary>Takes the edges and angles of a cell and calculates the reciprocal cell.</summary>
+        private void SetCell(double[] cell)
+        {
+            A = cell[0];
+            B = cell[1];
+            C = cell[2];
+            Alpha = cell[3];
+            Beta = cell[4];
+            Gamma = cell[5];
+            CalculateReciprocalCell();
+        }
+
+        /// <summary>The groups of cell parameters that a crystal system keeps equal.</summary>
+        private static int[][] TiedCellParameters(int system)
+        {
+            switch (system)
+            {
+                case CDSpaceGroups.CrystalSystemCubic:
+                    return new[] { new[] { 0, 1, 2 } };
+                case CDSpaceGroups.CrystalSystemRhombohedral:
+                    return new[] { new[] { 0, 1, 2 }, new[] { 3, 4, 5 } };
+                case CDSpaceGroups.CrystalSystemTetragonal:
+                case CDSpaceGroups.CrystalSystemTrigonal:
+                case CDSpaceGroups.CrystalSystemHexagonal:
+                    return new[] { new[] { 0, 1 } };
+                default:
+                    return new int[0][];
+            }
+        }
+
+        /// <summary>
+        /// The value that a crystal system fixes for the angle α, β or γ (0 to 2), or null where it
+        /// is free. A monoclinic cell keeps free the one angle that is not 90° (β when all are).
+        /// </summary>
+        private double? FixedCellAngle(int system, int angle)
+        {
+            switch (system)
+            {
+                case CDSpaceGroups.CrystalSystemCubic:
+                case CDSpaceGroups.CrystalSystemTetragonal:
+                case CDSpaceGroups.CrystalSystemOrthorhombic:
+                    return 90;
+                case CDSpaceGroups.CrystalSystemTrigonal:
+                case CDSpaceGroups.CrystalSystemHexagonal:
+                    return angle == 2 ? 120 : 90;
+                case CDSpaceGroups.CrystalSystemMonoclinic:
+                    int unique = Alpha != 90 ? 0 : Gamma != 90 ? 2 : 1;
+                    return angle == unique ? (double?)null : 90;
+                default:
+                    return null;
             }
         }
 

@@ -160,8 +160,9 @@ namespace DordaLio.ViewModel
 			LabelThresholdCommand = new DelegateCommand<object>((o) => { SelectedPattern.LabelThreshold = Convert.ToDouble(o, CultureInfo.InvariantCulture); }, (o) => SimulatedPatternSelected());
 			VisualizeCrystalStructureCommand = new DelegateCommand(OnVisualizeCrystalStructureCommand, () => SelectedPattern != null && SelectedPattern is CDCrystalPattern);
 			// Restoring the original cell applies only to crystal patterns; any other selection
-			// leaves the command disabled.
-			RestoreOriginalCellCommand = new DelegateCommand(() => { if (SelectedPattern is CDCrystalPattern crystal) { crystal.Crystal.RestoreOriginalCell(); } }, () => SelectedPattern != null && SelectedPattern is CDCrystalPattern);
+			// leaves the command disabled. The pattern is calculated again with the cell.
+			RestoreOriginalCellCommand = new DelegateCommand(() => SelectedCrystal?.RestoreOriginalCell(), () => SelectedPattern != null && SelectedPattern is CDCrystalPattern);
+			PreserveUnitCellSymmetryCommand = new DelegateCommand(() => PreserveUnitCellSymmetry = !PreserveUnitCellSymmetry);
 
 			ReflexionsCommand = new DelegateCommand(() => { ShowReflexionsList = !ShowReflexionsList; });
 			VerticalLayoutCommand = new DelegateCommand(() => { UseVerticalReflexionsList = !UseVerticalReflexionsList; });

@@ -14,7 +14,6 @@ namespace DordaLio.ViewModel
     {
         private const string Issue13 = "File commands: new, open, load and add patterns, save and save as, recent files, drag and drop, live diffraction";
         private const string Issue14 = "Pattern list and pattern style commands";
-        private const string Issue15 = "Simulation settings, crystal editing, reflexion list and scattering factors";
         private const string Issue16 = "Exports, printing, file associations and the structure hand-off";
         private const string Issue17 = "Observed patterns: background, smoothing, peak finder and peak positions";
         private const string Issue20 = "Plot, navigation, film mode, panels and windows";
@@ -56,14 +55,6 @@ namespace DordaLio.ViewModel
         private void OnPeakCommand() => throw new NotImplementedException(Issue14);
         private void OnXScaleCommand() => throw new NotImplementedException(Issue14);
         private void OnAutoSetYScaleCommand() => throw new NotImplementedException(Issue14);
-
-        private void OnFactorsCommand() => throw new NotImplementedException(Issue15);
-        private void OnWavelengthCommand() => throw new NotImplementedException(Issue15);
-        private void OnReflexionsLimitCommand() => throw new NotImplementedException(Issue15);
-        private void OnInstrumentalBroadeningCommand() => throw new NotImplementedException(Issue15);
-        private void OnPreserveUnitCellSymmetryChanged() => throw new NotImplementedException(Issue15);
-        private void OnSelectReflexion(object parameter) => throw new NotImplementedException(Issue15);
-        private void OnSelectPeakCommand(object parameter) => throw new NotImplementedException(Issue15);
 
         private void OnExportProfileCommand() => throw new NotImplementedException(Issue16);
         private void OnExportReflexionsCommand() => throw new NotImplementedException(Issue16);

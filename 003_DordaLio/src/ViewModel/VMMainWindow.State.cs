@@ -62,6 +62,7 @@ namespace DordaLio.ViewModel
             GraphModel.ActiveSerie = SelectedPattern?.InternalSerie;
             OnPropertyChanged(nameof(SelectedPattern));
             OnPropertyChanged(nameof(SelectedObservedPattern));
+            UpdateSelectedCrystal();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();
@@ -104,6 +105,7 @@ namespace DordaLio.ViewModel
             {
                 m.Replot(PlotSpecs);
             }
+            SelectedCrystal?.Refresh();
         }
 
         #endregion
@@ -191,6 +193,7 @@ namespace DordaLio.ViewModel
             NavigationService = ContainerLocator.Container.Resolve<INavigationService>();
             DisplayMessage = ContainerLocator.Container.Resolve<IDisplayMessage>();
             EventAggregator = ContainerLocator.Container.Resolve<IEventAggregator>();
+            EventAggregator.GetEvent<SiteInclusionEvent>().Subscribe(OnSiteInclusion);
         }
 
         private void InitWindowStateWithUserPreferences()
@@ -251,10 +254,17 @@ namespace DordaLio.ViewModel
             }
         }
 
-        /// <summary>A change of the experiment or plot settings calculates the patterns again.</summary>
+        /// <summary>
+        /// A change of the experiment or plot settings calculates the patterns again; a change of
+        /// the simulation type is published to the refinement.
+        /// </summary>
         private void PlotSpecs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             GraphModel.XAxisFormat.Units = PlotSpecs.XUnits;
+            if (e.PropertyName == nameof(CDPlotSpecs.SimulationType))
+            {
+                EventAggregator.GetEvent<SimulationTypeEvent>().Publish();
+            }
             if (!Updating && e.PropertyName != nameof(CDPlotSpecs.XMin) && e.PropertyName != nameof(CDPlotSpecs.XMax))
             {
                 RecalculatePatterns();

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Input;
 using CMGraphView.Model;
 using DordaLio.Model;
@@ -14,7 +16,9 @@ namespace DordaLio.ViewModel
     /// <summary>
     /// The table of atomic scattering factors that the program uses, shown and edited in the
     /// scattering-factors window. The defaults come from the embedded resource
-    /// src/Resources/ScatteringFactors.txt. Fody raises PropertyChanged from the setters.
+    /// src/Resources/ScatteringFactors.txt; the factors that the user edits or adds are saved, in
+    /// the same form, to CustomFactorsPath and take the place of the defaults. Fody raises
+    /// PropertyChanged from the setters; the main window calculates the patterns again on it.
     /// </summary>
     public class VMScatteringFactors : INotifyPropertyChanged
     {
@@ -31,8 +35,24 @@ namespace DordaLio.ViewModel
         private VMScatteringFactors()
         {
             ResetFactoryCommand = new DelegateCommand(ResetFactory);
+            EditFactorsCommand = new DelegateCommand(() => IsEditing = !IsEditing);
+            SaveFactorsCommand = new DelegateCommand(SaveFactors);
+            UndoFactorCommand = new DelegateCommand(ResetFactory);
+            RevertFactorCommand = new DelegateCommand(RevertFactor);
+            DeleteCustomAtomCommand = new DelegateCommand(DeleteCustomAtom);
+            RevertAllFactorsCommand = new DelegateCommand(RevertAllFactors);
             ResetFactory();
         }
+
+        /// <summary>
+        /// Gets or sets the file of the saved factors, in the folder of the application's data
+        /// under the company and product names of the program.
+        /// </summary>
+        public static string CustomFactorsPath { get; set; } = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            FileVersionInfo.GetVersionInfo(typeof(VMScatteringFactors).Assembly.Location).CompanyName ?? string.Empty,
+            FileVersionInfo.GetVersionInfo(typeof(VMScatteringFactors).Assembly.Location).ProductName ?? string.Empty,
+            "ScatteringFactors.txt");
 
         /// <summary>Gets the one table of the program, filled with the defaults on first use.</summary>
         public static VMScatteringFactors Instance { get; } = new VMScatteringFactors();
@@ -43,8 +63,32 @@ namespace DordaLio.ViewModel
         /// <summary>Gets the scattering factors, one per element or ion symbol.</summary>
         public ObservableCollection<CDAtomicScatteringFactor> ScatteringFactors { get; private set; }
 
-        /// <summary>Gets the command that replaces the table with the defaults.</summary>
+        /// <summary>Gets or sets the factor selected in the window.</summary>
+        public CDAtomicScatteringFactor SelectedFactor { get; set; }
+
+        /// <summary>Gets or sets whether the window's table can be edited and rows added to it.</summary>
+        public bool IsEditing { get; set; }
+
+        /// <summary>Gets the command that fills the table with the defaults and the saved factors.</summary>
         public ICommand ResetFactoryCommand { get; }
+
+        /// <summary>Gets the command that starts or ends the editing.</summary>
+        public ICommand EditFactorsCommand { get; }
+
+        /// <summary>Gets the command that saves the factors that differ from the defaults, and applies them.</summary>
+        public ICommand SaveFactorsCommand { get; }
+
+        /// <summary>Gets the command that drops the edits made since the last save.</summary>
+        public ICommand UndoFactorCommand { get; }
+
+        /// <summary>Gets the command that gives the selected factor its default values.</summary>
+        public ICommand RevertFactorCommand { get; }
+
+        /// <summary>Gets the command that removes the selected factor when it is not one of the defaults.</summary>
+        public ICommand DeleteCustomAtomCommand { get; }
+
+        /// <summary>Gets the command that forgets every saved factor: the table holds the defaults again.</summary>
+        public ICommand RevertAllFactorsCommand { get; }
 
         /// <summary>
         /// Gets the graph model through which the scattering-factors window plots the curves. It is
@@ -118,9 +162,35 @@ namespace DordaLio.ViewModel
         }
 
         /// <summary>
-        /// Replaces the table with the defaults read from the embedded resource.
+        /// Replaces the table with the defaults read from the embedded resource, each saved factor
+        /// in place of the default of its symbol or, when new, after them.
         /// </summary>
         private void ResetFactory()
+        {
+            List<CDAtomicScatteringFactor> factors = Defaults();
+            if (File.Exists(CustomFactorsPath))
+            {
+                using (StreamReader reader = new StreamReader(CustomFactorsPath))
+                {
+                    foreach (CDAtomicScatteringFactor saved in Read(reader))
+                    {
+                        int i = factors.FindIndex(f => f.Symbol == saved.Symbol);
+                        if (i >= 0)
+                        {
+                            factors[i] = saved;
+                        }
+                        else
+                        {
+                            factors.Add(saved);
+                        }
+                    }
+                }
+            }
+            IsEditing = false;
+            ScatteringFactors = new ObservableCollection<CDAtomicScatteringFactor>(factors);
+        }
+
+        private static List<CDAtomicScatteringFactor> Defaults()
         {
             using (Stream stream = typeof(VMScatteringFactors).Assembly.GetManifestResourceStream(DefaultTableResource))
             {
@@ -130,9 +200,60 @@ namespace DordaLio.ViewModel
                 }
                 using (StreamReader reader = new StreamReader(stream))
                 {
-                    ScatteringFactors = new ObservableCollection<CDAtomicScatteringFactor>(Read(reader));
+                    return Read(reader);
                 }
             }
+        }
+
+        /// <summary>Writes the factors that differ from the defaults, or that have none, and applies the table.</summary>
+        private void SaveFactors()
+        {
+            Dictionary<string, string> defaults = Defaults().ToDictionary(f => f.Symbol, Line);
+            List<string> custom = ScatteringFactors.Where(f => !string.IsNullOrEmpty(f.Symbol))
+                .Select(Line).Where(line => !defaults.ContainsValue(line)).ToList();
+            Directory.CreateDirectory(Path.GetDirectoryName(CustomFactorsPath));
+            File.WriteAllLines(CustomFactorsPath, custom);
+            IsEditing = false;
+            OnPropertyChanged(nameof(ScatteringFactors));
+        }
+
+        private void RevertFactor()
+        {
+            CDAtomicScatteringFactor factory = Defaults().FirstOrDefault(f => f.Symbol == SelectedFactor?.Symbol);
+            if (factory != null)
+            {
+                ScatteringFactors[ScatteringFactors.IndexOf(SelectedFactor)] = factory;
+                SelectedFactor = factory;
+                OnPropertyChanged(nameof(ScatteringFactors));
+            }
+        }
+
+        private void DeleteCustomAtom()
+        {
+            if (SelectedFactor != null && !Defaults().Any(f => f.Symbol == SelectedFactor.Symbol))
+            {
+                ScatteringFactors.Remove(SelectedFactor);
+                SelectedFactor = null;
+                OnPropertyChanged(nameof(ScatteringFactors));
+            }
+        }
+
+        private void RevertAllFactors()
+        {
+            File.Delete(CustomFactorsPath);
+            ResetFactory();
+        }
+
+        /// <summary>A factor as a line of the table that Read reads.</summary>
+        private static string Line(CDAtomicScatteringFactor f)
+        {
+            var values = new[] { f.Mass, f.B, f.XLo0, f.XLo1, f.XLo2, f.XLo3, f.XLo4, f.XLo5, f.XLo6, f.XLo7, f.XLo8 }
+                .Select(v => v.ToString("R", CultureInfo.InvariantCulture)).ToArray();
+            if (!f.HasB)
+            {
+                values[1] = "-";
+            }
+            return f.Symbol + " " + string.Join(" ", values);
         }
 
         /// <summary>
