@@ -115,6 +115,17 @@ namespace DordaLio.Tests
             Assert.Equal(2, site.Occupants.Sum(o => o.Occupancy));
         }
 
+    }
+
+    /// <summary>Runs alone, after the others: it changes the one factor table that they read.</summary>
+    [CollectionDefinition("Scattering factor table", DisableParallelization = true)]
+    public class ScatteringFactorTableCollection
+    {
+    }
+
+    [Collection("Scattering factor table")]
+    public class ScatteringFactorEditingTests
+    {
         [Fact]
         public void ACustomScatteringFactorIsSavedRevertedAndResetToTheDefaults()
         {
@@ -124,7 +135,7 @@ namespace DordaLio.Tests
             try
             {
                 int changes = 0;
-                factors.PropertyChanged += (o, e) => changes++;
+                factors.PropertyChanged += (o, e) => changes += e.PropertyName == nameof(factors.ScatteringFactors) ? 1 : 0;
                 factors.ResetFactoryCommand.Execute(null);
                 int count = factors.ScatteringFactors.Count;
                 double xenon = VMScatteringFactors.FactorForSymbol("Xe").B;
@@ -158,7 +169,8 @@ namespace DordaLio.Tests
                 Assert.Null(VMScatteringFactors.FactorForSymbol("Qz"));
                 Assert.Equal(xenon, VMScatteringFactors.FactorForSymbol("Xe").B);
                 Assert.False(File.Exists(VMScatteringFactors.CustomFactorsPath));
-                Assert.True(changes >= 6);
+                // Each change but the refused deletion told the main window to calculate the patterns again.
+                Assert.Equal(7, changes);
             }
             finally
             {

@@ -271,10 +271,13 @@ namespace DordaLio.ViewModel
             }
         }
 
-        /// <summary>Edited scattering factors change the calculated intensities.</summary>
+        /// <summary>Edited scattering factors change the calculated intensities; the window's selection and editing state don't.</summary>
         private void ScatteringFactors_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RecalculatePatterns();
+            if (e.PropertyName == nameof(VMScatteringFactors.ScatteringFactors))
+            {
+                RecalculatePatterns();
+            }
         }
 
         /// <summary>Keeps the plotted range in the plot specs and the commands that follow the graph's state up to date.</summary>
