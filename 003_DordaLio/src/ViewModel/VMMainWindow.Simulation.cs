@@ -100,9 +100,12 @@ namespace DordaLio.ViewModel
             }
         }
 
+        /// <summary>Shows the scattering-factors window, the one already open if there is one.</summary>
         private void OnFactorsCommand()
         {
-            new AtomicScatteringFactorsWindow { Owner = Application.Current.MainWindow }.Show();
+            Window window = Application.Current.Windows.OfType<AtomicScatteringFactorsWindow>().FirstOrDefault() ?? new AtomicScatteringFactorsWindow { Owner = Application.Current.MainWindow };
+            window.Show();
+            window.Activate();
         }
 
         /// <summary>A reflexion chosen in the list becomes the selected one, and the cursor marks it on the plot.</summary>
