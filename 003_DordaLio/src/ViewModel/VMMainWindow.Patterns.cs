@@ -288,6 +288,7 @@ namespace DordaLio.ViewModel
             {
                 other.IsExpanded = false;
             }
+            panel.Visible = true;
             panel.IsExpanded = true;
         }
 

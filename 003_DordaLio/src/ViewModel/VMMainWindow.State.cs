@@ -63,6 +63,7 @@ namespace DordaLio.ViewModel
             OnPropertyChanged(nameof(SelectedPattern));
             OnPropertyChanged(nameof(SelectedObservedPattern));
             RefreshObservedPanels();
+            UpdateSelectedCrystal();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();
@@ -105,6 +106,7 @@ namespace DordaLio.ViewModel
             {
                 m.Replot(PlotSpecs);
             }
+            SelectedCrystal?.Refresh();
         }
 
         #endregion
@@ -192,6 +194,7 @@ namespace DordaLio.ViewModel
             NavigationService = ContainerLocator.Container.Resolve<INavigationService>();
             DisplayMessage = ContainerLocator.Container.Resolve<IDisplayMessage>();
             EventAggregator = ContainerLocator.Container.Resolve<IEventAggregator>();
+            EventAggregator.GetEvent<SiteInclusionEvent>().Subscribe(OnSiteInclusion);
         }
 
         /// <summary>The window state of the last run back, and the inspector groups' auto-close.</summary>
@@ -261,20 +264,30 @@ namespace DordaLio.ViewModel
             }
         }
 
-        /// <summary>A change of the experiment or plot settings calculates the patterns again.</summary>
+        /// <summary>
+        /// A change of the experiment or plot settings calculates the patterns again; a change of
+        /// the simulation type is published to the refinement.
+        /// </summary>
         private void PlotSpecs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             GraphModel.XAxisFormat.Units = PlotSpecs.XUnits;
+            if (e.PropertyName == nameof(CDPlotSpecs.SimulationType))
+            {
+                EventAggregator.GetEvent<SimulationTypeEvent>().Publish();
+            }
             if (!Updating && e.PropertyName != nameof(CDPlotSpecs.XMin) && e.PropertyName != nameof(CDPlotSpecs.XMax))
             {
                 RecalculatePatterns();
             }
         }
 
-        /// <summary>Edited scattering factors change the calculated intensities.</summary>
+        /// <summary>Edited scattering factors change the calculated intensities; the window's selection and editing state don't.</summary>
         private void ScatteringFactors_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RecalculatePatterns();
+            if (e.PropertyName == nameof(VMScatteringFactors.ScatteringFactors))
+            {
+                RecalculatePatterns();
+            }
         }
 
         /// <summary>Keeps the plotted range in the plot specs and the commands that follow the graph's state up to date.</summary>
