@@ -190,6 +190,7 @@ namespace DordaLio.ViewModel
             // Subscribe right after creating the collection so every later change raises
             // Patterns_CollectionChanged.
             Patterns.CollectionChanged += Patterns_CollectionChanged;
+            SubscribePatternEvents();
             
             GraphModel = CMGraphViewModel.GetModel();
             GraphModel.XAxisFormat.Units = "°";
@@ -213,6 +214,7 @@ namespace DordaLio.ViewModel
             BuildCommands();
             BuildHelpCommands();
             BuildToolbar();
+            BuildPeakPositionsPanel();
             // This reads GraphModel.FontFamily, so it must run after
             // InitGraphModelWithUserPreferences has applied the stored font.
             FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);

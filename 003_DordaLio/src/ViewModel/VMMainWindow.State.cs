@@ -62,6 +62,8 @@ namespace DordaLio.ViewModel
             GraphModel.ActiveSerie = SelectedPattern?.InternalSerie;
             OnPropertyChanged(nameof(SelectedPattern));
             OnPropertyChanged(nameof(SelectedObservedPattern));
+            RefreshObservedPanels();
+            UpdateSelectedCrystal();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();
@@ -104,6 +106,7 @@ namespace DordaLio.ViewModel
             {
                 m.Replot(PlotSpecs);
             }
+            SelectedCrystal?.Refresh();
         }
 
         #endregion
@@ -191,11 +194,21 @@ namespace DordaLio.ViewModel
             NavigationService = ContainerLocator.Container.Resolve<INavigationService>();
             DisplayMessage = ContainerLocator.Container.Resolve<IDisplayMessage>();
             EventAggregator = ContainerLocator.Container.Resolve<IEventAggregator>();
+            EventAggregator.GetEvent<SiteInclusionEvent>().Subscribe(OnSiteInclusion);
         }
 
+        /// <summary>The window state of the last run back, and the inspector groups' auto-close.</summary>
         private void InitWindowStateWithUserPreferences()
         {
             AutoCloseDisclosureGroups = UserPreferences.AutoCloseInspectorGroups;
+            if (UserPreferences.MainWindowState != null && Application.Current.MainWindow != null)
+            {
+                CDWindowState.Instance.Restore(UserPreferences.MainWindowState, WorkingArea());
+            }
+            foreach (VMCrystalDiffractInspector panel in CDWindowState.InspectorPanels)
+            {
+                panel.PropertyChanged += InspectorPanel_PropertyChanged;
+            }
         }
 
         private void InitPlotSpecsWithUserPreferences()
@@ -251,20 +264,30 @@ namespace DordaLio.ViewModel
             }
         }
 
-        /// <summary>A change of the experiment or plot settings calculates the patterns again.</summary>
+        /// <summary>
+        /// A change of the experiment or plot settings calculates the patterns again; a change of
+        /// the simulation type is published to the refinement.
+        /// </summary>
         private void PlotSpecs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             GraphModel.XAxisFormat.Units = PlotSpecs.XUnits;
+            if (e.PropertyName == nameof(CDPlotSpecs.SimulationType))
+            {
+                EventAggregator.GetEvent<SimulationTypeEvent>().Publish();
+            }
             if (!Updating && e.PropertyName != nameof(CDPlotSpecs.XMin) && e.PropertyName != nameof(CDPlotSpecs.XMax))
             {
                 RecalculatePatterns();
             }
         }
 
-        /// <summary>Edited scattering factors change the calculated intensities.</summary>
+        /// <summary>Edited scattering factors change the calculated intensities; the window's selection and editing state don't.</summary>
         private void ScatteringFactors_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RecalculatePatterns();
+            if (e.PropertyName == nameof(VMScatteringFactors.ScatteringFactors))
+            {
+                RecalculatePatterns();
+            }
         }
 
         /// <summary>Keeps the plotted range in the plot specs and the commands that follow the graph's state up to date.</summary>
@@ -278,6 +301,10 @@ namespace DordaLio.ViewModel
             else if (e.PropertyName == nameof(CMGraphView.Model.CMIGraphModel.PointSelected))
             {
                 RaiseCanExecuteChanged(DeletePointCommand);
+            }
+            else if (e.PropertyName == nameof(CMGraphView.Model.CMIGraphModel.FontFamily))
+            {
+                FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);
             }
             else if (e.PropertyName == nameof(CMGraphView.Model.CMIGraphModel.FilmMode))
             {
@@ -325,14 +352,16 @@ namespace DordaLio.ViewModel
         }
 
         /// <summary>
-        /// The window closes: the timers stop and the recent files are saved. The settings are
-        /// saved where they change, so the copy loaded at the start does not overwrite them.
+        /// The window closes: the timers stop, the recent files and the window state are saved.
+        /// The other settings are saved where they change, so the copy loaded at the start does not
+        /// overwrite them.
         /// </summary>
         public void End()
         {
             StructurePreviewsTimer?.Stop();
             FastModeTimer?.Stop();
             RecentFilesManager.Save();
+            Preferences.UpdateUserPreference(nameof(CDPreferences.MainWindowState), CDWindowState.Instance.Save());
         }
 
         #endregion
