@@ -113,11 +113,12 @@ namespace DordaLio.ViewModel {
 
         /// <summary>
         /// Makes the native profile and the observed arrays follow a new fitting range between
-        /// cycles: the profile's range, the points and weights in it, and the reflexions (whose
+        /// cycles (the range of the profile unchanged, nothing is done): the profile's range, the points and weights in it, and the reflexions (whose
         /// smallest d-spacing follows the range), then the calculated curves.
         /// </summary>
         private void ChangeFittingRangeMidRefinement(double minX, double maxX) {
-            if (ProfilePtr == IntPtr.Zero || RefinementObservedPattern == null || minX >= maxX) {
+            if (ProfilePtr == IntPtr.Zero || RefinementObservedPattern == null || minX >= maxX ||
+                (minX == Profile.minX && maxX == Profile.maxX)) {
                 return;
             }
             var wasUpdating = Updating;
