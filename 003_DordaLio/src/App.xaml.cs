@@ -72,6 +72,7 @@ namespace DordaLio
             container.RegisterInstance<IEventAggregator>(new EventAggregator());
             container.RegisterInstance<INavigationService>(new NavigationService());
             container.RegisterInstance<IProgressBarService>(new ProgressBarService());
+            container.RegisterSingleton<VMLibrary>();
 
             var locator = new UnityServiceLocator(container);
             ServiceLocator.SetLocatorProvider(() => locator);

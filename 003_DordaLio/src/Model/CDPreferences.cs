@@ -11,6 +11,7 @@ namespace DordaLio.Model
         public CDPreferences()
         {
             DiffractionDatabaseFilePath = string.Empty;
+            StructureDatabaseURL = "http://crystallography.net/cod/";
             RefinementAsymmetryCutoffTwoTheta = 30;
             RefinementMaxUnsuccessfulIterations = 5;
             RefinementMaxIterations = 20;
@@ -24,6 +25,9 @@ namespace DordaLio.Model
 
         /// <summary>Gets or sets the phase library file, empty for the library the program ships.</summary>
         public string DiffractionDatabaseFilePath { get; set; }
+
+        /// <summary>Gets or sets the online structure database: a phase-ID candidate's file is this address, its code and ".cif".</summary>
+        public string StructureDatabaseURL { get; set; }
 
         /// <summary>Gets or sets the 2θ, in degrees, below which the refinement makes peaks asymmetric.</summary>
         public double RefinementAsymmetryCutoffTwoTheta { get; set; }

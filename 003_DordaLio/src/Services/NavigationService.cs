@@ -9,6 +9,7 @@ using DordaLio.View.Utils;
 using DordaLio.ViewModel;
 using log4net;
 using Prism.Commands;
+using Prism.Ioc;
 using Prism.Regions;
 
 namespace DordaLio.Services
@@ -104,14 +105,16 @@ namespace DordaLio.Services
             OpenWebPage(string.Format(VMMainWindow.WebRegisterURLString, VMMainWindow.CMWebSiteURL, query));
         }
 
+        /// <summary>The gallery of example structures and recent files; shown at start it has no owner.</summary>
         public bool? ShowGallery(bool inNewWindow = true, bool startup = false)
         {
-            throw new NotImplementedException("Phase identification and the structure library");
+            return new Gallery { DataContext = new VMGallery(), Owner = startup ? null : ActiveWindow() }.ShowDialog();
         }
 
+        /// <summary>The structure library that ships with the program.</summary>
         public bool? ShowLibrary()
         {
-            throw new NotImplementedException("Phase identification and the structure library");
+            return new Library { DataContext = ContainerLocator.Container.Resolve<VMLibrary>(), Owner = ActiveWindow() }.ShowDialog();
         }
 
         public void ShowRefinementTrajectory(bool keepOpen = false)

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows;
 using System.Windows.Input;
 using DordaLio.Utils;
 using DordaLio.Services;
@@ -41,10 +40,8 @@ namespace DordaLio.ViewModel
         public CDDatabaseController()
         {
             // preferences
-            if (!DesignerProperties.GetIsInDesignMode(new DependencyObject())) {
-                Preferences = Preferences<CDPreferences>.Load(false);  // don't save anything
-                UserPreferences = Preferences.UserPreferences;
-            }
+            Preferences = Preferences<CDPreferences>.Load(false);  // don't save anything
+            UserPreferences = Preferences.UserPreferences;
 
             // The Prism container must be set up before this controller is created.
             ProgressBarService = ContainerLocator.Container.Resolve<IProgressBarService>();
@@ -275,14 +272,7 @@ namespace DordaLio.ViewModel
                 return;
             }
 
-            // Every file in every subfolder is passed on. Files that no importer accepts are
-            // rejected one by one.
-            string[] filesArray = Directory.GetFiles(folderURL, "*", SearchOption.AllDirectories);
-
-            // These settings stay on the controller and also apply to later generation runs.
-            ImportSourceFilePaths = saveFilePaths;
-            GenerateNeutronData = useNeutrons;
-            CreateDatabaseForFileURLs(filesArray.ToList(), false, block);
+            DatabaseFromFolder(folderURL, saveFilePaths, useNeutrons, false, block);
         }
 
         // generate phase data from a folder of crystal structure files
@@ -292,10 +282,23 @@ namespace DordaLio.ViewModel
                 return;
             }
 
+            DatabaseFromFolder(folderURL, saveFilePaths, useNeutrons, true, block);
+        }
+
+        /// <summary>
+        /// The work behind the two calls above, past their demo check: the library is replaced by
+        /// the folder's structures, or they are appended to it.
+        /// </summary>
+        void DatabaseFromFolder(string folderURL, bool saveFilePaths, bool useNeutrons, bool replace, Action block)
+        {
+            // Every file in every subfolder is passed on. Files that no importer accepts are
+            // rejected one by one.
             List<string> filesList = Directory.EnumerateFiles(folderURL, "*", SearchOption.AllDirectories).ToList();
+
+            // These settings stay on the controller and also apply to later generation runs.
             ImportSourceFilePaths = saveFilePaths;
             GenerateNeutronData = useNeutrons;
-            CreateDatabaseForFileURLs(filesList, true, block);
+            CreateDatabaseForFileURLs(filesList, replace, block);
         }
 
         void CreateDatabaseFromStructuresLibrary(Action block)
@@ -335,9 +338,12 @@ namespace DordaLio.ViewModel
                 return;
             }
 
-            // This deletes the external database file on disk before generation starts. The
-            // replacement is written only when the worker finishes.
-            ClearDatabase();
+            // A replacement deletes the external database file on disk before generation starts;
+            // the new file is written only when the worker finishes. Appending keeps the data in
+            // memory, which the worker extends.
+            if (replace) {
+                ClearDatabase();
+            }
 
             BackgroundWorker createDatabaseThread = new BackgroundWorker();
             createDatabaseThread.WorkerReportsProgress = true;
@@ -370,18 +376,15 @@ namespace DordaLio.ViewModel
             List<string> fileURLs = bi.fileURLs;
 
             List<byte> newDatabase;
+            // WindowLog's appender writes to the log window on the UI thread itself.
             if (bi.replace) {
-                Application.Current.Dispatcher.Invoke(() => {
-                    WindowLog.Instance.Info("Clearing existing diffraction data...");
-                });
+                WindowLog.Instance.Info("Clearing existing diffraction data...");
                 // creating a new database from scratch
                 newDatabase = new List<byte>();
                 NumPhases = 0;
             } else {
                 // appending a new database to an existing one
-                Application.Current.Dispatcher.Invoke(() => {
-                    WindowLog.Instance.Info("Preparing to append new diffraction data...");
-                });
+                WindowLog.Instance.Info("Preparing to append new diffraction data...");
                 newDatabase = PhaseData.ToList();
             }
 
@@ -440,14 +443,10 @@ namespace DordaLio.ViewModel
             double timeTaken = timer.Elapsed.TotalSeconds;
             string str = string.Format("time taken for {0} database files: {1:F3}f s ({2:F3}f ms/file)", 
                 NumPhases, timeTaken, 1000.0 * timeTaken / (1.0 * NumPhases));
-            Application.Current.Dispatcher.Invoke(() => {
-                WindowLog.Instance.Info(str);
-            });
+            WindowLog.Instance.Info(str);
             if (numFilesRejected > 0) {
                 str = string.Format("Rejected {0} files ({1:F2}%)", numFilesRejected, 100.0*numFilesRejected/(1.0*numFiles));
-                Application.Current.Dispatcher.Invoke(() => {
-                    WindowLog.Instance.Info(str);
-                });
+                WindowLog.Instance.Info(str);
             }
 
             // timing code - FINISH
@@ -509,18 +508,14 @@ namespace DordaLio.ViewModel
             foreach (string fileURL in fileURLs) {
 
                 string logText = string.Format("Reading file: {0}", Path.GetFileName(fileURL));
-                Application.Current.Dispatcher.Invoke(() => {
-                    WindowLog.Instance.Info(logText);
-                });
+                WindowLog.Instance.Info(logText);
 
                 CDDatabaseObject theObject = DatabaseObjectForFileURL(fileURL, ps);
                 if (theObject != null) {
                     dataObjects.Add(theObject);
                 } else {
                     string errorMessage = string.Format("*** Error processing structure: {0} ***", Path.GetFileName(fileURL));
-                    Application.Current.Dispatcher.Invoke(() => {
-                        WindowLog.Instance.Error(errorMessage);
-                    });
+                    WindowLog.Instance.Error(errorMessage);
                 }
             }
 

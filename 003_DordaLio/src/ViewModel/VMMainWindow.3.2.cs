@@ -215,6 +215,7 @@ namespace DordaLio.ViewModel
             BuildHelpCommands();
             BuildToolbar();
             BuildPeakPositionsPanel();
+            BuildPhaseIDPanel();
             // This reads GraphModel.FontFamily, so it must run after
             // InitGraphModelWithUserPreferences has applied the stored font.
             FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);

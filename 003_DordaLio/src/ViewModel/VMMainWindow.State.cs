@@ -63,6 +63,7 @@ namespace DordaLio.ViewModel
             OnPropertyChanged(nameof(SelectedPattern));
             OnPropertyChanged(nameof(SelectedObservedPattern));
             RefreshObservedPanels();
+            RefreshPhaseIDPanel();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();

@@ -619,7 +619,7 @@ namespace DordaLio.ViewModel
 				string codCode = theDatabaseFit.CODCode;
 				if (!String.IsNullOrEmpty(codCode))
 				{
-					string remoteUrl = String.Format("http://crystallography.net/cod/{0}.cif", codCode);
+					string remoteUrl = String.Format("{0}{1}.cif", Preferences<CDPreferences>.Load(false).UserPreferences.StructureDatabaseURL, codCode);
 					LoadRemoteURL(remoteUrl, codCode + ".cif");
 				}
 			}
@@ -627,7 +627,9 @@ namespace DordaLio.ViewModel
 
 		private void LoadLocalURL(string fitURL)
 		{
-			// A missing file is ignored without a message.
+			// A path relative to the program's folder, as the internal library stores them, is
+			// taken from there. A missing file is ignored without a message.
+			fitURL = Path.Combine(VMUtils.GetExecutingPath(), fitURL);
 			if (!File.Exists(fitURL))
 			{
 				return;
