@@ -82,6 +82,19 @@ namespace DordaLio.Tests
             return controller.IdentifyPhase(peaks, new CMRange(0.8, 20), 0.01, true);
         }
 
+        /// <summary>The header and the phase records of a library, in an order that does not depend on the order the folder lists its files in.</summary>
+        private static List<string> Records(byte[] data)
+        {
+            var records = new List<string>();
+            for (int offset = 16; offset < data.Length; offset += 4 + BitConverter.ToInt32(data, offset))
+            {
+                records.Add(Convert.ToBase64String(data, offset + 4, BitConverter.ToInt32(data, offset)));
+            }
+            records.Sort(StringComparer.Ordinal);
+            records.Insert(0, Convert.ToBase64String(data, 0, 16));
+            return records;
+        }
+
         private static string TempFolder(params string[] structures)
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -117,7 +130,7 @@ namespace DordaLio.Tests
             {
                 File.WriteAllBytes(Path.Combine(Program, "..", "..", "..", "..", "..", "003_DordaLio", "src", "Resources", "PhaseID.data"), built);
             }
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Program, "PhaseID.data")), built);
+            Assert.Equal(Records(File.ReadAllBytes(Path.Combine(Program, "PhaseID.data"))), Records(built));
 
             // As the panel does when it has no library: the internal one is loaded, and the
             // library built before is deleted.
@@ -148,6 +161,21 @@ namespace DordaLio.Tests
             Build(controller, TempFolder("Corundum"), false);
             Assert.Equal(4u, controller.NumDatabasePhases);
             Assert.EndsWith("Corundum.cif", Identify(controller, PeaksOf(Structure("Corundum"))).First().FilePath);
+        }
+
+        [Fact]
+        public void TheLibraryListsTheShippedStructuresAndOpensTheSelectedOne()
+        {
+            var library = new VMLibrary();
+            Assert.Equal(new[] { "Calcite", "Corundum", "Halite", "Quartz", "Silicon" }, library.GetDescendants().Select(e => e.Name));
+            Assert.False(library.OpenCommand.CanExecute(null));
+
+            var loaded = new List<string>();
+            events.GetEvent<LoadPathEvent>().Subscribe(loaded.Add);
+            library.SelectedElement = library.Elements[3];
+            Assert.True(library.OpenCommand.CanExecute(null));
+            library.OpenCommand.Execute(null);
+            Assert.Equal(Structure("Quartz"), Assert.Single(loaded));
         }
 
         [Fact]
