@@ -64,6 +64,7 @@ namespace DordaLio.ViewModel
             OnPropertyChanged(nameof(SelectedObservedPattern));
             RefreshObservedPanels();
             UpdateSelectedCrystal();
+            RefreshPhaseIDPanel();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();
