@@ -214,8 +214,7 @@ namespace DordaLio.ViewModel
             BuildCommands();
             BuildHelpCommands();
             BuildToolbar();
-            BuildPeakPositionsPanel();
-            BuildPhaseIDPanel();
+            BuildObservedPanels();
             // This reads GraphModel.FontFamily, so it must run after
             // InitGraphModelWithUserPreferences has applied the stored font.
             FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);

@@ -13,7 +13,6 @@ using CymeTec;
 using DordaLio.Files;
 using DordaLio.Model;
 using DordaLio.Services;
-using DordaLio.View;
 using DordaLio.Writers;
 using Microsoft.Win32;
 using Prism.Ioc;
@@ -76,7 +75,7 @@ namespace DordaLio.ViewModel
         private void OnExportGraphicsCommand()
         {
             var vm = new VMExportGraphics(GraphModel.GraphicsSize.Width, GraphModel.GraphicsSize.Height);
-            if (new MenuWindow { DataContext = vm, Owner = Application.Current.MainWindow }.ShowDialog() != true)
+            if (NavigationService.ShowMenuWindow(vm) != true)
             {
                 return;
             }

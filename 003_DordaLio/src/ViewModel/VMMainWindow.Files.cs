@@ -217,9 +217,11 @@ namespace DordaLio.ViewModel
             AddRecentFile(path);
         }
 
+        /// <summary>The file joins the recent files, which are saved at once, so that the gallery reads them as they are.</summary>
         private void AddRecentFile(string path)
         {
             RecentFilesManager.AddEntry(path);
+            RecentFilesManager.Save();
             OnPropertyChanged(nameof(RecentFiles));
         }
 
@@ -256,7 +258,7 @@ namespace DordaLio.ViewModel
             EventAggregator.GetEvent<LoadPathEvent>().Subscribe(path => OnLoadFile(path));
             EventAggregator.GetEvent<RequestReplotEvent>().Subscribe(() =>
             {
-                foreach (CDCrystalPattern p in Patterns.Concat(Patterns.OfType<CDMixturePattern>().SelectMany(m => m.Children)).OfType<CDCrystalPattern>())
+                foreach (CDCrystalPattern p in AllPatterns.OfType<CDCrystalPattern>())
                 {
                     p.Replot(PlotSpecs, true);
                 }

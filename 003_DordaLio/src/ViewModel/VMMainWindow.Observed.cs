@@ -6,12 +6,16 @@ namespace DordaLio.ViewModel
 {
     /// <summary>
     /// The main view model's part for observed patterns: the state of the background commands and
-    /// the peak positions panel, which follows the selected observed pattern.
+    /// the peak positions and phase identification panels, which follow the selected observed
+    /// pattern.
     /// </summary>
     public partial class VMMainWindow
     {
         /// <summary>Gets the peak positions panel, one of the inspector panels.</summary>
         public VMPeakPositions PeakPositions { get; private set; }
+
+        /// <summary>Gets the phase identification panel, one of the inspector panels.</summary>
+        public VMPhaseID PhaseID { get; private set; }
 
         /// <summary>
         /// A background change alters what the background commands may do (they follow
@@ -27,16 +31,19 @@ namespace DordaLio.ViewModel
             ShowObservedOverlayButtons();
         }
 
-        /// <summary>Makes the peak positions panel, hidden until an observed pattern is selected.</summary>
-        private void BuildPeakPositionsPanel()
+        /// <summary>Makes the peak positions and phase identification panels, hidden until an observed pattern is selected.</summary>
+        private void BuildObservedPanels()
         {
             PeakPositions = new VMPeakPositions { Visible = false };
+            PhaseID = new VMPhaseID { Visible = false };
             Model.CDWindowState.InspectorPanels.Add(PeakPositions);
+            Model.CDWindowState.InspectorPanels.Add(PhaseID);
         }
 
         /// <summary>
-        /// The peak positions panel shows while an observed pattern is selected and works on it; it
-        /// keeps the last one while another kind of pattern is selected. The selected observed
+        /// The peak positions and phase identification panels show while an observed pattern is
+        /// selected and work on it; they keep the last one while another kind of pattern is
+        /// selected. The selected observed
         /// pattern is watched, since stripping its background in the Background panel changes what
         /// the background commands may do.
         /// </summary>
@@ -47,11 +54,12 @@ namespace DordaLio.ViewModel
                 WatchedObservedPattern.PropertyChanged -= ObservedPattern_PropertyChanged;
             }
             WatchedObservedPattern = SelectedObservedPattern;
-            PeakPositions.Visible = WatchedObservedPattern != null;
+            PeakPositions.Visible = PhaseID.Visible = WatchedObservedPattern != null;
             if (WatchedObservedPattern != null)
             {
                 WatchedObservedPattern.PropertyChanged += ObservedPattern_PropertyChanged;
                 PeakPositions.CurrentObservedPattern = WatchedObservedPattern;
+                PhaseID.CurrentObservedPattern = WatchedObservedPattern;
             }
         }
 

@@ -277,17 +277,13 @@ namespace DordaLio.ViewModel
 
         /// <summary>
         /// Shows the inspector on the tab that holds the panel (0 the display panels, 1 the
-        /// simulation ones) and expands the panel, closing the others when groups close
-        /// automatically.
+        /// simulation ones) and expands the panel; with auto-close, InspectorPanel_PropertyChanged
+        /// closes the others.
         /// </summary>
         private void ShowInspectorPanel(VMCrystalDiffractInspector panel)
         {
             IsInspectorVisible = true;
             CDWindowState.InspectorTabChoice = CDWindowState.SimulateInspectorPanels.Contains(panel) ? 1 : 0;
-            foreach (VMCrystalDiffractInspector other in CDWindowState.InspectorPanels.Where(p => AutoCloseDisclosureGroups && p != panel))
-            {
-                other.IsExpanded = false;
-            }
             panel.Visible = true;
             panel.IsExpanded = true;
         }

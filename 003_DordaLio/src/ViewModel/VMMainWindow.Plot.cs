@@ -8,7 +8,6 @@ using CMGraphView;
 using CMGraphView.Model;
 using CMWpfUtils;
 using DordaLio.Model;
-using DordaLio.View;
 
 namespace DordaLio.ViewModel
 {
@@ -27,7 +26,7 @@ namespace DordaLio.ViewModel
         private void OnPlotRangeCommand()
         {
             var range = new VMPlotRange(GraphModel.XAxisFormat, GraphModel.YAxisFormat);
-            if (new MenuWindow { DataContext = range, Owner = Application.Current.MainWindow }.ShowDialog() == true)
+            if (NavigationService.ShowMenuWindow(range) == true)
             {
                 GraphModel.InitBatchUpdate();
                 range.Apply(GraphModel.XAxisFormat, GraphModel.YAxisFormat);
@@ -40,7 +39,7 @@ namespace DordaLio.ViewModel
         private void OnGridLinesColorCommand()
         {
             var colour = new VMColor("Grid Lines Colour", GraphModel.GridLinesColor);
-            if (new MenuWindow { DataContext = colour, Owner = Application.Current.MainWindow }.ShowDialog() == true)
+            if (NavigationService.ShowMenuWindow(colour) == true)
             {
                 GraphModel.GridLinesColor = colour.Color;
                 GraphModel.ShowGridLines = true;
@@ -60,7 +59,7 @@ namespace DordaLio.ViewModel
         /// <summary>The pattern that a serie draws, among the patterns and the mixtures' children.</summary>
         private CDPattern PatternOf(CMISerie serie)
         {
-            return Patterns.Concat(Patterns.OfType<CDMixturePattern>().SelectMany(m => m.Children)).FirstOrDefault(p => p.InternalSerie == serie);
+            return AllPatterns.FirstOrDefault(p => p.InternalSerie == serie);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using DordaLio.Model;
-using DordaLio.View;
 
 namespace DordaLio.ViewModel
 {
@@ -87,7 +86,7 @@ namespace DordaLio.ViewModel
         private void AskInstrumentalBroadening(string units, double max, double min, double width, Action<double> set)
         {
             var vm = new VMInstrumentalBroadening(units, max, min) { PeakWidth = width };
-            if (new MenuWindow { DataContext = vm, Owner = Application.Current.MainWindow }.ShowDialog() == true)
+            if (NavigationService.ShowMenuWindow(vm) == true)
             {
                 set(Math.Min(max, Math.Max(min, vm.PeakWidth)));
             }

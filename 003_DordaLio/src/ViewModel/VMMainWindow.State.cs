@@ -64,7 +64,6 @@ namespace DordaLio.ViewModel
             OnPropertyChanged(nameof(SelectedObservedPattern));
             RefreshObservedPanels();
             UpdateSelectedCrystal();
-            RefreshPhaseIDPanel();
             if (refresh)
             {
                 RaiseCommandsCanExecuteChanged();
@@ -95,10 +94,16 @@ namespace DordaLio.ViewModel
             }
         }
 
+        /// <summary>The patterns of the list and those inside its mixtures.</summary>
+        private List<CDPattern> AllPatterns
+        {
+            get { return Patterns.Concat(Patterns.OfType<CDMixturePattern>().SelectMany(m => m.Children)).ToList(); }
+        }
+
         /// <summary>The crystal patterns, also those inside mixtures, calculated again; then the mixtures drawn again.</summary>
         private void RecalculatePatterns()
         {
-            var all = Patterns.Concat(Patterns.OfType<CDMixturePattern>().SelectMany(m => m.Children)).ToList();
+            var all = AllPatterns;
             foreach (CDCrystalPattern p in all.OfType<CDCrystalPattern>())
             {
                 p.RecalculateDiffraction(PlotSpecs, false, false);

@@ -89,18 +89,7 @@ namespace DordaLio.Writers
                 .Add("LUMg", (float)GraphModel.LoupeMagnification)
                 .Add("YMIN", (float)GraphModel.YAxisFormat.Min)
                 .Add("YMAX", (float)GraphModel.YAxisFormat.Max)
-                .Add("!OVL", GraphModel.HideOverlappingLabels);
-            if (GraphModel.LoupePosition.HasValue)
-            {
-                plot.Add("LUPt", GraphModel.LoupePosition.Value);
-            }
-            return PlotSpecsData(plot, ps).ToArray();
-        }
-
-        /// <summary>The simulation settings of the PLOT record.</summary>
-        public static Records PlotSpecsData(Records plot, CDPlotSpecs ps)
-        {
-            return plot
+                .Add("!OVL", GraphModel.HideOverlappingLabels)
                 .Add("SIM#", (byte)ps.SimulationType)
                 .Add("PRO#", (byte)ps.ProfileType)
                 .Add("AXS#", (byte)ps.AxisType)
@@ -125,6 +114,11 @@ namespace DordaLio.Writers
                 .Add("DTOF", (float)ps.DistanceTOF)
                 .Add("RTOF", (float)ps.ResolutionTOF)
                 .Add("PETA", (float)ps.Eta);
+            if (GraphModel.LoupePosition.HasValue)
+            {
+                plot.Add("LUPt", GraphModel.LoupePosition.Value);
+            }
+            return plot.ToArray();
         }
 
         /// <summary>Each pattern as an Int32 length and its records; a mixture holds its children the same way.</summary>
