@@ -104,8 +104,11 @@ namespace DordaLio.Tests
             CDPlotSpecs ps = Grid(ProfileType.Gaussian);
             IList<DataPoint> first = PatternOf(Reflexion(1, 1, 1, 3.0, 25, 100)).CalculateProfile(ps, false);
             IList<DataPoint> second = PatternOf(Reflexion(1, 1, 1, 2.5, 35, 100)).CalculateProfile(ps, false);
+            // The Mixture panel sets the first child's fraction from an equal share to 0.25; with
+            // the total locked the mixture balances the other to 0.75 before it is drawn again.
+            List<double> fractions = new MixtureManager().Balance(new[] { 0.25, 0.5 }, 0);
 
-            IList<DataPoint> mixture = CDMixturePattern.MixedProfile(ps, new[] { first, second }, new[] { 0.25, 0.75 });
+            IList<DataPoint> mixture = CDMixturePattern.MixedProfile(ps, new[] { first, second }, fractions);
 
             Assert.Equal(first.Select(p => p.X), mixture.Select(p => p.X));
             Assert.Equal(25, mixture.Sum(p => p.Y * ps.DeltaX * (p.X < 30 ? 1 : 0)), 0.5);

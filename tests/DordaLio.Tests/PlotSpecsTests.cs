@@ -97,5 +97,41 @@ namespace DordaLio.Tests
             ps.AxisType = AxisType.EDX;
             Assert.Equal("keV", ps.XUnits);
         }
+
+        [Fact]
+        public void TheAxisFollowsTheSimulationTypeAndTheCalculatedRangeKeepsItsDSpacings()
+        {
+            CDPlotSpecs ps = Specs();
+            ps.AxisType = AxisType.TTH;
+            ps.XMinLimit = 5;
+            ps.XMaxLimit = 90;
+            double dHigh = ps.DSpacingForX(5), dLow = ps.DSpacingForX(90);
+
+            // EDX excludes 2θ: the axis moves to energy, over the energies of the same spacings.
+            ps.SimulationType = SimulationType.EDX;
+            Assert.Equal(AxisType.EDX, ps.AxisType);
+            Assert.Equal(dHigh, ps.DSpacingForX(ps.XMinLimit), 9);
+            Assert.Equal(dLow, ps.DSpacingForX(ps.XMaxLimit), 9);
+
+            // d applies to every type, so it stays.
+            ps.AxisType = AxisType.D;
+            Assert.Equal(dLow, ps.XMinLimit, 9);
+            Assert.Equal(dHigh, ps.XMaxLimit, 9);
+            ps.SimulationType = SimulationType.TOF;
+            Assert.Equal(AxisType.D, ps.AxisType);
+
+            // From time of flight back to X-rays the axis moves to 2θ, on the range it started with.
+            ps.AxisType = AxisType.TOF;
+            ps.SimulationType = SimulationType.XRD;
+            Assert.Equal(AxisType.TTH, ps.AxisType);
+            Assert.Equal(5, ps.XMinLimit, 9);
+            Assert.Equal(90, ps.XMaxLimit, 9);
+
+            // Electrons keep 2θ, at their own small angles for the same spacings.
+            ps.SimulationType = SimulationType.TEM;
+            Assert.Equal(AxisType.TTH, ps.AxisType);
+            Assert.Equal(dLow, ps.DSpacingForX(ps.XMaxLimit), 9);
+            Assert.True(ps.XMaxLimit < 2);
+        }
     }
 }

@@ -415,6 +415,26 @@ namespace DordaLio.Model
             }
         }
 
+        /// <summary>
+        /// Moves the points, the background and the peak positions from the axis of one plot
+        /// specs to that of another, each keeping its d-spacing.
+        /// </summary>
+        public void ConvertForPlotSpecs(CDPlotSpecs from, CDPlotSpecs to)
+        {
+            var background = InternalObservedSerie.HasBackground
+                ? InternalObservedSerie.BackgroundPoints.Select(p => new DataPoint(to.XForDSpacing(from.DSpacingForX(p.X + InternalSerie.XOffset)), p.Y)).ToList() : null;
+            ConvertToDSpacingsForPlotSpecs(from);
+            ConvertFromDSpacingsForPlotSpecs(to);
+            if (background != null)
+            {
+                InternalObservedSerie.AddBackground(background);
+            }
+            foreach (var peak in InternalObservedSerie.PeakPositions ?? new List<CDPeakPosition>())
+            {
+                peak.X = to.XForDSpacing(peak.DSpacing);
+            }
+        }
+
         private List<DataPoint> ConvertPointsTODSpacing(IList<DataPoint> thePoints, CDPlotSpecs ps)
         {
             var points = new List<DataPoint>();

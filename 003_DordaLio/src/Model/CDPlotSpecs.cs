@@ -85,8 +85,23 @@ namespace DordaLio.Model
 
         #region Experiment
 
-        /// <summary>Gets or sets the kind of experiment simulated.</summary>
+        /// <summary>
+        /// Gets or sets the kind of experiment simulated. A change keeps the d-spacings of the
+        /// calculated range, and moves an axis that the new type excludes (2θ for EDX and TOF,
+        /// energy and time of flight for the other types, as SimulationTypeToBoolConverter
+        /// decides) to the type's own: energy for EDX, time of flight for TOF, 2θ for the others.
+        /// </summary>
         public SimulationType SimulationType { get; set; }
+
+        private void OnSimulationTypeChanged(SimulationType before, SimulationType after)
+        {
+            KeepRange(AxisType, before);
+            AxisType own = after == SimulationType.EDX ? AxisType.EDX : after == SimulationType.TOF ? AxisType.TOF : AxisType.TTH;
+            if (AxisType != own && (AxisType == AxisType.TTH || AxisType == AxisType.EDX || AxisType == AxisType.TOF))
+            {
+                AxisType = own;
+            }
+        }
 
         /// <summary>
         /// Gets the radiation of the simulation type: X-rays for XRD and EDX, neutrons for
@@ -178,8 +193,32 @@ namespace DordaLio.Model
 
         #region Axis, ranges and sampling
 
-        /// <summary>Gets or sets the quantity plotted along x.</summary>
+        /// <summary>
+        /// Gets or sets the quantity plotted along x. A change keeps the d-spacings of the
+        /// calculated range.
+        /// </summary>
         public AxisType AxisType { get; set; }
+
+        private void OnAxisTypeChanged(AxisType before, AxisType after)
+        {
+            KeepRange(before, SimulationType);
+        }
+
+        /// <summary>
+        /// Gives <see cref="XMinLimit"/> and <see cref="XMaxLimit"/>, read on the axis and for the
+        /// simulation type given, the positions of the same d-spacings on the current ones; a
+        /// limit with no such position is kept.
+        /// </summary>
+        private void KeepRange(AxisType axis, SimulationType type)
+        {
+            double min = XForDSpacing(DSpacingForX(XMinLimit, axis, type), AxisType, SimulationType);
+            double max = XForDSpacing(DSpacingForX(XMaxLimit, axis, type), AxisType, SimulationType);
+            if (!double.IsNaN(min) && !double.IsInfinity(min) && !double.IsNaN(max) && !double.IsInfinity(max))
+            {
+                XMinLimit = Math.Min(min, max);
+                XMaxLimit = Math.Max(min, max);
+            }
+        }
 
         /// <summary>Gets or sets the low end of the plotted x range, in the units of <see cref="AxisType"/>.</summary>
         public double XMin { get; set; }
@@ -331,10 +370,15 @@ namespace DordaLio.Model
         /// <returns>The d-spacing, in Å.</returns>
         public double DSpacingForX(double x)
         {
-            switch (AxisType)
+            return DSpacingForX(x, AxisType, SimulationType);
+        }
+
+        private double DSpacingForX(double x, AxisType axis, SimulationType type)
+        {
+            switch (axis)
             {
                 case AxisType.TTH:
-                    return WavelengthForTwoTheta() / (2.0 * Math.Sin(0.5 * x / DegreesPerRadian));
+                    return WavelengthForTwoTheta(type) / (2.0 * Math.Sin(0.5 * x / DegreesPerRadian));
                 case AxisType.DStar:
                     return 1.0 / x;
                 case AxisType.Q:
@@ -357,10 +401,15 @@ namespace DordaLio.Model
         /// <returns>The position, in <see cref="XUnits"/>.</returns>
         public double XForDSpacing(double dSpacing)
         {
-            switch (AxisType)
+            return XForDSpacing(dSpacing, AxisType, SimulationType);
+        }
+
+        private double XForDSpacing(double dSpacing, AxisType axis, SimulationType type)
+        {
+            switch (axis)
             {
                 case AxisType.TTH:
-                    return 2.0 * Math.Asin(WavelengthForTwoTheta() / (2.0 * dSpacing)) * DegreesPerRadian;
+                    return 2.0 * Math.Asin(WavelengthForTwoTheta(type) / (2.0 * dSpacing)) * DegreesPerRadian;
                 case AxisType.DStar:
                     return 1.0 / dSpacing;
                 case AxisType.Q:
@@ -396,9 +445,9 @@ namespace DordaLio.Model
                 case AxisType.TTH:
                     {
                         // 2θ = 2 asin(λ/2d), so |d(2θ)/dd| = λ/(d² cos θ) radians per Å.
-                        double sinTheta = WavelengthForTwoTheta() / (2.0 * d);
+                        double sinTheta = WavelengthForTwoTheta(SimulationType) / (2.0 * d);
                         double cosTheta = Math.Sqrt(1.0 - sinTheta * sinTheta);
-                        return WavelengthForTwoTheta() / (d * d * cosTheta) * DegreesPerRadian;
+                        return WavelengthForTwoTheta(SimulationType) / (d * d * cosTheta) * DegreesPerRadian;
                     }
                 case AxisType.DStar:
                     return 1.0 / (d * d);
@@ -414,9 +463,9 @@ namespace DordaLio.Model
         }
 
         /// <summary>The wavelength, in Å, that a 2θ axis uses: the electron one for TEM.</summary>
-        private double WavelengthForTwoTheta()
+        private double WavelengthForTwoTheta(SimulationType type)
         {
-            return SimulationType == SimulationType.TEM ? LambdaTEM : Lambda;
+            return type == SimulationType.TEM ? LambdaTEM : Lambda;
         }
 
         #endregion

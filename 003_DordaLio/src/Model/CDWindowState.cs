@@ -252,6 +252,7 @@ public sealed class CDWindowState : BindableBase
         InspectorPanels.Add(PositionScale = new("Position & Scale") { ImagePath = "PositionAndScale" });
         InspectorPanels.Add(GraphOptions = new("Graph Options") { ImagePath = "FormatGraph" });
         InspectorPanels.Add(Labels = new("Peak Labels") { ImagePath = "PeakLabels" });
+        InspectorPanels.Add(SmoothingOverlay = new("Smoothing Overlay") { ImagePath = "FormatSmoothing" });
         InspectorPanels.Add(BackgroundOverlay = new("Background Overlay") { ImagePath = "FormatBackground" });
         InspectorPanels.Add(PeakOverlay = new("Peak Overlay") { ImagePath = "FormatPeakOverlay" });
         InspectorPanels.Add(Smoothing = new("Smoothing") { ImagePath = "FormatSmoothing" });
@@ -272,6 +273,7 @@ public sealed class CDWindowState : BindableBase
         DisplayInspectorPanels.Add(PositionScale);
         DisplayInspectorPanels.Add(GraphOptions);
         DisplayInspectorPanels.Add(Labels);
+        DisplayInspectorPanels.Add(SmoothingOverlay);
         DisplayInspectorPanels.Add(BackgroundOverlay);
         DisplayInspectorPanels.Add(PeakOverlay);
 

@@ -50,6 +50,7 @@ namespace DordaLio.ViewModel
           }
         }
         CDWindowState.BackgroundOverlay.Visible = obsBackgroundMode; 
+        CDWindowState.SmoothingOverlay.Visible = obsSmoothMode;
       }
     }
 

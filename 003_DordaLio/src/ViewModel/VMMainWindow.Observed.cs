@@ -31,13 +31,19 @@ namespace DordaLio.ViewModel
             ShowObservedOverlayButtons();
         }
 
-        /// <summary>Makes the peak positions and phase identification panels, hidden until an observed pattern is selected.</summary>
+        /// <summary>
+        /// Makes the peak positions and phase identification panels, hidden until an observed
+        /// pattern is selected; the inspector's Parameters tab lists them.
+        /// </summary>
         private void BuildObservedPanels()
         {
             PeakPositions = new VMPeakPositions { Visible = false };
             PhaseID = new VMPhaseID { Visible = false };
-            Model.CDWindowState.InspectorPanels.Add(PeakPositions);
-            Model.CDWindowState.InspectorPanels.Add(PhaseID);
+            foreach (VMCrystalDiffractInspector panel in new VMCrystalDiffractInspector[] { PeakPositions, PhaseID })
+            {
+                Model.CDWindowState.InspectorPanels.Add(panel);
+                Model.CDWindowState.SimulateInspectorPanels.Add(panel);
+            }
         }
 
         /// <summary>

@@ -272,11 +272,21 @@ namespace DordaLio.ViewModel
 
         /// <summary>
         /// A change of the experiment or plot settings calculates the patterns again; a change of
-        /// the simulation type is published to the refinement.
+        /// the simulation type is published to the refinement. A change of the axis moves the
+        /// observed patterns onto the new axis, each point keeping its d-spacing; after a change
+        /// of the axis or the simulation type the whole range is shown.
         /// </summary>
         private void PlotSpecs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             GraphModel.XAxisFormat.Units = PlotSpecs.XUnits;
+            if (AxisSpecs != null && AxisSpecs.AxisType != PlotSpecs.AxisType)
+            {
+                foreach (CDObservedPattern p in AllPatterns.OfType<CDObservedPattern>())
+                {
+                    p.ConvertForPlotSpecs(AxisSpecs, PlotSpecs);
+                }
+            }
+            AxisSpecs = PlotSpecs.Clone();
             if (e.PropertyName == nameof(CDPlotSpecs.SimulationType))
             {
                 EventAggregator.GetEvent<SimulationTypeEvent>().Publish();
@@ -285,7 +295,14 @@ namespace DordaLio.ViewModel
             {
                 RecalculatePatterns();
             }
+            if (e.PropertyName == nameof(CDPlotSpecs.AxisType) || e.PropertyName == nameof(CDPlotSpecs.SimulationType))
+            {
+                GraphModel.AutoScaleX();
+            }
         }
+
+        /// <summary>The plot specs on whose axis the observed patterns stand, as they were at the last change.</summary>
+        private CDPlotSpecs AxisSpecs;
 
         /// <summary>Edited scattering factors change the calculated intensities; the window's selection and editing state don't.</summary>
         private void ScatteringFactors_PropertyChanged(object sender, PropertyChangedEventArgs e)
