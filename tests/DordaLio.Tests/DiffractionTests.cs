@@ -46,6 +46,8 @@ namespace DordaLio.Tests
             Assert.Equal(new[] { 3.2563, 2.8200, 1.9940 }, salt.Reflexions.Take(3).Select(r => Math.Round(r.DSpacing, 4)));
             Assert.Equal(new[] { 27.37, 31.70, 45.45 }, salt.Reflexions.Take(3).Select(r => Math.Round(r.TwoTheta, 2)));
             Assert.All(salt.Reflexions, r => Assert.True((r.H + r.K) % 2 == 0 && (r.K + r.L) % 2 == 0));
+            // Of the equivalent planes each keeps the best indices, whatever the order of the operators: for m-3m h ≥ k ≥ l ≥ 0.
+            Assert.All(salt.Reflexions, r => Assert.True(r.H >= r.K && r.K >= r.L && r.L >= 0, r.H + " " + r.K + " " + r.L));
             Assert.Equal(100, Find(salt, 2, 0, 0).RelativeIntensity, 6);
             Assert.True(Find(salt, 2, 2, 0).RelativeIntensity < 100);
             Assert.True(salt.Reflexions.All(r => r.HalfWidth > 0));

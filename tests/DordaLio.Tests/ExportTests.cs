@@ -61,6 +61,20 @@ namespace DordaLio.Tests
         }
 
         [Fact]
+        public void ASiteLabelWithBlanksIsWrittenToCmtxWithUnderscoresOnEveryCard()
+        {
+            var setup = new ImporterSetup();
+            CMCrystal salt = Import(setup, ".cmtx", System.Text.Encoding.UTF8.GetBytes(RockSalt));
+            // A quoted CIF label such as 'Na 1' keeps its blank.
+            foreach (CDSite site in salt.Sites) site.Label = site.Label.Replace("1", " 1");
+
+            CMCrystal back = Import(setup, ".cmtx", Written(path => CMTXFileWriter.Write(salt, "Rock salt", path)));
+
+            foreach (CDSite site in salt.Sites) site.Label = site.Label.Replace(' ', '_');
+            Assert.Equal(Described(salt), Described(back));
+        }
+
+        [Fact]
         public void TheReflexionAndStructureFactorExportsHoldTheValuesTheDiffractionComputed()
         {
             CMCrystal salt = Import(new ImporterSetup(), ".cmtx", System.Text.Encoding.UTF8.GetBytes(RockSalt));

@@ -148,6 +148,12 @@ namespace DordaLio.Tests
             Assert.Equal(new[] { "Rock salt", "Fe P-1" }, importer.Patterns.Select(p => p.Title));
             Assert.Equal(2, setup.Crystals.Count);
             AssertRockSalt(setup.Crystals[0]);
+            // The volume and the original cell come from the cell read, so an edited cell can be restored.
+            Assert.Equal(5.64 * 5.64 * 5.64, setup.Crystals[0].Volume, 6);
+            setup.Crystals[0].SetCellParameter(0, 5.80, false);
+            setup.Crystals[0].SetCellParameter(0, 5.90, false);
+            setup.Crystals[0].RestoreOriginalCell();
+            Assert.Equal(5.64, setup.Crystals[0].A);
             CMCrystal fe = setup.Crystals[1];
             Assert.Equal(2.87, fe.A);
             Assert.Equal(string.Empty, fe.SpaceGroupSymbol);

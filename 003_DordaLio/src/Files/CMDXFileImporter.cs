@@ -167,6 +167,7 @@ namespace DordaLio.Files
 			LoadReciprocalCellParameters(CurrentCrystal, decoder);
 			CurrentCrystal.ReciprocalMetricTensor = decoder.ReadMatrix("RMET");
 			CurrentCrystal.DirectMetricTensor = decoder.ReadMatrix("DMET");
+			CurrentCrystal.CalculateReciprocalCell();
 			CurrentCrystal.SpaceGroupSymbol = decoder.ReadString("SPGR");
 			CurrentCrystal.LatticeType = decoder.ReadChar("LTYP");
 			CurrentCrystal.OriginShift = decoder.ReadVector("OSHF");

@@ -199,6 +199,7 @@ namespace DordaLio.ViewModel
         private void OnXPSCommand()
         {
             VectorGraphic = true;
+            AllowTransparentBackground = true;
             ExportFormat = ExportFormat.XPS;
         }
 

@@ -9,7 +9,7 @@ namespace DordaLio.Writers
     /// Writes a crystal as the CMTX cards that CMTXFileImporter reads: TITL, CELL, LATC, SPGR,
     /// OSHF, a SYMM card for each operator, then the ATOM block (symbol, label, x, y, z), OCCU for
     /// the sites that are not fully held by their one species, and UISO and UANI for the
-    /// displacements.
+    /// displacements. A label with blanks is written with underscores in their place.
     /// </summary>
     public static class CMTXFileWriter
     {
@@ -36,7 +36,7 @@ namespace DordaLio.Writers
                 writer.WriteLine("ATOM");
                 foreach (CDSite site in crystal.Sites)
                 {
-                    writer.WriteLine("{0} {1} {2:0.######} {3:0.######} {4:0.######}", site.Occupants.FirstOrDefault()?.Symbol ?? "?", site.Label, site.X, site.Y, site.Z);
+                    writer.WriteLine("{0} {1} {2:0.######} {3:0.######} {4:0.######}", site.Occupants.FirstOrDefault()?.Symbol ?? "?", Label(site), site.X, site.Y, site.Z);
                 }
 
                 var occupied = crystal.Sites.Where(site => site.Occupants.Count != 1 || site.Occupants[0].Occupancy != 1).ToList();
@@ -45,7 +45,7 @@ namespace DordaLio.Writers
                     writer.WriteLine("OCCU");
                     foreach (CDSite site in occupied)
                     {
-                        writer.WriteLine("{0} {1}", site.Label, string.Join(" ", site.Occupants.Select(o => o.Symbol + " " + o.Occupancy.ToString("0.####", writer.FormatProvider))));
+                        writer.WriteLine("{0} {1}", Label(site), string.Join(" ", site.Occupants.Select(o => o.Symbol + " " + o.Occupancy.ToString("0.####", writer.FormatProvider))));
                     }
                 }
 
@@ -53,16 +53,22 @@ namespace DordaLio.Writers
                 if (isotropic.Count > 0)
                 {
                     writer.WriteLine("UISO");
-                    isotropic.ForEach(site => writer.WriteLine("{0} {1:0.######}", site.Label, site.ThermalEllipsoid.UIso));
+                    isotropic.ForEach(site => writer.WriteLine("{0} {1:0.######}", Label(site), site.ThermalEllipsoid.UIso));
                 }
 
                 var anisotropic = crystal.Sites.Where(site => CIFFileWriter.Uij(crystal, site) != null).ToList();
                 if (anisotropic.Count > 0)
                 {
                     writer.WriteLine("UANI");
-                    anisotropic.ForEach(site => writer.WriteLine("{0} {1}", site.Label, CIFFileWriter.UijText(CIFFileWriter.Uij(crystal, site))));
+                    anisotropic.ForEach(site => writer.WriteLine("{0} {1}", Label(site), CIFFileWriter.UijText(CIFFileWriter.Uij(crystal, site))));
                 }
             }
+        }
+
+        /// <summary>The site's label as one field of a card: its blanks written as underscores.</summary>
+        private static string Label(CDSite site)
+        {
+            return site.Label.Replace(' ', '_');
         }
     }
 }

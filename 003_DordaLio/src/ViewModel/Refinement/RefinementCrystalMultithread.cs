@@ -356,7 +356,7 @@ namespace DordaLio.ViewModel.Refinement {
                                     if (Math.Abs(plane.dSpacing - equivalentPlane.dSpacing) < 1e-5) {
                                         // Unlike in the CrystalDiffract code, we shouldn't ever have two equivalent primary reflexions needing to be adjacent.
                                         plane.vec = new CMIntVectorRec(
-                                                    CymeTec.CMVectorMath.CMIntVectorWithBestIndices(v.ToVector(),
+                                                    CymeTec.CMVectorMath.CMIntVectorWithBestIndices(plane.vec.ToVector(),
                                                         equivalentPlaneVector.ToVector()));
 
                                         // For example, two Friedel pairs merge to a multiplicity
