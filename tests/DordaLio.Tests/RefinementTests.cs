@@ -17,29 +17,37 @@ using Xunit;
 namespace DordaLio.Tests
 {
     /// <summary>
-    /// A refinement of rock salt through VMRefinement's own cycle, LeastSquaresCycleWithOptions as
-    /// the Run Cycle command calls it (without the replot, which needs WPF). VMRefinement is
-    /// loaded as PrepareForNewRefinement loads it, less the observed pattern (a WPF series): the
-    /// observed points are set directly. They are simulated by the engine from a = 5.640 Å with a
-    /// fixed pseudo-random counting noise; the refinement starts from a = 5.60 Å and a scale of
-    /// 0.8 of the true one, with the cell and the scale free, and runs a second cycle with the
-    /// background constant B0 free as well.
+    /// A refinement through VMRefinement's own cycle, LeastSquaresCycleWithOptions as the Run
+    /// Cycle command calls it (without the replot, which needs WPF). VMRefinement is loaded as
+    /// PrepareForNewRefinement loads it, less the observed pattern (a WPF series): the observed
+    /// points are set directly, simulated by the engine with a fixed pseudo-random counting noise.
     /// </summary>
-    public class RockSaltRefinement
+    public abstract class RefinementFixture
     {
         public readonly VMRefinement Refinement = (VMRefinement)FormatterServices.GetUninitializedObject(typeof(VMRefinement));
-        public readonly CMCrystal Salt;
-        public readonly double RwpBefore;
-        public readonly double[] CellAfterFirstCycle, CellAfterSecondCycle;
-        public readonly bool[] Converged = new bool[2];
 
-        public RockSaltRefinement()
+        /// <summary>A crystal of a CIF, read by the program's importer.</summary>
+        protected static CMCrystal Import(string cif)
         {
             var setup = new ImporterSetup();
-            setup.Import(".cif", "data_NaCl\n_cell_length_a 5.640\n_cell_length_b 5.640\n_cell_length_c 5.640\n_cell_angle_alpha 90\n_cell_angle_beta 90\n" +
-                "_cell_angle_gamma 90\n_symmetry_space_group_name_H-M 'F m -3 m'\nloop_\n_atom_site_label\n_atom_site_type_symbol\n_atom_site_fract_x\n" +
-                "_atom_site_fract_y\n_atom_site_fract_z\n_atom_site_U_iso_or_equiv\nNa1 Na 0 0 0 0.015\nCl1 Cl 0.5 0.5 0.5 0.012\n", out bool imported);
-            CMCrystal salt = Salt = setup.Crystals.Single();
+            setup.Import(".cif", cif, out bool imported);
+            return setup.Crystals.Single();
+        }
+
+        /// <summary>A cubic crystal of two elements, the first at the origin and the second at the body centre, as a CIF gives it.</summary>
+        protected static CMCrystal Cubic(string name, double a, string symbol, string first, double u1, string second, double u2)
+        {
+            return Import(string.Format(System.Globalization.CultureInfo.InvariantCulture, "data_{0}\n_cell_length_a {1}\n_cell_length_b {1}\n_cell_length_c {1}\n_cell_angle_alpha 90\n" +
+                "_cell_angle_beta 90\n_cell_angle_gamma 90\n_symmetry_space_group_name_H-M '{2}'\nloop_\n_atom_site_label\n_atom_site_type_symbol\n_atom_site_fract_x\n" +
+                "_atom_site_fract_y\n_atom_site_fract_z\n_atom_site_U_iso_or_equiv\n{3}1 {3} 0 0 0 {4}\n{5}1 {5} 0.5 0.5 0.5 {6}\n", name, a, symbol, first, u1, second, u2));
+        }
+
+        /// <summary>
+        /// Loads the phases as PrepareForNewRefinement does: the crystals (each added to the
+        /// engine's array of crystals), the profile, the tables, the matrices and the parameters.
+        /// </summary>
+        protected void Load(List<double> x, List<string> names, params CMCrystal[] phases)
+        {
             var container = new UnityContainer();
             var events = new EventAggregator();
             container.RegisterInstance<IEventAggregator>(events);
@@ -56,20 +64,24 @@ namespace DordaLio.Tests
             Set("RefinementTrajectoryEvent", events.GetEvent<RefinementTrajectoryEvent>());
             Set("RefinementCorrelationEvent", events.GetEvent<RefinementCorrelationEvent>());
             Refinement.SelectedProfile = "Gaussian";
-            Refinement.MinX = 20;
-            Refinement.MaxX = 80;
-            var x = Enumerable.Range(0, 3001).Select(i => 20 + i * 0.02).ToList();
+            Refinement.MinX = x.First();
+            Refinement.MaxX = x.Last();
             SetObserved(x, x.Select(v => 100.0).ToList());
 
-            // As PrepareForNewRefinement: the crystal, the profile, the tables, the matrices and the parameters.
-            IntPtr crystals = RefinementWrapper.makeDynamicArrayWithCapacity(1);
-            var converted = RefinementBridge.ConvertCDCrystal(salt);
-            RefinementCrystal crystal = converted.Item2;
-            RefinementWrapper.addObjectToDynamicArray(crystals, converted.Item1);
+            IntPtr crystals = RefinementWrapper.makeDynamicArrayWithCapacity(phases.Length);
+            var pointers = new List<IntPtr>();
+            var records = new List<RefinementCrystal>();
+            foreach (CMCrystal phase in phases)
+            {
+                var converted = RefinementBridge.ConvertCDCrystal(phase);
+                RefinementWrapper.addObjectToDynamicArray(crystals, converted.Item1);
+                pointers.Add(converted.Item1);
+                records.Add(converted.Item2);
+            }
             Set("CrystalsPtr", crystals);
-            Set("UniqueCrystalNames", new List<string> { "NaCl" });
-            Set("CrystalPtrs", new List<IntPtr> { converted.Item1 });
-            Set("Crystals", new List<RefinementCrystal> { crystal });
+            Set("UniqueCrystalNames", names);
+            Set("CrystalPtrs", pointers);
+            Set("Crystals", records);
             var profile = (Tuple<IntPtr, RefinementProfile>)Call("CreateRefinementProfile");
             Set("ProfilePtr", profile.Item1);
             Set("Profile", profile.Item2);
@@ -83,39 +95,28 @@ namespace DordaLio.Tests
             Refinement.Parameters = (List<CDRefinementParameter>)Call("CreateAllParameters");
             Call("CreateLogParameters");
             Set("RefinementTimeline", new RefinementStack());
+        }
 
-            // The observed pattern: broader peaks (GW 0.09, a FWHM of 0.3°) on a background of 40 counts.
-            Parameter("Instrument.GW").Value = 0.09;
-            Parameter("Background.B0").Value = 40;
-            Parameter("Scale.Scale").Value = 1e-3;
+        /// <summary>The observed points: the pattern of the parameters as they stand, with counting noise.</summary>
+        protected List<double> Simulate(List<double> x, int seed)
+        {
             Update(Refinement.Parameters);
-            var random = new Random(7);
+            var random = new Random(seed);
             var observed = ((List<double>)Get("CalculatedY")).Select(y => Math.Max(y + Math.Sqrt(y) * Gaussian(random), 0)).ToList();
             SetObserved(x, observed);
+            return observed;
+        }
 
-            Parameter("UnitCell.a").Value = 5.60;
-            Parameter("Scale.Scale").Value = 0.8e-3;
-            Update(Refinement.Parameters);
-            var calculated = (List<double>)Get("CalculatedY");
-            var weights = (List<double>)Get("Weights");
-            RwpBefore = Math.Sqrt(x.Select((v, i) => weights[i] * Math.Pow(observed[i] - calculated[i], 2)).Sum() / x.Select((v, i) => weights[i] * observed[i] * observed[i]).Sum());
-
-            Call("SetControlStateOnForParameters", new List<CDRefinementParameter> { Parameter("Scale"), Parameter("UnitCell") });
-            Converged[0] = (bool)Call("LeastSquaresCycleWithOptions", true, false, false);
-            CellAfterFirstCycle = Cell();
-            Call("SetControlStateOnForParameters", new List<CDRefinementParameter> { Parameter("Background.B0") });
-            Converged[1] = (bool)Call("LeastSquaresCycleWithOptions", true, false, false);
-            CellAfterSecondCycle = Cell();
+        /// <summary>A cycle with these parameters set free (and those freed before).</summary>
+        protected bool Cycle(params string[] paths)
+        {
+            Call("SetControlStateOnForParameters", paths.Select(Parameter).ToList());
+            return (bool)Call("LeastSquaresCycleWithOptions", true, false, false);
         }
 
         public CDRefinementParameter Parameter(string path)
         {
             return ((Dictionary<string, CDRefinementParameter>)Get("ParameterDictionary"))[path];
-        }
-
-        public double[] Cell()
-        {
-            return new[] { "a", "b", "c" }.Select(p => Parameter("UnitCell." + p).Value).ToArray();
         }
 
         public object Get(string name)
@@ -154,7 +155,7 @@ namespace DordaLio.Tests
         }
 
         /// <summary>Writes the values to the engine and calculates the pattern, as an edit in the list does.</summary>
-        private void Update(List<CDRefinementParameter> parameters)
+        protected void Update(List<CDRefinementParameter> parameters)
         {
             var arguments = new object[] { parameters, null };
             Assert.True((bool)typeof(VMRefinement).GetMethod("UpdateCrystalsAndRecalculateIntensitiesForParameters", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Refinement, arguments));
@@ -163,6 +164,143 @@ namespace DordaLio.Tests
         private static double Gaussian(Random random)
         {
             return Math.Sqrt(-2 * Math.Log(1 - random.NextDouble())) * Math.Cos(2 * Math.PI * random.NextDouble());
+        }
+    }
+
+    /// <summary>
+    /// Rock salt simulated from a = 5.640 Å; the refinement starts from a = 5.60 Å and a scale of
+    /// 0.8 of the true one, with the cell and the scale free, and runs a second cycle with the
+    /// background constant B0 free as well.
+    /// </summary>
+    public class RockSaltRefinement : RefinementFixture
+    {
+        public readonly CMCrystal Salt;
+        public readonly double RwpBefore;
+        public readonly double[] CellAfterFirstCycle, CellAfterSecondCycle;
+        public readonly bool[] Converged = new bool[2];
+
+        public RockSaltRefinement()
+        {
+            Salt = Cubic("NaCl", 5.640, "F m -3 m", "Na", 0.015, "Cl", 0.012);
+            var x = Enumerable.Range(0, 3001).Select(i => 20 + i * 0.02).ToList();
+            Load(x, new List<string> { "NaCl" }, Salt);
+
+            // The observed pattern: broader peaks (GW 0.09, a FWHM of 0.3°) on a background of 40 counts.
+            Parameter("Instrument.GW").Value = 0.09;
+            Parameter("Background.B0").Value = 40;
+            Parameter("Scale.Scale").Value = 1e-3;
+            List<double> observed = Simulate(x, 7);
+
+            Parameter("UnitCell.a").Value = 5.60;
+            Parameter("Scale.Scale").Value = 0.8e-3;
+            Update(Refinement.Parameters);
+            var calculated = (List<double>)Get("CalculatedY");
+            var weights = (List<double>)Get("Weights");
+            RwpBefore = Math.Sqrt(x.Select((v, i) => weights[i] * Math.Pow(observed[i] - calculated[i], 2)).Sum() / x.Select((v, i) => weights[i] * observed[i] * observed[i]).Sum());
+
+            Converged[0] = Cycle("Scale", "UnitCell");
+            CellAfterFirstCycle = Cell();
+            Converged[1] = Cycle("Background.B0");
+            CellAfterSecondCycle = Cell();
+        }
+
+        public double[] Cell()
+        {
+            return new[] { "a", "b", "c" }.Select(p => Parameter("UnitCell." + p).Value).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Rock salt and sylvite (KCl) together, simulated with a = 5.640 and 6.2917 Å, scales of 1e-3
+    /// and 0.5e-3, and U(iso) 0.010 for Na1 (its file says 0.020). The refinement starts from
+    /// a = 5.60 and 6.25 Å, frees the scales and cells, then Na1's U(iso) from 0.020.
+    /// </summary>
+    public class TwoPhaseRefinement : RefinementFixture
+    {
+        public readonly bool[] Converged = new bool[2];
+
+        public TwoPhaseRefinement()
+        {
+            var x = Enumerable.Range(0, 3001).Select(i => 20 + i * 0.02).ToList();
+            Load(x, new List<string> { "NaCl", "KCl" }, Cubic("NaCl", 5.640, "F m -3 m", "Na", 0.020, "Cl", 0.012), Cubic("KCl", 6.2917, "F m -3 m", "K", 0.020, "Cl", 0.015));
+            VMRefinementTrajectory.Instance.StartOrResumeDataCollection("NaCl and KCl");
+            Parameter("Instrument.GW").Value = 0.09;
+            Parameter("Background.B0").Value = 40;
+            Parameter("Scale.NaCl.Scale").Value = 1e-3;
+            Parameter("Scale.KCl.Scale").Value = 0.5e-3;
+            Parameter("DisplacementParameters.NaCl.Na1").Value = 0.010;
+            Simulate(x, 11);
+
+            Parameter("UnitCell.NaCl.a").Value = 5.60;
+            Parameter("UnitCell.KCl.a").Value = 6.25;
+            Parameter("DisplacementParameters.NaCl.Na1").Value = 0.020;
+            Update(Refinement.Parameters);
+            Converged[0] = Cycle("Scale", "UnitCell");
+            Converged[1] = Cycle("DisplacementParameters.NaCl.Na1");
+        }
+    }
+
+    [Collection("Container")]
+    public class TwoPhaseRefinementTests : IClassFixture<TwoPhaseRefinement>
+    {
+        private readonly TwoPhaseRefinement fit;
+
+        public TwoPhaseRefinementTests(TwoPhaseRefinement fit)
+        {
+            this.fit = fit;
+        }
+
+        [Fact]
+        public void EachPhaseRefinesBackToItsOwnCell()
+        {
+            Assert.True(fit.Converged[0] && fit.Converged[1]);
+            foreach (var phase in new[] { Tuple.Create("NaCl", 5.640), Tuple.Create("KCl", 6.2917) })
+            {
+                CDRefinementParameter a = fit.Parameter("UnitCell." + phase.Item1 + ".a");
+                Assert.InRange(a.Value, phase.Item2 - 3 * a.Error - 1e-4, phase.Item2 + 3 * a.Error + 1e-4);
+            }
+        }
+
+        [Fact]
+        public void TheRefinedCrystalCarriesItsRefinedUiso()
+        {
+            double refined = fit.Parameter("DisplacementParameters.NaCl.Na1").Value;
+            Assert.InRange(refined, 0.008, 0.012);
+            // As ReplotCalculatedPatternAfterRefinementCycle makes the refined crystal pattern.
+            CMCrystal crystal = RefinementBridge.ConvertRefinementCrystal(((List<RefinementCrystal>)fit.Get("Crystals"))[0], (RefinementProfile)fit.Get("Profile"));
+            CDSite na = crystal.Sites.Single(s => s.Label == "Na1");
+            Assert.Equal(refined, na.ThermalEllipsoid.UIso, 12);
+            Assert.Equal(0.012, crystal.Sites.Single(s => s.Label == "Cl1").ThermalEllipsoid.UIso, 12);
+        }
+
+        [Fact]
+        public void EachPhaseWeighsItsScaleTimesItsCellMassAndVolume()
+        {
+            fit.Call("UpdateLogParameters");
+            // Four formula units a cell: NaCl 58.443 and KCl 74.551 g/mol.
+            double[] szmv = { fit.Parameter("Scale.NaCl.Scale").Value * 4 * 58.443 * Math.Pow(fit.Parameter("UnitCell.NaCl.a").Value, 3),
+                fit.Parameter("Scale.KCl.Scale").Value * 4 * 74.551 * Math.Pow(fit.Parameter("UnitCell.KCl.a").Value, 3) };
+            Assert.Equal(szmv[0] / szmv.Sum(), fit.Parameter("PhaseWeight.NaCl.PhaseWeight").Value, 4);
+            Assert.Equal(szmv[1] / szmv.Sum(), fit.Parameter("PhaseWeight.KCl.PhaseWeight").Value, 4);
+        }
+
+        [Fact]
+        public void TheTrajectoryShowsTheCyclesKeptAfterUndoAndRedo()
+        {
+            var trajectory = VMRefinementTrajectory.Instance;
+            var timeline = (RefinementStack)fit.Get("RefinementTimeline");
+            double[][] rows = trajectory.CycleValues;
+            Assert.Equal(2, rows.Length);
+
+            // As OnRevertToEarlierCycleCommand and OnRevertToLaterCycleCommand hand the cycles to the trajectory.
+            var current = timeline.CurrentCycle;
+            var earlier = timeline.LastCycle;
+            trajectory.UpdateValues(earlier.GOF, earlier.Rwp, earlier.Rexp);
+            trajectory.RemoveDataValues(current.chi2.Count);
+            Assert.Equal(new[] { rows[0] }, trajectory.CycleValues);
+            var later = timeline.NextCycle;
+            trajectory.UpdateValues(later.GOF, later.Rwp, later.Rexp);
+            Assert.Equal(rows, trajectory.CycleValues);
         }
     }
 
@@ -306,6 +444,23 @@ namespace DordaLio.Tests
                 Marshal.FreeHGlobal(reflexion);
                 RefinementWrapper.freeRefinementProfile(profile);
             }
+        }
+
+        [Fact]
+        public void AGaussianWidthThatIsNegativeInsideTheRangeIsRefused()
+        {
+            IntPtr profile = RefinementWrapper.makeRefinementProfile(RefinementType.kRefinementTypeConstantWavelengthXRays, RadiationType.XRays,
+                RefinementProfileType.kRefinementConstantWavelengthGaussianProfile, 1.5406, 20, 80);
+            // U tan²θ + V tanθ + W is positive at 20° and 80°, and least, −0.058, near 44.5°.
+            Write(profile, "GU", 9.92);
+            Write(profile, "GV", -8.12);
+            Write(profile, "GW", 1.61);
+            Assert.False(RefinementWrapper.ProfileParametersAreValid(profile, IntPtr.Zero));
+            Assert.Contains("44.5", Marshal.PtrToStringAnsi(RefinementWrapper.GetErrorBuffer()));
+            // From 60° its least lies below the range.
+            Write(profile, "minX", 60);
+            Assert.True(RefinementWrapper.ProfileParametersAreValid(profile, IntPtr.Zero));
+            RefinementWrapper.freeRefinementProfile(profile);
         }
 
         /// <summary>

@@ -666,14 +666,19 @@ namespace DordaLio.Model
             }
         }
 
-        /// <summary>Turns U(ij) ellipsoids back into the isotropic form where the tensor is that of its U(iso), else into the anisotropic form.</summary>
+        /// <summary>
+        /// Turns U(ij) ellipsoids back into the isotropic form where the tensor is that of an
+        /// isotropic displacement, else into the anisotropic form. An isotropic site takes the
+        /// U(iso) that the diffraction uses: the tensor's with ellipsoids, its U(iso) (as a
+        /// refinement leaves it) without.
+        /// </summary>
         public void ConvertThermalEllipsoids()
         {
             foreach (CDSite site in Sites)
             {
                 if (site.ThermalEllipsoid is CDThermalEllipsoidUij uij)
                 {
-                    CMMatrix isotropic = IsotropicUij(uij.UIso);
+                    CMMatrix isotropic = IsotropicUij(uij.UAni.Matrix[0, 0]);
                     bool isIsotropic = true;
                     for (int i = 0; i < 3; i++)
                     {
@@ -683,7 +688,7 @@ namespace DordaLio.Model
                         }
                     }
                     site.ThermalEllipsoid = isIsotropic
-                        ? CDThermalEllipsoid.CreateUIso(uij.UIso)
+                        ? CDThermalEllipsoid.CreateUIso(UseEllipsoids ? uij.UAni.Matrix[0, 0] : uij.UIso)
                         : (CDThermalEllipsoid)CDAnisotropicThermalEllipsoid.Create(uij.UAni, AStar, BStar, CStar) ?? CDThermalEllipsoid.CreateUIso(uij.UIso);
                 }
             }

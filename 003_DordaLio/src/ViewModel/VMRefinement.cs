@@ -2382,6 +2382,7 @@ namespace DordaLio.ViewModel {
                 LogParameters = CreateLogParameters();
             }
             var isMultiPhase = IsMultiPhase;
+            RefinementWrapper.calculateWeightFractions(CrystalPtrs, Crystals);
             for (var i = 0; i < Crystals.Count; i++) {
                 var crystal = Crystals[i];
                 var crystalPtr = CrystalPtrs[i];

@@ -332,8 +332,15 @@ namespace DordaLio.ViewModel.Refinement
             {
                 return "The asymmetry must not be negative.";
             }
-            foreach (double x in new[] { profile.minX, profile.maxX })
+            // U tan²θ + V tanθ + W is checked at both ends and at its least, where that falls
+            // inside the range.
+            double least = profile.GU > 0 ? profile.zero + (2 * Math.Atan(-profile.GV / (2 * profile.GU)) / DegToRad) : double.NaN;
+            foreach (double x in new[] { profile.minX, profile.maxX, least })
             {
+                if (!(x >= profile.minX && x <= profile.maxX))
+                {
+                    continue;
+                }
                 double theta = Math.Min(Math.Max((x - profile.zero) / 2, 0.01), 89.99) * DegToRad;
                 double tan = Math.Tan(theta);
                 if (profile.profileType != RefinementProfileType.kRefinementConstantWavelengthLorentzianProfile
@@ -995,6 +1002,43 @@ namespace DordaLio.ViewModel.Refinement
                 variance += byParameter * byParameter * sigmas[i] * sigmas[i];
             }
             return Math.Sqrt(variance);
+        }
+
+        /// <summary>
+        /// The weight fraction of each phase (Hill and Howard): S·Z·M·V over its sum for all the
+        /// phases, with S the phase's scale, Z·M the mass of the atoms of its unit cell and V its
+        /// cell volume. Written to each crystal and to its managed copy.
+        /// </summary>
+        public static void calculateWeightFractions(IList<IntPtr> crystalPtrs, IList<RefinementCrystal> crystals)
+        {
+            var szmv = new double[crystalPtrs.Count];
+            double sum = 0;
+            for (int i = 0; i < szmv.Length; i++)
+            {
+                RefinementCrystal crystal = Marshal.PtrToStructure<RefinementCrystal>(crystalPtrs[i]);
+                SymmetryOperation[] operations = ReadOperations(crystalPtrs[i]);
+                double mass = 0;
+                foreach (IntPtr sitePtr in Elements(crystal.sites))
+                {
+                    RefinementSite site = Marshal.PtrToStructure<RefinementSite>(sitePtr);
+                    int atoms = site.include ? AtomsOfSite(crystal, operations, site).Count : 0;
+                    foreach (IntPtr occupantPtr in Elements(site.occupants))
+                    {
+                        RefinementSiteOccupant occupant = Marshal.PtrToStructure<RefinementSiteOccupant>(occupantPtr);
+                        mass += atoms * occupant.occupancy * (VMScatteringFactors.FactorForSymbol(occupant.symbol)?.Mass ?? 0);
+                    }
+                }
+                szmv[i] = crystal.scale * mass * crystal.volume;
+                sum += szmv[i];
+            }
+            for (int i = 0; i < szmv.Length; i++)
+            {
+                double fraction = sum > 0 ? szmv[i] / sum : 0;
+                WriteDoubleField<RefinementCrystal>(crystalPtrs[i], "weightFraction", fraction);
+                RefinementCrystal copy = crystals[i];
+                copy.weightFraction = fraction;
+                crystals[i] = copy;
+            }
         }
 
         #endregion

@@ -69,6 +69,9 @@ namespace DordaLio.ViewModel.Refinement
         /// </summary>
         private static readonly Dictionary<IntPtr, IntPtr> emptiedReflexionArrays = new Dictionary<IntPtr, IntPtr>();
 
+        /// <summary>The crystal records that makeEmptyRefinementCrystal allocated and freeRefinementCrystal has not freed.</summary>
+        private static readonly HashSet<IntPtr> crystalRecords = new HashSet<IntPtr>();
+
         /// <summary>The block that planesRelatedBySymmetry returns, one per thread, reused from call to call.</summary>
         [ThreadStatic]
         private static IntPtr equivalentPlanesBlock;
@@ -133,6 +136,17 @@ namespace DordaLio.ViewModel.Refinement
                 record.capacity = capacity;
             }
             Marshal.WriteIntPtr(ElementSlot(record.objects, record.count), objectPtr);
+            bool crystal;
+            lock (crystalRecords)
+            {
+                crystal = crystalRecords.Contains(objectPtr);
+            }
+            if (crystal)
+            {
+                // A crystal's place among the phases is its index, by which the refinement keeps
+                // the state of each phase.
+                Marshal.WriteInt32(FieldAddress<RefinementCrystal>(objectPtr, "crystalIndex"), record.count);
+            }
             record.count++;
             Marshal.StructureToPtr(record, arrayPtr, false);
             return true;
@@ -217,6 +231,10 @@ namespace DordaLio.ViewModel.Refinement
                 symmetryPoints = new CMVectorRec[192],
             };
             Marshal.StructureToPtr(crystal, crystalPtr, false);
+            lock (crystalRecords)
+            {
+                crystalRecords.Add(crystalPtr);
+            }
             return crystalPtr;
         }
 
@@ -364,6 +382,10 @@ namespace DordaLio.ViewModel.Refinement
             }
             freeDynamicArray(sites);
             FreeRecord<RefinementCrystal>(crystalPtr);
+            lock (crystalRecords)
+            {
+                crystalRecords.Remove(crystalPtr);
+            }
         }
 
         /// <summary>

@@ -55,7 +55,11 @@ namespace DordaLio.ViewModel.Refinement
             }
         }
 
-        /// <summary>Adds the figures of merit of a cycle.</summary>
+        /// <summary>
+        /// Adds the figures of merit of a cycle: one run, or one that a redo brings back. An undo
+        /// adds those of the cycle it goes back to, and then has its own removed
+        /// (RemoveDataValues).
+        /// </summary>
         public void UpdateValues(double goodnessOfFit, double weightedProfileResidual, double expectedProfileResidual)
         {
             lock (valuesLock)
@@ -65,12 +69,17 @@ namespace DordaLio.ViewModel.Refinement
             Publish();
         }
 
-        /// <summary>Removes the last count χ² values, those of a cycle that was undone.</summary>
+        /// <summary>
+        /// Removes what a cycle that was undone added: its last count χ² values and its figures of
+        /// merit, with those that the undo added for the cycle it went back to, which stand
+        /// already; so the cycles that are kept remain.
+        /// </summary>
         public void RemoveDataValues(int count)
         {
             lock (valuesLock)
             {
                 chi2Values.RemoveRange(Math.Max(chi2Values.Count - count, 0), Math.Min(Math.Max(count, 0), chi2Values.Count));
+                cycleValues.RemoveRange(Math.Max(cycleValues.Count - 2, 0), Math.Min(2, cycleValues.Count));
             }
             Publish();
         }
