@@ -28,6 +28,9 @@ namespace DordaLio
 
         private bool IsActivated;
 
+        /// <summary>Set while the pattern list takes the view model's selection, which it then does not hand back.</summary>
+        private bool ShowingSelection;
+
         #region Live Diffraction
         ConcurrentQueue<CrystalDiffractSyncRec> CrystalDiffractSyncMessages = new ConcurrentQueue<CrystalDiffractSyncRec>();
         private AutoResetEvent LiveDiffractionEvent = new AutoResetEvent(false);
@@ -50,6 +53,22 @@ namespace DordaLio
 
             Closed += MainWindow_Closed;
             Loaded += MainWindow_Loaded;
+            ViewModel.PropertyChanged += ViewModel_PropertyChanged;
+        }
+
+        /// <summary>The view model's selection, however it was made, is the one the pattern list shows.</summary>
+        private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(VMMainWindow.SelectedPattern) && !patternList.SelectedItems.Cast<CDPattern>().SequenceEqual(ViewModel.SelectedPatterns))
+            {
+                ShowingSelection = true;
+                patternList.SelectedItems.Clear();
+                foreach (CDPattern pattern in ViewModel.SelectedPatterns.Where(patternList.Items.Contains))
+                {
+                    patternList.SelectedItems.Add(pattern);
+                }
+                ShowingSelection = false;
+            }
         }
 
         void MainWindow_Closed(object sender, EventArgs e)
@@ -66,7 +85,10 @@ namespace DordaLio
         private void DataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The rows selected in the pattern list are the view model's selection.
-            ViewModel.NewSelectedPatterns(((DataGrid)sender).SelectedItems.Cast<CDPattern>(), true);
+            if (!ShowingSelection)
+            {
+                ViewModel.NewSelectedPatterns(((DataGrid)sender).SelectedItems.Cast<CDPattern>(), true);
+            }
         }
 
         private void patternsSearcher_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -1,5 +1,6 @@
 // Stand-in for Prism.Events (Prism is not served by the registry): an event aggregator holding
-// one event object per type, whose subscribers run on the publisher's thread or on the thread pool.
+// one event object per type, whose subscribers run on the publisher's thread, on the thread pool,
+// or on the thread that made the aggregator (the window's), through its synchronization context.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -9,6 +10,7 @@ namespace Prism.Events
     public enum ThreadOption
     {
         PublisherThread,
+        UIThread,
         BackgroundThread
     }
 
@@ -21,13 +23,16 @@ namespace Prism.Events
     {
         private readonly Dictionary<Type, EventBase> _events = new Dictionary<Type, EventBase>();
 
+        /// <summary>The synchronization context of the thread that made the aggregator, on which UIThread subscribers run.</summary>
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+
         public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
         {
             lock (_events)
             {
                 if (!_events.TryGetValue(typeof(TEventType), out EventBase existing))
                 {
-                    existing = new TEventType();
+                    existing = new TEventType { SynchronizationContext = _context };
                     _events[typeof(TEventType)] = existing;
                 }
                 return (TEventType)existing;
@@ -38,6 +43,9 @@ namespace Prism.Events
     public abstract class EventBase
     {
         private readonly List<Tuple<Action<object>, ThreadOption>> _subscribers = new List<Tuple<Action<object>, ThreadOption>>();
+
+        /// <summary>The context that UIThread subscribers run on; without one they run on the publisher's thread.</summary>
+        public SynchronizationContext SynchronizationContext { get; set; }
 
         protected void InternalSubscribe(Action<object> action, ThreadOption threadOption)
         {
@@ -59,6 +67,10 @@ namespace Prism.Events
                 if (subscriber.Item2 == ThreadOption.BackgroundThread)
                 {
                     ThreadPool.QueueUserWorkItem(_ => subscriber.Item1(payload));
+                }
+                else if (subscriber.Item2 == ThreadOption.UIThread && SynchronizationContext != null && SynchronizationContext.Current != SynchronizationContext)
+                {
+                    SynchronizationContext.Post(_ => subscriber.Item1(payload), null);
                 }
                 else
                 {

@@ -77,6 +77,18 @@ namespace DordaLio.Tests
         }
 
         [Fact]
+        public void ADuplicateMixtureKeepsItsLabelsAndLockButNotItsChildren()
+        {
+            var mixture = new CDMixturePattern(new List<CDPattern> { new CDCrystalPattern(new CMCrystal()) }) { Title = "Mix", LabelDSpacing = true, LabelThreshold = 0.5 };
+            mixture.MixtureManager.LockOccupancyTotal = false;
+
+            var copy = (CDMixturePattern)mixture.Clone();
+
+            Assert.Equal(new object[] { "Mix", true, 0.5, false }, new object[] { copy.Title, copy.LabelDSpacing, copy.LabelThreshold, copy.MixtureManager.LockOccupancyTotal });
+            Assert.Empty(copy.Children);
+        }
+
+        [Fact]
         public void EachPatternThatJoinsALockedMixtureTakesAnEqualShare()
         {
             var manager = new MixtureManager();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using CMGraphView.Model;
 using DordaLio.Model;
 using DordaLio.ViewModel;
 using Xunit;
@@ -93,6 +94,34 @@ namespace DordaLio.Tests
                     Assert.InRange(background[i].y, 0.97 * Line(x), 1.03 * Line(x));
                 }
             }
+        }
+
+        [Fact]
+        public void APeakIsAsHighAsTheFittedProfileAtItsCentreWhateverThePatternsScale()
+        {
+            List<CDPeakPosition> counts = CDObservedPattern.PeakPositionsForPoints(Pattern(true), 20, 0, Specs());
+            List<CDPeakPosition> normalised = CDObservedPattern.PeakPositionsForPoints(Pattern(true).Select(p => new PeakFinderWrapper.CMPointRec { x = p.x, y = p.y / 1000 }).ToList(), 20, 0, Specs());
+
+            // The strongest peak, 1000 counts above its background.
+            Assert.InRange(counts[0].Y, 990, 1010);
+            Assert.Equal(counts.Count, normalised.Count);
+            for (int i = 0; i < counts.Count; i++)
+            {
+                Assert.Equal(counts[i].Y / 1000, normalised[i].Y, 4);
+            }
+        }
+
+        [Fact]
+        public void XScaleMovesThePeakPositionsWithThePoints()
+        {
+            CDPlotSpecs ps = Specs();
+            List<CDPeakPosition> peaks = CDObservedPattern.PeakPositionsForPoints(Pattern(true), 20, 0, ps);
+            double x = peaks[1].X;
+
+            CDObservedPattern.ScalePeakPositions(peaks, 1.01, ps);
+
+            Assert.Equal(1.01 * x, peaks[1].X, 9);
+            Assert.Equal(ps.DSpacingForX(1.01 * x), peaks[1].DSpacing, 9);
         }
 
         [Fact]

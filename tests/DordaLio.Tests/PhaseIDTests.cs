@@ -161,6 +161,11 @@ namespace DordaLio.Tests
             Build(controller, TempFolder("Corundum"), false);
             Assert.Equal(4u, controller.NumDatabasePhases);
             Assert.EndsWith("Corundum.cif", Identify(controller, PeaksOf(Structure("Corundum"))).First().FilePath);
+
+            // On the next run the library built is the one loaded, so the panel keeps it.
+            controller = new CDDatabaseController();
+            Assert.True(controller.HasDatabase());
+            Assert.Equal(4u, controller.NumDatabasePhases);
         }
 
         [Fact]
@@ -179,14 +184,13 @@ namespace DordaLio.Tests
         }
 
         [Fact]
-        public void AnEmptyFolderBuildsAnEmptyLibrary()
+        public void AnEmptyFolderLeavesTheLibraryAsItWas()
         {
             var controller = new CDDatabaseController();
+            uint phases = controller.NumDatabasePhases;
             FromFolder(controller, TempFolder(), true, () => throw new InvalidOperationException("nothing to build"));
 
-            Assert.False(controller.HasDatabase());
-            Assert.Equal(0u, controller.NumDatabasePhases);
-            Assert.Null(Identify(controller, PeaksOf(Structure("Halite"))));
+            Assert.Equal(phases, controller.NumDatabasePhases);
         }
 
         /// <summary>

@@ -205,9 +205,10 @@ namespace CMGraphView.Model
 
         /// <summary>
         /// Set, the observed series with AutoSetYScale are scaled so that their highest point is as
-        /// high as the highest simulated or mixture pattern shown.
+        /// high as the highest simulated or mixture pattern shown. It is set from the start, so a
+        /// serie's AutoSetYScale (Format > Auto Set Y Scale) decides.
         /// </summary>
-        public bool RescaleObservedPatterns { get; set; }
+        public bool RescaleObservedPatterns { get; set; } = true;
         public bool AutoColorizePatterns { get; set; } = true;
         public Color PatternFixedColor { get; set; } = Colors.Black;
 

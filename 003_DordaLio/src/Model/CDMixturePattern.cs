@@ -34,9 +34,12 @@ namespace DordaLio.Model
             }
         }
 
-        /// <summary>Copies the mixture settings; the copy's children are added by its caller.</summary>
-        protected CDMixturePattern(CDMixturePattern copyThis) : this((List<CDPattern>)null)
+        /// <summary>Copies the mixture and label settings; the copy's children are added by its caller.</summary>
+        protected CDMixturePattern(CDMixturePattern copyThis) : base(copyThis)
         {
+            Children = new ObservableCollection<CDPattern>();
+            MixtureManager = new MixtureManager();
+            Follow();
             MixtureManager.LockOccupancyTotal = copyThis.MixtureManager.LockOccupancyTotal;
             IsExpanded = copyThis.IsExpanded;
         }

@@ -228,7 +228,7 @@ namespace DordaLio.Model
                         if (PeakFinderWrapper.peakParametersForPseudoVoigt(matrixPtr, ref x0, ref fwhm, ref eta, ref a0, ref a1) > 0)
                         {
                             peak.X = x0;
-                            peak.Y = PeakFinderWrapper.pseudoVoigt(x0, matrixPtr) - eta;
+                            peak.Y = PeakFinderWrapper.pseudoVoigt(x0, matrixPtr);
                         }
                         PeakFinderWrapper.freeMatrix(matrixPtr);
                     }
@@ -412,6 +412,16 @@ namespace DordaLio.Model
                 // No offset is applied on the way back, so the result carries the zero offset set
                 // when converting to spacings.
                 InternalObservedSerie.DataPoints = ConvertPointsFromDSpacing(InternalObservedSerie.DataPoints, ps);
+            }
+        }
+
+        /// <summary>The peak positions with x scaled by a factor, as X Scale scales the points, and their d-spacings with it.</summary>
+        public static void ScalePeakPositions(IEnumerable<CDPeakPosition> peakPositions, double factor, CDPlotSpecs ps)
+        {
+            foreach (var peak in peakPositions ?? new List<CDPeakPosition>())
+            {
+                peak.X *= factor;
+                peak.DSpacing = ps.DSpacingForX(peak.X);
             }
         }
 

@@ -15,7 +15,8 @@ using Prism.Regions;
 namespace DordaLio.Services
 {
     /// <summary>
-    /// Opens the program's secondary windows. Dialogs are modal and owned by the active window.
+    /// Opens the program's secondary windows, on the window's thread whichever thread asks.
+    /// Dialogs are modal and owned by the active window.
     /// </summary>
     public class NavigationService : INavigationService
     {
@@ -32,28 +33,31 @@ namespace DordaLio.Services
         /// </summary>
         public void ShowPreferencesWindow()
         {
-            var preferences = Preferences<CDPreferences>.Load(false);
-            new Preferences { DataContext = preferences, Owner = ActiveWindow() }.ShowDialog();
-            preferences.Save();
+            OnWindowThread(() =>
+            {
+                var preferences = Preferences<CDPreferences>.Load(false);
+                new Preferences { DataContext = preferences, Owner = ActiveWindow() }.ShowDialog();
+                preferences.Save();
+            });
         }
 
         /// <returns>true if the user accepted the agreement.</returns>
         public bool? ShowLicenceAgreement()
         {
-            return new MenuWindow { DataContext = new VMLicenseAgreement(), Owner = ActiveWindow() }.ShowDialog();
+            return OnWindowThread(() => new MenuWindow { DataContext = new VMLicenseAgreement(), Owner = ActiveWindow() }.ShowDialog());
         }
 
         /// <returns>true if the dialog was closed with OK.</returns>
         public bool? ShowMenuWindow(VMMenuBase viewModel)
         {
-            return new MenuWindow { DataContext = viewModel, Owner = ActiveWindow() }.ShowDialog();
+            return OnWindowThread(() => new MenuWindow { DataContext = viewModel, Owner = ActiveWindow() }.ShowDialog());
         }
 
         /// <summary>The demonstration notice, from which a licence can be bought or entered.</summary>
         public bool? ShowDemo()
         {
             var vm = new VMDemo(new DelegateCommand(() => OpenWebPage(WebSalesURL)), new DelegateCommand(() => ShowPersonalize()));
-            return new Demo { DataContext = vm, Owner = ActiveWindow() }.ShowDialog();
+            return OnWindowThread(() => new Demo { DataContext = vm, Owner = ActiveWindow() }.ShowDialog());
         }
 
         /// <summary>
@@ -79,7 +83,7 @@ namespace DordaLio.Services
                 MajorVersion = AppData.MajorVersion,
                 BlackList = preferences.BlackList
             };
-            return new Personalize { DataContext = vm, Owner = ActiveWindow() }.ShowDialog();
+            return OnWindowThread(() => new Personalize { DataContext = vm, Owner = ActiveWindow() }.ShowDialog());
         }
 
         /// <summary>
@@ -99,7 +103,7 @@ namespace DordaLio.Services
                 vm.LicenceType = Parameter(inputParameters, nameof(VMAbout.LicenceType)) ?? vm.LicenceType;
                 vm.LicenceDescription = Parameter(inputParameters, nameof(VMAbout.LicenceDescription)) ?? vm.LicenceDescription;
             }
-            new About { DataContext = vm, Owner = ActiveWindow() }.ShowDialog();
+            OnWindowThread(() => new About { DataContext = vm, Owner = ActiveWindow() }.ShowDialog());
         }
 
         /// <summary>
@@ -117,28 +121,31 @@ namespace DordaLio.Services
         /// <summary>The gallery of example structures and recent files; shown at start it has no owner.</summary>
         public bool? ShowGallery(bool inNewWindow = true, bool startup = false)
         {
-            return new Gallery { DataContext = new VMGallery(), Owner = startup ? null : ActiveWindow() }.ShowDialog();
+            return OnWindowThread(() => new Gallery { DataContext = new VMGallery(), Owner = startup ? null : ActiveWindow() }.ShowDialog());
         }
 
         /// <summary>The structure library that ships with the program.</summary>
         public bool? ShowLibrary()
         {
-            return new Library { DataContext = ContainerLocator.Container.Resolve<VMLibrary>(), Owner = ActiveWindow() }.ShowDialog();
+            return OnWindowThread(() => new Library { DataContext = ContainerLocator.Container.Resolve<VMLibrary>(), Owner = ActiveWindow() }.ShowDialog());
         }
 
         /// <summary>Opens the refinement window on a refinement, or brings it forward.</summary>
         public void ShowRefinement(VMRefinement refinement)
         {
-            if (refinementWindow == null)
+            OnWindowThread(() =>
             {
-                refinementWindow = new Refinement { DataContext = refinement };
-                refinementWindow.Closed += (s, e) => refinementWindow = null;
-                ShowOwned(refinementWindow);
-            }
-            else
-            {
-                refinementWindow.Activate();
-            }
+                if (refinementWindow == null)
+                {
+                    refinementWindow = new Refinement { DataContext = refinement };
+                    refinementWindow.Closed += (s, e) => refinementWindow = null;
+                    ShowOwned(refinementWindow);
+                }
+                else
+                {
+                    refinementWindow.Activate();
+                }
+            });
         }
 
         /// <summary>
@@ -147,21 +154,24 @@ namespace DordaLio.Services
         /// </summary>
         public void ShowRefinementTrajectory(bool keepOpen = false)
         {
-            if (refinementTrajectory == null)
+            OnWindowThread(() =>
             {
-                refinementTrajectory = new RefinementTrajectory();
-                refinementTrajectory.Closed += (s, e) => refinementTrajectory = null;
-                ShowOwned(refinementTrajectory);
-            }
-            else if (!keepOpen)
-            {
-                refinementTrajectory.Activate();
-            }
+                if (refinementTrajectory == null)
+                {
+                    refinementTrajectory = new RefinementTrajectory();
+                    refinementTrajectory.Closed += (s, e) => refinementTrajectory = null;
+                    ShowOwned(refinementTrajectory);
+                }
+                else if (!keepOpen)
+                {
+                    refinementTrajectory.Activate();
+                }
+            });
         }
 
         public void HideRefinementTrajectory()
         {
-            refinementTrajectory?.Close();
+            OnWindowThread(() => refinementTrajectory?.Close());
         }
 
         /// <summary>
@@ -170,21 +180,24 @@ namespace DordaLio.Services
         /// </summary>
         public void ShowRefinementCorrelationMatrix(bool keepOpen = false)
         {
-            if (refinementCorrelation == null)
+            OnWindowThread(() =>
             {
-                refinementCorrelation = new RefinementCorrelation();
-                refinementCorrelation.Closed += (s, e) => refinementCorrelation = null;
-                ShowOwned(refinementCorrelation);
-            }
-            else if (!keepOpen)
-            {
-                refinementCorrelation.Activate();
-            }
+                if (refinementCorrelation == null)
+                {
+                    refinementCorrelation = new RefinementCorrelation();
+                    refinementCorrelation.Closed += (s, e) => refinementCorrelation = null;
+                    ShowOwned(refinementCorrelation);
+                }
+                else if (!keepOpen)
+                {
+                    refinementCorrelation.Activate();
+                }
+            });
         }
 
         public void HideRefinementCorrelationMatrix()
         {
-            refinementCorrelation?.Close();
+            OnWindowThread(() => refinementCorrelation?.Close());
         }
 
         /// <summary>Shows a window that is not modal, owned by the main window while that is shown.</summary>
@@ -200,17 +213,31 @@ namespace DordaLio.Services
         /// </summary>
         public void ShowOutputLog()
         {
-            if (outputLog == null)
+            OnWindowThread(() =>
             {
-                outputLog = new OutputLog { Owner = Application.Current.MainWindow?.IsVisible == true ? Application.Current.MainWindow : null };
-                outputLog.Closed += (s, e) => outputLog = null;
-                outputLog.Show();
-                foreach (var appender in LogManager.GetRepository().GetAppenders().OfType<WindowLoggerAppender>())
+                if (outputLog == null)
                 {
-                    appender.Flush();
+                    outputLog = new OutputLog { Owner = Application.Current.MainWindow?.IsVisible == true ? Application.Current.MainWindow : null };
+                    outputLog.Closed += (s, e) => outputLog = null;
+                    outputLog.Show();
+                    foreach (var appender in LogManager.GetRepository().GetAppenders().OfType<WindowLoggerAppender>())
+                    {
+                        appender.Flush();
+                    }
                 }
-            }
-            outputLog.Activate();
+                outputLog.Activate();
+            });
+        }
+
+        /// <summary>Opens, shows or closes windows on the window's thread, whichever thread asks.</summary>
+        private static void OnWindowThread(Action show)
+        {
+            Application.Current.Dispatcher.Invoke(show);
+        }
+
+        private static T OnWindowThread<T>(Func<T> show)
+        {
+            return Application.Current.Dispatcher.Invoke(show);
         }
 
         private static Window ActiveWindow()

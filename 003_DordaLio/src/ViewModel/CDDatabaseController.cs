@@ -52,7 +52,6 @@ namespace DordaLio.ViewModel
 
             PhaseData = LoadPhaseData(ref NumPhases);
             PhaseIndex = null;
-            NumPhases = 0;
         }
 
         /*

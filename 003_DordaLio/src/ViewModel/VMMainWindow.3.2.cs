@@ -205,6 +205,10 @@ namespace DordaLio.ViewModel
             if (GraphModel is INotifyPropertyChanged)
                 ((INotifyPropertyChanged) GraphModel).PropertyChanged += GraphModel_PropertyChanged;
 
+            // The observed panels exist before the window state of the last run is restored, so
+            // they take their saved open state and the auto-close of the others.
+            BuildObservedPanels();
+
             /********************        Initialize Objects with User-defined preferences      **********************/
             InitWindowStateWithUserPreferences();
             InitPlotSpecsWithUserPreferences();
@@ -214,7 +218,6 @@ namespace DordaLio.ViewModel
             BuildCommands();
             BuildHelpCommands();
             BuildToolbar();
-            BuildObservedPanels();
             // This reads GraphModel.FontFamily, so it must run after
             // InitGraphModelWithUserPreferences has applied the stored font.
             FontStyles = GetFamilyTypefaces(GraphModel.FontFamily);

@@ -287,7 +287,7 @@ namespace DordaLio.ViewModel
 
         private void OnAboutCommand()
         {
-            var vm = new VMAbout();
+            var parameters = new Prism.Regions.NavigationParameters();
 
             var license = VerifyLicense();
 
@@ -295,15 +295,14 @@ namespace DordaLio.ViewModel
             {
                 // Licence details are filled in only for a licensed copy. In demo mode the About
                 // box shows just the version.
-                vm.LicenceType = license.LicenceLimitString();
-                vm.LicenceDescription = license.LicenceWarningString();
-                vm.UserName = Preferences.LicenceName;
-                vm.UserAddress = Preferences.LicenceAddress;
-                vm.SerialNumber = license.SerialNumber.ToString();
+                parameters[nameof(VMAbout.LicenceType)] = license.LicenceLimitString();
+                parameters[nameof(VMAbout.LicenceDescription)] = license.LicenceWarningString();
+                parameters[nameof(VMAbout.UserName)] = Preferences.LicenceName;
+                parameters[nameof(VMAbout.UserAddress)] = Preferences.LicenceAddress;
+                parameters[nameof(VMAbout.SerialNumber)] = license.SerialNumber.ToString();
             }
 
-            About aboutDlg = new About { DataContext = vm, Owner = Application.Current.MainWindow };
-            aboutDlg.ShowDialog();
+            NavigationService.ShowAbout(parameters, null);
         }
 
         private void OnResetLicenceCommand()

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using DordaLio.Files;
 using DordaLio.Model;
+using Prism.Events;
 using DordaLio.Writers;
 using Microsoft.Win32;
 
@@ -250,12 +251,16 @@ namespace DordaLio.ViewModel
             }
         }
 
-        /// <summary>The patterns that the refinement, the peak positions and phase identification add, remove, load or redraw.</summary>
+        /// <summary>
+        /// The patterns that the refinement, the peak positions and phase identification add,
+        /// remove, load or redraw; the list that the window binds changes on the window's thread,
+        /// also when they are published from a worker.
+        /// </summary>
         private void SubscribePatternEvents()
         {
-            EventAggregator.GetEvent<AddPatternEvent>().Subscribe(pattern => InsertPattern(pattern, -1));
-            EventAggregator.GetEvent<RemovePatternEvent>().Subscribe(RemovePattern);
-            EventAggregator.GetEvent<LoadPathEvent>().Subscribe(path => OnLoadFile(path));
+            EventAggregator.GetEvent<AddPatternEvent>().Subscribe(pattern => InsertPattern(pattern, -1), ThreadOption.UIThread);
+            EventAggregator.GetEvent<RemovePatternEvent>().Subscribe(RemovePattern, ThreadOption.UIThread);
+            EventAggregator.GetEvent<LoadPathEvent>().Subscribe(path => OnLoadFile(path), ThreadOption.UIThread);
             EventAggregator.GetEvent<RequestReplotEvent>().Subscribe(() =>
             {
                 foreach (CDCrystalPattern p in AllPatterns.OfType<CDCrystalPattern>())

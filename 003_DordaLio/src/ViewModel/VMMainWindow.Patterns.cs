@@ -339,6 +339,7 @@ namespace DordaLio.ViewModel
                 CMIObservedSerie serie = pattern.InternalObservedSerie;
                 List<CMBackgroundNode> nodes = serie.BackgroundNodes?.Select(n => CopyNode(n, scale.Factor)).ToList();
                 serie.DataPoints = serie.DataPoints?.Select(p => new DataPoint(p.X * scale.Factor, p.Y)).ToList();
+                CDObservedPattern.ScalePeakPositions(serie.PeakPositions, scale.Factor, PlotSpecs);
                 GraphModel.AddBackgroundNodes(serie, nodes);
                 pattern.Parent?.Replot(PlotSpecs);
             }
