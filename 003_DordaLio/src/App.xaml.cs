@@ -73,6 +73,7 @@ namespace DordaLio
             container.RegisterInstance<INavigationService>(new NavigationService());
             container.RegisterInstance<IProgressBarService>(new ProgressBarService());
             container.RegisterSingleton<VMLibrary>();
+            container.RegisterSingleton<RecentFilesManager>();
 
             var locator = new UnityServiceLocator(container);
             ServiceLocator.SetLocatorProvider(() => locator);

@@ -41,6 +41,7 @@ namespace DordaLio.Tests
             container.RegisterInstance<IDisplayMessage>(setup);
             container.RegisterInstance<IProgressBarService>(this);
             container.RegisterInstance<IEventAggregator>(events);
+            container.RegisterSingleton<RecentFilesManager>();
             var locator = new UnityServiceLocator(container);
             ServiceLocator.SetLocatorProvider(() => locator);
             ContainerLocator.SetContainerExtension(() => locator);
@@ -181,6 +182,18 @@ namespace DordaLio.Tests
             Assert.True(library.OpenCommand.CanExecute(null));
             library.OpenCommand.Execute(null);
             Assert.Equal(Structure("Quartz"), Assert.Single(loaded));
+        }
+
+        [Fact]
+        public void TheGalleryShowsTheRecentFilesThatTheMainWindowKeeps()
+        {
+            // A file that the main window has just opened, not yet saved to the recent files on disk.
+            string opened = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".cif");
+            ContainerLocator.Container.Resolve<RecentFilesManager>().AddEntry(opened);
+
+            var gallery = new VMGallery { SelectedCollection = GalleryCollection.Recent };
+
+            Assert.Equal(opened, gallery.Items.First());
         }
 
         [Fact]

@@ -103,6 +103,8 @@ namespace CMGraphView.Model
 
         private IEnumerable<CMLinearSerie> SeriesInOrder => series.OrderBy(s => s.Order);
 
+        public IList<CMISerie> Series => series.Cast<CMISerie>().ToList();
+
         public CMIObservedSerie AddObservedSerie(string name, IList<DataPoint> points) => AddSerie(new CMObservedSerie(), name, points);
         public CMISerie AddSimulatedSerie(string name, IList<DataPoint> points) => AddSerie(new CMLinearSerie(), name, points);
         public CMISerie AddMixtureSerie(string name, IList<DataPoint> points) => AddSerie(new CMMixtureSerie(), name, points);

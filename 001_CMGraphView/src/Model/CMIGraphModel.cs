@@ -27,6 +27,10 @@ namespace CMGraphView.Model {
         IEnumerable<CMISerie> SelectedSeries { set; }
 
         void DeleteSerie(CMISerie serie);
+        /// <summary>
+        /// The series drawn, as a list of its own.
+        /// </summary>
+        IList<CMISerie> Series { get; }
         void AddLabelsForSerie(CMISerie serie, IList<CDLabel> labels);
         void AddOverlayForSerie(CMISerie serie, IList<IList<DataPoint>> overlay);
         void AddBackgroundNodes(CMIObservedSerie serie, IList<CMBackgroundNode> nodes);

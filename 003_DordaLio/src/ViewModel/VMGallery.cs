@@ -26,16 +26,14 @@ namespace DordaLio.ViewModel
         [AlsoNotifyFor(nameof(Items))]
         public GalleryCollection SelectedCollection { get; set; } = GalleryCollection.Example;
 
-        /// <summary>The files of the selected collection.</summary>
+        /// <summary>The files of the selected collection; the recent ones are the list that the main window keeps.</summary>
         public IList<string> Items
         {
             get
             {
                 if (SelectedCollection == GalleryCollection.Recent)
                 {
-                    var recent = new RecentFilesManager();
-                    recent.Load();
-                    return recent.Files;
+                    return ContainerLocator.Container.Resolve<RecentFilesManager>().Files;
                 }
                 return ContainerLocator.Container.Resolve<VMLibrary>().GetDescendants().Where(e => e.Path != null).Select(e => e.Path).ToList();
             }

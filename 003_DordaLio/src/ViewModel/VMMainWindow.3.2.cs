@@ -19,6 +19,7 @@ using System.Windows.Threading;
 using log4net;
 using System.Printing;
 using Prism.Events;
+using Prism.Ioc;
 
 namespace DordaLio.ViewModel
 {
@@ -184,7 +185,8 @@ namespace DordaLio.ViewModel
             Saved = false;
             DocumentName = "Untitled";
             PrintingImage = null;
-            RecentFilesManager = new RecentFilesManager();
+            // The one list of recent files, which the gallery shows too.
+            RecentFilesManager = ContainerLocator.Container.Resolve<RecentFilesManager>();
             RecentFilesManager.Load();
             Patterns = new ObservableCollection<CDPattern>();
             // Subscribe right after creating the collection so every later change raises

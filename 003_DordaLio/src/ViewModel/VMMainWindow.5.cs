@@ -58,7 +58,6 @@ namespace DordaLio.ViewModel
         private ObservableCollection<String> _history;
         private IEnumerable<CDPattern> _selectionPatterns;
         private bool _isDemoVersion;
-        private bool _saved;
         private String _documentName;
 
         private ICommand _addBackgroundCommand;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using CMGraphView.Model;
 using DordaLio.Files;
 using DordaLio.Model;
 using Prism.Events;
@@ -78,8 +79,10 @@ namespace DordaLio.ViewModel
         }
 
         /// <summary>
-        /// Imports the file with the importer of its kind. A document replaces the patterns open;
-        /// other patterns join the list, or with addToRoot unset the selected mixture.
+        /// Imports the file with the importer of its kind. A document replaces the patterns open
+        /// at the top of the list, and its graph range stands; other patterns join the list, or
+        /// with addToRoot unset the selected mixture. A refused file leaves the graph's series as
+        /// they were.
         /// </summary>
         private void LoadFile(Stream stream, string path, bool addToRoot)
         {
@@ -94,6 +97,8 @@ namespace DordaLio.ViewModel
                 }
                 return;
             }
+            IList<CMISerie> series = GraphModel.Series;
+            RestoringState = document;
             if (importer.Import(stream, true))
             {
                 if (document)
@@ -103,7 +108,7 @@ namespace DordaLio.ViewModel
                         RemovePattern(pattern);
                     }
                 }
-                AddPatterns(importer.Patterns, addToRoot);
+                AddPatterns(importer.Patterns, addToRoot || document);
                 if (document)
                 {
                     DocumentPath = path;
@@ -112,20 +117,29 @@ namespace DordaLio.ViewModel
                 }
                 AddRecentFile(path);
             }
+            else
+            {
+                foreach (CMISerie serie in GraphModel.Series.Except(series))
+                {
+                    GraphModel.DeleteSerie(serie);
+                }
+            }
+            RestoringState = false;
         }
 
         /// <summary>
         /// Puts imported patterns in the list (or the selected mixture), a crystal without
-        /// reflexions calculated first, and selects them.
+        /// reflexions (also one in a mixture, which is drawn again) calculated first, and selects
+        /// them.
         /// </summary>
         private void AddPatterns(IList<CDPattern> patterns, bool addToRoot)
         {
             var mixture = addToRoot ? null : SelectedPattern as CDMixturePattern;
             foreach (CDPattern pattern in patterns)
             {
-                if (pattern is CDCrystalPattern crystalPattern && crystalPattern.Crystal?.Reflexions == null)
+                foreach (CDCrystalPattern crystalPattern in ((pattern as CDMixturePattern)?.Children ?? (IEnumerable<CDPattern>)new[] { pattern }).OfType<CDCrystalPattern>().Where(p => p.Crystal?.Reflexions == null))
                 {
-                    crystalPattern.RecalculateDiffraction(PlotSpecs, false, false);
+                    crystalPattern.RecalculateDiffraction(PlotSpecs, false, true);
                 }
                 if (mixture != null && !(pattern is CDMixturePattern))
                 {
