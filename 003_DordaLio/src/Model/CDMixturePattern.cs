@@ -25,21 +25,13 @@ namespace DordaLio.Model
 
         public CDMixturePattern(List<CDPattern> children)
         {
-            Children = new ObservableCollection<CDPattern>(children ?? new List<CDPattern>());
-            MixtureManager = new MixtureManager();
-            Follow();
-            foreach (CDPattern child in Children)
-            {
-                Adopt(child);
-            }
+            Create(children);
         }
 
         /// <summary>Copies the mixture and label settings; the copy's children are added by its caller.</summary>
         protected CDMixturePattern(CDMixturePattern copyThis) : base(copyThis)
         {
-            Children = new ObservableCollection<CDPattern>();
-            MixtureManager = new MixtureManager();
-            Follow();
+            Create(null);
             MixtureManager.LockOccupancyTotal = copyThis.MixtureManager.LockOccupancyTotal;
             IsExpanded = copyThis.IsExpanded;
         }
@@ -113,6 +105,18 @@ namespace DordaLio.Model
         }
 
         #region Children
+
+        /// <summary>The children, each adopted, and the mixture manager, both followed.</summary>
+        private void Create(List<CDPattern> children)
+        {
+            Children = new ObservableCollection<CDPattern>(children ?? new List<CDPattern>());
+            MixtureManager = new MixtureManager();
+            Follow();
+            foreach (CDPattern child in Children)
+            {
+                Adopt(child);
+            }
+        }
 
         private void Follow()
         {
