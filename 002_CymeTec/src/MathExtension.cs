@@ -306,6 +306,7 @@ namespace CymeTec
             double diff, bar;
             short whole = 0;
             short den = 0;
+            short intPart = 0;
             char sign;
             // Negative values are formatted from their magnitude with a leading '-', positive ones
             // with a leading space. Zero and NaN fail both tests and return the fixed "  0 ".
@@ -326,10 +327,11 @@ namespace CymeTec
                 }
             }
 
-            // Only the fractional part is used from here on.
-            if (rnum > 1.0)
+            // The integer part is kept aside and only the fractional part is used from here on.
+            if (rnum >= 1.0)
             {
-                rnum -= (short)rnum;
+                intPart = (short)rnum;
+                rnum -= intPart;
             }
 
             // Tries denominators 2 to 1000 and stops at the first where den * rnum is nearly
@@ -356,6 +358,13 @@ namespace CymeTec
             }
             
             // must be a number < 10, cuz else the result may require i*3 columns
+            if (intPart > 0)
+            {
+                return whole == 0
+                    ? string.Format(CultureInfo.InvariantCulture, "{0}{1}", sign, intPart)
+                    : string.Format(CultureInfo.InvariantCulture, "{0}{1} {2}/{3}", sign, intPart, whole, den);
+            }
+
             return string.Format(CultureInfo.InvariantCulture, "{0}{1}/{2}", sign, whole, den);
         }
     } //// end class MathExtension
