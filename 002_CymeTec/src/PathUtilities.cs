@@ -262,7 +262,8 @@ namespace CymeTec
                 {
                     // The length test skips entries with an empty path, which StartsWith would
                     // match against every input. The prefix test ignores case.
-                    if (si.Path.Length > 0 && path.StartsWith(si.Path, StringComparison.OrdinalIgnoreCase))
+                    if (si.Path.Length > 0 && path.StartsWith(si.Path, StringComparison.OrdinalIgnoreCase)
+                        && (path.Length == si.Path.Length || si.Path.EndsWith("\\") || path[si.Path.Length] == '\\'))
                     {
                         string logicalPath = path.Substring(si.Path.Length);
                         return BuildPath("\\\\" + Environment.MachineName, si.ShareName, logicalPath);
