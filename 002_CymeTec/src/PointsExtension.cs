@@ -21,7 +21,7 @@ namespace CymeTec
             int count = points.Count;
             // Guesses the segment index assuming ascending, evenly spaced x values, then clamps it
             // to the list. An empty list throws at First().
-            int currentPos = (int)System.Math.Floor((x - point1.X) / ((point2.X - point1.X) / count));
+            int currentPos = (int)System.Math.Floor((x - point1.X) / ((point2.X - point1.X) / (count - 1)));
 
             if (currentPos < 0)
             {

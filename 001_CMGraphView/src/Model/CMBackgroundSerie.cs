@@ -257,8 +257,7 @@ namespace CMGraphView.Model
 
         /// <summary>
         /// The curve (in ascending x) at x, straight between its points and level beyond its ends.
-        /// PointsExtension.GetYValue is not used: it guesses the segment from (last - first) /
-        /// count, which is one segment off towards the end.
+        /// PointsExtension.GetYValue is not used: it takes the points as evenly spaced.
         /// </summary>
         private static double Interpolate(IList<DataPoint> curve, double x)
         {
