@@ -261,20 +261,32 @@ namespace CymeTec
         static RegistryKey GetKey(RegistryHive hive, string key, bool createIfNotExist = false)
         {
             // Looks in the 64-bit view first, then the 32-bit view, so a key written by either a
-            // 32-bit or a 64-bit installer is found. Both attempts open the key writable, so
-            // read-only callers also need write access to an existing key.
+            // 32-bit or a 64-bit installer is found. Both attempts open the key writable when
+            // access allows, and read-only otherwise.
             var localKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-            var rk = localKey.OpenSubKey(key, true);
+            var rk = OpenSubKeyBestAccess(localKey, key);
             if (rk != null)
                 return rk;
             localKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32);
-            rk = localKey.OpenSubKey(key, true);
+            rk = OpenSubKeyBestAccess(localKey, key);
             if (rk != null)
                 return rk;
             // A new key is only created when neither view holds it, and it goes into the process's
             // default view. When it is not created, the result is null and callers treat that as
             // failure.
             return createIfNotExist ? RegistryKey.OpenBaseKey(hive, RegistryView.Default).CreateSubKey(key) : null;
+        }
+
+        private static RegistryKey OpenSubKeyBestAccess(RegistryKey baseKey, string key)
+        {
+            try
+            {
+                return baseKey.OpenSubKey(key, true);
+            }
+            catch (System.Security.SecurityException)
+            {
+                return baseKey.OpenSubKey(key, false);
+            }
         }
     }
 }
