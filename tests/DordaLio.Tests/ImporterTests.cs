@@ -26,7 +26,7 @@ namespace DordaLio.Tests
         public void AnAsciiStepScanPlacesItsValuesFromStartInSteps()
         {
             var setup = new ImporterSetup();
-            FileImporter importer = setup.Import(".asc", "*START=10\n*STOP=10.08\n*STEP=0.02\n*COUNT=5\n1 2 3\n4 5\n*END\n", out bool imported);
+            FileImporter importer = setup.Import(".asc", "*START=10\n*STOP=10.08\n*STEP=0.02\n \t\n*COUNT=5\n1 2 3\n4 5\n*END\n", out bool imported);
 
             Assert.IsType<ASCIIFileImporter>(importer);
             Assert.True(imported);

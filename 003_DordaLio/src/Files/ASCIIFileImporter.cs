@@ -90,8 +90,11 @@ namespace DordaLio.Files
                     }
                     continue;
                 }
-                // A line of only separators leaves fields empty; the exception is caught in
-                // Import, which returns false.
+                // A line of only separators leaves fields empty and is skipped.
+                if (fields.Length == 0)
+                {
+                    continue;
+                }
                 string keyword = fields[0];
                 if (keyword == "*START")
                 {
