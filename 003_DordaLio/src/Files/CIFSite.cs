@@ -252,10 +252,10 @@ namespace DordaLio.Files
 				//  If this site defines any Bij, it must define the diagonal terms and each pair of offdiagonal terms
 				if (B11 == null || B22 == null || B33 == null
 				  || (B12 == null && B21 == null) || (B13 == null && B31 == null) || (B23 == null && B32 == null)) {
-					// Only B11 is cleared here, and the other Bij terms are left in place. A later
-					// call still sees those terms, fails the diagonal check again and warns again.
+					// All Bij terms are cleared here, so a later call sees no Bij terms and does
+					// not warn again.
 					Logger.Instance.Warn($"Incomplete set of Bij temperature factors for site '{ Label }'; discarding data");
-					B11 = null;
+					B11 = B12 = B13 = B21 = B22 = B23 = B31 = B32 = B33 = null;
 				} else {
 					//  Copy offdiagonal components if only one set was given (this is an error, but whatever)
 					if (B12 == null)
@@ -281,7 +281,7 @@ namespace DordaLio.Files
 				if (U11 == null || U22 == null || U33 == null
 					|| (U12 == null && U21 == null) || (U13 == null && U31 == null) || (U23 == null && U32 == null)) {
 					Logger.Instance.Warn($"Incomplete set of Uij temperature factors for site '{ Label }'; discarding data");
-					U11 = null;
+					U11 = U12 = U13 = U21 = U22 = U23 = U31 = U32 = U33 = null;
 				} else {
 					//  Copy offdiagonal components if only one set was given (this is an error, but whatever)
 					if (U12 == null)
