@@ -132,7 +132,7 @@ namespace DordaLio
                     byte[] buffer = new byte[cds.cbData];
                     Marshal.Copy(cds.lpData, buffer, 0, cds.cbData);
                     var stream = new System.IO.MemoryStream(buffer);
-                    var formatter = new BinaryFormatter();
+                    var formatter = new BinaryFormatter { Binder = new LiveDiffractionBinder() };
                     var data = (CymeTec.CrystalDiffractSyncRec)formatter.Deserialize(stream);
 
                     win.CrystalDiffractSyncMessages.Enqueue(data);
@@ -146,6 +146,27 @@ namespace DordaLio
                 }
             }
             return IntPtr.Zero;
+        }
+
+        private sealed class LiveDiffractionBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type == null || !IsAllowed(type))
+                    throw new System.Runtime.Serialization.SerializationException("Unexpected type: " + typeName);
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>))
+                    return type.GetGenericArguments().All(IsAllowed);
+                return type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+                    || type.Assembly == typeof(CrystalDiffractSyncRec).Assembly;
+            }
         }
 
         private void OnLiveDiffractionThread()
