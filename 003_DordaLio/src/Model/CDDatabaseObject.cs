@@ -60,8 +60,8 @@ namespace DordaLio.Model
                 using (BinaryWriter bw = new BinaryWriter(stream))
                 {
                     // This strips spaces from Formula itself, not just from the written copy. A
-                    // null Formula throws here.
-                    Formula = Formula.Replace(" ", "");
+                    // null Formula stays null and is left out.
+                    Formula = Formula?.Replace(" ", "");
                     //Append items that are strings:
                     AppendString(Title, bw, CDDatabaseTitleChar);
                     AppendString(Formula, bw, CDDatabaseFormulaChar);
