@@ -542,15 +542,16 @@ namespace DordaLio.Model
             }
             // Transform to take x offset into account:
             xMin -= this.InternalSerie.XOffset;
-            // The window is moved by minus XOffset before comparing it with peak x. Both bounds
-            // are inclusive.
+            // The window is moved by minus XOffset before comparing it with the peak x, which is
+            // moved the same way. Both bounds are inclusive.
             xMax -= this.InternalSerie.XOffset;
             var labels = new List<CDPatternLabel>();
             foreach (var p in this.InternalObservedSerie.PeakPositions)
             {
                 if (p.Include)
                 {
-                    if((p.X < xMin) || (p.X > xMax))
+                    var rawX = p.X - this.InternalSerie.XOffset;
+                    if((rawX < xMin) || (rawX > xMax))
                     {
                         continue;
                     }
@@ -562,7 +563,9 @@ namespace DordaLio.Model
 
         private CDPatternLabel LabelForPeakPosition(CDPeakPosition position)
         {
-            var label = new CDPatternLabel() { Point = new DataPoint(position.X, YValueAtX(position.X)), Intensity = position.RelativeIntensity, Text = this.LabelStringForPeakPosition(position, LabelPhaseName, LabelDSpacing, LabelTwoTheta, LabelRelativeIntensity) };
+            // The peak x holds the offset, which the graph adds to the label's point itself.
+            var x = position.X - this.InternalSerie.XOffset;
+            var label = new CDPatternLabel() { Point = new DataPoint(x, YValueAtX(x)), Intensity = position.RelativeIntensity, Text = this.LabelStringForPeakPosition(position, LabelPhaseName, LabelDSpacing, LabelTwoTheta, LabelRelativeIntensity) };
             return label;
         }
 
