@@ -455,7 +455,7 @@ namespace DordaLio.Model
             string ihex = String.Format("{0:X6}", icard);
             // Subtracting '0' only maps 0..9; a hex digit A..F gives an index above 9, so every
             // nibble must stay within the table bounds.
-            s = String.Format("{0, 3}{1, -4} {2, 3}{3, -4}  {4, 3}{5, -4}",
+            s = String.Format("{0, 3}{1, -4}  {2, 3}{3, -4}  {4, 3}{5, -4}",
                     Translations[ihex[0] - '0'], Rotation[ihex[1] - '0'], Translations[ihex[2] - '0'], Rotation[ihex[3] - '0'], Translations[ihex[4] - '0'], Rotation[ihex[5] - '0']).ToCharArray();
         }
 
@@ -1402,8 +1402,7 @@ namespace DordaLio.Model
             // tried before the A, B and C centrings it contains.
             string latSymbols = "FABCIR";
 
-            // symm is sized by MaxGEPs, so numSymcards above MaxGEPs throws
-            // IndexOutOfRangeException before the caller can check it.
+            // symm is sized by MaxGEPs, so numSymcards must not exceed MaxGEPs.
             SymmOpRec[] symm = new SymmOpRec[MaxGEPs];
             for (int i = 0; i < symm.Length; i++)
             {
@@ -1534,14 +1533,13 @@ namespace DordaLio.Model
             double[,] lattransOffsets = new double[4, 3];
             int numUniqueGEPs = 0;
 
-            ltyp = LatticeTypeFromGEPs(symcards, numGEPs);
-
-            // This check comes after LatticeTypeFromGEPs, which has already indexed arrays of
-            // MaxGEPs size.
+            // This check comes before LatticeTypeFromGEPs, which indexes arrays of MaxGEPs size.
             if (numGEPs > MaxGEPs)
             {
                 return false;
             }
+
+            ltyp = LatticeTypeFromGEPs(symcards, numGEPs);
 
             Bravais(ltyp, ref numLatOffsets, lattransOffsets);
             // Integer division by the lattice multiplicity. Example: 8 positions with C centring
