@@ -295,7 +295,7 @@ public sealed class CDWindowState : BindableBase
         ShowSidebar = false;
 
         // In design mode the sidebar is shown so the designer preview includes it.
-        if(DesignerProperties.GetIsInDesignMode(Application.Current.MainWindow)) {
+        if(Application.Current.MainWindow != null && DesignerProperties.GetIsInDesignMode(Application.Current.MainWindow)) {
             ShowSidebar = true;
         }
 
