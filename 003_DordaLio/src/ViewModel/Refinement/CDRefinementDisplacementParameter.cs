@@ -155,7 +155,9 @@ namespace DordaLio.ViewModel.Refinement
 			if (equivalentParameters.Count < 1)
 				return;
 
-			// Replaces any earlier list instead of merging with it.
+			// Keeps any earlier followers and appends the new ones.
+			if (LinkedObjects != null)
+				equivalentParameters.InsertRange(0, LinkedObjects);
 			LinkedObjects = equivalentParameters;
 			ValueChanged();
 		}
