@@ -1363,11 +1363,15 @@ namespace DordaLio.ViewModel.Refinement
             }
 
             int count = 0;
+            bool partial = false;
             foreach (CDRefinementParameter child in this.Parent.Children)
             {
-                // A child in the indeterminate state counts as included, so a parent whose
-                // children are all indeterminate becomes true rather than null.
-                if (child.Include == null || child.Include == true)
+                // A child in the indeterminate state makes the parent indeterminate as well.
+                if (child.Include == null)
+                {
+                    partial = true;
+                }
+                else if (child.Include == true)
                 {
                     count++;
                 }
@@ -1375,11 +1379,11 @@ namespace DordaLio.ViewModel.Refinement
 
             // With three children, none included gives false, one or two give null, and all three
             // give true. Parent.Children must not be null here.
-            if (count == 0)
+            if (count == 0 && !partial)
             {
                 this.Parent.Include = false;
             }
-            else if (count < this.Parent.Children.Count) // This is why it is nullable.
+            else if (partial || count < this.Parent.Children.Count) // This is why it is nullable.
             {
                 this.Parent.Include = null;
             }
@@ -1521,7 +1525,7 @@ namespace DordaLio.ViewModel.Refinement
                     // Branch nodes themselves never appear in the result. Roots keep their order
                     // and each subtree is expanded in place, depth first, so a parameter reachable
                     // twice appears twice.
-                    outList.AddRange(FlattenParameterTree(parameter.Children));
+                    outList.AddRange(FlattenParameterTree(parameter.Children) ?? new List<CDRefinementParameter>());
                 }
             }
 
