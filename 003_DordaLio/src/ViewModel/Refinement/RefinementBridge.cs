@@ -155,7 +155,7 @@ namespace DordaLio.ViewModel.Refinement
                 int lblIndex = 1;
                 while (labels.Contains(site.Label))
                 {
-                    site.Label = site.Label + lbl + string.Format("{0}", ++lblIndex);
+                    site.Label = lbl + string.Format("{0}", ++lblIndex);
                 }
                 labels.Add(site.Label);
             }
