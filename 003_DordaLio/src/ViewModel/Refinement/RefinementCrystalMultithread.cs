@@ -29,6 +29,8 @@ namespace DordaLio.ViewModel.Refinement {
             // No planes above the minimum spacing makes the whole call fail.
             if (thisCrystal.refs == IntPtr.Zero) return false;
 
+            Marshal.StructureToPtr(thisCrystal, crystalPtr, false);
+
             calculateIntensitiesForProfile(crystalPtr, ref thisCrystal, profilePtr, profile);
 
             // This write-back must come before the native calls below, because thisCrystal.refs
@@ -169,6 +171,7 @@ namespace DordaLio.ViewModel.Refinement {
 
             // This writes symmetryPoints to native memory for the calls below. The caller's copy
             // is not updated here.
+            thisCrystal.refs = Marshal.PtrToStructure<RefinementCrystal>(crystalPtr).refs;
             Marshal.StructureToPtr(thisCrystal, crystalPtr, false);
 
 

@@ -62,13 +62,6 @@ namespace DordaLio.ViewModel.Refinement
         /// <summary>Field offsets of the marshalled records, by "Type.field".</summary>
         private static readonly Dictionary<string, IntPtr> fieldOffsets = new Dictionary<string, IntPtr>();
 
-        /// <summary>
-        /// Per crystal, the reflexion array that freeRefinementCrystalReflexions emptied last. Its
-        /// record stays allocated until the next call, because diffractRefinementCrystal writes
-        /// back a copy of the crystal taken before the call, which still holds the old pointer.
-        /// </summary>
-        private static readonly Dictionary<IntPtr, IntPtr> emptiedReflexionArrays = new Dictionary<IntPtr, IntPtr>();
-
         /// <summary>The crystal records that makeEmptyRefinementCrystal allocated and freeRefinementCrystal has not freed.</summary>
         private static readonly HashSet<IntPtr> crystalRecords = new HashSet<IntPtr>();
 
@@ -361,14 +354,6 @@ namespace DordaLio.ViewModel.Refinement
                 return;
             }
             freeRefinementCrystalReflexions(crystalPtr);
-            lock (emptiedReflexionArrays)
-            {
-                if (emptiedReflexionArrays.TryGetValue(crystalPtr, out IntPtr emptied))
-                {
-                    freeDynamicArray(emptied);
-                    emptiedReflexionArrays.Remove(crystalPtr);
-                }
-            }
             IntPtr geps = ReadIntPtrField<RefinementCrystal>(crystalPtr, "geps");
             foreach (IntPtr operatorPtr in Elements(geps))
             {
@@ -389,11 +374,7 @@ namespace DordaLio.ViewModel.Refinement
         }
 
         /// <summary>
-        /// Frees the reflexions of a crystal and sets its refs to IntPtr.Zero. The array record
-        /// itself is emptied and kept until the next call for this crystal (or
-        /// freeRefinementCrystal): diffractRefinementCrystal writes back a copy of the crystal
-        /// taken before this call, so the crystal may point to that record again for a while, and
-        /// it must stay a valid, empty array.
+        /// Frees the reflexions of a crystal and sets its refs to IntPtr.Zero.
         /// </summary>
         public static void freeRefinementCrystalReflexions(IntPtr crystalPtr)
         {
@@ -402,28 +383,11 @@ namespace DordaLio.ViewModel.Refinement
                 return;
             }
             IntPtr refs = ReadIntPtrField<RefinementCrystal>(crystalPtr, "refs");
-            lock (emptiedReflexionArrays)
+            foreach (IntPtr reflexionPtr in Elements(refs))
             {
-                if (emptiedReflexionArrays.TryGetValue(crystalPtr, out IntPtr emptied) && emptied != refs)
-                {
-                    freeDynamicArray(emptied);
-                    emptiedReflexionArrays.Remove(crystalPtr);
-                }
-                if (refs != IntPtr.Zero)
-                {
-                    foreach (IntPtr reflexionPtr in Elements(refs))
-                    {
-                        Marshal.FreeHGlobal(reflexionPtr);
-                    }
-                    DynamicArrayRec record = Marshal.PtrToStructure<DynamicArrayRec>(refs);
-                    if (record.objects != IntPtr.Zero)
-                    {
-                        Marshal.FreeHGlobal(record.objects);
-                    }
-                    Marshal.StructureToPtr(new DynamicArrayRec(), refs, false);
-                    emptiedReflexionArrays[crystalPtr] = refs;
-                }
+                Marshal.FreeHGlobal(reflexionPtr);
             }
+            freeDynamicArray(refs);
             WriteIntPtrField<RefinementCrystal>(crystalPtr, "refs", IntPtr.Zero);
         }
 
