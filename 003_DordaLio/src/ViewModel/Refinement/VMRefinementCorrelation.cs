@@ -35,6 +35,10 @@ namespace DordaLio.ViewModel.Refinement
         /// expanded or collapsed, which otherwise destroys the HWND.
         /// </summary>
         private List<CDRefinementParameter> StoredIncludedParameters;
+        /// <summary>
+        /// Guards the stored matrix and parameters against concurrent event handlers.
+        /// </summary>
+        private readonly object storedLock = new object();
 
         private IRefinementCorrelationView _correlationView;
         /// <summary>
@@ -95,7 +99,7 @@ namespace DordaLio.ViewModel.Refinement
             // stored values stay as they were.
             if(this.CorrelationView != null) {
                 this.CorrelationView.RequestUpdateForMatrix(newCorrelationMatrix, includedParameters);
-            } else {
+            } else lock(storedLock) {
                 // Free the previous copy first, so at most one stored copy is held.
                 if(StoredCorrelationMatrix != IntPtr.Zero) {
                     RefinementWrapper.freeMatrix(StoredCorrelationMatrix);
@@ -114,9 +118,15 @@ namespace DordaLio.ViewModel.Refinement
         /// Requests the view clear the correlation matrix and unload it's display.
         /// </summary>
         public void RequestClearCorrelationMatrix() {
-            // With no view attached the request is dropped and the stored matrix is kept.
+            // With no view attached the stored matrix and parameters are released instead.
             if(this.CorrelationView != null) {
                 this.CorrelationView.RequestClearCorrelationMatrix();
+            } else lock(storedLock) {
+                if(StoredCorrelationMatrix != IntPtr.Zero) {
+                    RefinementWrapper.freeMatrix(StoredCorrelationMatrix);
+                    StoredCorrelationMatrix = IntPtr.Zero;
+                }
+                StoredIncludedParameters = null;
             }
         }
 
