@@ -288,7 +288,7 @@ namespace DordaLio.ViewModel
 			ExpandGroupsCommand = new DelegateCommand(() => ExpandGroups(true));
 			CollapseGroupsCommand = new DelegateCommand(() => ExpandGroups(false));
 
-			AutoScaleYCommand = new DelegateCommand(()=> { GraphModel.AutoScaleY(); GraphModel.EndBatchUpdate(true); });
+			AutoScaleYCommand = new DelegateCommand(()=> { GraphModel.InitBatchUpdate(); GraphModel.AutoScaleY(); GraphModel.EndBatchUpdate(true); });
 			// The two rescales run inside one batch update, which EndBatchUpdate(true) closes.
 			AutoScaleXYCommand = new DelegateCommand(()=> { GraphModel.InitBatchUpdate(); GraphModel.AutoScaleX(); GraphModel.AutoScaleY(); GraphModel.EndBatchUpdate(true); });
 
