@@ -201,9 +201,7 @@ namespace DordaLio.ViewModel
 				// Update button state
 				if (Toolbar.VisibleItems.FirstOrDefault(i => i.ExecuteCommand == PeakTipsCommand) is CMToolbarTwoStatesItem twoStageItem)
 				{
-					// This button's checked state is the inverse of ShowPeakTips, whereas the
-					// log-scale and film buttons mirror their flags directly.
-					twoStageItem.IsChecked = !GraphModel.ShowPeakTips;
+					twoStageItem.IsChecked = GraphModel.ShowPeakTips;
 				}
 			});
 			PeakLabelsCommand = new DelegateCommand(() =>

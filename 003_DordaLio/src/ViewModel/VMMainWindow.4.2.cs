@@ -284,7 +284,7 @@ namespace DordaLio.ViewModel {
             PeakTipsCommand = new DelegateCommand(() => { //Peak Tips (tool)
                 GraphModel.ShowPeakTips = !GraphModel.ShowPeakTips;
                 (Toolbar.VisibleItems.First(i => i.ExecuteCommand == PeakTipsCommand) as CMToolbarTwoStatesItem).IsChecked =
-                  !GraphModel.ShowPeakTips;
+                  GraphModel.ShowPeakTips;
             });
             LogScaleCommand = new DelegateCommand(() => { //Log Scale (tool)
                 GraphModel.UseLogScale = !GraphModel.UseLogScale;
