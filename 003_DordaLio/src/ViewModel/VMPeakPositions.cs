@@ -368,7 +368,7 @@ namespace DordaLio.ViewModel {
         /// Pushes only user edits to the serie. Values loaded from a pattern are skipped.
         /// </summary>
         private void OnNumPeakPositionsRequestedChanged() {
-            if (Updating) {
+            if (Updating || CurrentObservedPattern == null) {
                 return;
             }
             CurrentObservedPattern.InternalObservedSerie.NumPeakPositionsRequested = NumPeakPositionsRequested;
@@ -379,7 +379,7 @@ namespace DordaLio.ViewModel {
             // reads "1 of 12 peaks selected".
             int numSelected = (SelectedPeakPosition == null) ? 0 : 1;
             // A cleared (null) list counts as 0 peaks.
-            int numPosistions = (CurrentObservedPattern.InternalObservedSerie.PeakPositions == null) ? 0 : CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count;
+            int numPosistions = (CurrentObservedPattern == null || CurrentObservedPattern.InternalObservedSerie.PeakPositions == null) ? 0 : CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count;
             SelectedStatus = String.Format("{0} of {1} peaks selected", numSelected, numPosistions);
         }
 
@@ -429,7 +429,7 @@ namespace DordaLio.ViewModel {
 
             // Export is offered only when there is at least one peak. The default file name is the
             // serie's name.
-            if (CurrentObservedPattern.InternalObservedSerie.PeakPositions != null && CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count > 0) {
+            if (CurrentObservedPattern != null && CurrentObservedPattern.InternalObservedSerie.PeakPositions != null && CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count > 0) {
                 SaveFileDialog fileDialog = new SaveFileDialog();
                 fileDialog.RestoreDirectory = true;
                 fileDialog.Filter = "Export File (*.txt)|*.txt";
@@ -457,7 +457,7 @@ namespace DordaLio.ViewModel {
         }
 
         private void OnPeakPositionsThresholdChanged() {
-            if (Updating) {
+            if (Updating || CurrentObservedPattern == null) {
                 return;
             }
             CurrentObservedPattern.InternalObservedSerie.PeakPositionsThreshold = PeakPositionsThreshold;
