@@ -236,6 +236,11 @@ namespace DordaLio.Tests
                 panel.LoadPhaseIdCandidateCommand.Execute(null);
 
                 Assert.Equal(File.ReadAllText(Path.Combine(served, "9999901.cif")), File.ReadAllText(Assert.Single(loaded)));
+
+                // A code that the database doesn't hold loads nothing, and the command returns.
+                candidate.DatabaseObject.CODCode = "9999900";
+                panel.LoadPhaseIdCandidateCommand.Execute(null);
+                Assert.Single(loaded);
             }
             finally
             {

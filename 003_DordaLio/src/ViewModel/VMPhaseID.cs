@@ -436,7 +436,8 @@ namespace DordaLio.ViewModel
 
 				// Starts timer to wait until peak positions are found
 				System.Timers.Timer aTimer = new System.Timers.Timer(2000);
-				aTimer.Elapsed += (s, e) =>
+				var uiContext = System.Threading.SynchronizationContext.Current ?? new System.Threading.SynchronizationContext();
+				aTimer.Elapsed += (s, e) => uiContext.Post(_ =>
 				{
 					if (CurrentObservedPattern.InternalObservedSerie.PeakPositions != null && CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count > 0)
 					{
@@ -446,7 +447,7 @@ namespace DordaLio.ViewModel
 					{
 						Logger.Instance.Debug("no peak positions");
 					}
-				};
+				}, null);
 				aTimer.AutoReset = false;
 				aTimer.Start();
 			}
@@ -620,7 +621,14 @@ namespace DordaLio.ViewModel
 				if (!String.IsNullOrEmpty(codCode))
 				{
 					string remoteUrl = String.Format("{0}{1}.cif", Preferences<CDPreferences>.Load(false).UserPreferences.StructureDatabaseURL, codCode);
-					LoadRemoteURL(remoteUrl, codCode + ".cif");
+					try
+					{
+						LoadRemoteURL(remoteUrl, codCode + ".cif");
+					}
+					catch (Exception)
+					{
+						// The download error has already been logged.
+					}
 				}
 			}
 		}
