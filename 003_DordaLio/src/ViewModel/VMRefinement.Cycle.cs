@@ -253,5 +253,12 @@ namespace DordaLio.ViewModel {
         private void ReplotCalculatedPatternOnUIThread() {
             Application.Current.Dispatcher.Invoke(new Action(() => ReplotCalculatedPatternAfterRefinementCycle()));
         }
+
+        /// <summary>
+        /// Goes back to the cycle before on the UI thread, from the worker thread that runs the cycles.
+        /// </summary>
+        private void RevertToEarlierCycleOnUIThread() {
+            Application.Current.Dispatcher.Invoke(new Action(() => OnRevertToEarlierCycleCommand()));
+        }
     }
 }

@@ -795,11 +795,11 @@ namespace DordaLio.ViewModel {
 
         /// <summary>
         /// Reacts to edits of a parameter in the list. Changes this class makes itself are ignored
-        /// while Updating is set. Edits are acted on only when the auto-refine button would be
-        /// enabled, that is, with valid profile parameters in ReadyForCycle or RunningAutoCycle.
+        /// while Updating is set. Edits are acted on only with valid profile parameters in
+        /// ReadyForCycle, and not while an automatic run is in progress.
         /// </summary>
         private void Parameter_PropertyChanged(object sender, PropertyChangedEventArgs e) {
-            if (Updating || !IsAutoRefineButtonEnabled) {
+            if (Updating || !IsAutoRefineButtonEnabled || RefinementMode == RefinementMode.RunningAutoCycle) {
                 return;
             }
             var parameterToEdit = sender as CDRefinementParameter;
@@ -811,6 +811,7 @@ namespace DordaLio.ViewModel {
             // representation.
             if (e.PropertyName == "IsIsotropic") {
                 if (parameterToEdit == null || !parameterToEdit.IsUiso) {
+                    Updating = false;
                     return;
                 }
                 var displacementParameter = parameterToEdit as CDRefinementDisplacementParameter;
@@ -1080,8 +1081,8 @@ namespace DordaLio.ViewModel {
             }
             var firstPt = theObservedPts.First();
             var lastPt = theObservedPts.Last();
-            var min = firstPt.X;
-            var max = lastPt.X;
+            var min = Math.Min(firstPt.X, lastPt.X);
+            var max = Math.Max(firstPt.X, lastPt.X);
             Updating = true;
             MinX = min;
             MaxX = max;
@@ -1746,7 +1747,7 @@ namespace DordaLio.ViewModel {
             if (status == RefinementCycleStatus.RefinementCycleDecreasingChi2Failed) {
                 // Failed to decrease Chi2. Revert to stored ...
                 SaveCycleWithChi2(ref chi2Stack, 0, 0, 0, false);
-                OnRevertToEarlierCycleCommand();
+                RevertToEarlierCycleOnUIThread();
                 RefinementTimeline?.Pop();
                 if (showErrors && error != null) {
                     ShowAlertForError(error);
@@ -2123,6 +2124,7 @@ namespace DordaLio.ViewModel {
                     if (!RefinementCrystalMultithread.diffractRefinementCrystal(crystalPtr, ref crystal, ProfilePtr, ref Profile)) {
                         return;
                     }
+                    reflexionsPtr = crystal.refs;
                 }
                 var reflexions =
                     Marshal.PtrToStructure<DynamicArrayRec>(reflexionsPtr);
