@@ -311,7 +311,7 @@ namespace DordaLio.Wpf
 		}
 
 		/// <summary>
-		/// Acts only on a change to true. It needs at least one selected item and one editable
+		/// Acts only on a change to true with at least one selected item. It needs one editable
 		/// column; otherwise First throws.
 		/// </summary>
 		private static void OnEditModeChanged(DependencyObject depObj, DependencyPropertyChangedEventArgs e)
@@ -324,7 +324,7 @@ namespace DordaLio.Wpf
 				return;
 
 			// new value is initial true
-			if ((bool)e.NewValue)
+			if ((bool)e.NewValue && dgx.SelectedItemsList?.Count > 0)
 			{
 				// Forces the rows to be generated so the selected item can be scrolled to and its
 				// cell made current.

@@ -267,11 +267,11 @@ namespace DordaLio.Wpf
             if (!(e.NewValue is bool)) return;
             // Only the switch into edit mode does anything. Leaving edit mode, or entering it with
             // no bound selection, is ignored.
-            if ((bool)e.NewValue && dataGridEx.SelectedItemsList != null) //checking that the property is installed in true
+            if ((bool)e.NewValue && dataGridEx.SelectedItemsList != null && dataGridEx.SelectedItemsList.Count > 0) //checking that the property is installed in true
             {
                 // Layout is updated first so that row containers exist before scrolling and before
                 // CurrentCell is set. The first selected item and the first column that is not
-                // read-only are used. First throws if the selection list is empty or every column
+                // read-only are used. An empty selection is ignored; First throws if every column
                 // is read-only.
                 dataGridEx.UpdateLayout();
                 //Scroll to the selected row and focus it
