@@ -46,6 +46,9 @@ namespace DordaLio.Wpf {
      //----------------------------------------------------------------------------
      public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
         // Used by radio-button bindings: the parameter carries the SimulationType to store.
+        if (value is bool && !(bool) value) {
+           return Binding.DoNothing;
+        }
         return (SimulationType) parameter;
      }
   }
