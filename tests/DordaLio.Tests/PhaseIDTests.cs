@@ -110,7 +110,7 @@ namespace DordaLio.Tests
         /// <summary>
         /// The PhaseID.data beside the program is what the program builds from its Library folder,
         /// with the paths relative to the program's folder. With PHASEID_REBUILD set, this writes
-        /// it into 003_DordaLio/src/Resources instead of comparing.
+        /// it into DordaLio/src/Resources instead of comparing.
         /// </summary>
         [Fact]
         public void TheInternalLibraryIsBuiltFromTheShippedStructuresAndIdentifiesQuartz()
@@ -129,7 +129,7 @@ namespace DordaLio.Tests
             byte[] built = File.ReadAllBytes(Preferences<CDPreferences>.Load(false).UserPreferences.DiffractionDatabaseFilePath);
             if (Environment.GetEnvironmentVariable("PHASEID_REBUILD") != null)
             {
-                File.WriteAllBytes(Path.Combine(Program, "..", "..", "..", "..", "..", "003_DordaLio", "src", "Resources", "PhaseID.data"), built);
+                File.WriteAllBytes(Path.Combine(Program, "..", "..", "..", "..", "..", "DordaLio", "src", "Resources", "PhaseID.data"), built);
             }
             Assert.Equal(Records(File.ReadAllBytes(Path.Combine(Program, "PhaseID.data"))), Records(built));
 
