@@ -29,7 +29,7 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dn;
+                return this._resetLabelFormatCommand;
             }
             private set
             {
@@ -37,7 +37,7 @@ namespace DordaLio.ViewModel
                 // no-op and setting null over a command still notifies. Commands that do not
                 // override Equals compare by reference, so only a different instance counts as a
                 // change.
-                if (object.Equals(this.dn, value))
+                if (object.Equals(this._resetLabelFormatCommand, value))
                 {
                     // Returning early keeps bindings from re-querying the command and
                     // re-evaluating CanExecute when the same instance is assigned again.
@@ -45,7 +45,7 @@ namespace DordaLio.ViewModel
                 }
                 // The backing field is written before the event is raised. A listener that reads
                 // ResetLabelFormatCommand while handling the event therefore sees the new command.
-                this.dn = value;
+                this._resetLabelFormatCommand = value;
                 // The name passed here must equal the property name character for character. A
                 // mismatch raises the event for a name nothing binds to, and the UI keeps the old
                 // command.
@@ -60,15 +60,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dp;
+                return this._loadPatternCommand;
             }
             private set
             {
-                if (object.Equals(this.dp, value))
+                if (object.Equals(this._loadPatternCommand, value))
                 {
                     return;
                 }
-                this.dp = value;
+                this._loadPatternCommand = value;
                 this.OnPropertyChanged("LoadPatternCommand");
             }
         }
@@ -80,15 +80,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dq;
+                return this._newMixtureWithSelectionCommand;
             }
             private set
             {
-                if (object.Equals(this.dq, value))
+                if (object.Equals(this._newMixtureWithSelectionCommand, value))
                 {
                     return;
                 }
-                this.dq = value;
+                this._newMixtureWithSelectionCommand = value;
                 this.OnPropertyChanged("NewMixtureWithSelectionCommand");
             }
         }
@@ -96,15 +96,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dr;
+                return this._editObservedPatternCommand;
             }
             private set
             {
-                if (object.Equals(this.dr, value))
+                if (object.Equals(this._editObservedPatternCommand, value))
                 {
                     return;
                 }
-                this.dr = value;
+                this._editObservedPatternCommand = value;
                 this.OnPropertyChanged("EditObservedPatternCommand");
             }
         }
@@ -112,15 +112,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ds;
+                return this._editCrystalPatternCommand;
             }
             private set
             {
-                if (object.Equals(this.ds, value))
+                if (object.Equals(this._editCrystalPatternCommand, value))
                 {
                     return;
                 }
-                this.ds = value;
+                this._editCrystalPatternCommand = value;
                 this.OnPropertyChanged("EditCrystalPatternCommand");
             }
         }
@@ -131,15 +131,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dt;
+                return this._editPatternCommand;
             }
             private set
             {
-                if (object.Equals(this.dt, value))
+                if (object.Equals(this._editPatternCommand, value))
                 {
                     return;
                 }
-                this.dt = value;
+                this._editPatternCommand = value;
                 this.OnPropertyChanged("EditPatternCommand");
             }
         }
@@ -147,15 +147,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.du;
+                return this._newMixturePatternCommand;
             }
             private set
             {
-                if (object.Equals(this.du, value))
+                if (object.Equals(this._newMixturePatternCommand, value))
                 {
                     return;
                 }
-                this.du = value;
+                this._newMixturePatternCommand = value;
                 this.OnPropertyChanged("NewMixturePatternCommand");
             }
         }
@@ -167,15 +167,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dv;
+                return this._duplicatePatternCommand;
             }
             private set
             {
-                if (object.Equals(this.dv, value))
+                if (object.Equals(this._duplicatePatternCommand, value))
                 {
                     return;
                 }
-                this.dv = value;
+                this._duplicatePatternCommand = value;
                 this.OnPropertyChanged("DuplicatePatternCommand");
             }
         }
@@ -183,15 +183,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dw;
+                return this._addPatternCommand;
             }
             private set
             {
-                if (object.Equals(this.dw, value))
+                if (object.Equals(this._addPatternCommand, value))
                 {
                     return;
                 }
-                this.dw = value;
+                this._addPatternCommand = value;
                 this.OnPropertyChanged("AddPatternCommand");
             }
         }
@@ -199,15 +199,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dx;
+                return this._deletePatternCommand;
             }
             private set
             {
-                if (object.Equals(this.dx, value))
+                if (object.Equals(this._deletePatternCommand, value))
                 {
                     return;
                 }
-                this.dx = value;
+                this._deletePatternCommand = value;
                 this.OnPropertyChanged("DeletePatternCommand");
             }
         }
@@ -219,15 +219,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dy;
+                return this._showCommand;
             }
             private set
             {
-                if (object.Equals(this.dy, value))
+                if (object.Equals(this._showCommand, value))
                 {
                     return;
                 }
-                this.dy = value;
+                this._showCommand = value;
                 this.OnPropertyChanged("ShowCommand");
             }
         }
@@ -235,15 +235,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.dz;
+                return this._hideCommand;
             }
             private set
             {
-                if (object.Equals(this.dz, value))
+                if (object.Equals(this._hideCommand, value))
                 {
                     return;
                 }
-                this.dz = value;
+                this._hideCommand = value;
                 this.OnPropertyChanged("HideCommand");
             }
         }
@@ -255,15 +255,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ea;
+                return this._resetColoursCommand;
             }
             private set
             {
-                if (object.Equals(this.ea, value))
+                if (object.Equals(this._resetColoursCommand, value))
                 {
                     return;
                 }
-                this.ea = value;
+                this._resetColoursCommand = value;
                 this.OnPropertyChanged("ResetColoursCommand");
             }
         }
@@ -271,15 +271,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.eb;
+                return this._applySpectrumColoursCommand;
             }
             private set
             {
-                if (object.Equals(this.eb, value))
+                if (object.Equals(this._applySpectrumColoursCommand, value))
                 {
                     return;
                 }
-                this.eb = value;
+                this._applySpectrumColoursCommand = value;
                 this.OnPropertyChanged("ApplySpectrumColoursCommand");
             }
         }
@@ -291,15 +291,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ec;
+                return this._sortByTitleCommand;
             }
             private set
             {
-                if (object.Equals(this.ec, value))
+                if (object.Equals(this._sortByTitleCommand, value))
                 {
                     return;
                 }
-                this.ec = value;
+                this._sortByTitleCommand = value;
                 this.OnPropertyChanged("SortByTitleCommand");
             }
         }
@@ -307,15 +307,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ed;
+                return this._sortByVisibilityCommand;
             }
             private set
             {
-                if (object.Equals(this.ed, value))
+                if (object.Equals(this._sortByVisibilityCommand, value))
                 {
                     return;
                 }
-                this.ed = value;
+                this._sortByVisibilityCommand = value;
                 this.OnPropertyChanged("SortByVisibilityCommand");
             }
         }
@@ -323,15 +323,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ee;
+                return this._sortByColourCommand;
             }
             private set
             {
-                if (object.Equals(this.ee, value))
+                if (object.Equals(this._sortByColourCommand, value))
                 {
                     return;
                 }
-                this.ee = value;
+                this._sortByColourCommand = value;
                 this.OnPropertyChanged("SortByColourCommand");
             }
         }
@@ -339,15 +339,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ef;
+                return this._sortByKindCommand;
             }
             private set
             {
-                if (object.Equals(this.ef, value))
+                if (object.Equals(this._sortByKindCommand, value))
                 {
                     return;
                 }
-                this.ef = value;
+                this._sortByKindCommand = value;
                 this.OnPropertyChanged("SortByKindCommand");
             }
         }
@@ -359,15 +359,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.eg;
+                return this._selectVisibleCommand;
             }
             private set
             {
-                if (object.Equals(this.eg, value))
+                if (object.Equals(this._selectVisibleCommand, value))
                 {
                     return;
                 }
-                this.eg = value;
+                this._selectVisibleCommand = value;
                 this.OnPropertyChanged("SelectVisibleCommand");
             }
         }
@@ -375,15 +375,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.eh;
+                return this._selectHiddenCommand;
             }
             private set
             {
-                if (object.Equals(this.eh, value))
+                if (object.Equals(this._selectHiddenCommand, value))
                 {
                     return;
                 }
-                this.eh = value;
+                this._selectHiddenCommand = value;
                 this.OnPropertyChanged("SelectHiddenCommand");
             }
         }
@@ -395,15 +395,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ei;
+                return this._newCommand;
             }
             private set
             {
-                if (object.Equals(this.ei, value))
+                if (object.Equals(this._newCommand, value))
                 {
                     return;
                 }
-                this.ei = value;
+                this._newCommand = value;
                 this.OnPropertyChanged("NewCommand");
             }
         }
@@ -411,15 +411,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ej;
+                return this._openCommand;
             }
             private set
             {
-                if (object.Equals(this.ej, value))
+                if (object.Equals(this._openCommand, value))
                 {
                     return;
                 }
-                this.ej = value;
+                this._openCommand = value;
                 this.OnPropertyChanged("OpenCommand");
             }
         }
@@ -427,15 +427,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ek;
+                return this._closeCommand;
             }
             private set
             {
-                if (object.Equals(this.ek, value))
+                if (object.Equals(this._closeCommand, value))
                 {
                     return;
                 }
-                this.ek = value;
+                this._closeCommand = value;
                 this.OnPropertyChanged("CloseCommand");
             }
         }
@@ -443,15 +443,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.el;
+                return this._saveCommand;
             }
             private set
             {
-                if (object.Equals(this.el, value))
+                if (object.Equals(this._saveCommand, value))
                 {
                     return;
                 }
-                this.el = value;
+                this._saveCommand = value;
                 this.OnPropertyChanged("SaveCommand");
             }
         }
@@ -459,15 +459,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.em;
+                return this._saveAsCommand;
             }
             private set
             {
-                if (object.Equals(this.em, value))
+                if (object.Equals(this._saveAsCommand, value))
                 {
                     return;
                 }
-                this.em = value;
+                this._saveAsCommand = value;
                 this.OnPropertyChanged("SaveAsCommand");
             }
         }
@@ -479,15 +479,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.en;
+                return this._exportProfileCommand;
             }
             private set
             {
-                if (object.Equals(this.en, value))
+                if (object.Equals(this._exportProfileCommand, value))
                 {
                     return;
                 }
-                this.en = value;
+                this._exportProfileCommand = value;
                 this.OnPropertyChanged("ExportProfileCommand");
             }
         }
@@ -495,15 +495,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.eo;
+                return this._exportGraphicsCommand;
             }
             private set
             {
-                if (object.Equals(this.eo, value))
+                if (object.Equals(this._exportGraphicsCommand, value))
                 {
                     return;
                 }
-                this.eo = value;
+                this._exportGraphicsCommand = value;
                 this.OnPropertyChanged("ExportGraphicsCommand");
             }
         }
@@ -511,15 +511,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ep;
+                return this._exportReflexionsCommand;
             }
             private set
             {
-                if (object.Equals(this.ep, value))
+                if (object.Equals(this._exportReflexionsCommand, value))
                 {
                     return;
                 }
-                this.ep = value;
+                this._exportReflexionsCommand = value;
                 this.OnPropertyChanged("ExportReflexionsCommand");
             }
         }
@@ -527,15 +527,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.eq;
+                return this._exportStructureFactorsCommand;
             }
             private set
             {
-                if (object.Equals(this.eq, value))
+                if (object.Equals(this._exportStructureFactorsCommand, value))
                 {
                     return;
                 }
-                this.eq = value;
+                this._exportStructureFactorsCommand = value;
                 this.OnPropertyChanged("ExportStructureFactorsCommand");
             }
         }
@@ -543,15 +543,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.er;
+                return this._exportCMTXCommand;
             }
             private set
             {
-                if (object.Equals(this.er, value))
+                if (object.Equals(this._exportCMTXCommand, value))
                 {
                     return;
                 }
-                this.er = value;
+                this._exportCMTXCommand = value;
                 this.OnPropertyChanged("ExportCMTXCommand");
             }
         }
@@ -559,15 +559,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.es;
+                return this._exportCIFCommand;
             }
             private set
             {
-                if (object.Equals(this.es, value))
+                if (object.Equals(this._exportCIFCommand, value))
                 {
                     return;
                 }
-                this.es = value;
+                this._exportCIFCommand = value;
                 this.OnPropertyChanged("ExportCIFCommand");
             }
         }
@@ -579,15 +579,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.eu;
+                return this._copyGraphicsCommand;
             }
             private set
             {
-                if (object.Equals(this.eu, value))
+                if (object.Equals(this._copyGraphicsCommand, value))
                 {
                     return;
                 }
-                this.eu = value;
+                this._copyGraphicsCommand = value;
                 this.OnPropertyChanged("CopyGraphicsCommand");
             }
         }
@@ -599,15 +599,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ev;
+                return this._pageSetupCommand;
             }
             private set
             {
-                if (object.Equals(this.ev, value))
+                if (object.Equals(this._pageSetupCommand, value))
                 {
                     return;
                 }
-                this.ev = value;
+                this._pageSetupCommand = value;
                 this.OnPropertyChanged("PageSetupCommand");
             }
         }
@@ -615,15 +615,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ew;
+                return this._printCommand;
             }
             private set
             {
-                if (object.Equals(this.ew, value))
+                if (object.Equals(this._printCommand, value))
                 {
                     return;
                 }
-                this.ew = value;
+                this._printCommand = value;
                 this.OnPropertyChanged("PrintCommand");
             }
         }
@@ -631,15 +631,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ex;
+                return this._preferencesCommand;
             }
             private set
             {
-                if (object.Equals(this.ex, value))
+                if (object.Equals(this._preferencesCommand, value))
                 {
                     return;
                 }
-                this.ex = value;
+                this._preferencesCommand = value;
                 this.OnPropertyChanged("PreferencesCommand");
             }
         }
@@ -652,15 +652,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ey;
+                return this._wavelengthCommand;
             }
             private set
             {
-                if (object.Equals(this.ey, value))
+                if (object.Equals(this._wavelengthCommand, value))
                 {
                     return;
                 }
-                this.ey = value;
+                this._wavelengthCommand = value;
                 this.OnPropertyChanged("WavelengthCommand");
             }
         }
@@ -668,15 +668,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ez;
+                return this._reflexionsLimitCommand;
             }
             private set
             {
-                if (object.Equals(this.ez, value))
+                if (object.Equals(this._reflexionsLimitCommand, value))
                 {
                     return;
                 }
-                this.ez = value;
+                this._reflexionsLimitCommand = value;
                 this.OnPropertyChanged("ReflexionsLimitCommand");
             }
         }
@@ -684,15 +684,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fa;
+                return this._instrumentalBroadeningCommand;
             }
             private set
             {
-                if (object.Equals(this.fa, value))
+                if (object.Equals(this._instrumentalBroadeningCommand, value))
                 {
                     return;
                 }
-                this.fa = value;
+                this._instrumentalBroadeningCommand = value;
                 this.OnPropertyChanged("InstrumentalBroadeningCommand");
             }
         }
@@ -700,15 +700,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fb;
+                return this._plotRangeCommand;
             }
             private set
             {
-                if (object.Equals(this.fb, value))
+                if (object.Equals(this._plotRangeCommand, value))
                 {
                     return;
                 }
-                this.fb = value;
+                this._plotRangeCommand = value;
                 this.OnPropertyChanged("PlotRangeCommand");
             }
         }
@@ -720,15 +720,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fc;
+                return this._setPlotTitleCommand;
             }
             private set
             {
-                if (object.Equals(this.fc, value))
+                if (object.Equals(this._setPlotTitleCommand, value))
                 {
                     return;
                 }
-                this.fc = value;
+                this._setPlotTitleCommand = value;
                 this.OnPropertyChanged("SetPlotTitleCommand");
             }
         }
@@ -736,15 +736,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fd;
+                return this._showPlotTitleCommand;
             }
             private set
             {
-                if (object.Equals(this.fd, value))
+                if (object.Equals(this._showPlotTitleCommand, value))
                 {
                     return;
                 }
-                this.fd = value;
+                this._showPlotTitleCommand = value;
                 this.OnPropertyChanged("ShowPlotTitleCommand");
             }
         }
@@ -752,15 +752,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fe;
+                return this._showLegendCommand;
             }
             private set
             {
-                if (object.Equals(this.fe, value))
+                if (object.Equals(this._showLegendCommand, value))
                 {
                     return;
                 }
-                this.fe = value;
+                this._showLegendCommand = value;
                 this.OnPropertyChanged("ShowLegendCommand");
             }
         }
@@ -768,15 +768,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ff;
+                return this._showGridLinesCommand;
             }
             private set
             {
-                if (object.Equals(this.ff, value))
+                if (object.Equals(this._showGridLinesCommand, value))
                 {
                     return;
                 }
-                this.ff = value;
+                this._showGridLinesCommand = value;
                 this.OnPropertyChanged("ShowGridLinesCommand");
             }
         }
@@ -784,15 +784,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fg;
+                return this._gridLinesColorCommand;
             }
             private set
             {
-                if (object.Equals(this.fg, value))
+                if (object.Equals(this._gridLinesColorCommand, value))
                 {
                     return;
                 }
-                this.fg = value;
+                this._gridLinesColorCommand = value;
                 this.OnPropertyChanged("GridLinesColorCommand");
             }
         }
@@ -800,15 +800,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fh;
+                return this._fileAssociationsCommand;
             }
             private set
             {
-                if (object.Equals(this.fh, value))
+                if (object.Equals(this._fileAssociationsCommand, value))
                 {
                     return;
                 }
-                this.fh = value;
+                this._fileAssociationsCommand = value;
                 this.OnPropertyChanged("FileAssociationsCommand");
             }
         }
@@ -816,15 +816,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fi;
+                return this._fontsCommand;
             }
             private set
             {
-                if (object.Equals(this.fi, value))
+                if (object.Equals(this._fontsCommand, value))
                 {
                     return;
                 }
-                this.fi = value;
+                this._fontsCommand = value;
                 this.OnPropertyChanged("FontsCommand");
             }
         }
@@ -836,15 +836,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fj;
+                return this._bringForwardCommand;
             }
             private set
             {
-                if (object.Equals(this.fj, value))
+                if (object.Equals(this._bringForwardCommand, value))
                 {
                     return;
                 }
-                this.fj = value;
+                this._bringForwardCommand = value;
                 this.OnPropertyChanged("BringForwardCommand");
             }
         }
@@ -852,15 +852,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fk;
+                return this._bringToFrontCommand;
             }
             private set
             {
-                if (object.Equals(this.fk, value))
+                if (object.Equals(this._bringToFrontCommand, value))
                 {
                     return;
                 }
-                this.fk = value;
+                this._bringToFrontCommand = value;
                 this.OnPropertyChanged("BringToFrontCommand");
             }
         }
@@ -868,15 +868,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fl;
+                return this._sendBackwardCommand;
             }
             private set
             {
-                if (object.Equals(this.fl, value))
+                if (object.Equals(this._sendBackwardCommand, value))
                 {
                     return;
                 }
-                this.fl = value;
+                this._sendBackwardCommand = value;
                 this.OnPropertyChanged("SendBackwardCommand");
             }
         }
@@ -884,15 +884,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fm;
+                return this._sendToBackCommand;
             }
             private set
             {
-                if (object.Equals(this.fm, value))
+                if (object.Equals(this._sendToBackCommand, value))
                 {
                     return;
                 }
-                this.fm = value;
+                this._sendToBackCommand = value;
                 this.OnPropertyChanged("SendToBackCommand");
             }
         }
@@ -900,15 +900,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fn;
+                return this._peakCommand;
             }
             private set
             {
-                if (object.Equals(this.fn, value))
+                if (object.Equals(this._peakCommand, value))
                 {
                     return;
                 }
-                this.fn = value;
+                this._peakCommand = value;
                 this.OnPropertyChanged("PeakCommand");
             }
         }
@@ -916,15 +916,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fo;
+                return this._showPeakOverlayCommand;
             }
             private set
             {
-                if (object.Equals(this.fo, value))
+                if (object.Equals(this._showPeakOverlayCommand, value))
                 {
                     return;
                 }
-                this.fo = value;
+                this._showPeakOverlayCommand = value;
                 this.OnPropertyChanged("ShowPeakOverlayCommand");
             }
         }
@@ -932,15 +932,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fp;
+                return this._showLabelsCommand;
             }
             private set
             {
-                if (object.Equals(this.fp, value))
+                if (object.Equals(this._showLabelsCommand, value))
                 {
                     return;
                 }
-                this.fp = value;
+                this._showLabelsCommand = value;
                 this.OnPropertyChanged("ShowLabelsCommand");
             }
         }
@@ -948,15 +948,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fq;
+                return this._showShadowCommand;
             }
             private set
             {
-                if (object.Equals(this.fq, value))
+                if (object.Equals(this._showShadowCommand, value))
                 {
                     return;
                 }
-                this.fq = value;
+                this._showShadowCommand = value;
                 this.OnPropertyChanged("ShowShadowCommand");
             }
         }
@@ -968,15 +968,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fr;
+                return this._lineStyleCommand;
             }
             private set
             {
-                if (object.Equals(this.fr, value))
+                if (object.Equals(this._lineStyleCommand, value))
                 {
                     return;
                 }
-                this.fr = value;
+                this._lineStyleCommand = value;
                 this.OnPropertyChanged("LineStyleCommand");
             }
         }
@@ -984,15 +984,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fs;
+                return this._lineWidthCommand;
             }
             private set
             {
-                if (object.Equals(this.fs, value))
+                if (object.Equals(this._lineWidthCommand, value))
                 {
                     return;
                 }
-                this.fs = value;
+                this._lineWidthCommand = value;
                 this.OnPropertyChanged("LineWidthCommand");
             }
         }
@@ -1000,15 +1000,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ft;
+                return this._markerStyleCommand;
             }
             private set
             {
-                if (object.Equals(this.ft, value))
+                if (object.Equals(this._markerStyleCommand, value))
                 {
                     return;
                 }
-                this.ft = value;
+                this._markerStyleCommand = value;
                 this.OnPropertyChanged("MarkerStyleCommand");
             }
         }
@@ -1016,15 +1016,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fu;
+                return this._markerSizeCommand;
             }
             private set
             {
-                if (object.Equals(this.fu, value))
+                if (object.Equals(this._markerSizeCommand, value))
                 {
                     return;
                 }
-                this.fu = value;
+                this._markerSizeCommand = value;
                 this.OnPropertyChanged("MarkerSizeCommand");
             }
         }
@@ -1032,15 +1032,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fv;
+                return this._xScaleCommand;
             }
             private set
             {
-                if (object.Equals(this.fv, value))
+                if (object.Equals(this._xScaleCommand, value))
                 {
                     return;
                 }
-                this.fv = value;
+                this._xScaleCommand = value;
                 this.OnPropertyChanged("XScaleCommand");
             }
         }
@@ -1048,15 +1048,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fw;
+                return this._patternColorCommand;
             }
             private set
             {
-                if (object.Equals(this.fw, value))
+                if (object.Equals(this._patternColorCommand, value))
                 {
                     return;
                 }
-                this.fw = value;
+                this._patternColorCommand = value;
                 this.OnPropertyChanged("PatternColorCommand");
             }
         }
@@ -1068,15 +1068,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fx;
+                return this._labelHKLCommand;
             }
             private set
             {
-                if (object.Equals(this.fx, value))
+                if (object.Equals(this._labelHKLCommand, value))
                 {
                     return;
                 }
-                this.fx = value;
+                this._labelHKLCommand = value;
                 this.OnPropertyChanged("LabelHKLCommand");
             }
         }
@@ -1084,15 +1084,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fy;
+                return this._labelDSpacingCommand;
             }
             private set
             {
-                if (object.Equals(this.fy, value))
+                if (object.Equals(this._labelDSpacingCommand, value))
                 {
                     return;
                 }
-                this.fy = value;
+                this._labelDSpacingCommand = value;
                 this.OnPropertyChanged("LabelDSpacingCommand");
             }
         }
@@ -1100,15 +1100,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.fz;
+                return this._labelRelativeIntensityCommand;
             }
             private set
             {
-                if (object.Equals(this.fz, value))
+                if (object.Equals(this._labelRelativeIntensityCommand, value))
                 {
                     return;
                 }
-                this.fz = value;
+                this._labelRelativeIntensityCommand = value;
                 this.OnPropertyChanged("LabelRelativeIntensityCommand");
             }
         }
@@ -1116,15 +1116,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ga;
+                return this._labelPhaseNameCommand;
             }
             private set
             {
-                if (object.Equals(this.ga, value))
+                if (object.Equals(this._labelPhaseNameCommand, value))
                 {
                     return;
                 }
-                this.ga = value;
+                this._labelPhaseNameCommand = value;
                 this.OnPropertyChanged("LabelPhaseNameCommand");
             }
         }
@@ -1132,15 +1132,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gb;
+                return this._labelTwoThetaCommand;
             }
             private set
             {
-                if (object.Equals(this.gb, value))
+                if (object.Equals(this._labelTwoThetaCommand, value))
                 {
                     return;
                 }
-                this.gb = value;
+                this._labelTwoThetaCommand = value;
                 this.OnPropertyChanged("LabelTwoThetaCommand");
             }
         }
@@ -1148,15 +1148,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gc;
+                return this._labelThresholdCommand;
             }
             private set
             {
-                if (object.Equals(this.gc, value))
+                if (object.Equals(this._labelThresholdCommand, value))
                 {
                     return;
                 }
-                this.gc = value;
+                this._labelThresholdCommand = value;
                 this.OnPropertyChanged("LabelThresholdCommand");
             }
         }
@@ -1164,15 +1164,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gd;
+                return this._visualizeCrystalStructureCommand;
             }
             private set
             {
-                if (object.Equals(this.gd, value))
+                if (object.Equals(this._visualizeCrystalStructureCommand, value))
                 {
                     return;
                 }
-                this.gd = value;
+                this._visualizeCrystalStructureCommand = value;
                 this.OnPropertyChanged("VisualizeCrystalStructureCommand");
             }
         }
@@ -1184,15 +1184,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ge;
+                return this._maximizeCommand;
             }
             private set
             {
-                if (object.Equals(this.ge, value))
+                if (object.Equals(this._maximizeCommand, value))
                 {
                     return;
                 }
-                this.ge = value;
+                this._maximizeCommand = value;
                 this.OnPropertyChanged("MaximizeCommand");
             }
         }
@@ -1204,20 +1204,20 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gf;
+                return this._maximizeCommandHeader;
             }
             private set
             {
                 // Ordinal comparison means a header that differs only in letter case or
                 // culture-specific form counts as a change and raises a notification. Two null
                 // headers compare equal, so clearing an already empty header stays silent.
-                if (string.Equals(this.gf, value, StringComparison.Ordinal))
+                if (string.Equals(this._maximizeCommandHeader, value, StringComparison.Ordinal))
                 {
                     return;
                 }
                 // The field is stored before the notification so that a binding re-reading
                 // MaximizeCommandHeader inside the handler gets the new text, not the old one.
-                this.gf = value;
+                this._maximizeCommandHeader = value;
                 // The string must match the property name exactly. The compiler does not check it,
                 // so renaming the property without this literal leaves the menu header stale.
                 this.OnPropertyChanged("MaximizeCommandHeader");
@@ -1227,15 +1227,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gg;
+                return this._minimizeCommand;
             }
             private set
             {
-                if (object.Equals(this.gg, value))
+                if (object.Equals(this._minimizeCommand, value))
                 {
                     return;
                 }
-                this.gg = value;
+                this._minimizeCommand = value;
                 this.OnPropertyChanged("MinimizeCommand");
             }
         }
@@ -1247,15 +1247,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gh;
+                return this._tileWindowsCommand;
             }
             private set
             {
-                if (object.Equals(this.gh, value))
+                if (object.Equals(this._tileWindowsCommand, value))
                 {
                     return;
                 }
-                this.gh = value;
+                this._tileWindowsCommand = value;
                 this.OnPropertyChanged("TileWindowsCommand");
             }
         }
@@ -1263,15 +1263,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gi;
+                return this._stackWindowsCommand;
             }
             private set
             {
-                if (object.Equals(this.gi, value))
+                if (object.Equals(this._stackWindowsCommand, value))
                 {
                     return;
                 }
-                this.gi = value;
+                this._stackWindowsCommand = value;
                 this.OnPropertyChanged("StackWindowsCommand");
             }
         }
@@ -1283,15 +1283,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gj;
+                return this._helpCommand;
             }
             private set
             {
-                if (object.Equals(this.gj, value))
+                if (object.Equals(this._helpCommand, value))
                 {
                     return;
                 }
-                this.gj = value;
+                this._helpCommand = value;
                 this.OnPropertyChanged("HelpCommand");
             }
         }
@@ -1299,15 +1299,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gk;
+                return this._usersGuideCommand;
             }
             private set
             {
-                if (object.Equals(this.gk, value))
+                if (object.Equals(this._usersGuideCommand, value))
                 {
                     return;
                 }
-                this.gk = value;
+                this._usersGuideCommand = value;
                 this.OnPropertyChanged("UsersGuideCommand");
             }
         }
@@ -1315,15 +1315,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gl;
+                return this._tutorialCommand;
             }
             private set
             {
-                if (object.Equals(this.gl, value))
+                if (object.Equals(this._tutorialCommand, value))
                 {
                     return;
                 }
-                this.gl = value;
+                this._tutorialCommand = value;
                 this.OnPropertyChanged("TutorialCommand");
             }
         }
@@ -1331,15 +1331,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gm;
+                return this._releaseNotesCommand;
             }
             private set
             {
-                if (object.Equals(this.gm, value))
+                if (object.Equals(this._releaseNotesCommand, value))
                 {
                     return;
                 }
-                this.gm = value;
+                this._releaseNotesCommand = value;
                 this.OnPropertyChanged("ReleaseNotesCommand");
             }
         }
@@ -1347,15 +1347,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gn;
+                return this._whatsNewCommand;
             }
             private set
             {
-                if (object.Equals(this.gn, value))
+                if (object.Equals(this._whatsNewCommand, value))
                 {
                     return;
                 }
-                this.gn = value;
+                this._whatsNewCommand = value;
                 this.OnPropertyChanged("WhatsNewCommand");
             }
         }
@@ -1363,15 +1363,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.go;
+                return this._webSupportResourcesCommand;
             }
             private set
             {
-                if (object.Equals(this.go, value))
+                if (object.Equals(this._webSupportResourcesCommand, value))
                 {
                     return;
                 }
-                this.go = value;
+                this._webSupportResourcesCommand = value;
                 this.OnPropertyChanged("WebSupportResourcesCommand");
             }
         }
@@ -1379,15 +1379,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gp;
+                return this._requestTechnicalSupportCommand;
             }
             private set
             {
-                if (object.Equals(this.gp, value))
+                if (object.Equals(this._requestTechnicalSupportCommand, value))
                 {
                     return;
                 }
-                this.gp = value;
+                this._requestTechnicalSupportCommand = value;
                 this.OnPropertyChanged("RequestTechnicalSupportCommand");
             }
         }
@@ -1399,15 +1399,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gq;
+                return this._registerCommand;
             }
             private set
             {
-                if (object.Equals(this.gq, value))
+                if (object.Equals(this._registerCommand, value))
                 {
                     return;
                 }
-                this.gq = value;
+                this._registerCommand = value;
                 this.OnPropertyChanged("RegisterCommand");
             }
         }
@@ -1415,15 +1415,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.gr;
+                return this._aboutCommand;
             }
             private set
             {
-                if (object.Equals(this.gr, value))
+                if (object.Equals(this._aboutCommand, value))
                 {
                     return;
                 }
-                this.gr = value;
+                this._aboutCommand = value;
                 this.OnPropertyChanged("AboutCommand");
             }
         }

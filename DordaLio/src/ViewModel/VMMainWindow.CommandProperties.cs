@@ -33,7 +33,7 @@ namespace DordaLio.ViewModel
                 // The getter returns the field as it is, with no lazy creation. It yields null
                 // until the command is assigned, and a control bound to it has no command until
                 // then.
-                return this.un;
+                return this._sortByVisibilityCommand;
             }
             private set
             {
@@ -41,13 +41,13 @@ namespace DordaLio.ViewModel
                 // setting one for the first time never throws. For commands that do not override
                 // Equals this is a reference check. A new command object always raises a
                 // notification, even if it behaves like the old one.
-                if (object.Equals(this.un, value))
+                if (object.Equals(this._sortByVisibilityCommand, value))
                 {
                     return;
                 }
                 // The field is written before PropertyChanged is raised, so a binding reacting to
                 // the event reads the new command through the getter, not the old one.
-                this.un = value;
+                this._sortByVisibilityCommand = value;
                 // The string must equal the property name exactly. WPF bindings ignore a
                 // notification under any other name, so a renamed property with a stale string
                 // stops updating the view without any error.
@@ -59,15 +59,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uo;
+                return this._sortByColourCommand;
             }
             private set
             {
-                if (object.Equals(this.uo, value))
+                if (object.Equals(this._sortByColourCommand, value))
                 {
                     return;
                 }
-                this.uo = value;
+                this._sortByColourCommand = value;
                 this.OnPropertyChanged("SortByColourCommand");
             }
         }
@@ -76,15 +76,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.up;
+                return this._sortByKindCommand;
             }
             private set
             {
-                if (object.Equals(this.up, value))
+                if (object.Equals(this._sortByKindCommand, value))
                 {
                     return;
                 }
-                this.up = value;
+                this._sortByKindCommand = value;
                 this.OnPropertyChanged("SortByKindCommand");
             }
         }
@@ -93,15 +93,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uq;
+                return this._selectVisibleCommand;
             }
             private set
             {
-                if (object.Equals(this.uq, value))
+                if (object.Equals(this._selectVisibleCommand, value))
                 {
                     return;
                 }
-                this.uq = value;
+                this._selectVisibleCommand = value;
                 this.OnPropertyChanged("SelectVisibleCommand");
             }
         }
@@ -110,15 +110,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ur;
+                return this._selectHiddenCommand;
             }
             private set
             {
-                if (object.Equals(this.ur, value))
+                if (object.Equals(this._selectHiddenCommand, value))
                 {
                     return;
                 }
-                this.ur = value;
+                this._selectHiddenCommand = value;
                 this.OnPropertyChanged("SelectHiddenCommand");
             }
         }
@@ -131,15 +131,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.us;
+                return this._newCommand;
             }
             private set
             {
-                if (object.Equals(this.us, value))
+                if (object.Equals(this._newCommand, value))
                 {
                     return;
                 }
-                this.us = value;
+                this._newCommand = value;
                 this.OnPropertyChanged("NewCommand");
             }
         }
@@ -148,15 +148,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ut;
+                return this._openCommand;
             }
             private set
             {
-                if (object.Equals(this.ut, value))
+                if (object.Equals(this._openCommand, value))
                 {
                     return;
                 }
-                this.ut = value;
+                this._openCommand = value;
                 this.OnPropertyChanged("OpenCommand");
             }
         }
@@ -165,15 +165,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uu;
+                return this._closeCommand;
             }
             private set
             {
-                if (object.Equals(this.uu, value))
+                if (object.Equals(this._closeCommand, value))
                 {
                     return;
                 }
-                this.uu = value;
+                this._closeCommand = value;
                 this.OnPropertyChanged("CloseCommand");
             }
         }
@@ -182,15 +182,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uv;
+                return this._saveCommand;
             }
             private set
             {
-                if (object.Equals(this.uv, value))
+                if (object.Equals(this._saveCommand, value))
                 {
                     return;
                 }
-                this.uv = value;
+                this._saveCommand = value;
                 this.OnPropertyChanged("SaveCommand");
             }
         }
@@ -199,15 +199,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uw;
+                return this._saveAsCommand;
             }
             private set
             {
-                if (object.Equals(this.uw, value))
+                if (object.Equals(this._saveAsCommand, value))
                 {
                     return;
                 }
-                this.uw = value;
+                this._saveAsCommand = value;
                 this.OnPropertyChanged("SaveAsCommand");
             }
         }
@@ -220,15 +220,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ux;
+                return this._exportProfileCommand;
             }
             private set
             {
-                if (object.Equals(this.ux, value))
+                if (object.Equals(this._exportProfileCommand, value))
                 {
                     return;
                 }
-                this.ux = value;
+                this._exportProfileCommand = value;
                 this.OnPropertyChanged("ExportProfileCommand");
             }
         }
@@ -237,15 +237,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uy;
+                return this._exportGraphicsCommand;
             }
             private set
             {
-                if (object.Equals(this.uy, value))
+                if (object.Equals(this._exportGraphicsCommand, value))
                 {
                     return;
                 }
-                this.uy = value;
+                this._exportGraphicsCommand = value;
                 this.OnPropertyChanged("ExportGraphicsCommand");
             }
         }
@@ -254,15 +254,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.uz;
+                return this._exportReflexionsCommand;
             }
             private set
             {
-                if (object.Equals(this.uz, value))
+                if (object.Equals(this._exportReflexionsCommand, value))
                 {
                     return;
                 }
-                this.uz = value;
+                this._exportReflexionsCommand = value;
                 this.OnPropertyChanged("ExportReflexionsCommand");
             }
         }
@@ -271,15 +271,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.va;
+                return this._exportStructureFactorsCommand;
             }
             private set
             {
-                if (object.Equals(this.va, value))
+                if (object.Equals(this._exportStructureFactorsCommand, value))
                 {
                     return;
                 }
-                this.va = value;
+                this._exportStructureFactorsCommand = value;
                 this.OnPropertyChanged("ExportStructureFactorsCommand");
             }
         }
@@ -288,15 +288,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vb;
+                return this._exportCMTXCommand;
             }
             private set
             {
-                if (object.Equals(this.vb, value))
+                if (object.Equals(this._exportCMTXCommand, value))
                 {
                     return;
                 }
-                this.vb = value;
+                this._exportCMTXCommand = value;
                 this.OnPropertyChanged("ExportCMTXCommand");
             }
         }
@@ -305,15 +305,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vc;
+                return this._exportCIFCommand;
             }
             private set
             {
-                if (object.Equals(this.vc, value))
+                if (object.Equals(this._exportCIFCommand, value))
                 {
                     return;
                 }
-                this.vc = value;
+                this._exportCIFCommand = value;
                 this.OnPropertyChanged("ExportCIFCommand");
             }
         }
@@ -322,15 +322,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vd;
+                return this._copyGraphicsCommand;
             }
             private set
             {
-                if (object.Equals(this.vd, value))
+                if (object.Equals(this._copyGraphicsCommand, value))
                 {
                     return;
                 }
-                this.vd = value;
+                this._copyGraphicsCommand = value;
                 this.OnPropertyChanged("CopyGraphicsCommand");
             }
         }
@@ -344,15 +344,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ve;
+                return this._pageSetupCommand;
             }
             private set
             {
-                if (object.Equals(this.ve, value))
+                if (object.Equals(this._pageSetupCommand, value))
                 {
                     return;
                 }
-                this.ve = value;
+                this._pageSetupCommand = value;
                 this.OnPropertyChanged("PageSetupCommand");
             }
         }
@@ -361,15 +361,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vf;
+                return this._printCommand;
             }
             private set
             {
-                if (object.Equals(this.vf, value))
+                if (object.Equals(this._printCommand, value))
                 {
                     return;
                 }
-                this.vf = value;
+                this._printCommand = value;
                 this.OnPropertyChanged("PrintCommand");
             }
         }
@@ -383,7 +383,7 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vg;
+                return this._exportProfileCommandHeader;
             }
             private set
             {
@@ -391,11 +391,11 @@ namespace DordaLio.ViewModel
                 // text that differs only in case still counts as a change and is announced. Two
                 // nulls compare equal and raise nothing. Null and an empty string differ, so
                 // switching between them does notify.
-                if (string.Equals(this.vg, value, StringComparison.Ordinal))
+                if (string.Equals(this._exportProfileCommandHeader, value, StringComparison.Ordinal))
                 {
                     return;
                 }
-                this.vg = value;
+                this._exportProfileCommandHeader = value;
                 this.OnPropertyChanged("ExportProfileCommandHeader");
             }
         }
@@ -408,15 +408,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vh;
+                return this._preferencesCommand;
             }
             private set
             {
-                if (object.Equals(this.vh, value))
+                if (object.Equals(this._preferencesCommand, value))
                 {
                     return;
                 }
-                this.vh = value;
+                this._preferencesCommand = value;
                 this.OnPropertyChanged("PreferencesCommand");
             }
         }
@@ -425,15 +425,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vi;
+                return this._wavelengthCommand;
             }
             private set
             {
-                if (object.Equals(this.vi, value))
+                if (object.Equals(this._wavelengthCommand, value))
                 {
                     return;
                 }
-                this.vi = value;
+                this._wavelengthCommand = value;
                 this.OnPropertyChanged("WavelengthCommand");
             }
         }
@@ -442,15 +442,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vj;
+                return this._reflexionsLimitCommand;
             }
             private set
             {
-                if (object.Equals(this.vj, value))
+                if (object.Equals(this._reflexionsLimitCommand, value))
                 {
                     return;
                 }
-                this.vj = value;
+                this._reflexionsLimitCommand = value;
                 this.OnPropertyChanged("ReflexionsLimitCommand");
             }
         }
@@ -459,15 +459,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vk;
+                return this._instrumentalBroadeningCommand;
             }
             private set
             {
-                if (object.Equals(this.vk, value))
+                if (object.Equals(this._instrumentalBroadeningCommand, value))
                 {
                     return;
                 }
-                this.vk = value;
+                this._instrumentalBroadeningCommand = value;
                 this.OnPropertyChanged("InstrumentalBroadeningCommand");
             }
         }
@@ -476,15 +476,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vl;
+                return this._plotRangeCommand;
             }
             private set
             {
-                if (object.Equals(this.vl, value))
+                if (object.Equals(this._plotRangeCommand, value))
                 {
                     return;
                 }
-                this.vl = value;
+                this._plotRangeCommand = value;
                 this.OnPropertyChanged("PlotRangeCommand");
             }
         }
@@ -493,15 +493,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vm;
+                return this._setPlotTitleCommand;
             }
             private set
             {
-                if (object.Equals(this.vm, value))
+                if (object.Equals(this._setPlotTitleCommand, value))
                 {
                     return;
                 }
-                this.vm = value;
+                this._setPlotTitleCommand = value;
                 this.OnPropertyChanged("SetPlotTitleCommand");
             }
         }
@@ -510,15 +510,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vn;
+                return this._showPlotTitleCommand;
             }
             private set
             {
-                if (object.Equals(this.vn, value))
+                if (object.Equals(this._showPlotTitleCommand, value))
                 {
                     return;
                 }
-                this.vn = value;
+                this._showPlotTitleCommand = value;
                 this.OnPropertyChanged("ShowPlotTitleCommand");
             }
         }
@@ -527,15 +527,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vo;
+                return this._showLegendCommand;
             }
             private set
             {
-                if (object.Equals(this.vo, value))
+                if (object.Equals(this._showLegendCommand, value))
                 {
                     return;
                 }
-                this.vo = value;
+                this._showLegendCommand = value;
                 this.OnPropertyChanged("ShowLegendCommand");
             }
         }
@@ -544,15 +544,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vp;
+                return this._showGridLinesCommand;
             }
             private set
             {
-                if (object.Equals(this.vp, value))
+                if (object.Equals(this._showGridLinesCommand, value))
                 {
                     return;
                 }
-                this.vp = value;
+                this._showGridLinesCommand = value;
                 this.OnPropertyChanged("ShowGridLinesCommand");
             }
         }
@@ -561,15 +561,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vq;
+                return this._gridLinesColorCommand;
             }
             private set
             {
-                if (object.Equals(this.vq, value))
+                if (object.Equals(this._gridLinesColorCommand, value))
                 {
                     return;
                 }
-                this.vq = value;
+                this._gridLinesColorCommand = value;
                 this.OnPropertyChanged("GridLinesColorCommand");
             }
         }
@@ -578,15 +578,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vr;
+                return this._fileAssociationsCommand;
             }
             private set
             {
-                if (object.Equals(this.vr, value))
+                if (object.Equals(this._fileAssociationsCommand, value))
                 {
                     return;
                 }
-                this.vr = value;
+                this._fileAssociationsCommand = value;
                 this.OnPropertyChanged("FileAssociationsCommand");
             }
         }
@@ -595,15 +595,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vs;
+                return this._fontsCommand;
             }
             private set
             {
-                if (object.Equals(this.vs, value))
+                if (object.Equals(this._fontsCommand, value))
                 {
                     return;
                 }
-                this.vs = value;
+                this._fontsCommand = value;
                 this.OnPropertyChanged("FontsCommand");
             }
         }
@@ -612,15 +612,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vt;
+                return this._galleryCommand;
             }
             private set
             {
-                if (object.Equals(this.vt, value))
+                if (object.Equals(this._galleryCommand, value))
                 {
                     return;
                 }
-                this.vt = value;
+                this._galleryCommand = value;
                 this.OnPropertyChanged("GalleryCommand");
             }
         }
@@ -629,15 +629,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vu;
+                return this._logWindowCommand;
             }
             private set
             {
-                if (object.Equals(this.vu, value))
+                if (object.Equals(this._logWindowCommand, value))
                 {
                     return;
                 }
-                this.vu = value;
+                this._logWindowCommand = value;
                 this.OnPropertyChanged("LogWindowCommand");
             }
         }
@@ -646,15 +646,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vv;
+                return this._zoomInCommand;
             }
             private set
             {
-                if (object.Equals(this.vv, value))
+                if (object.Equals(this._zoomInCommand, value))
                 {
                     return;
                 }
-                this.vv = value;
+                this._zoomInCommand = value;
                 this.OnPropertyChanged("ZoomInCommand");
             }
         }
@@ -663,15 +663,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vw;
+                return this._zoomOutCommand;
             }
             private set
             {
-                if (object.Equals(this.vw, value))
+                if (object.Equals(this._zoomOutCommand, value))
                 {
                     return;
                 }
-                this.vw = value;
+                this._zoomOutCommand = value;
                 this.OnPropertyChanged("ZoomOutCommand");
             }
         }
@@ -684,15 +684,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vx;
+                return this._bringForwardCommand;
             }
             private set
             {
-                if (object.Equals(this.vx, value))
+                if (object.Equals(this._bringForwardCommand, value))
                 {
                     return;
                 }
-                this.vx = value;
+                this._bringForwardCommand = value;
                 this.OnPropertyChanged("BringForwardCommand");
             }
         }
@@ -701,15 +701,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vy;
+                return this._bringToFrontCommand;
             }
             private set
             {
-                if (object.Equals(this.vy, value))
+                if (object.Equals(this._bringToFrontCommand, value))
                 {
                     return;
                 }
-                this.vy = value;
+                this._bringToFrontCommand = value;
                 this.OnPropertyChanged("BringToFrontCommand");
             }
         }
@@ -718,15 +718,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.vz;
+                return this._sendBackwardCommand;
             }
             private set
             {
-                if (object.Equals(this.vz, value))
+                if (object.Equals(this._sendBackwardCommand, value))
                 {
                     return;
                 }
-                this.vz = value;
+                this._sendBackwardCommand = value;
                 this.OnPropertyChanged("SendBackwardCommand");
             }
         }
@@ -735,15 +735,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wa;
+                return this._sendToBackCommand;
             }
             private set
             {
-                if (object.Equals(this.wa, value))
+                if (object.Equals(this._sendToBackCommand, value))
                 {
                     return;
                 }
-                this.wa = value;
+                this._sendToBackCommand = value;
                 this.OnPropertyChanged("SendToBackCommand");
             }
         }
@@ -752,15 +752,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wb;
+                return this._peakCommand;
             }
             private set
             {
-                if (object.Equals(this.wb, value))
+                if (object.Equals(this._peakCommand, value))
                 {
                     return;
                 }
-                this.wb = value;
+                this._peakCommand = value;
                 this.OnPropertyChanged("PeakCommand");
             }
         }
@@ -769,15 +769,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wc;
+                return this._showPeakOverlayCommand;
             }
             private set
             {
-                if (object.Equals(this.wc, value))
+                if (object.Equals(this._showPeakOverlayCommand, value))
                 {
                     return;
                 }
-                this.wc = value;
+                this._showPeakOverlayCommand = value;
                 this.OnPropertyChanged("ShowPeakOverlayCommand");
             }
         }
@@ -786,15 +786,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wd;
+                return this._showLabelsCommand;
             }
             private set
             {
-                if (object.Equals(this.wd, value))
+                if (object.Equals(this._showLabelsCommand, value))
                 {
                     return;
                 }
-                this.wd = value;
+                this._showLabelsCommand = value;
                 this.OnPropertyChanged("ShowLabelsCommand");
             }
         }
@@ -803,15 +803,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.we;
+                return this._showShadowCommand;
             }
             private set
             {
-                if (object.Equals(this.we, value))
+                if (object.Equals(this._showShadowCommand, value))
                 {
                     return;
                 }
-                this.we = value;
+                this._showShadowCommand = value;
                 this.OnPropertyChanged("ShowShadowCommand");
             }
         }
@@ -820,15 +820,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wf;
+                return this._lineStyleCommand;
             }
             private set
             {
-                if (object.Equals(this.wf, value))
+                if (object.Equals(this._lineStyleCommand, value))
                 {
                     return;
                 }
-                this.wf = value;
+                this._lineStyleCommand = value;
                 this.OnPropertyChanged("LineStyleCommand");
             }
         }
@@ -837,15 +837,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wg;
+                return this._lineWidthCommand;
             }
             private set
             {
-                if (object.Equals(this.wg, value))
+                if (object.Equals(this._lineWidthCommand, value))
                 {
                     return;
                 }
-                this.wg = value;
+                this._lineWidthCommand = value;
                 this.OnPropertyChanged("LineWidthCommand");
             }
         }
@@ -854,15 +854,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wh;
+                return this._markerStyleCommand;
             }
             private set
             {
-                if (object.Equals(this.wh, value))
+                if (object.Equals(this._markerStyleCommand, value))
                 {
                     return;
                 }
-                this.wh = value;
+                this._markerStyleCommand = value;
                 this.OnPropertyChanged("MarkerStyleCommand");
             }
         }
@@ -871,15 +871,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wi;
+                return this._markerSizeCommand;
             }
             private set
             {
-                if (object.Equals(this.wi, value))
+                if (object.Equals(this._markerSizeCommand, value))
                 {
                     return;
                 }
-                this.wi = value;
+                this._markerSizeCommand = value;
                 this.OnPropertyChanged("MarkerSizeCommand");
             }
         }
@@ -888,15 +888,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wj;
+                return this._fillOpacityCommand;
             }
             private set
             {
-                if (object.Equals(this.wj, value))
+                if (object.Equals(this._fillOpacityCommand, value))
                 {
                     return;
                 }
-                this.wj = value;
+                this._fillOpacityCommand = value;
                 this.OnPropertyChanged("FillOpacityCommand");
             }
         }
@@ -905,15 +905,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wk;
+                return this._useSolidFillCommand;
             }
             private set
             {
-                if (object.Equals(this.wk, value))
+                if (object.Equals(this._useSolidFillCommand, value))
                 {
                     return;
                 }
-                this.wk = value;
+                this._useSolidFillCommand = value;
                 this.OnPropertyChanged("UseSolidFillCommand");
             }
         }
@@ -922,15 +922,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wl;
+                return this._xScaleCommand;
             }
             private set
             {
-                if (object.Equals(this.wl, value))
+                if (object.Equals(this._xScaleCommand, value))
                 {
                     return;
                 }
-                this.wl = value;
+                this._xScaleCommand = value;
                 this.OnPropertyChanged("XScaleCommand");
             }
         }
@@ -939,15 +939,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wm;
+                return this._patternColorCommand;
             }
             private set
             {
-                if (object.Equals(this.wm, value))
+                if (object.Equals(this._patternColorCommand, value))
                 {
                     return;
                 }
-                this.wm = value;
+                this._patternColorCommand = value;
                 this.OnPropertyChanged("PatternColorCommand");
             }
         }
@@ -956,15 +956,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wn;
+                return this._autoSetYScaleCommand;
             }
             private set
             {
-                if (object.Equals(this.wn, value))
+                if (object.Equals(this._autoSetYScaleCommand, value))
                 {
                     return;
                 }
-                this.wn = value;
+                this._autoSetYScaleCommand = value;
                 this.OnPropertyChanged("AutoSetYScaleCommand");
             }
         }
@@ -977,15 +977,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wo;
+                return this._labelHKLCommand;
             }
             private set
             {
-                if (object.Equals(this.wo, value))
+                if (object.Equals(this._labelHKLCommand, value))
                 {
                     return;
                 }
-                this.wo = value;
+                this._labelHKLCommand = value;
                 this.OnPropertyChanged("LabelHKLCommand");
             }
         }
@@ -994,15 +994,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wp;
+                return this._labelDSpacingCommand;
             }
             private set
             {
-                if (object.Equals(this.wp, value))
+                if (object.Equals(this._labelDSpacingCommand, value))
                 {
                     return;
                 }
-                this.wp = value;
+                this._labelDSpacingCommand = value;
                 this.OnPropertyChanged("LabelDSpacingCommand");
             }
         }
@@ -1011,15 +1011,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wq;
+                return this._labelRelativeIntensityCommand;
             }
             private set
             {
-                if (object.Equals(this.wq, value))
+                if (object.Equals(this._labelRelativeIntensityCommand, value))
                 {
                     return;
                 }
-                this.wq = value;
+                this._labelRelativeIntensityCommand = value;
                 this.OnPropertyChanged("LabelRelativeIntensityCommand");
             }
         }
@@ -1028,15 +1028,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wr;
+                return this._labelPhaseNameCommand;
             }
             private set
             {
-                if (object.Equals(this.wr, value))
+                if (object.Equals(this._labelPhaseNameCommand, value))
                 {
                     return;
                 }
-                this.wr = value;
+                this._labelPhaseNameCommand = value;
                 this.OnPropertyChanged("LabelPhaseNameCommand");
             }
         }
@@ -1045,15 +1045,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ws;
+                return this._labelTwoThetaCommand;
             }
             private set
             {
-                if (object.Equals(this.ws, value))
+                if (object.Equals(this._labelTwoThetaCommand, value))
                 {
                     return;
                 }
-                this.ws = value;
+                this._labelTwoThetaCommand = value;
                 this.OnPropertyChanged("LabelTwoThetaCommand");
             }
         }
@@ -1062,15 +1062,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wt;
+                return this._labelThresholdCommand;
             }
             private set
             {
-                if (object.Equals(this.wt, value))
+                if (object.Equals(this._labelThresholdCommand, value))
                 {
                     return;
                 }
-                this.wt = value;
+                this._labelThresholdCommand = value;
                 this.OnPropertyChanged("LabelThresholdCommand");
             }
         }
@@ -1079,15 +1079,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wu;
+                return this._visualizeCrystalStructureCommand;
             }
             private set
             {
-                if (object.Equals(this.wu, value))
+                if (object.Equals(this._visualizeCrystalStructureCommand, value))
                 {
                     return;
                 }
-                this.wu = value;
+                this._visualizeCrystalStructureCommand = value;
                 this.OnPropertyChanged("VisualizeCrystalStructureCommand");
             }
         }
@@ -1096,15 +1096,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wv;
+                return this._restoreOriginalCellCommand;
             }
             private set
             {
-                if (object.Equals(this.wv, value))
+                if (object.Equals(this._restoreOriginalCellCommand, value))
                 {
                     return;
                 }
-                this.wv = value;
+                this._restoreOriginalCellCommand = value;
                 this.OnPropertyChanged("RestoreOriginalCellCommand");
             }
         }
@@ -1118,15 +1118,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.ww;
+                return this._preserveUnitCellSymmetryCommand;
             }
             private set
             {
-                if (object.Equals(this.ww, value))
+                if (object.Equals(this._preserveUnitCellSymmetryCommand, value))
                 {
                     return;
                 }
-                this.ww = value;
+                this._preserveUnitCellSymmetryCommand = value;
                 this.OnPropertyChanged("PreserveUnitCellSymmetryCommand");
             }
         }
@@ -1140,21 +1140,21 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wx;
+                return this._preserveUnitCellSymmetry;
             }
             set
             {
                 // Assigning the current value does nothing here. The hook is not run and no
                 // notification goes out, so repeated identical writes from a two-way binding cost
                 // nothing and cannot trigger the hook twice.
-                if (this.wx == value)
+                if (this._preserveUnitCellSymmetry == value)
                 {
                     return;
                 }
                 // The field is stored before the hook runs, so the hook and anything it calls read
                 // the new value through the getter. If the hook writes the same value back, the
                 // guard above returns at once instead of starting a second round.
-                this.wx = value;
+                this._preserveUnitCellSymmetry = value;
                 // The hook runs before PropertyChanged is raised. Anything handling the
                 // notification therefore sees the state the hook leaves behind. Swapping these two
                 // lines would let the user interface react before that work is done. If the hook
@@ -1175,15 +1175,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wy;
+                return this._maximizeCommand;
             }
             private set
             {
-                if (object.Equals(this.wy, value))
+                if (object.Equals(this._maximizeCommand, value))
                 {
                     return;
                 }
-                this.wy = value;
+                this._maximizeCommand = value;
                 this.OnPropertyChanged("MaximizeCommand");
             }
         }
@@ -1196,17 +1196,17 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.wz;
+                return this._maximizeCommandHeader;
             }
             private set
             {
                 // Same exact, ordinal match as the export header: only a change in at least one
                 // character, or to or from null, raises a notification.
-                if (string.Equals(this.wz, value, StringComparison.Ordinal))
+                if (string.Equals(this._maximizeCommandHeader, value, StringComparison.Ordinal))
                 {
                     return;
                 }
-                this.wz = value;
+                this._maximizeCommandHeader = value;
                 this.OnPropertyChanged("MaximizeCommandHeader");
             }
         }
@@ -1215,15 +1215,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xa;
+                return this._minimizeCommand;
             }
             private set
             {
-                if (object.Equals(this.xa, value))
+                if (object.Equals(this._minimizeCommand, value))
                 {
                     return;
                 }
-                this.xa = value;
+                this._minimizeCommand = value;
                 this.OnPropertyChanged("MinimizeCommand");
             }
         }
@@ -1232,15 +1232,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xb;
+                return this._tileWindowsCommand;
             }
             private set
             {
-                if (object.Equals(this.xb, value))
+                if (object.Equals(this._tileWindowsCommand, value))
                 {
                     return;
                 }
-                this.xb = value;
+                this._tileWindowsCommand = value;
                 this.OnPropertyChanged("TileWindowsCommand");
             }
         }
@@ -1249,15 +1249,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xc;
+                return this._stackWindowsCommand;
             }
             private set
             {
-                if (object.Equals(this.xc, value))
+                if (object.Equals(this._stackWindowsCommand, value))
                 {
                     return;
                 }
-                this.xc = value;
+                this._stackWindowsCommand = value;
                 this.OnPropertyChanged("StackWindowsCommand");
             }
         }
@@ -1266,15 +1266,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xd;
+                return this._screenToolCommand;
             }
             private set
             {
-                if (object.Equals(this.xd, value))
+                if (object.Equals(this._screenToolCommand, value))
                 {
                     return;
                 }
-                this.xd = value;
+                this._screenToolCommand = value;
                 this.OnPropertyChanged("ScreenToolCommand");
             }
         }
@@ -1283,15 +1283,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xe;
+                return this._patternsCommand;
             }
             private set
             {
-                if (object.Equals(this.xe, value))
+                if (object.Equals(this._patternsCommand, value))
                 {
                     return;
                 }
-                this.xe = value;
+                this._patternsCommand = value;
                 this.OnPropertyChanged("PatternsCommand");
             }
         }
@@ -1300,15 +1300,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xf;
+                return this._inspectorCommand;
             }
             private set
             {
-                if (object.Equals(this.xf, value))
+                if (object.Equals(this._inspectorCommand, value))
                 {
                     return;
                 }
-                this.xf = value;
+                this._inspectorCommand = value;
                 this.OnPropertyChanged("InspectorCommand");
             }
         }
@@ -1317,15 +1317,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xg;
+                return this._notesCommand;
             }
             private set
             {
-                if (object.Equals(this.xg, value))
+                if (object.Equals(this._notesCommand, value))
                 {
                     return;
                 }
-                this.xg = value;
+                this._notesCommand = value;
                 this.OnPropertyChanged("NotesCommand");
             }
         }
@@ -1334,15 +1334,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xh;
+                return this._parametersCommand;
             }
             private set
             {
-                if (object.Equals(this.xh, value))
+                if (object.Equals(this._parametersCommand, value))
                 {
                     return;
                 }
-                this.xh = value;
+                this._parametersCommand = value;
                 this.OnPropertyChanged("ParametersCommand");
             }
         }
@@ -1351,15 +1351,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xi;
+                return this._logScaleCommand;
             }
             private set
             {
-                if (object.Equals(this.xi, value))
+                if (object.Equals(this._logScaleCommand, value))
                 {
                     return;
                 }
-                this.xi = value;
+                this._logScaleCommand = value;
                 this.OnPropertyChanged("LogScaleCommand");
             }
         }
@@ -1368,15 +1368,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xj;
+                return this._loupeCommand;
             }
             private set
             {
-                if (object.Equals(this.xj, value))
+                if (object.Equals(this._loupeCommand, value))
                 {
                     return;
                 }
-                this.xj = value;
+                this._loupeCommand = value;
                 this.OnPropertyChanged("LoupeCommand");
             }
         }
@@ -1385,15 +1385,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xk;
+                return this._rulerCommand;
             }
             private set
             {
-                if (object.Equals(this.xk, value))
+                if (object.Equals(this._rulerCommand, value))
                 {
                     return;
                 }
-                this.xk = value;
+                this._rulerCommand = value;
                 this.OnPropertyChanged("RulerCommand");
             }
         }
@@ -1402,15 +1402,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xl;
+                return this._cursorCommand;
             }
             private set
             {
-                if (object.Equals(this.xl, value))
+                if (object.Equals(this._cursorCommand, value))
                 {
                     return;
                 }
-                this.xl = value;
+                this._cursorCommand = value;
                 this.OnPropertyChanged("CursorCommand");
             }
         }
@@ -1419,15 +1419,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xm;
+                return this._peakTipsCommand;
             }
             private set
             {
-                if (object.Equals(this.xm, value))
+                if (object.Equals(this._peakTipsCommand, value))
                 {
                     return;
                 }
-                this.xm = value;
+                this._peakTipsCommand = value;
                 this.OnPropertyChanged("PeakTipsCommand");
             }
         }
@@ -1436,15 +1436,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xn;
+                return this._peakLabelsCommand;
             }
             private set
             {
-                if (object.Equals(this.xn, value))
+                if (object.Equals(this._peakLabelsCommand, value))
                 {
                     return;
                 }
-                this.xn = value;
+                this._peakLabelsCommand = value;
                 this.OnPropertyChanged("PeakLabelsCommand");
             }
         }
@@ -1453,15 +1453,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xo;
+                return this._autoScaleYCommand;
             }
             private set
             {
-                if (object.Equals(this.xo, value))
+                if (object.Equals(this._autoScaleYCommand, value))
                 {
                     return;
                 }
-                this.xo = value;
+                this._autoScaleYCommand = value;
                 this.OnPropertyChanged("AutoScaleYCommand");
             }
         }
@@ -1474,15 +1474,15 @@ namespace DordaLio.ViewModel
         {
             get
             {
-                return this.xq;
+                return this._autoScaleXYCommand;
             }
             private set
             {
-                if (object.Equals(this.xq, value))
+                if (object.Equals(this._autoScaleXYCommand, value))
                 {
                     return;
                 }
-                this.xq = value;
+                this._autoScaleXYCommand = value;
                 this.OnPropertyChanged("AutoScaleXYCommand");
             }
         }

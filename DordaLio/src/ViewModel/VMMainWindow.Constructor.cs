@@ -29,144 +29,144 @@ namespace DordaLio.ViewModel
 
         public ICommand ResetLicenceCommand
         {
-            get { return gs; }
+            get { return _resetLicenceCommand; }
             private set
             {
                 // Each setter skips equal values so the property-changed event only fires on a
                 // real change; the same pattern repeats in the setters below.
-                if (object.Equals(gs, value))
+                if (object.Equals(_resetLicenceCommand, value))
                     return;
-                gs = value;
+                _resetLicenceCommand = value;
                 OnPropertyChanged("ResetLicenceCommand");
             }
         }
 
         public ICommand CheckUpdateCommand
         {
-            get { return gt; }
+            get { return _checkUpdateCommand; }
             private set
             {
-                if (object.Equals(gt, value))
+                if (object.Equals(_checkUpdateCommand, value))
                     return;
-                gt = value;
+                _checkUpdateCommand = value;
                 OnPropertyChanged("CheckUpdateCommand");
             }
         }
 
         public ICommand FactorsCommand
         {
-            get { return gv; }
+            get { return _factorsCommand; }
             private set
             {
-                if (object.Equals(gv, value))
+                if (object.Equals(_factorsCommand, value))
                     return;
-                gv = value;
+                _factorsCommand = value;
                 OnPropertyChanged("FactorsCommand");
             }
         }
 
         public ICommand FilmCommand
         {
-            get { return he; }
+            get { return _filmCommand; }
             private set
             {
-                if (object.Equals(he, value))
+                if (object.Equals(_filmCommand, value))
                     return;
-                he = value;
+                _filmCommand = value;
                 OnPropertyChanged("FilmCommand");
             }
         }
 
         public ICommand FilmTypeCommand
         {
-            get { return hf; }
+            get { return _filmTypeCommand; }
             private set
             {
-                if (object.Equals(hf, value))
+                if (object.Equals(_filmTypeCommand, value))
                     return;
-                hf = value;
+                _filmTypeCommand = value;
                 OnPropertyChanged("FilmTypeCommand");
             }
         }
 
         public ICommand ReflexionsCommand
         {
-            get { return hg; }
+            get { return _reflexionsCommand; }
             private set
             {
-                if (object.Equals(hg, value))
+                if (object.Equals(_reflexionsCommand, value))
                     return;
-                hg = value;
+                _reflexionsCommand = value;
                 OnPropertyChanged("ReflexionsCommand");
             }
         }
 
         public ICommand SelectReflexionCommand
         {
-            get { return hh; }
+            get { return _selectReflexionCommand; }
             private set
             {
-                if (object.Equals(hh, value))
+                if (object.Equals(_selectReflexionCommand, value))
                     return;
-                hh = value;
+                _selectReflexionCommand = value;
                 OnPropertyChanged("SelectReflexionCommand");
             }
         }
 
-        public CDReflexion SelectedReflexion { get { return hi; }
+        public CDReflexion SelectedReflexion { get { return _selectedReflexion; }
             set
             {
-                if (object.Equals(hi, value))
+                if (object.Equals(_selectedReflexion, value))
                     return;
-                hi = value;
+                _selectedReflexion = value;
                 OnPropertyChanged("SelectedReflexion");
             }
         }
 
         public ICommand LabelAllCommand
         {
-            get { return hj; }
+            get { return _labelAllCommand; }
             private set
             {
-                if (object.Equals(hj, value))
+                if (object.Equals(_labelAllCommand, value))
                     return;
-                hj = value;
+                _labelAllCommand = value;
                 OnPropertyChanged("LabelAllCommand");
             }
         }
 
         public ICommand ResetLabelThresholdCommand
         {
-            get { return hk; }
+            get { return _resetLabelThresholdCommand; }
             private set
             {
-                if (object.Equals(hk, value))
+                if (object.Equals(_resetLabelThresholdCommand, value))
                     return;
-                hk = value;
+                _resetLabelThresholdCommand = value;
                 OnPropertyChanged("ResetLabelThresholdCommand");
             }
         }
 
         public ICommand StackCommand
         {
-            get { return hl; }
+            get { return _stackCommand; }
             private set
             {
-                if (object.Equals(hl, value))
+                if (object.Equals(_stackCommand, value))
                     return;
-                hl = value;
+                _stackCommand = value;
                 OnPropertyChanged("StackCommand");
             }
         }
 
         public ICommand CollapseCommand
         {
-            get { return hm; }
+            get { return _collapseCommand; }
             private set
             {
-                if (object.Equals(hm, value))
+                if (object.Equals(_collapseCommand, value))
                     return;
-                hm = value;
+                _collapseCommand = value;
                 OnPropertyChanged("CollapseCommand");
             }
         }
