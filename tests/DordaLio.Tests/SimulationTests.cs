@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DordaLio.Tests
 {
-    /// <summary>Simulation settings, crystal editing and the scattering factors (issue 15).</summary>
+    /// <summary>Simulation settings, crystal editing and the scattering factors.</summary>
     public class SimulationTests
     {
         /// <summary>Rock salt in a crystal pattern, calculated as the program calculates an imported one.</summary>
