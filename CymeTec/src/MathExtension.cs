@@ -83,8 +83,7 @@ namespace CymeTec
         public static bool IsInteger(double fNum)
         {
             // The tolerance is AlmostZero (1e-5): 2.000004 counts as an integer, 2.00002 does not.
-            double fAlmostZero = AlmostZero;
-            return (Math.Abs(fNum - MathExtension.NearestInteger(fNum)) < fAlmostZero);
+            return (Math.Abs(fNum - MathExtension.NearestInteger(fNum)) < AlmostZero);
         }
 
         /// <summary>
@@ -303,7 +302,7 @@ namespace CymeTec
         /// <returns>fraction string </returns>
         public static string RealToFrac(double rnum)
         {
-            double diff, bar;
+            double diff, scaled;
             short whole = 0;
             short den = 0;
             short intPart = 0;
@@ -339,11 +338,11 @@ namespace CymeTec
             // 3/4". If no denominator fits, den ends at 1001 and whole stays 0.
             for (den = 2; den <= 1000; den++)
             {
-                bar = (double)den * rnum;
-                diff = Math.Abs(bar - (double)((short)bar));
+                scaled = den * rnum;
+                diff = Math.Abs(scaled - (short)scaled);
                 if (diff < .0001) // == 0    
                 {
-                    whole = (short)bar;
+                    whole = (short)scaled;
                     break;
                 }
 
@@ -351,7 +350,7 @@ namespace CymeTec
                 // rounded up here.
                 if (diff > .9999) // == 1     
                 {
-                    whole = (short)bar;
+                    whole = (short)scaled;
                     whole += 1;
                     break;
                 }

@@ -12,17 +12,16 @@ namespace CymeTec
         /// <summary>
         /// Changes the character in a string.
         /// </summary>
-        /// <param name="spgr">The string to modify.</param>
+        /// <param name="text">The string to modify.</param>
         /// <param name="index">The index of the character to change</param>
         /// <param name="newChar">The new char to change to</param>
         /// <returns> The string to return. </returns>
-        public static string ChangeCharacter(string spgr, int index, char newChar)
+        public static string ChangeCharacter(string text, int index, char newChar)
         {
             // index must be within 0 to Length - 1, or the StringBuilder indexer throws.
-            StringBuilder str_b = new StringBuilder(spgr);
-            str_b[index] = newChar;
-            spgr = str_b.ToString();
-            return spgr;
+            StringBuilder builder = new StringBuilder(text);
+            builder[index] = newChar;
+            return builder.ToString();
         }
 
         /// <summary>
