@@ -93,7 +93,7 @@ namespace CMGraphView {
         /// fontWeight and fontStyle are passed as numbers, not as WPF types. rotation and maxSize
         /// are both optional.
         /// </summary>
-        void DrawText(CMScreenPoint p, string text, CMColor fill, string fontFamily = null, double fontSize = 10.0, double fontWeight = 400.0, double fontStyle = 0.0,
+        void DrawText(CMScreenPoint p, string text, CMColor fill, string fontFamily = null, double fontSize = 10.0, double fontWeight = CMFontWeights.Normal, double fontStyle = CMFontStyles.Normal,
             double rotation = 0.0, HorizontalAlignment horizontalAlignment = HorizontalAlignment.Left, VerticalAlignment verticalAlignment = VerticalAlignment.Top,
             CMSize? maxSize = null);
 
@@ -166,6 +166,6 @@ namespace CMGraphView {
         /// </summary>
         System.Windows.Media.Imaging.RenderTargetBitmap CanvasToImageWithBackground(double magnification = 1.0d, double dpi = 96);
 
-        void DrawFormattedText(CMScreenPoint p, string text, CMColor fill, string fontFamily, double fontSize, double fontWeight = 400, double fontStyle = 0, double rotate = 0, bool outline = false, bool shadow = false);
+        void DrawFormattedText(CMScreenPoint p, string text, CMColor fill, string fontFamily, double fontSize, double fontWeight = CMFontWeights.Normal, double fontStyle = CMFontStyles.Normal, double rotate = 0, bool outline = false, bool shadow = false);
     }
 }

@@ -207,7 +207,7 @@ namespace CMGraphView.Wpf
             AddPath(geometry, fill, stroke, thickness, aliased: !highResolution);
         }
 
-        public void DrawText(CMScreenPoint p, string text, CMColor fill, string fontFamily = null, double fontSize = 10.0, double fontWeight = 400.0, double fontStyle = 0.0,
+        public void DrawText(CMScreenPoint p, string text, CMColor fill, string fontFamily = null, double fontSize = 10.0, double fontWeight = CMFontWeights.Normal, double fontStyle = CMFontStyles.Normal,
             double rotation = 0.0, HorizontalAlignment horizontalAlignment = HorizontalAlignment.Left, VerticalAlignment verticalAlignment = VerticalAlignment.Top,
             CMSize? maxSize = null)
         {
@@ -261,7 +261,7 @@ namespace CMGraphView.Wpf
         /// Draws the text as a filled geometry with its top-left corner at p, turned by rotate
         /// degrees around p. outline puts a halo of a contrasting colour behind the glyphs.
         /// </summary>
-        public void DrawFormattedText(CMScreenPoint p, string text, CMColor fill, string fontFamily, double fontSize, double fontWeight = 400, double fontStyle = 0, double rotate = 0, bool outline = false, bool shadow = false)
+        public void DrawFormattedText(CMScreenPoint p, string text, CMColor fill, string fontFamily, double fontSize, double fontWeight = CMFontWeights.Normal, double fontStyle = CMFontStyles.Normal, double rotate = 0, bool outline = false, bool shadow = false)
         {
             if (string.IsNullOrEmpty(text))
                 return;

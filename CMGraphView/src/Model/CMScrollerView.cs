@@ -114,7 +114,6 @@ namespace CMGraphView.Model
             {
                 //Create and draw the un-highlighted scroller bitmap
                 {
-                    var localseries = series;
                     Grid TempScroller = new Grid();
                     var canvas = new Canvas();
                     canvas.UpdateLayout();
@@ -125,7 +124,7 @@ namespace CMGraphView.Model
                     if (!filmMode)
                     {
                         //Draw entire graphic
-                        foreach (CMLinearSerie serie in localseries.Where(s => s.Visible))
+                        foreach (CMLinearSerie serie in series.Where(s => s.Visible))
                         {
                             //Convert series to screen points
                             var linePoints = serie.PointsToPlot().ToList().ConvertAll((p) =>
@@ -146,7 +145,7 @@ namespace CMGraphView.Model
                     }
                     else
                     {
-                        CMGraphModel.DrawFilm(canvasRenderContext, Frame, XAxis.AbsoluteMax, XAxis.AbsoluteMin, XScale, YAxisMax, TransformX, false, filmGamma, localseries);
+                        CMGraphModel.DrawFilm(canvasRenderContext, Frame, XAxis.AbsoluteMax, XAxis.AbsoluteMin, XScale, YAxisMax, TransformX, false, filmGamma, series);
                     }
 
                     // Measure and Arrange must run before Render, otherwise ActualWidth and
@@ -224,32 +223,32 @@ namespace CMGraphView.Model
             // instead.
             System.Windows.Point currentMouseLocation = Mouse.GetPosition(ScrollerViewer);
 
-            // Clamps the mouse to the frame first so pp stays inside it when the mouse leaves the
-            // control.
+            // Clamps the mouse to the frame first so thumbLeft stays inside it when the mouse leaves
+            // the control.
             currentMouseLocation.X = currentMouseLocation.X < Frame.Left ? Frame.Left : currentMouseLocation.X;
             currentMouseLocation.X = currentMouseLocation.X > Frame.Right ? Frame.Right : currentMouseLocation.X;
 
-            double pp = (currentMouseLocation.X - ThumbFrame.Width * 0.5) - ThumbDragOffset;
+            double thumbLeft = (currentMouseLocation.X - ThumbFrame.Width * 0.5) - ThumbDragOffset;
             
-            Logger.Debug(string.Format("TrySetThumbPosition {0:F3} : {1:F3} : {2:F3}", currentMouseLocation.X, ThumbDragOffset, pp));
+            Logger.Debug(string.Format("TrySetThumbPosition {0:F3} : {1:F3} : {2:F3}", currentMouseLocation.X, ThumbDragOffset, thumbLeft));
 
-            if (pp < Frame.Left)
+            if (thumbLeft < Frame.Left)
             {
-                pp = Frame.Left;
+                thumbLeft = Frame.Left;
             }
             // When the right edge of the thumb would pass the frame, it is pinned so that it ends
             // exactly at Frame.Right, and this check runs after the left one.
             if ((currentMouseLocation.X + (ThumbFrame.Width * 0.5 - ThumbDragOffset)) > Frame.Right)
             {
-                pp = Frame.Right - ThumbFrame.Width;
+                thumbLeft = Frame.Right - ThumbFrame.Width;
             }
 
-            Logger.Debug(string.Format("SetThumbPosition {0:F3} : {1:F3} : {2:F3} ({3:F3})", currentMouseLocation.X, ThumbDragOffset, pp, pp + ThumbFrame.Width * 0.5));            
+            Logger.Debug(string.Format("SetThumbPosition {0:F3} : {1:F3} : {2:F3} ({3:F3})", currentMouseLocation.X, ThumbDragOffset, thumbLeft, thumbLeft + ThumbFrame.Width * 0.5));            
 
             if (OnDrag != null)
             {
                 // Reports the thumb centre in data units, not its left edge.
-                OnDrag(InverseTransformX(pp + ThumbFrame.Width * 0.5));
+                OnDrag(InverseTransformX(thumbLeft + ThumbFrame.Width * 0.5));
             }
         }
 

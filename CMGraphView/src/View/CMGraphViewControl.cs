@@ -83,7 +83,7 @@ namespace CMGraphView.View
 
             if (e.NewValue is CMGraphModel newModel)
             {
-                ((IGraphModel)newModel).SetView(control);
+                newModel.SetView(control);
                 newModel.OverlaysChanged += control.InvalidateOverlays;
                 newModel.LoupeSource = control.plotCanvas;
                 newModel.LoupeType = control.LoupeType;
