@@ -1820,22 +1820,22 @@ namespace DordaLio.ViewModel {
             // LinkedObjects from being written twice. It also ends any loop among linked
             // parameters.
             var parametersDone = new HashSet<object>();
-            var parameterFIFO = new Stack<CDRefinementParameter>(parameters);
-            while (parameterFIFO.Any()) {
-                var aParameter = parameterFIFO.Pop();
+            var parametersToVisit = new Stack<CDRefinementParameter>(parameters);
+            while (parametersToVisit.Any()) {
+                var aParameter = parametersToVisit.Pop();
                 if (parametersDone.Contains(aParameter)) {
                     continue;
                 }
                 parametersDone.Add(aParameter);
                 if (!aParameter.IsLeaf) {
                     foreach (var aChild in aParameter.Children) {
-                        parameterFIFO.Push(aChild);
+                        parametersToVisit.Push(aChild);
                     }
                 }
                 else {
                     if (aParameter.LinkedObjects != null) {
                         foreach (var aChild in aParameter.LinkedObjects) {
-                            parameterFIFO.Push(aChild);
+                            parametersToVisit.Push(aChild);
                         }
                     }
                     // Linked parameters were pushed above and are popped later, so they are
@@ -2049,14 +2049,14 @@ namespace DordaLio.ViewModel {
         /// range as well as on the coefficients.
         /// </summary>
         private void RecalculateBackgroundIntensity() {
-            var bi = new double[kNumChebyschevPolynomialTerms];
-            RefinementWrapper.copyChebyschevPolynomialParametersToBuffer(ProfilePtr, bi);
+            var backgroundCoefficients = new double[kNumChebyschevPolynomialTerms];
+            RefinementWrapper.copyChebyschevPolynomialParametersToBuffer(ProfilePtr, backgroundCoefficients);
 
             Parallel.For(0, numObservedPoints,
             iObserved => {
                 var observedX = ObservedX[iObserved];
                 BackgroundY[iObserved] =
-                    RefinementWrapper.BackgroundIntensity(bi, observedX, MinX, MaxX);
+                    RefinementWrapper.BackgroundIntensity(backgroundCoefficients, observedX, MinX, MaxX);
             });
         }
 
@@ -2072,14 +2072,14 @@ namespace DordaLio.ViewModel {
                 Marshal.PtrToStructure<CMDynamicMatrixRec>(RefinementCycle.jacobian);
             var nrows = jacobian.nrows;
             var ncols = jacobian.ncols;
-            var o = (nrows * ncols);
-            var jacobianData = new double[o];
+            var elementCount = (nrows * ncols);
+            var jacobianData = new double[elementCount];
             var jacobianMatrix = new double[nrows][];
-            PointerToArray(jacobian.block, jacobianData, o);
-            for (var i = 0; i < o; i++) {
+            PointerToArray(jacobian.block, jacobianData, elementCount);
+            for (var i = 0; i < elementCount; i++) {
                 jacobianData[i] = 0;
             }
-            ArrayToPointer(jacobianData, jacobian.block, o);
+            ArrayToPointer(jacobianData, jacobian.block, elementCount);
             PointerToMatrix(jacobian, jacobianMatrix);
             // index advances for every included parameter, not only background ones, so that it
             // stays aligned with the column order.
@@ -2108,12 +2108,12 @@ namespace DordaLio.ViewModel {
             // the crystal terms are added on top before the final write.
             MatrixToPointer(jacobianMatrix, jacobian);
             // Loop over crystalPtrs
-            var aSym2 =
+            var profileFuncPtr =
                 RefinementWrapper.ProfileFuncForProfileType(Profile.profileType);
-            var profileFunc = Marshal.GetDelegateForFunctionPointer<RefinementWrapper.ProfileFuncDelegate>(aSym2);
+            var profileFunc = Marshal.GetDelegateForFunctionPointer<RefinementWrapper.ProfileFuncDelegate>(profileFuncPtr);
             // The boxed value serves only as the lock object. Every worker captures the same box,
             // so all of them lock on one instance.
-            object addToJacobianQueue = false;
+            object jacobianLock = false;
             for (var iCrystal = (0);
                 iCrystal < Crystals.Count;
                 iCrystal++) {
@@ -2196,7 +2196,7 @@ namespace DordaLio.ViewModel {
                     }
                     // Overlapping reflexions write to the same rows, so additions into
                     // jacobianMatrix are serialised.
-                    lock (addToJacobianQueue) {
+                    lock (jacobianLock) {
                         for (var iObserved = iLeftCutoff; iObserved <= iRightCutoff; iObserved++) {
                             var iPt = (iObserved - reflexionRange.iLeft);
                             for (var iParameter = (0); iParameter < IncludedParameters.Count; iParameter++) {
@@ -3031,13 +3031,13 @@ namespace DordaLio.ViewModel {
                 site.siteConstraints.z
             };
             CDRefinementSiteParameter theFreeAxisParameter = null; // free axis is tracked by constrainned axis
-            var cons = new List<CDRefinementParameter>();
+            var trackingAxes = new List<CDRefinementParameter>();
             for (var i = 0; i < 3; i++) {
                 var theSymbol = i == 1 ? 'y' : (i == 0 ? 'x' : 'z');
-                var theScaleAddress = i == 1 ? RefinementWrapper.GetPointer<RefinementSite>(Marshal.ReadIntPtr(sitePtr), "y") :
+                var coordinateAddress = i == 1 ? RefinementWrapper.GetPointer<RefinementSite>(Marshal.ReadIntPtr(sitePtr), "y") :
                     (i == 0 ? RefinementWrapper.GetPointer<RefinementSite>(Marshal.ReadIntPtr(sitePtr), "x") :
                         RefinementWrapper.GetPointer<RefinementSite>(Marshal.ReadIntPtr(sitePtr), "z"));
-                var theSiteParameter = new CDRefinementSiteParameter(theSymbol.ToString(), theScaleAddress, Marshal.ReadIntPtr(sitePtr));
+                var theSiteParameter = new CDRefinementSiteParameter(theSymbol.ToString(), coordinateAddress, Marshal.ReadIntPtr(sitePtr));
                 parameters.Add(theSiteParameter);
                 switch (theAxisModes[i]) {
                 case 3:
@@ -3055,23 +3055,23 @@ namespace DordaLio.ViewModel {
                     else {
                         theSiteParameter.Mode = CDParameterMode.kParameterModeTrackMasterShift;
                         theSiteParameter.LinkFactor = 1;
-                        cons.Add(theSiteParameter);
+                        trackingAxes.Add(theSiteParameter);
                     }
                     break;
                 case 2:
                     theSiteParameter.Mode = CDParameterMode.kParameterModeTrackMasterShift;
                     theSiteParameter.LinkFactor = 0.5;
-                    cons.Add(theSiteParameter);
+                    trackingAxes.Add(theSiteParameter);
                     break;
                 case -1:
                     theSiteParameter.Mode = CDParameterMode.kParameterModeTrackMasterShift;
                     theSiteParameter.LinkFactor = -1;
-                    cons.Add(theSiteParameter);
+                    trackingAxes.Add(theSiteParameter);
                     break;
                 }
             }
-            if (theFreeAxisParameter != null && cons.Count > 0) {
-                theFreeAxisParameter.LinkedObjects = cons;
+            if (theFreeAxisParameter != null && trackingAxes.Count > 0) {
+                theFreeAxisParameter.LinkedObjects = trackingAxes;
             }
             return parameters;
         }
