@@ -3764,16 +3764,16 @@ namespace DordaLio.ViewModel {
         /// of the current RefinementCycle copy, so that copy must be up to date. The weighted sum
         /// of squares of the observed intensities is the denominator for Rwp and Rexp.
         /// </summary>
-        private void CalculateGOF(out double gofPtr, out double RwpPtr, out double RexpPtr) {
+        private void CalculateGOF(out double gof, out double rwp, out double rexp) {
             var weightedSumSquares = RefinementWrapper.calculateWeightedSumSquares(ObservedY.ToArray(),
                 Weights.ToArray(), numObservedPoints);
             var chi2 = RefinementWrapper.calculateChi2(RefinementCycle.residuals, Weights.ToArray());
             var aGOF = RefinementWrapper.calculateGoodnessOfFit(chi2, numObservedPoints, RefinementCycle.nParams);
             var aRwp = RefinementWrapper.calculateWeightedProfileResidual(chi2, weightedSumSquares);
             var aRexp = RefinementWrapper.calculateExpectedProfileResidual(numObservedPoints, RefinementCycle.nParams, weightedSumSquares);
-            gofPtr = aGOF;
-            RwpPtr = aRwp;
-            RexpPtr = aRexp;
+            gof = aGOF;
+            rwp = aRwp;
+            rexp = aRexp;
         }
 
         private void ClearRefinementFlags() {
