@@ -3567,7 +3567,7 @@ namespace DordaLio.ViewModel {
             if (string.IsNullOrEmpty(theMessage)) {
                 return null;
             }
-            var anError = new NSError { Message = theMessage, Info = theInfo, ErroCode = theErrorCode };
+            var anError = new NSError { Message = theMessage, Info = theInfo, ErrorCode = theErrorCode };
             return anError;
         }
 
@@ -3923,7 +3923,7 @@ namespace DordaLio.ViewModel {
         public class NSError {
             public string Info { get; set; }
             public string Message { get; set; }
-            public RefinementErrorCode ErroCode { get; set; }
+            public RefinementErrorCode ErrorCode { get; set; }
         }
 
         /// <summary>
