@@ -761,7 +761,7 @@ namespace DordaLio.ViewModel {
                 return;
             }
             var theObservedPts =
-((CMISerie)CurrentObservedPattern.InternalObservedSerie).PointsToPlot();
+CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
             if (theObservedPts.Count < CDRefinementMinNumberPointsInFittingRange) {
                 return;
             }
@@ -1001,7 +1001,7 @@ namespace DordaLio.ViewModel {
             if (CurrentObservedPattern != null && CurrentCrystalPatterns != null &&
                 CurrentCrystalPatterns.Count > 0) {
                 RefinementMode = RefinementMode.ReadyToLoadParameters;
-                var theObservedPts = ((CMISerie)CurrentObservedPattern.InternalObservedSerie).PointsToPlot();
+                var theObservedPts = CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
                 if (theObservedPts != null && theObservedPts.Count > 0) {
                     var firstObservedPt = theObservedPts.First();
                     var lastObservedPt = theObservedPts.Last();
@@ -1075,7 +1075,7 @@ namespace DordaLio.ViewModel {
             if (CurrentObservedPattern == null) {
                 return;
             }
-            var theObservedPts = ((CMISerie)CurrentObservedPattern.InternalObservedSerie).PointsToPlot();
+            var theObservedPts = CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
             if (theObservedPts == null || theObservedPts.Count < 2) {
                 return;
             }
@@ -1359,10 +1359,10 @@ namespace DordaLio.ViewModel {
         /// </summary>
         private bool PrepareArraysForObservedPattern(CDObservedPattern theObservedPattern,
             double theMinX, double theMaxX) {
-            if (theObservedPattern == null || ((CMISerie)theObservedPattern.InternalObservedSerie).PointsToPlot() == null) {
+            if (theObservedPattern == null || theObservedPattern.InternalObservedSerie.PointsToPlot() == null) {
                 return false;
             }
-            var theObservedPts = ((CMISerie)theObservedPattern.InternalObservedSerie).PointsToPlot();
+            var theObservedPts = theObservedPattern.InternalObservedSerie.PointsToPlot();
             if (theObservedPts == null || theObservedPts.Count < CDRefinementMinNumberPointsInFittingRange) {
                 return false;
             }
@@ -3338,12 +3338,12 @@ namespace DordaLio.ViewModel {
                 return null;
             }
             var pattern = PatternFactory.NewObservedPattern(patternPoints, string.Empty, false);
-            ((CMISerie)pattern.InternalObservedSerie).DataPoints = patternPoints;
-            ((CMISerie)pattern.InternalObservedSerie).LineStyle = LineStyle.Solid;
-            ((CMISerie)pattern.InternalObservedSerie).MarkerStyle = MarkerStyle.None;
-            ((CMISerie)pattern.InternalObservedSerie).AutoSetYScale = false;
-            ((CMISerie)pattern.InternalObservedSerie).YOffset = 0.0;
-            ((CMISerie)pattern.InternalObservedSerie).LineWidth = 1.5;
+            pattern.InternalObservedSerie.DataPoints = patternPoints;
+            pattern.InternalObservedSerie.LineStyle = LineStyle.Solid;
+            pattern.InternalObservedSerie.MarkerStyle = MarkerStyle.None;
+            pattern.InternalObservedSerie.AutoSetYScale = false;
+            pattern.InternalObservedSerie.YOffset = 0.0;
+            pattern.InternalObservedSerie.LineWidth = 1.5;
             pattern.Selected = false;
             return pattern;
         }
@@ -3421,33 +3421,33 @@ namespace DordaLio.ViewModel {
             List<CymeTec.DataPoint> theDifferencePts = null;
             UpdateCalculatedArray(ref theCalculatedPts, ref theBackgroundPts, ref theDifferencePts);
             if (PatternIsPresent(CalculatedPattern)) {
-                ((CMISerie)CalculatedPattern.InternalObservedSerie).DataPoints = theCalculatedPts;
+                CalculatedPattern.InternalObservedSerie.DataPoints = theCalculatedPts;
             }
             else {
                 CalculatedPattern = PatternForPoints(theCalculatedPts);
-                ((CMISerie)CalculatedPattern.InternalObservedSerie).Name = "Calculated";
-                ((CMISerie)CalculatedPattern.InternalObservedSerie).Color = System.Windows.Media.Colors.Orange;
-                ((CMISerie)CalculatedPattern.InternalObservedSerie).Visible = true;
+                CalculatedPattern.InternalObservedSerie.Name = "Calculated";
+                CalculatedPattern.InternalObservedSerie.Color = System.Windows.Media.Colors.Orange;
+                CalculatedPattern.InternalObservedSerie.Visible = true;
                 EventAggregator.GetEvent<AddPatternEvent>().Publish(CalculatedPattern);
             }
             if (PatternIsPresent(BackgroundPattern)) {
-                ((CMISerie)BackgroundPattern.InternalObservedSerie).DataPoints = theBackgroundPts;
+                BackgroundPattern.InternalObservedSerie.DataPoints = theBackgroundPts;
             }
             else {
                 BackgroundPattern = PatternForPoints(theBackgroundPts);
-                ((CMISerie)BackgroundPattern.InternalObservedSerie).Name = CDRefinementCategoryBackgroundName;
-                ((CMISerie)BackgroundPattern.InternalObservedSerie).Color = System.Windows.Media.Colors.Blue;
-                ((CMISerie)BackgroundPattern.InternalObservedSerie).Visible = true;
+                BackgroundPattern.InternalObservedSerie.Name = CDRefinementCategoryBackgroundName;
+                BackgroundPattern.InternalObservedSerie.Color = System.Windows.Media.Colors.Blue;
+                BackgroundPattern.InternalObservedSerie.Visible = true;
                 EventAggregator.GetEvent<AddPatternEvent>().Publish(BackgroundPattern);
             }
             if (PatternIsPresent(DifferencePattern)) {
-                ((CMISerie)DifferencePattern.InternalObservedSerie).DataPoints = theDifferencePts;
+                DifferencePattern.InternalObservedSerie.DataPoints = theDifferencePts;
             }
             else {
                 DifferencePattern = PatternForPoints(theDifferencePts);
-                ((CMISerie)DifferencePattern.InternalObservedSerie).Name = "Difference";
-                ((CMISerie)DifferencePattern.InternalObservedSerie).Color = System.Windows.Media.Colors.Red;
-                ((CMISerie)DifferencePattern.InternalObservedSerie).Visible = false;
+                DifferencePattern.InternalObservedSerie.Name = "Difference";
+                DifferencePattern.InternalObservedSerie.Color = System.Windows.Media.Colors.Red;
+                DifferencePattern.InternalObservedSerie.Visible = false;
                 EventAggregator.GetEvent<AddPatternEvent>().Publish(DifferencePattern);
             }
             var count = 0;
