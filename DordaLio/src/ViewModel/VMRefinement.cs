@@ -3644,8 +3644,7 @@ CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
             var includedParameters = new List<CDRefinementParameter>();
             foreach (var aParameter in CDRefinementParameter.FlattenParameterTree(Parameters)) {
                 aParameter.HitLimit = false;
-                var includeVar = aParameter.Include;
-                if (includeVar.GetValueOrDefault() && aParameter.IsRefinable) {
+                if (aParameter.Include.GetValueOrDefault() && aParameter.IsRefinable) {
                     includedParameters.Add(aParameter);
                 }
             }
