@@ -2515,8 +2515,6 @@ CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
             var theOccupancyParameters = new CDRefinementParameter(CDRefinementCategorySiteOccupanciesName);
             theOccupancyParameters.Children = theOccupancyParameter.Children;
             parameters.Add(theOccupancyParameters);
-            // store updated dictionary
-            ParameterDictionary = theDictionary;
             return parameters;
         }
 
