@@ -3038,14 +3038,14 @@ CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
                 var theSiteParameter = new CDRefinementSiteParameter(theSymbol.ToString(), coordinateAddress, Marshal.ReadIntPtr(sitePtr));
                 parameters.Add(theSiteParameter);
                 switch (theAxisModes[i]) {
-                case 3:
-                case 5:
+                case (int)RefinementSiteAxisConstraints.RefinementSiteAxisFree3:
+                case (int)RefinementSiteAxisConstraints.RefinementSiteAxisFree5:
                     theSiteParameter.Mode = CDParameterMode.kParameterModeFree;
                     break;
-                case 0:
+                case (int)RefinementSiteAxisConstraints.RefinementSiteAxisConstrainFixed:
                     theSiteParameter.Mode = CDParameterMode.kParameterModeLocked;
                     break;
-                case 1:
+                case (int)RefinementSiteAxisConstraints.RefinementSiteAxisConstrainDeltaX:
                     if (theFreeAxisParameter == null) {
                         theSiteParameter.Mode = CDParameterMode.kParameterModeFree;
                         theFreeAxisParameter = theSiteParameter;
@@ -3056,12 +3056,12 @@ CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
                         trackingAxes.Add(theSiteParameter);
                     }
                     break;
-                case 2:
+                case (int)RefinementSiteAxisConstraints.RefinementSiteAxisConstrainHalfDeltaX:
                     theSiteParameter.Mode = CDParameterMode.kParameterModeTrackMasterShift;
                     theSiteParameter.LinkFactor = 0.5;
                     trackingAxes.Add(theSiteParameter);
                     break;
-                case -1:
+                case (int)RefinementSiteAxisConstraints.RefinementSiteAxisConstrainMinusDeltaX:
                     theSiteParameter.Mode = CDParameterMode.kParameterModeTrackMasterShift;
                     theSiteParameter.LinkFactor = -1;
                     trackingAxes.Add(theSiteParameter);
