@@ -287,9 +287,9 @@ namespace DordaLio.ViewModel.Refinement
 
 	        // The field widths (-4 for the label, 2 for each code) keep the -1 and 6 codes aligned
 	        // across sites.
-	        var msg2 = $"Atomic displacement constraints for site {refinementSite.label,-4}: [U11 = {constraints[0],2}, U22 = {constraints[1],2}, U33 = {constraints[2],2}, U23 = {constraints[3],2}, U13 = {constraints[4],2}, U12 = {constraints[5],2}]";
-	        Logger.Instance.Info(msg2);
-	        WindowLog.Instance.Info(msg2);
+	        var constraintsMessage = $"Atomic displacement constraints for site {refinementSite.label,-4}: [U11 = {constraints[0],2}, U22 = {constraints[1],2}, U33 = {constraints[2],2}, U23 = {constraints[3],2}, U13 = {constraints[4],2}, U12 = {constraints[5],2}]";
+	        Logger.Instance.Info(constraintsMessage);
+	        WindowLog.Instance.Info(constraintsMessage);
 	        
 	        List<CDRefinementParameter> kTemperatureFactorIsFree = new List<CDRefinementParameter>();
 			List<CDRefinementDisplacementParameter> kTemperatureFactorIsZero = new List<CDRefinementDisplacementParameter>();
@@ -299,23 +299,23 @@ namespace DordaLio.ViewModel.Refinement
 			List<CDRefinementDisplacementParameter> kTemperatureFactorU23OrU13HalfReference3 = new List<CDRefinementDisplacementParameter>();
 			foreach (CDRefinementDisplacementParameter item in UijArray)
 			{
-				var iRefinementParameter = item.DisplacementType;
+				var displacementType = item.DisplacementType;
 				// Classification stops at the first child outside U1..U6, and any later children
 				// stay in no group.
-				if (iRefinementParameter < CDDisplacementParameterType.kDisplacementTypeU1)
+				if (displacementType < CDDisplacementParameterType.kDisplacementTypeU1)
 				{
 					break;
 				}
 
-				if (iRefinementParameter > CDDisplacementParameterType.kDisplacementTypeU6)
+				if (displacementType > CDDisplacementParameterType.kDisplacementTypeU6)
 				{
 					break;
 				}
 
 				// Indexes constraints by (int)type - 1, so U1..U6 must be consecutive from 1 and
 				// in the order the log line shows: U11, U22, U33, U23, U13, U12.
-				var idx = constraints[(int)iRefinementParameter - 1];
-				switch ((TemperatureConstraintFactor)idx)
+				var constraintCode = constraints[(int)displacementType - 1];
+				switch ((TemperatureConstraintFactor)constraintCode)
 				{
 					case TemperatureConstraintFactor.kTemperatureFactorNotConstrained:
 						kTemperatureFactorIsFree.Add(item);
@@ -337,8 +337,8 @@ namespace DordaLio.ViewModel.Refinement
 						break;
 					default:
 						// An unknown code is logged, and the component stays in no group.
-						var msg3 = $"*** Error: invalid constraint ({idx}) detected ***";
-						Logger.Instance.Error(msg3);
+						var invalidCodeMessage = $"*** Error: invalid constraint ({constraintCode}) detected ***";
+						Logger.Instance.Error(invalidCodeMessage);
 						break;
 				}
 			}
@@ -369,8 +369,8 @@ namespace DordaLio.ViewModel.Refinement
 			{
 				firstObjectInSpecialGroupWithUij11Is1.Mode = CDParameterMode.kParameterModeFree;
 				kTemperatureFactorUiiIsReference.Remove(firstObjectInSpecialGroupWithUij11Is1);
-				IEnumerable<CDRefinementDisplacementParameter> specialGroupWithUij1 = kTemperatureFactorUiiIsReference.Concat(kTemperatureFactorU12HalfReference1);
-				firstObjectInSpecialGroupWithUij11Is1.LinkedObjects = specialGroupWithUij1.Cast<CDRefinementParameter>().ToList();
+				IEnumerable<CDRefinementDisplacementParameter> diagonalFollowers = kTemperatureFactorUiiIsReference.Concat(kTemperatureFactorU12HalfReference1);
+				firstObjectInSpecialGroupWithUij11Is1.LinkedObjects = diagonalFollowers.Cast<CDRefinementParameter>().ToList();
 			}
 
 			foreach (CDRefinementParameter item in kTemperatureFactorUiiIsReference)
@@ -401,8 +401,8 @@ namespace DordaLio.ViewModel.Refinement
 				firstObjectInSpecialGroupWithUij23Is3.Mode = CDParameterMode.kParameterModeFree;
 				firstObjectInSpecialGroupWithUij23Is3.SetInitialValueUsingPointedToValue();
 				kTemperatureFactorU23OrU13Reference.Remove(firstObjectInSpecialGroupWithUij23Is3);
-				IEnumerable<CDRefinementDisplacementParameter> specialGroupWithUij64 = kTemperatureFactorU23OrU13Reference.Concat(kTemperatureFactorU23OrU13HalfReference3);
-				firstObjectInSpecialGroupWithUij23Is3.LinkedObjects = specialGroupWithUij64.Cast<CDRefinementParameter>().ToList();
+				IEnumerable<CDRefinementDisplacementParameter> offDiagonalFollowers = kTemperatureFactorU23OrU13Reference.Concat(kTemperatureFactorU23OrU13HalfReference3);
+				firstObjectInSpecialGroupWithUij23Is3.LinkedObjects = offDiagonalFollowers.Cast<CDRefinementParameter>().ToList();
 			}
 
 			foreach (CDRefinementParameter item in kTemperatureFactorU23OrU13Reference)
