@@ -40,7 +40,7 @@ namespace DordaLio.ViewModel.Refinement {
             RefinementWrapper.removeZeroIntensityReflexions(crystalPtr);
 
             // The result of this call is what the method returns.
-            bool outBool = RefinementWrapper.calculateRelativeIntensities(crystalPtr);
+            bool hasRelativeIntensities = RefinementWrapper.calculateRelativeIntensities(crystalPtr);
 
             RefinementWrapper.calculatePeakPositionsForPlot(crystalPtr, profilePtr);
 
@@ -48,7 +48,7 @@ namespace DordaLio.ViewModel.Refinement {
             // calls.
             thisCrystal = Marshal.PtrToStructure<RefinementCrystal>(crystalPtr);
 
-            return outBool;
+            return hasRelativeIntensities;
         }
 
 
@@ -128,8 +128,6 @@ namespace DordaLio.ViewModel.Refinement {
 
         static unsafe IntPtr ReflexionsArray(IntPtr crystalPtr, RefinementCrystal thisCrystal,  double dMin) {
 
-            Stopwatch sw = Stopwatch.StartNew();
-
             // The clamp keeps 1/dMin at or below 100.
             if (dMin < 0.01) dMin = 0.01;
 
@@ -142,7 +140,7 @@ namespace DordaLio.ViewModel.Refinement {
             maxReflections /= 2;
             if (maxReflections == 0) return IntPtr.Zero;
 
-            CMVectorRec tempVec = new CMVectorRec(1.0 / 83.0, 1.0 / 97.0, 1.0 / 127.0);
+            CMVectorRec generalPosition = new CMVectorRec(1.0 / 83.0, 1.0 / 97.0, 1.0 / 127.0);
 
 
 
@@ -150,8 +148,6 @@ namespace DordaLio.ViewModel.Refinement {
             // dynamic array.
 
             DynamicArrayRec geps = Marshal.PtrToStructure<DynamicArrayRec>(thisCrystal.geps);
-
-            int ptrSize = Marshal.SizeOf(typeof(RefinementSymmetryOperator));
 
             for (int iGep = 0; iGep < geps.count; iGep++) {
 
@@ -162,7 +158,7 @@ namespace DordaLio.ViewModel.Refinement {
                 RefinementSymmetryOperator symOp = Marshal.PtrToStructure<RefinementSymmetryOperator>(Marshal.ReadIntPtr(symOpPtr));
 
 
-				CMVectorRec symmetrisedVector = RefinementWrapper.transformVectorWithDisplacedOrigin(Marshal.ReadIntPtr(symOpPtr),tempVec, thisCrystal.originShift);
+				CMVectorRec symmetrisedVector = RefinementWrapper.transformVectorWithDisplacedOrigin(Marshal.ReadIntPtr(symOpPtr),generalPosition, thisCrystal.originShift);
 
                 // symmetryPoints must hold at least geps.count entries.
                 thisCrystal.symmetryPoints[iGep] = symmetrisedVector;
@@ -378,9 +374,7 @@ namespace DordaLio.ViewModel.Refinement {
 
 
 
-            sw.Stop();
-
-            CymeTec.CMIntVector thisIntVector = new CymeTec.CMIntVector();
+            CymeTec.CMIntVector friedelMate = new CymeTec.CMIntVector();
 
 
 
@@ -390,14 +384,14 @@ namespace DordaLio.ViewModel.Refinement {
 
                 if (cachedReflections[iIndex].multiplicity != 0) {
                     
-                    thisIntVector.H = -cachedReflections[iIndex].vec.x;
-                    thisIntVector.K = -cachedReflections[iIndex].vec.y;
-                    thisIntVector.L = -cachedReflections[iIndex].vec.z;
+                    friedelMate.H = -cachedReflections[iIndex].vec.x;
+                    friedelMate.K = -cachedReflections[iIndex].vec.y;
+                    friedelMate.L = -cachedReflections[iIndex].vec.z;
 
                     CDRefGenRec cr = cachedReflections[iIndex];
 
 
-                    cr.vec = new CMIntVectorRec(CymeTec.CMVectorMath.CMIntVectorWithBestIndices(cr.vec.ToVector(), thisIntVector));
+                    cr.vec = new CMIntVectorRec(CymeTec.CMVectorMath.CMIntVectorWithBestIndices(cr.vec.ToVector(), friedelMate));
 
                     cachedReflections[iIndex] = cr;
 
