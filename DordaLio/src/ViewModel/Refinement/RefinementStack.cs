@@ -103,7 +103,7 @@ namespace DordaLio.ViewModel.Refinement
                 // Stack.ToArray lists the top first, and Reverse puts the oldest at index 0. For
                 // example, pushing A, B, C gives C, B, A, reversed to A, B, C, and StackDepth 2
                 // selects C.
-                return (this as Stack<CDRefinementSavedCycle>).ToArray().Reverse().ToArray()[StackDepth];
+                return ToArray().Reverse().ToArray()[StackDepth];
             }
         }
 
@@ -113,10 +113,10 @@ namespace DordaLio.ViewModel.Refinement
             {
                 if (CanGoBackwards())
                 {
-                    var savedState = (this as Stack<CDRefinementSavedCycle>).ToArray().Reverse().ToArray();
+                    var cycles = ToArray().Reverse().ToArray();
                     // Reading this getter moves the cursor back one cycle. Every read, including a
                     // debugger watch, is an undo step.
-                    return savedState[--StackDepth];
+                    return cycles[--StackDepth];
                 }
                 return null;
             }
@@ -128,9 +128,9 @@ namespace DordaLio.ViewModel.Refinement
             {
                 if (CanGoForwards())
                 {
-                    var savedState = (this as Stack<CDRefinementSavedCycle>).ToArray().Reverse().ToArray();
+                    var cycles = ToArray().Reverse().ToArray();
                     // Reading this getter advances the cursor, so each read is a redo step.
-                    return savedState[++StackDepth];
+                    return cycles[++StackDepth];
                 }
                 return null;
             }
