@@ -249,11 +249,10 @@ namespace DordaLio.ViewModel.Refinement
                 }
 
                 // Every change of Value passes through OnValueChanged, which also overwrites
-                // LastValue with ov.
-                double ov = this.Value;
+                // LastValue with oldValue.
+                double oldValue = this.Value;
                 this._value = value;
-                double nv = this.Value;
-                this.OnValueChanged(ov, nv);
+                this.OnValueChanged(oldValue, value);
             }
         }
 
@@ -697,7 +696,6 @@ namespace DordaLio.ViewModel.Refinement
                 return;
             }
 
-            IntPtr ptr = Marshal.ReadIntPtr(this.ValuePointer);
             byte[] destination = BitConverter.GetBytes(this.Value);
             // Copies the 8 bytes of the double in machine byte order to the address in
             // ValuePointer, so that address must hold a native double.
@@ -715,7 +713,6 @@ namespace DordaLio.ViewModel.Refinement
                 return;
             }
 
-            IntPtr ptr = Marshal.ReadIntPtr(this.ValuePointer);
             // Writes the given value rather than Value, letting subclasses send a derived value to
             // the native field.
             byte[] destination = BitConverter.GetBytes(value);
@@ -732,7 +729,6 @@ namespace DordaLio.ViewModel.Refinement
                 return;
             }
 
-            IntPtr ptr = Marshal.ReadIntPtr(this.ErrorPointer);
             byte[] destination = BitConverter.GetBytes(this.Error);
             // Same layout as the value: the 8 bytes of Error go to the address in ErrorPointer.
             Marshal.Copy(destination, 0, this.ErrorPointer, destination.Length);
@@ -812,7 +808,7 @@ namespace DordaLio.ViewModel.Refinement
         {
             if (this.UseLimit)
             {
-                double ov = this.Value;
+                double oldValue = this.Value;
 
                 if (this.Value <= this.MinValue)
                 {
@@ -826,11 +822,11 @@ namespace DordaLio.ViewModel.Refinement
                     this.Value = this.MaxValue - kNudgeFactor * Math.Min(this.MaxValue - this.MinValue, 100);
                 }
 
-                if (ov != this.Value)
+                if (oldValue != this.Value)
                 {
-                    // The Value setter has already stored ov in LastValue; this keeps the
+                    // The Value setter has already stored oldValue in LastValue; this keeps the
                     // pre-nudge value there explicitly.
-                    this.LastValue = ov;
+                    this.LastValue = oldValue;
                     return true;
                 }
             }
@@ -931,8 +927,7 @@ namespace DordaLio.ViewModel.Refinement
                                 // standard deviation is never negative: a factor of -0.5 and a
                                 // master error of 0.02 give 0.01. Setting p.Error runs p's own
                                 // OnErrorChanged, so errors follow whole link chains.
-                                double e = Math.Abs(p.LinkFactor) * this.Error;
-                                p.Error = e;
+                                p.Error = Math.Abs(p.LinkFactor) * this.Error;
                                 break;
                             case CDParameterMode.kParameterModeLocked: // Should never get called.
                                 break;
