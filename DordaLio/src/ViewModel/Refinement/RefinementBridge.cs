@@ -209,7 +209,6 @@ namespace DordaLio.ViewModel.Refinement
             site.Label = refinementSite.label;
             List<CDSiteOccupant> occupants = new List<CDSiteOccupant>();
             DynamicArrayRec arrayRec = Marshal.PtrToStructure<DynamicArrayRec>(refinementSite.occupants);
-            int cSize = Marshal.SizeOf(typeof(RefinementSiteOccupant));
             for (int index = 0; index < arrayRec.count; index++)
             {
                 // The dynamic array's objects field points to a table of pointers, one per
@@ -225,7 +224,6 @@ namespace DordaLio.ViewModel.Refinement
 
             List<CDAtom> atoms = new List<CDAtom>();
             DynamicArrayRec atomsRec = Marshal.PtrToStructure<DynamicArrayRec>(refinementSite.atoms);
-            int atomSize = Marshal.SizeOf(typeof(RefinementAtom));
             for (int index = 0; index < atomsRec.count; index++)
             {
                 IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)atomsRec.objects).ToInt64() + index * IntPtr.Size));
@@ -307,7 +305,6 @@ namespace DordaLio.ViewModel.Refinement
             crystal.HasInversionOperator = refinementCrystal.hasInversionOperator;
             List<CDSymmetryOperator> gepList = new List<CDSymmetryOperator>();
             DynamicArrayRec arrayRec = Marshal.PtrToStructure<DynamicArrayRec>(refinementCrystal.geps);
-            int cSize = Marshal.SizeOf(typeof(RefinementSymmetryOperator));
             for (int index = 0; index < arrayRec.count; index++)
             {
                 IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)arrayRec.objects).ToInt64() + index * IntPtr.Size));
@@ -318,7 +315,6 @@ namespace DordaLio.ViewModel.Refinement
             crystal.Geps = gepList;
             List<CDSite> siteList = new List<CDSite>();
             DynamicArrayRec siteArrayRec = Marshal.PtrToStructure<DynamicArrayRec>(refinementCrystal.sites);
-            int siteCSize = Marshal.SizeOf(typeof(RefinementSite));
             for (int index = 0; index < siteArrayRec.count; index++)
             {
                 IntPtr p = Marshal.ReadIntPtr(new IntPtr(((IntPtr)siteArrayRec.objects).ToInt64() + index * IntPtr.Size));
@@ -410,7 +406,6 @@ namespace DordaLio.ViewModel.Refinement
             // existing contents of p, then copies the filled struct over them.
             Marshal.StructureToPtr(refinementCrystal, p, true);
             DynamicArrayRec sitesrec = Marshal.PtrToStructure<DynamicArrayRec>(refinementCrystal.sites);
-            int cSize = Marshal.SizeOf(typeof(RefinementSite));
 
             CMIntVector[] constraints = workingCrystal.SymmetryConstraints();
             if (constraints != null)
@@ -433,7 +428,6 @@ namespace DordaLio.ViewModel.Refinement
                 IntPtr siteP = new IntPtr(((IntPtr)sitesrec.objects).ToInt64() + index * IntPtr.Size);
                 RefinementSite refinementSite = Marshal.PtrToStructure<RefinementSite>(Marshal.ReadIntPtr(siteP));
                 DynamicArrayRec atomsrec = Marshal.PtrToStructure<DynamicArrayRec>(refinementSite.atoms);
-                int cAtomSize = Marshal.SizeOf(typeof(RefinementAtom));
                 for (int aindex = 0; aindex < atomsrec.count; aindex++)
                 {
                     IntPtr atomP = new IntPtr(((IntPtr)atomsrec.objects).ToInt64() + aindex * IntPtr.Size);
