@@ -870,7 +870,7 @@ namespace DordaLio.ViewModel.Refinement
         /// <summary>Whether a reflexion is of the secondary wavelength (see <see cref="SecondaryWavelengthMark"/>).</summary>
         public static bool isSecondaryWavelengthReflexion(RefinementReflexion reflexion)
         {
-            return (long)reflexion.vtable == SecondaryWavelengthMark;
+            return reflexion.vtable == SecondaryWavelengthMark;
         }
 
         /// <summary>
