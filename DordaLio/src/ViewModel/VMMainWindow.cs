@@ -384,19 +384,17 @@ namespace DordaLio.ViewModel
 
         public ICommand DeleteBackgroundCommand
         {
-            get { return _deleteBackgroundPointCommand; }
+            get { return _deleteBackgroundCommand; }
             private set
             {
                 if (Equals(DeleteBackgroundCommand, value))
                     return;
 
-                _deleteBackgroundPointCommand = value;
+                _deleteBackgroundCommand = value;
 
                 OnPropertyChanged("DeleteBackgroundCommand");
             }
         }
-
-        private ICommand _deleteBackgroundPointCommand;
 
         public ICommand AddPointCommand
         {
