@@ -199,9 +199,9 @@ namespace DordaLio.ViewModel
 				GraphModel.ShowPeakTips = !GraphModel.ShowPeakTips;
 
 				// Update button state
-				if (Toolbar.VisibleItems.FirstOrDefault(i => i.ExecuteCommand == PeakTipsCommand) is CMToolbarTwoStatesItem twoStageItem)
+				if (Toolbar.VisibleItems.FirstOrDefault(i => i.ExecuteCommand == PeakTipsCommand) is CMToolbarTwoStatesItem twoStateItem)
 				{
-					twoStageItem.IsChecked = GraphModel.ShowPeakTips;
+					twoStateItem.IsChecked = GraphModel.ShowPeakTips;
 				}
 			});
 			PeakLabelsCommand = new DelegateCommand(() =>
