@@ -86,8 +86,6 @@ namespace DordaLio.ViewModel
     {
       if (dropInfo.Data is IDataObject data && data.GetDataPresent(DataFormats.FileDrop))
       {
-        int InsertIndex = dropInfo.InsertIndex;
-
         var fileArray = (string[])data.GetData(DataFormats.FileDrop);
         if (fileArray != null)
         {
@@ -118,9 +116,9 @@ namespace DordaLio.ViewModel
       else //Move existing pattern
       {
         CDPattern target = dropInfo.TargetItem as CDPattern;
-        CDPattern crystalSource = dropInfo.Data as CDPattern;
+        CDPattern sourcePattern = dropInfo.Data as CDPattern;
 
-        if (crystalSource != null && target is CDMixturePattern) //this is for mixture patterns
+        if (sourcePattern != null && target is CDMixturePattern) //this is for mixture patterns
         {
           // A null DragInfo means the drag began outside this handler, so the dragged items are
           // cloned instead of moved.
@@ -137,11 +135,11 @@ namespace DordaLio.ViewModel
           }
           else
           {
-            ((IList)dropInfo.DragInfo.SourceCollection).Remove(crystalSource);
+            ((IList)dropInfo.DragInfo.SourceCollection).Remove(sourcePattern);
             // The pattern has already been removed from its source collection, so after this it is
             // held only by the mixture.
             var mixture = target as CDMixturePattern;
-            mixture.Children.Add(crystalSource);
+            mixture.Children.Add(sourcePattern);
           }
 
         }
@@ -191,9 +189,9 @@ namespace DordaLio.ViewModel
     protected override bool CanAcceptData(IDropInfo dropInfo)
     {
       CDPattern target = dropInfo.TargetItem as CDPattern;
-      CDPattern crystalSource = dropInfo.Data as CDPattern;
+      CDPattern sourcePattern = dropInfo.Data as CDPattern;
 
-      bool crystalSourceIsMixture = crystalSource is CDMixturePattern;
+      bool crystalSourceIsMixture = sourcePattern is CDMixturePattern;
 
       // A multiple selection arrives as a sequence, so the mixture check is redone over all its
       // items: one mixture among them is enough.
@@ -243,12 +241,12 @@ namespace DordaLio.ViewModel
       }
       else
       {
-        if (crystalSource != null && target is CDMixturePattern)
+        if (sourcePattern != null && target is CDMixturePattern)
         {
           // A single non-mixture pattern dropped on a mixture is accepted at any insert position.
           return true;
         }
-        else if (crystalSource != null && target != null && dropInfo.InsertPosition.HasFlag(RelativeInsertPosition.TargetItemCenter))
+        else if (sourcePattern != null && target != null && dropInfo.InsertPosition.HasFlag(RelativeInsertPosition.TargetItemCenter))
         {
           // Any other centre drop of a single pattern onto an item is refused.
           return false;
