@@ -477,18 +477,18 @@ namespace DordaLio.ViewModel
 
 				OnPropertyChanged("ClearLibraryDiffractionCacheCommandHeader");
 
-				bool useTwoTheta;
-				// Only TOF and Neutrons simulation types pass false. Every other type matches
-				// using two-theta.
+				bool useXRays;
+				// Whether to match the phases' X-ray reflexions: only TOF and Neutrons simulation
+				// types pass false, so they use the neutron reflexions where a phase has them.
 				if (this.PlotSpecs.SimulationType == SimulationType.TOF || this.PlotSpecs.SimulationType == SimulationType.Neutrons)
 				{
-					useTwoTheta = false;
+					useXRays = false;
 				}
 				else
 				{
-					useTwoTheta = true;
+					useXRays = true;
 				}
-				var candidates = this.DatabaseController.IdentifyPhase(this.CurrentObservedPattern.InternalObservedSerie.PeakPositions, dRange, this.MaxDSpacingTolerance, useTwoTheta);
+				var candidates = this.DatabaseController.IdentifyPhase(this.CurrentObservedPattern.InternalObservedSerie.PeakPositions, dRange, this.MaxDSpacingTolerance, useXRays);
 				
 				// A null result keeps the empty list set above, and SelectedCandidatePhase keeps
 				// its previous value.
@@ -564,17 +564,17 @@ namespace DordaLio.ViewModel
 		/// </summary>
 		private CDObservedPattern PatternForDatabaseObject(CDDatabaseObject phase, int maxPeaks, CMRange dRange, double yScale)
 		{
-			bool useTwoTheta;
+			bool useXRays;
 			if (this.PlotSpecs.SimulationType == SimulationType.TOF || this.PlotSpecs.SimulationType == SimulationType.Neutrons)
 			{
-				useTwoTheta = false;
+				useXRays = false;
 			}
 			else
 			{
-				useTwoTheta = true;
+				useXRays = true;
 			}
 
-			List<CDDatabaseReflexion> dbReflexions = phase.ReflexionsInRange(dRange, useTwoTheta);
+			List<CDDatabaseReflexion> dbReflexions = phase.ReflexionsInRange(dRange, useXRays);
 
 			var profilePoints = CDCrystalPattern.profileForDatabaseReflexions(dbReflexions, Model.CDPlotSpecs.Instance);
 			if (profilePoints == null)
