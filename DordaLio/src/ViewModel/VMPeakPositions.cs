@@ -379,8 +379,8 @@ namespace DordaLio.ViewModel {
             // reads "1 of 12 peaks selected".
             int numSelected = (SelectedPeakPosition == null) ? 0 : 1;
             // A cleared (null) list counts as 0 peaks.
-            int numPosistions = (CurrentObservedPattern == null || CurrentObservedPattern.InternalObservedSerie.PeakPositions == null) ? 0 : CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count;
-            SelectedStatus = String.Format("{0} of {1} peaks selected", numSelected, numPosistions);
+            int numPositions = (CurrentObservedPattern == null || CurrentObservedPattern.InternalObservedSerie.PeakPositions == null) ? 0 : CurrentObservedPattern.InternalObservedSerie.PeakPositions.Count;
+            SelectedStatus = String.Format("{0} of {1} peaks selected", numSelected, numPositions);
         }
 
         private void OnClearPeakPositionsCommand() {
