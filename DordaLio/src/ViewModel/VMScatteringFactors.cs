@@ -219,11 +219,11 @@ namespace DordaLio.ViewModel
 
         private void RevertFactor()
         {
-            CDAtomicScatteringFactor factory = Defaults().FirstOrDefault(f => f.Symbol == SelectedFactor?.Symbol);
-            if (factory != null)
+            CDAtomicScatteringFactor defaultFactor = Defaults().FirstOrDefault(f => f.Symbol == SelectedFactor?.Symbol);
+            if (defaultFactor != null)
             {
-                ScatteringFactors[ScatteringFactors.IndexOf(SelectedFactor)] = factory;
-                SelectedFactor = factory;
+                ScatteringFactors[ScatteringFactors.IndexOf(SelectedFactor)] = defaultFactor;
+                SelectedFactor = defaultFactor;
                 OnPropertyChanged(nameof(ScatteringFactors));
             }
         }
