@@ -371,12 +371,12 @@ namespace DordaLio.ViewModel
             ProgressManager progress = new ProgressManager(sender as BackgroundWorker, e, ProgressBarService);
             // The struct arrives boxed in e.Argument and is unboxed here.
             DatabaseCreationArgs? arg = e.Argument as DatabaseCreationArgs?;
-            DatabaseCreationArgs bi = (DatabaseCreationArgs)arg;
-            List<string> fileURLs = bi.fileURLs;
+            DatabaseCreationArgs creationArgs = (DatabaseCreationArgs)arg;
+            List<string> fileURLs = creationArgs.fileURLs;
 
             List<byte> newDatabase;
             // WindowLog's appender writes to the log window on the UI thread itself.
-            if (bi.replace) {
+            if (creationArgs.replace) {
                 WindowLog.Instance.Info("Clearing existing diffraction data...");
                 // creating a new database from scratch
                 newDatabase = new List<byte>();
@@ -677,23 +677,23 @@ namespace DordaLio.ViewModel
             // remove overlapping reflexions
             // assume refs are in two-theta order already
             CDReflexion lastRef = null;
-            foreach (CDReflexion ref0 in oldRefs) {
+            foreach (CDReflexion reflexion in oldRefs) {
                 bool overlapping = false;
                 if (lastRef != null) {
-                    double broadening = ps.InstrumentalBroadening(ref0.TwoTheta);
-                    double delta2theta = Math.Abs(ref0.TwoTheta - lastRef.TwoTheta);
+                    double broadening = ps.InstrumentalBroadening(reflexion.TwoTheta);
+                    double delta2theta = Math.Abs(reflexion.TwoTheta - lastRef.TwoTheta);
                     // The overlap test uses the instrumental broadening at the later reflexion's
                     // two-theta.
                     if (delta2theta < broadening) {
                         overlapping = true;
-                        lastRef.Intensity += ref0.Intensity;
-                        lastRef.DSpacing = 0.5 * (lastRef.DSpacing + ref0.DSpacing);
-                        // just merged reflections 'ref0' and 'lastRef'
+                        lastRef.Intensity += reflexion.Intensity;
+                        lastRef.DSpacing = 0.5 * (lastRef.DSpacing + reflexion.DSpacing);
+                        // just merged reflections 'reflexion' and 'lastRef'
                     }
                 }
                 if (!overlapping) {
-                    relevantRefs.Add(ref0);
-                    lastRef = ref0;
+                    relevantRefs.Add(reflexion);
+                    lastRef = reflexion;
                 }
             }
 
@@ -706,15 +706,15 @@ namespace DordaLio.ViewModel
             List<CDDatabaseReflexion> newRefs = new List<CDDatabaseReflexion>();
             // we only store the strongest reflexions
             int num = 0;
-            foreach (CDReflexion ref0 in orderedRefs) {
-                CDDatabaseReflexion ref1 = new CDDatabaseReflexion();
-                ref1.H = ref0.H;
-                ref1.K = ref0.K;
-                ref1.L = ref0.L;
-                ref1.DSpacing = ref0.DSpacing;
+            foreach (CDReflexion reflexion in orderedRefs) {
+                CDDatabaseReflexion databaseReflexion = new CDDatabaseReflexion();
+                databaseReflexion.H = reflexion.H;
+                databaseReflexion.K = reflexion.K;
+                databaseReflexion.L = reflexion.L;
+                databaseReflexion.DSpacing = reflexion.DSpacing;
                 // Intensities are scaled so the strongest remaining reflexion is 1.0.
-                ref1.RelativeIntensity = ref0.Intensity / strongRef.Intensity;
-                newRefs.Add(ref1);
+                databaseReflexion.RelativeIntensity = reflexion.Intensity / strongRef.Intensity;
+                newRefs.Add(databaseReflexion);
 
                 // Only the CDMaxReflexionsForPhaseID strongest reflexions are stored, up to 20 per
                 // phase.
@@ -1260,8 +1260,8 @@ namespace DordaLio.ViewModel
         public static void AppendString(string theString, BinaryWriter mData)
         {
             if (!string.IsNullOrEmpty(theString)) {
-                byte[] btheString = Encoding.UTF8.GetBytes(theString);
-                mData.Write(btheString);
+                byte[] utf8Bytes = Encoding.UTF8.GetBytes(theString);
+                mData.Write(utf8Bytes);
             }
         }
 
