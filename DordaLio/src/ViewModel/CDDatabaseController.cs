@@ -188,9 +188,9 @@ namespace DordaLio.ViewModel
 
                         // all the remaining database is the phase description
                         int dataLength = (int)(fileData.BaseStream.Length) - offset;
-                        byte[] dataPtr = new byte[dataLength];
-                        fileData.Read(dataPtr, 0, dataLength);
-                        return dataPtr;
+                        byte[] bytes = new byte[dataLength];
+                        fileData.Read(bytes, 0, dataLength);
+                        return bytes;
                     }
                 }
             } catch (Exception ex) {
@@ -746,9 +746,9 @@ namespace DordaLio.ViewModel
             uint numBytes = (uint)IntFromData(PhaseData, (int)offset);
             offset += 4;
 
-            byte[] ptr = new byte[numBytes];
-            Array.Copy(PhaseData, offset, ptr, 0, numBytes);
-            return DatabaseObjectFromData(ptr, (int)numBytes);
+            byte[] record = new byte[numBytes];
+            Array.Copy(PhaseData, offset, record, 0, numBytes);
+            return DatabaseObjectFromData(record, (int)numBytes);
         }
 
         // Encode the database into an array of bytes
@@ -1087,9 +1087,9 @@ namespace DordaLio.ViewModel
             return aval;
         }
 
-        CDDatabaseObject DatabaseObjectFromData(byte[] bufferPtr, int bufferLen)
+        CDDatabaseObject DatabaseObjectFromData(byte[] record, int bufferLen)
         {
-            if (bufferPtr == null || bufferLen == 0) {
+            if (record == null || bufferLen == 0) {
                 return null;
             }
 
@@ -1101,13 +1101,13 @@ namespace DordaLio.ViewModel
             // moves past the data before the switch, so tags that are not handled, including the
             // listed letters and any others, are skipped without breaking the walk.
             while (index < bufferLen) {
-                char theChar = (char)bufferPtr[index++];
-                UInt16 numBytes = ShortFromBytes(bufferPtr, index);
+                char theChar = (char)record[index++];
+                UInt16 numBytes = ShortFromBytes(record, index);
                 index += 2;
 
                 // create a pointer to the next segment
                 byte[] dataBytes = new byte[numBytes];
-                Array.Copy(bufferPtr, index, dataBytes, 0, numBytes);
+                Array.Copy(record, index, dataBytes, 0, numBytes);
                 index += numBytes;      // now pointing to the next pair of  (type, numBytes)
 
                 switch (theChar) {
@@ -1198,15 +1198,15 @@ namespace DordaLio.ViewModel
 
                 List<CDDatabaseReflexion> theRefs = new List<CDDatabaseReflexion>();
                 for (int r=0; r < numReflexions; r++) {
-                    byte[] reflexionPtr = new byte[sizeRef];
+                    byte[] record = new byte[sizeRef];
 
                     try {
-                        Array.Copy(srcBytes, index, reflexionPtr, 0, sizeRef);
+                        Array.Copy(srcBytes, index, record, 0, sizeRef);
                     } catch(Exception) {
                         throw;
                     }
 
-                    CDDatabaseReflexion dbr = DatabaseReflexionFromData(reflexionPtr, sizeRef);
+                    CDDatabaseReflexion dbr = DatabaseReflexionFromData(record, sizeRef);
                     index += sizeRef;
                     if (dbr != null) {
                         theRefs.Add(dbr);
@@ -1218,9 +1218,9 @@ namespace DordaLio.ViewModel
             return null;
         }
 
-        void UnitCellFromBytes(byte[] ptr, int len, CDDatabaseObject obj)
+        void UnitCellFromBytes(byte[] bytes, int len, CDDatabaseObject obj)
         {
-            if (ptr == null || len == 0) {
+            if (bytes == null || len == 0) {
                 return;
             }
 
@@ -1228,12 +1228,12 @@ namespace DordaLio.ViewModel
 
             // The unit cell is six consecutive 4-byte floats, 24 bytes in total, read in the order
             // A, B, C, Alpha, Beta, Gamma.
-            obj.A = FloatFromBytes(ptr, index); index += 4;
-            obj.B = FloatFromBytes(ptr, index); index += 4;
-            obj.C = FloatFromBytes(ptr, index); index += 4;
-            obj.Alpha = FloatFromBytes(ptr, index); index += 4;
-            obj.Beta = FloatFromBytes(ptr, index); index += 4;
-            obj.Gamma = FloatFromBytes(ptr, index); index += 4;
+            obj.A = FloatFromBytes(bytes, index); index += 4;
+            obj.B = FloatFromBytes(bytes, index); index += 4;
+            obj.C = FloatFromBytes(bytes, index); index += 4;
+            obj.Alpha = FloatFromBytes(bytes, index); index += 4;
+            obj.Beta = FloatFromBytes(bytes, index); index += 4;
+            obj.Gamma = FloatFromBytes(bytes, index); index += 4;
         }
 
         // Encoding Functions
