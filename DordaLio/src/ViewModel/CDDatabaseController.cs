@@ -182,8 +182,7 @@ namespace DordaLio.ViewModel
                         }
 
                         // read phase count (number of phases in the database)
-                        int num = IntFromData(fileData, offset);
-                        numPhases = (uint)num;
+                        numPhases = (uint)IntFromData(fileData, offset);
                         offset += 4;
 
                         // all the remaining database is the phase description
@@ -1042,14 +1041,12 @@ namespace DordaLio.ViewModel
         //
         uint TagFromData(BinaryReader fileData, int loc)
         {
-            uint aval = (uint)StringUtils.FourCharsToLong(new string(fileData.ReadChars(4)));
-            return aval;
+            return (uint)StringUtils.FourCharsToLong(new string(fileData.ReadChars(4)));
         }
 
         int IntFromData(BinaryReader fileData, int loc)
         {
-            int aval = (int)fileData.ReadUInt32();
-            return aval;
+            return (int)fileData.ReadUInt32();
         }
 
         int IntFromData(byte[] srcBytes, int loc)
@@ -1057,14 +1054,12 @@ namespace DordaLio.ViewModel
             // BitConverter follows the machine's byte order, while BinaryWriter always writes
             // little-endian. The saved file and the decoded buffer agree only on little-endian
             // machines.
-            int aval = BitConverter.ToInt32(srcBytes, loc);
-            return aval;
+            return BitConverter.ToInt32(srcBytes, loc);
         }
 
         UInt16 ShortFromBytes(byte[] srcBytes, int loc)
         {
-            UInt16 aval = BitConverter.ToUInt16(srcBytes, loc);
-            return aval;
+            return BitConverter.ToUInt16(srcBytes, loc);
         }
 
         /// <summary>
@@ -1083,8 +1078,7 @@ namespace DordaLio.ViewModel
 
         double FloatFromBytes(byte[] srcBytes, int loc)
         {
-            float aval = BitConverter.ToSingle(srcBytes, loc);
-            return aval;
+            return BitConverter.ToSingle(srcBytes, loc);
         }
 
         CDDatabaseObject DatabaseObjectFromData(byte[] record, int bufferLen)
