@@ -822,7 +822,7 @@ namespace DordaLio.ViewModel
         public List<CDDatabaseFitObject> IdentifyPhase(List<CDPeakPosition> fittedPeaks, CMRange dRange, double maxDeltaD, bool useXRays)
         {
             // At least CDMinPeaksForPhaseID peaks must have Include set, or null is returned.
-            if (fittedPeaks == null || fittedPeaks.Count < 3) {       // no peaks!
+            if (fittedPeaks == null || fittedPeaks.Count < CDMinPeaksForPhaseID) {       // no peaks!
                 return null;
             }
 
@@ -1167,9 +1167,9 @@ namespace DordaLio.ViewModel
             // Entry layout: bytes 0-2 are H, K and L, bytes 3-6 are the float d-spacing, and bytes
             // 7-8 are the UInt16 intensity. An entry therefore needs at least 9 bytes. Each index
             // comes back as a single unsigned byte, in the range 0 to 255.
-            dbr.H = (int)(srcBytes[index]); ++index;
-            dbr.K = (int)(srcBytes[index]); ++index;
-            dbr.L = (int)(srcBytes[index]); ++index;
+            dbr.H = srcBytes[index]; ++index;
+            dbr.K = srcBytes[index]; ++index;
+            dbr.L = srcBytes[index]; ++index;
             dbr.DSpacing = FloatFromBytes(srcBytes, index); index += 4;
 
             UInt16 scaledIntensity = ShortFromBytes(srcBytes, index);
