@@ -427,7 +427,7 @@ namespace DordaLio.Wpf
 			FrameworkElement element = container as FrameworkElement;
 			if (element != null && item != null && item is LineStyle)
 			{
-				LineStyle lineStyle = (LineStyle)(item as LineStyle?);
+				LineStyle lineStyle = (LineStyle)item;
 				if (lineStyle == LineStyle.None) return null;
 				DataTemplate selectedTemplate = element.FindResource("LineStyleTemplate") as DataTemplate;
 				return selectedTemplate;
