@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 namespace DordaLio.ViewModel
 {
     /// <summary>
-    /// The program's managed peak finder, written from its caller (CDObservedPattern): it locates
+    /// The program's managed peak finder, which CDObservedPattern uses: it locates
     /// the peaks of an observed pattern, fits a pseudo-Voigt with a linear background to each and
     /// fits a smooth background beneath them. The caller hands over its points in one unmanaged
     /// block of <see cref="CMPointRec"/>, so the ranges, fitted parameters and background are
