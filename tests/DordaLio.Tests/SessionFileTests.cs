@@ -34,7 +34,7 @@ namespace DordaLio.Tests
             salt.SetSites(new List<CDSite> { cl, na });
             salt.DetectSpaceGroup();
             salt.GenerateUnitCell();
-            salt.PreferredOrientationType = (PreferredOrientationType)1;
+            salt.PreferredOrientationType = PreferredOrientationType.Plates;
             salt.PreferredOrientationAmount = 0.8;
             Assert.True(salt.CalculateDiffract(CDPlotSpecs.Instance.Clone(), false));
 
