@@ -18,11 +18,10 @@ namespace DordaLio.ViewModel
         /// </summary>
         public virtual void OnPropertyChanged(string propertyName)
         {
-            PropertyChangedEventHandler local1 = this.hq;
-            bool flag1 = local1 == null;
-            if (!flag1)
+            PropertyChangedEventHandler handler = this.PropertyChanged;
+            if (handler != null)
             {
-                local1(this, new PropertyChangedEventArgs(propertyName));
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
     }
