@@ -62,8 +62,7 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                bool flag1 = this._allowTransparentBackground == value;
-                if (flag1)
+                if (this._allowTransparentBackground == value)
                 {
                     return;
                 }
@@ -79,8 +78,7 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                bool flag1 = this._transparentBackground == value;
-                if (flag1)
+                if (this._transparentBackground == value)
                 {
                     return;
                 }
@@ -96,8 +94,7 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                bool flag1 = this._vectorGraphic == value;
-                if (flag1)
+                if (this._vectorGraphic == value)
                 {
                     return;
                 }
@@ -113,18 +110,16 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
                 // Doubles are compared exactly. NaN never equals itself, so assigning NaN always
                 // recomputes and raises a notice.
-                bool flag1 = this._Magnification == value;
-                if (flag1)
+                if (this._Magnification == value)
                 {
                     return;
                 }
                 this._Magnification = value;
                 // OutputInformation is recomputed before Magnification is announced, so a listener
                 // reacting to Magnification already sees the matching size text.
-                thisLocal.OnMagnificationChanged();
+                this.OnMagnificationChanged();
                 this.OnPropertyChanged("Magnification");
             }
         }
@@ -138,8 +133,7 @@ namespace DordaLio.ViewModel
             {
                 // Ordinal comparison. String.Equals also accepts null on either side without
                 // throwing.
-                bool flag1 = String.Equals(this._outputInformation, value, StringComparison.Ordinal);
-                if (flag1)
+                if (String.Equals(this._outputInformation, value, StringComparison.Ordinal))
                 {
                     return;
                 }
@@ -159,8 +153,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = this._exportFormat == value;
-                if (flag1)
+                if (this._exportFormat == value)
                 {
                     return;
                 }
@@ -177,8 +170,7 @@ namespace DordaLio.ViewModel
             private set
             {
                 // Object.Equals tolerates null for both the old and the new command.
-                bool flag1 = Object.Equals(this._XPSCommand, value);
-                if (flag1)
+                if (Object.Equals(this._XPSCommand, value))
                 {
                     return;
                 }
@@ -194,8 +186,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = Object.Equals(this._TIFFCommand, value);
-                if (flag1)
+                if (Object.Equals(this._TIFFCommand, value))
                 {
                     return;
                 }
@@ -211,8 +202,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = Object.Equals(this._PNGCommand, value);
-                if (flag1)
+                if (Object.Equals(this._PNGCommand, value))
                 {
                     return;
                 }
@@ -228,8 +218,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = Object.Equals(this._JPEGCommand, value);
-                if (flag1)
+                if (Object.Equals(this._JPEGCommand, value))
                 {
                     return;
                 }
@@ -245,8 +234,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = Object.Equals(this._BMPCommand, value);
-                if (flag1)
+                if (Object.Equals(this._BMPCommand, value))
                 {
                     return;
                 }
@@ -262,8 +250,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = Object.Equals(this._GIFCommand, value);
-                if (flag1)
+                if (Object.Equals(this._GIFCommand, value))
                 {
                     return;
                 }
@@ -279,14 +266,12 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
-                bool flag1 = this._XPSSelected == value;
-                if (flag1)
+                if (this._XPSSelected == value)
                 {
                     return;
                 }
                 this._XPSSelected = value;
-                thisLocal.OnXPSSelectedChanged();
+                this.OnXPSSelectedChanged();
                 this.OnPropertyChanged("XPSSelected");
             }
         }
@@ -298,14 +283,12 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
-                bool flag1 = this._TIFFSelected == value;
-                if (flag1)
+                if (this._TIFFSelected == value)
                 {
                     return;
                 }
                 this._TIFFSelected = value;
-                thisLocal.OnTIFFSelectedChanged();
+                this.OnTIFFSelectedChanged();
                 this.OnPropertyChanged("TIFFSelected");
             }
         }
@@ -317,14 +300,12 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
-                bool flag1 = this._PNGSelected == value;
-                if (flag1)
+                if (this._PNGSelected == value)
                 {
                     return;
                 }
                 this._PNGSelected = value;
-                thisLocal.OnPNGSelectedChanged();
+                this.OnPNGSelectedChanged();
                 this.OnPropertyChanged("PNGSelected");
             }
         }
@@ -336,14 +317,12 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
-                bool flag1 = this._JPEGSelected == value;
-                if (flag1)
+                if (this._JPEGSelected == value)
                 {
                     return;
                 }
                 this._JPEGSelected = value;
-                thisLocal.OnJPEGSelectedChanged();
+                this.OnJPEGSelectedChanged();
                 this.OnPropertyChanged("JPEGSelected");
             }
         }
@@ -355,14 +334,12 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
-                bool flag1 = this._BMPSelected == value;
-                if (flag1)
+                if (this._BMPSelected == value)
                 {
                     return;
                 }
                 this._BMPSelected = value;
-                thisLocal.OnBMPSelectedChanged();
+                this.OnBMPSelectedChanged();
                 this.OnPropertyChanged("BMPSelected");
             }
         }
@@ -374,14 +351,12 @@ namespace DordaLio.ViewModel
             }
             set
             {
-                VMExportGraphics thisLocal = this;
-                bool flag1 = this._GIFSelected == value;
-                if (flag1)
+                if (this._GIFSelected == value)
                 {
                     return;
                 }
                 this._GIFSelected = value;
-                thisLocal.OnGIFSelectedChanged();
+                this.OnGIFSelectedChanged();
                 this.OnPropertyChanged("GIFSelected");
             }
         }
@@ -469,8 +444,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         private void OnXPSSelectedChanged()
         {
-            bool flag1 = this.XPSSelected;
-            if (flag1)
+            if (this.XPSSelected)
             {
                 this.OnXPSCommand();
             }
@@ -480,8 +454,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         private void OnTIFFSelectedChanged()
         {
-            bool flag1 = this.TIFFSelected;
-            if (flag1)
+            if (this.TIFFSelected)
             {
                 this.OnPixelGraphic(CMGraphView.ExportFormat.TIFF);
             }
@@ -491,8 +464,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         private void OnPNGSelectedChanged()
         {
-            bool flag1 = this.PNGSelected;
-            if (flag1)
+            if (this.PNGSelected)
             {
                 this.OnPixelGraphic(CMGraphView.ExportFormat.PNG);
             }
@@ -502,8 +474,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         private void OnJPEGSelectedChanged()
         {
-            bool flag1 = this.JPEGSelected;
-            if (flag1)
+            if (this.JPEGSelected)
             {
                 this.OnPixelGraphic(CMGraphView.ExportFormat.JPEG);
             }
@@ -513,8 +484,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         private void OnBMPSelectedChanged()
         {
-            bool flag1 = this.BMPSelected;
-            if (flag1)
+            if (this.BMPSelected)
             {
                 this.OnPixelGraphic(CMGraphView.ExportFormat.BMP);
             }
@@ -524,8 +494,7 @@ namespace DordaLio.ViewModel
         /// </summary>
         private void OnGIFSelectedChanged()
         {
-            bool flag1 = this.GIFSelected;
-            if (flag1)
+            if (this.GIFSelected)
             {
                 this.OnPixelGraphic(CMGraphView.ExportFormat.GIF);
             }
@@ -548,8 +517,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = String.Equals(this._units, value, StringComparison.Ordinal);
-                if (flag1)
+                if (String.Equals(this._units, value, StringComparison.Ordinal))
                 {
                     return;
                 }
@@ -566,8 +534,7 @@ namespace DordaLio.ViewModel
             set
             {
                 // Exact double comparison. Re-entering the same value raises no notice.
-                bool flag1 = this._PeakWidth == value;
-                if (flag1)
+                if (this._PeakWidth == value)
                 {
                     return;
                 }
@@ -583,8 +550,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = this._MaxPeakWidth == value;
-                if (flag1)
+                if (this._MaxPeakWidth == value)
                 {
                     return;
                 }
@@ -600,8 +566,7 @@ namespace DordaLio.ViewModel
             }
             private set
             {
-                bool flag1 = this._MinPeakWidth == value;
-                if (flag1)
+                if (this._MinPeakWidth == value)
                 {
                     return;
                 }
