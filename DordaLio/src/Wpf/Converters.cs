@@ -504,8 +504,8 @@ namespace DordaLio.Wpf
             // 200 kV.
             double input = System.Convert.ToDouble(value, culture) * 1e-10;
             double relativistic = System.Math.Pow(ElectronRestMass, 2) * System.Math.Pow(SpeedOfLight, 4) + System.Math.Pow(Planck, 2) * System.Math.Pow(SpeedOfLight, 2) / System.Math.Pow(input, 2);
-            double cmValue = (Math.Sqrt(relativistic) - ElectronRestMass * System.Math.Pow(SpeedOfLight, 2)) / ElectronCharge;
-            return cmValue / 1000;
+            double volts = (Math.Sqrt(relativistic) - ElectronRestMass * System.Math.Pow(SpeedOfLight, 2)) / ElectronCharge;
+            return volts / 1000;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -514,8 +514,8 @@ namespace DordaLio.Wpf
             // The inverse turns kilovolts into joules, applies λ = h / √(2m·E·(1 + E / 2mc²)) and
             // returns Angstroms, so 200 gives about 0.0251.
             double input = System.Convert.ToDouble(value, culture) * 1000 * ElectronCharge;
-            double cmValue = Planck / Math.Sqrt(2 * ElectronRestMass * input * (1 + input / (2 * ElectronRestMass * System.Math.Pow(SpeedOfLight, 2))));
-            return cmValue * 1e10;
+            double metres = Planck / Math.Sqrt(2 * ElectronRestMass * input * (1 + input / (2 * ElectronRestMass * System.Math.Pow(SpeedOfLight, 2))));
+            return metres * 1e10;
         }
     }
 
@@ -541,8 +541,8 @@ namespace DordaLio.Wpf
         {
             try
             {
-                double microsec = System.Convert.ToDouble(value as decimal?);
-                return 10000 * microsec;
+                double micrometres = System.Convert.ToDouble(value as decimal?);
+                return 10000 * micrometres;
             }
             catch { return value; }
         }
