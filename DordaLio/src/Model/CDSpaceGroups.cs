@@ -210,7 +210,7 @@ namespace DordaLio.Model
 
             int originChoice = 0;
 
-            int exactCount = 0;
+            int mismatchCount = 0;
             int nonZeroCount = 0;
             
             // Only dual-origin groups get an origin choice; every other group reports 0 and keeps
@@ -241,16 +241,14 @@ namespace DordaLio.Model
                         {
                             nonZeroCount++;
                         }
-                        // Despite the name, exactCount counts the components that differ from the
-                        // tabulated offset by more than 1e-05.
                         if (Math.Abs(oshift[i] - testShift[i]) > 1e-05)
                         {
-                            exactCount++;
+                            mismatchCount++;
                         }
                     }
                     
                     // Partial match to origin 1 offset is origin choice is 2 in most cases
-                    if (exactCount > nonZeroCount)
+                    if (mismatchCount > nonZeroCount)
                     {
                         originChoice = 2;
                     }
@@ -345,7 +343,7 @@ namespace DordaLio.Model
             {
                 // The table symbol has its spaces removed but the input does not, so a spaced
                 // input cannot match at this point.
-                if (spgr.Equals(Spacegroups[spacegroupIndex].schoenflies.ToString().Replace(" ", string.Empty)))
+                if (spgr.Equals(Spacegroups[spacegroupIndex].schoenflies.Replace(" ", string.Empty)))
                 {
                     if (originChoice == 0 || (originChoice == Spacegroups[spacegroupIndex].originChoice))
                     {
@@ -517,7 +515,7 @@ namespace DordaLio.Model
 
                 for (i = 0; i < 8; i++)
                 {
-                    if (Rotation[i] == symbol.ToString())
+                    if (Rotation[i] == symbol)
                     {
                         ch[irow] += Convert.ToChar(i);
                         break;
@@ -525,7 +523,7 @@ namespace DordaLio.Model
 
                     // Noitator gives a second spelling of the same rotation, and either one
                     // encodes to the same index i.
-                    if (Noitator[i] == symbol.ToString())
+                    if (Noitator[i] == symbol)
                     {
                         ch[irow] += Convert.ToChar(i);
                         break;
@@ -1409,11 +1407,10 @@ namespace DordaLio.Model
                 symm[i] = new SymmOpRec();
             }
 
-            int nSymmCard = numSymcards;
             int nLatSymbols = latSymbols.Length;
 
             // encode general equivalent position symmetry operations
-            for (int iop = 0; iop < nSymmCard; iop++)
+            for (int iop = 0; iop < numSymcards; iop++)
             {   // many times, problems with adding in ".5 / .5 / 0" vs ".3333 / .6667 / 0"
                 Symcard2GEP(symcards[iop], ref symm[iop]);
 
@@ -1447,12 +1444,12 @@ namespace DordaLio.Model
                 bool[] gepRemoved = new bool[MaxGEPs];
 
                 int uniqueGEPsMatched = 1;
-                for (int k = 0; k < nSymmCard; k++)
+                for (int k = 0; k < numSymcards; k++)
                 {
                     gepRemoved[k] = false;
                 }
 
-                for (int k = 0; k < (nSymmCard - 1); k++)
+                for (int k = 0; k < (numSymcards - 1); k++)
                 {
                     // check to see whether current symgrp has been removed
                     if (!gepRemoved[k])
@@ -1463,7 +1460,7 @@ namespace DordaLio.Model
                         }
                         uniqueGEPsMatched = 1;
 
-                        for (int k1 = k + 1; k1 < nSymmCard; k1++)
+                        for (int k1 = k + 1; k1 < numSymcards; k1++)
                         {
                             // Another position with the same rotation is tested against each
                             // unused centring offset. Each offset may match at most once per base
