@@ -753,7 +753,7 @@ namespace DordaLio.Files
         private bool ProcessSymmetryItem(string item, string theString)
 		{	
 			int originChoice = 0;
-			int errPos = 0;
+			int crystalSystem = 0;
 			if((item == "_symmetry_space_group_name_h-m") ||
 			   (item == "_space_group_name_h-m_alt"))
 			{
@@ -790,7 +790,7 @@ namespace DordaLio.Files
                     CDSpaceGroups.ConvertSpacegroupSymbol(ref symbol, ref originChoice);
 
                     // see if it's valid
-                    if (CDSpaceGroups.CheckSymmetry(ref symbol, originChoice, 0, 0, 0, ref errPos))
+                    if (CDSpaceGroups.CheckSymmetry(ref symbol, originChoice, 0, 0, 0, ref crystalSystem))
                     {
                         Crystal.SpaceGroupSymbol = StringUtils.FromUTF8(symbol);
                         Crystal.OriginChoice = originChoice;
@@ -810,7 +810,7 @@ namespace DordaLio.Files
 
                     string symbol = string.Format("{0}", it);
                     originChoice = 0;
-                    if (CDSpaceGroups.CheckSymmetry(ref symbol, originChoice, 0, 0, 0, ref errPos))
+                    if (CDSpaceGroups.CheckSymmetry(ref symbol, originChoice, 0, 0, 0, ref crystalSystem))
                     {
                         Crystal.SpaceGroupSymbol = StringUtils.FromUTF8(symbol);
                         HasValidSpacegroup = true;
@@ -1149,12 +1149,12 @@ namespace DordaLio.Files
                 PropertyInfo sigmaProp = ((MemberExpression)sigmaValueExp.Body).Member as PropertyInfo;
 
                 double value, sigma;
-                bool hasValue;
-                if (GetValueAndErrorFromString(theString, out value, out sigma, out hasValue))
+                bool hasSigma;
+                if (GetValueAndErrorFromString(theString, out value, out sigma, out hasSigma))
                 {
                     prop.SetValue(ActiveSite, value, null);
 
-                    if (hasValue)
+                    if (hasSigma)
                     {
                         sigmaProp.SetValue(ActiveSite, sigma, null);
                     }
@@ -1559,8 +1559,8 @@ namespace DordaLio.Files
             }
 
             // handle exponents
-            int exponent = 0;
-            int prefixint = 0;
+            int sigmaDigits = 0;
+            int powerOfTen = 0;
             bool hasexp = false;
 
             // change all 'E' or '(' characters to ' ' (a space)
@@ -1606,10 +1606,9 @@ namespace DordaLio.Files
 
                     value = Convert.ToDouble(theSplit[0], CultureInfo.InvariantCulture);
                     // In the value(sigma)e-exp form, the second piece is the uncertainty digits
-                    // and the third is the exponent. The names are swapped relative to their use:
-                    // exponent holds the sigma digits, and prefixint is the power of ten.
-                    exponent = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
-                    prefixint = Convert.ToInt32(theSplit[2], CultureInfo.InvariantCulture);
+                    // and the third is the exponent.
+                    sigmaDigits = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
+                    powerOfTen = Convert.ToInt32(theSplit[2], CultureInfo.InvariantCulture);
                 }
                 else if (hasexp)
                 {
@@ -1619,7 +1618,7 @@ namespace DordaLio.Files
                     }
 
                     value = Convert.ToDouble(theSplit[0], CultureInfo.InvariantCulture);
-                    prefixint = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
+                    powerOfTen = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
                 }
                 else if (hasSigma)
                 {
@@ -1629,7 +1628,7 @@ namespace DordaLio.Files
                     }
 
                     value = Convert.ToDouble(theSplit[0], CultureInfo.InvariantCulture);
-                    exponent = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
+                    sigmaDigits = Convert.ToInt32(theSplit[1], CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -1704,18 +1703,18 @@ namespace DordaLio.Files
                 // apply computation for sigma
                 if (numDecimals > 0)
                 {
-                    sigma = exponent / Math.Pow(10.0, numDecimals);
+                    sigma = sigmaDigits / Math.Pow(10.0, numDecimals);
                 }
                 else
                 {
-                    sigma = exponent;
+                    sigma = sigmaDigits;
                 }
             }
 
             // apply prefix
             if (hasexp)
             {
-                double factor = Math.Pow(10.0, prefixint);
+                double factor = Math.Pow(10.0, powerOfTen);
 
                 value *= factor;
                 sigma *= factor;
