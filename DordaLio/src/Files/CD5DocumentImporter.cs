@@ -120,7 +120,7 @@ namespace DordaLio.Files
             using (this.DataFile = new BinaryReader(stream))
             {
                 uint numPatterns = 0;
-                bool havePlotSpecs = false, haveCursor = false;
+                bool havePlotSpecs = false, havePatternList = false;
                 // The loop ends at a STOP tag or at the end of the stream; a file without STOP
                 // still goes on to the checks below.
                 while (DataFile.BaseStream.Position < DataFile.BaseStream.Length)
@@ -180,9 +180,9 @@ namespace DordaLio.Files
 
                                     // Known pattern types are read up to their own "_PAT" tag, so
                                     // the length field is not used for them.
-                                    if (type == 1)  // crystal pattern (simulated)
+                                    if ((CDLegacyPatternType)type == CDLegacyPatternType.kLegacyPatternTypeCrystal)  // crystal pattern (simulated)
                                         LoadedPatterns.Add(GetCrystalPattern());
-                                    else if (type == 2)     // observed pattern (dataset)
+                                    else if ((CDLegacyPatternType)type == CDLegacyPatternType.kLegacyPatternTypeDataset)     // observed pattern (dataset)
                                         LoadedPatterns.Add(GetObservedPattern());
                                     else
                                     {
@@ -197,7 +197,7 @@ namespace DordaLio.Files
                             case "PLST":
                                 {
                                     // this seems to come with the legacy session files for some reason
-                                    haveCursor = true;
+                                    havePatternList = true;
                                     // Indices refer to LoadedPatterns in file order, so only
                                     // patterns read before this section can be shown, and
                                     // out-of-range indices are ignored. The section's presence
@@ -266,7 +266,7 @@ namespace DordaLio.Files
 
                 // This pass runs over this.Patterns after mixing, so it reaches everything handed
                 // to the caller, mixtures included.
-                if (!haveCursor)
+                if (!havePatternList)
                 {
                     foreach (CDPattern pattern in this.Patterns)
                         pattern.InternalSerie.Visible = true;
@@ -802,7 +802,7 @@ namespace DordaLio.Files
         private void GetThermalEllipsoidsForCrystal(CMCrystal xp)
         {
             var sites = xp.Sites;
-            bool had_incomplete_tensor = false;
+            bool hadInvalidTensor = false;
             if (sites == null)
                 throw new Exception("Error retrieving crystal sites for ellipsoid creation");
 
@@ -840,7 +840,7 @@ namespace DordaLio.Files
                     if (!CDAnisotropicThermalEllipsoid.IsTensorValid(tensor))
                     {
                         // within a version, invalid tensors were saved (i.e. non-positive-definite)
-                        had_incomplete_tensor = true;
+                        hadInvalidTensor = true;
                         // Downgrading to None skips assignment below, so the site keeps whatever
                         // ellipsoid it already had. The alert after the loop is shown once for all
                         // such sites.
@@ -868,7 +868,7 @@ namespace DordaLio.Files
                     site.ThermalEllipsoid = ellipsoid;
             }
 
-            if (had_incomplete_tensor)
+            if (hadInvalidTensor)
                 DisplayMessage.ShowAlert("Error in atomic displacement parameters!", "This structure has been saved with one or more invalid atomic displacement parameters. These data have been discarded for the relevant sites. Please edit this structure in ZalsaTor to review the problem.");
         }
 
@@ -1158,7 +1158,7 @@ namespace DordaLio.Files
                 float occ, y, z;
 
                 ushort nOcc = DataFile.ReadEndiannessUInt16();
-                List<CDSiteOccupant> occupants = new List<CDSiteOccupant>((int)nOcc);
+                List<CDSiteOccupant> occupants = new List<CDSiteOccupant>(nOcc);
                 for (int j = 0; j < nOcc; j++)
                 {
                     ushort shortElem = DataFile.ReadEndiannessUInt16();
@@ -1186,7 +1186,7 @@ namespace DordaLio.Files
                 }
 
                 // read the float location info
-                float float_X = DataFile.ReadEndiannessSingle();
+                float x = DataFile.ReadEndiannessSingle();
                 y = DataFile.ReadEndiannessSingle();
                 z = DataFile.ReadEndiannessSingle();
 
@@ -1194,16 +1194,16 @@ namespace DordaLio.Files
                 DataFile.ReadEndiannessInt32();
                 // This third int32 is the site's atom count, which GetAtomsForCrystal uses to read
                 // positions; the two int32 values before it are skipped.
-                int flags = DataFile.ReadEndiannessInt32();
+                int numAtoms = DataFile.ReadEndiannessInt32();
 
                 bool include = DataFile.ReadBoolean();
 
-                CDSite site = new CDSite(float_X, y, z, symbol, occupants);
+                CDSite site = new CDSite(x, y, z, symbol, occupants);
                 site.Include = include;
                 sites.Add(site);
 
                 // store the number of atoms on this site, needed later to read the atom data correctly
-                this.numAtomsPerSite.Add(flags);
+                this.numAtomsPerSite.Add(numAtoms);
             }
 
             return sites;
