@@ -16,7 +16,7 @@ namespace DordaLio.View.Utils
     /// </summary>
     public class WindowLoggerAppender : AppenderSkeleton
     {
-        TextBox _RichTextBox;   //log4net window
+        TextBox _textBox;   //log4net window
         StringWriter _StringWriter; //In case the window does not exist yet
 
         protected override void Append(LoggingEvent loggingEvent)
@@ -29,7 +29,7 @@ namespace DordaLio.View.Utils
             // dispatcher, so saved messages appear first.
             // The textbox is read once into a local: the field is cleared when the log window
             // closes, and the queued actions must not see it change.
-            var textBox = _RichTextBox;
+            var textBox = _textBox;
             if (textBox != null)
             {
                 //Display any saved messages
@@ -59,7 +59,7 @@ namespace DordaLio.View.Utils
         public void Flush()
         {
             FindTextbox();
-            var textBox = _RichTextBox;
+            var textBox = _textBox;
             if (textBox != null && _StringWriter != null)
             {
                 string savedContent = _StringWriter.ToString();
@@ -82,14 +82,14 @@ namespace DordaLio.View.Utils
         {
             // Once found, the textbox is kept until its window closes; then it is searched for
             // again, so a reopened log window is found. The window title must match exactly.
-            if (_RichTextBox == null)
+            if (_textBox == null)
             {
                 //Find the output window by searching the window titles
                 var window = System.Windows.Application.Current.Windows.Cast<System.Windows.Window>().FirstOrDefault(w => w.Title.Equals("Output Log"));
                 if (window != null)
                 {
-                    _RichTextBox = (TextBox)window.FindName("MainWindowLogger");
-                    window.Closed += (s, e) => _RichTextBox = null;
+                    _textBox = (TextBox)window.FindName("MainWindowLogger");
+                    window.Closed += (s, e) => _textBox = null;
                 }
             }
         }
