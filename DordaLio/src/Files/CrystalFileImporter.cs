@@ -100,7 +100,7 @@ namespace DordaLio.Files {
                             // + month) * 1000) plus a year code below. For example, day 12, days 3
                             // and month 4 give 1234000. A 'B' marker with year 7 then adds 207,
                             // giving 1234207.
-                            birthday = (uint)((day * 100 + days * 10 + month) * 1000);
+                            birthday = (day * 100 + days * 10 + month) * 1000;
 
                             switch(syear) {
                                 case 'D':
@@ -111,11 +111,11 @@ namespace DordaLio.Files {
                                 break;
                                 case 'A':
                                 case 'a':
-                                birthday += (uint)(100 + year);
+                                birthday += 100 + year;
                                 break;
                                 case 'B':
                                 case 'b':
-                                birthday += (uint)(200 + year);
+                                birthday += 200 + year;
                                 break;
                                 default:
                                 birthday += (uint)(300);
@@ -188,7 +188,7 @@ namespace DordaLio.Files {
                 // Chunk size comes from the gap between consecutive file map offsets, less the
                 // 4-byte tag. The chunk index i assumes the file map lists one offset per chunk in
                 // file order, plus one past the last, so i + 1 must stay in range.
-                UInt32 size = (UInt32)(FileMap[i + 1] - FileMap[i] - 4);
+                UInt32 size = FileMap[i + 1] - FileMap[i] - 4;
 
                 switch(keyValue) {
                     case "ATO7":
@@ -230,7 +230,7 @@ namespace DordaLio.Files {
             u16Count = File.ReadEndiannessUInt16();
 
             FileMap = new List<uint>();
-            for(int i = 0; i < (int)u16Count; i++) {
+            for(int i = 0; i < u16Count; i++) {
                 u32Size = File.ReadEndiannessUInt32();
 
                 FileMap.Add(u32Size);
@@ -262,7 +262,7 @@ namespace DordaLio.Files {
             // The 21-character symbol field is zero-padded; the padding and trailing blanks are
             // stripped.
             Crystal.SpaceGroupSymbol = new string(File.ReadChars(21)).Replace("\0", "").TrimEnd(); // \0 terminated
-            Crystal.LatticeType = (char)File.ReadChar();
+            Crystal.LatticeType = File.ReadChar();
             Crystal.OriginShift = new CMVector(File.ReadEndiannessSingle(), File.ReadEndiannessSingle(), File.ReadEndiannessSingle());
             Crystal.OriginChoice = CDSpaceGroups.GetSavedSGOriginChoice(Crystal.SpaceGroupSymbol, ref origin_choice_vec);
             r = File.ReadEndiannessUInt16();
@@ -312,13 +312,13 @@ namespace DordaLio.Files {
 
                 if(occupancycount > 0) {
                     // Loop through all specie/occupants
-                    for(int occupcount = 0; occupcount < (int)occupancycount; occupcount++) {
-                        UInt16 i = File.ReadEndiannessUInt16();
+                    for(int occupcount = 0; occupcount < occupancycount; occupcount++) {
+                        UInt16 packedSymbol = File.ReadEndiannessUInt16();
                         float occupancy = File.ReadEndiannessSingle();
 
                         // The species symbol is packed as two characters in a 16-bit value, high
                         // byte first. A blank or zero second byte marks a one-letter symbol.
-                        string occupantName = new string(new char[] { HiByte(i), LoByte(i) });
+                        string occupantName = new string(new char[] { HiByte(packedSymbol), LoByte(packedSymbol) });
 
                         // Fix for data with a weird blank in the unused part of the name
                         if(occupantName[1] == ' ' || occupantName[1] == (char)0x00)
