@@ -61,7 +61,7 @@ namespace DordaLio.Files
             // Both the using on the stream and the BinaryReader dispose the caller's stream, so it
             // cannot be reused after Import.
             using (stream)
-            using (var file = DataFile = new BinaryReader(stream))
+            using (DataFile = new BinaryReader(stream))
             {
                 // The file is a sequence of clusters: a 4-character tag, an Int32 payload size,
                 // then that many bytes. A "STOP" tag ends the read early, and its size field is
@@ -116,7 +116,7 @@ namespace DordaLio.Files
             CDWindowState.Instance.ShowSidebar = d.ReadBoolean("*PAT");
             CDWindowState.Instance.ShowInspector = d.ReadBoolean("*PRM");
             CDWindowState.Instance.ShowReflexions = d.ReadBoolean("*REF");
-            CDWindowState.Instance.PatternsListWidth = new GridLength((double)d.ReadFloat("PATW"));
+            CDWindowState.Instance.PatternsListWidth = new GridLength(d.ReadFloat("PATW"));
             CDWindowState.Instance.ReflexionsListRelativeHeight = d.ReadFloat("REFH");
             var wf = d.ReadRect("RECT");
             var wfo = wf.Location;
@@ -309,7 +309,7 @@ namespace DordaLio.Files
             }
             obsPattern.InternalObservedSerie.BackgroundColor = dictionary.ReadLegacyColor("BKCL");
             obsPattern.InternalObservedSerie.BackgroundLineStyle = EnumConverter<CMGraphView.LineStyle>.ToEnum(dictionary.ReadChar("BKL#"));
-            obsPattern.InternalObservedSerie.BackgroundLineWidth = (double)dictionary.ReadFloat("BKLW");
+            obsPattern.InternalObservedSerie.BackgroundLineWidth = dictionary.ReadFloat("BKLW");
             obsPattern.InternalObservedSerie.BackgroundShadow = dictionary.ReadBoolean("*BkS");
 
             // Smoothing is recalculated only after the smoothing flag and radius above have been
@@ -332,7 +332,7 @@ namespace DordaLio.Files
                 simPattern.InternalSerie.ShowOverlay = dictionary.ReadBoolean("*OVL");
                 simPattern.InternalSerie.OverlayColor = dictionary.ReadLegacyColor("OVCL");
                 simPattern.InternalSerie.OverlayStyle = EnumConverter<CMGraphView.LineStyle>.ToEnum(dictionary.ReadChar("OVL#"));
-                simPattern.InternalSerie.OverlayWidth = (double)dictionary.ReadFloat("OVLW");
+                simPattern.InternalSerie.OverlayWidth = dictionary.ReadFloat("OVLW");
                 simPattern.ShowLabels = dictionary.ReadBoolean("*LBL");
                 // The threshold is stored as a percentage, e.g. 5 becomes 0.05.
                 simPattern.LabelThreshold = 0.01 * dictionary.ReadFloat("LMIN");
@@ -397,8 +397,8 @@ namespace DordaLio.Files
             serie.Color = dictionary.ReadLegacyColor("COLR");
             serie.LineStyle = EnumConverter<CMGraphView.LineStyle>.ToEnum(dictionary.ReadChar("LIN#"));
             serie.MarkerStyle = (MarkerStyle)dictionary.ReadChar("MRK#");
-            serie.LineWidth = (double)dictionary.ReadFloat("LNSZ");
-            serie.MarkerSize = (double)dictionary.ReadFloat("MKSZ");
+            serie.LineWidth = dictionary.ReadFloat("LNSZ");
+            serie.MarkerSize = dictionary.ReadFloat("MKSZ");
             serie.Shadow = dictionary.ReadBoolean("SHD?");
             serie.SolidFill = dictionary.ReadBoolean("FLL?");
             serie.Opacity = dictionary.ReadFloat("OPAC");
@@ -550,7 +550,7 @@ namespace DordaLio.Files
                 {
                     // Strings carry a one-byte length prefix, so they hold at most 255 characters.
                     // The length counts characters in the reader's encoding, not bytes.
-                    string symbol = new String(binaryData.ReadChars((int)binaryData.ReadByte()));
+                    string symbol = new String(binaryData.ReadChars(binaryData.ReadByte()));
                     float occ = binaryData.ReadSingle();
                     CDSiteOccupant occupant = new CDSiteOccupant(symbol, occ);
                     // Occupants with an empty symbol or an occupancy at or below 1e-5 are dropped.
@@ -561,7 +561,7 @@ namespace DordaLio.Files
                 site.Occupants = occs;
                 site.LockOccupancyTotal = binaryData.ReadBoolean();
 
-                site.Label = new String(binaryData.ReadChars((int)binaryData.ReadByte()));
+                site.Label = new String(binaryData.ReadChars(binaryData.ReadByte()));
                 site.X = binaryData.ReadSingle();
                 site.Y = binaryData.ReadSingle();
                 site.Z = binaryData.ReadSingle();
