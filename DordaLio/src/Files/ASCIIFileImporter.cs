@@ -21,7 +21,7 @@ namespace DordaLio.Files
             try
             {
                 using (stream)
-                using (StreamReader dataFile = DataFile = new StreamReader(stream))
+                using (DataFile = new StreamReader(stream))
                 {
                     List<DataPoint> list = LoadObservedPattern();
                     if (list != null)

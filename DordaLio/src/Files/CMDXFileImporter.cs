@@ -47,7 +47,7 @@ namespace DordaLio.Files
 				// shared flag of the ReadEndianness readers set.
 				BinaryReaderExtension.FlipBytes = false;
 				using (stream)
-				using (var reader = DataFile = new BinaryReader(stream)) {
+				using (DataFile = new BinaryReader(stream)) {
 					// The dictionary must be filled before VerifyFormat runs, because the version
 					// is read from the "FVER" chunk. If that chunk is absent, the lookup throws
 					// and is caught below.
