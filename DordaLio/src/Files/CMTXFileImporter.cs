@@ -261,7 +261,6 @@ namespace DordaLio.Files
         // SPGR: P 21/c ! 14
         bool ReadSpacegroup(string line)
         {
-            string s = TrimLineChars(line);
             // Everything after the 5-character card prefix is kept, trimmed of characters at or
             // below space.
             Crystal.SpaceGroupSymbol = TrimLineChars(line);
