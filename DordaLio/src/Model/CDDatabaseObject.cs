@@ -291,7 +291,7 @@ namespace DordaLio.Model
             }
             if (theString.Length > short.MaxValue)  //Ushort is 65K, longest we can store as a string is 32K
             {
-                theString = StringUtils.Truncate(theString, (int)short.MaxValue);
+                theString = StringUtils.Truncate(theString, short.MaxValue);
             }
             CDDatabaseController.AppendUInt8(tag, mData);
             CDDatabaseController.AppendUInt16((ushort)Encoding.UTF8.GetBytes(theString).Length, mData);
@@ -303,7 +303,7 @@ namespace DordaLio.Model
         /// </summary>
         private void AppendFloat(float floatValue, BinaryWriter mData, char tag)
         {
-            CDDatabaseController.AppendUInt8((char)tag, mData);   //tag  8
+            CDDatabaseController.AppendUInt8(tag, mData);   //tag  8
             CDDatabaseController.AppendUInt16((ushort)4, mData);    //length 16
             CDDatabaseController.AppendFloat(floatValue, mData);
         }
