@@ -93,7 +93,6 @@ namespace DordaLio.Model
             // interpolation between the two samples around it. Grid x values outside the open
             // interval (tMin, tMax), including the end points themselves, get y = 0. For example,
             // samples (10.0, 100) and (10.2, 200) with t = 10.05 give fraction 0.25 and y = 125.
-            double dx = dX;
             double tMin = sortedPoints[0].X;
             double tMax = sortedPoints.Last().X;
             double t = plotSpecs.XMinLimit;
@@ -127,7 +126,7 @@ namespace DordaLio.Model
                 }
                 theMixturePoints[i].X = t;
                 theMixturePoints[i].Y = val;
-                t += dx;
+                t += dX;
             }
 
             return theMixturePoints;
