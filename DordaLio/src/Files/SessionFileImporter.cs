@@ -741,12 +741,12 @@ namespace DordaLio.Files {
 
             var reader = CMDataDictionary.ByteArrayToBinaryReader(data);
 
-            var index = reader.ReadUInt32();
+            var count = reader.ReadUInt32();
 
             var nodes = new List<CMBackgroundNode>();
             // The loop stops at the stored count or at the end of the data, whichever comes first.
             // Each node is six doubles: the anchor, the left handle and the right handle.
-            for (int i = 0; i < index && reader.BaseStream.Position < reader.BaseStream.Length; ++i) {
+            for (int i = 0; i < count && reader.BaseStream.Position < reader.BaseStream.Length; ++i) {
                 var node = new CMBackgroundNode();
                 node.Anchor = new CMBackgroundNodePoint {  DataPoint = new DataPoint (reader.ReadDouble(), reader.ReadDouble()), Selected = false };
                 node.LeftHandle = new CMBackgroundNodePoint { DataPoint = new DataPoint(reader.ReadDouble(), reader.ReadDouble()), Selected = false };
@@ -754,7 +754,7 @@ namespace DordaLio.Files {
                 nodes.Add(node);
             }
             // A stored count of zero returns null rather than an empty list.
-            return index > 0 ? nodes : null;
+            return count > 0 ? nodes : null;
         }
     
 
