@@ -248,17 +248,11 @@ namespace DordaLio.ViewModel {
         }
 
         /// <summary>
-        /// Replots on the UI thread, from the worker thread that runs the cycles.
+        /// Runs the action on the UI thread, from the worker thread that runs the cycles. Kept out
+        /// of the cycle itself, which then needs no WPF type to compile.
         /// </summary>
-        private void ReplotCalculatedPatternOnUIThread() {
-            Application.Current.Dispatcher.Invoke(new Action(() => ReplotCalculatedPatternAfterRefinementCycle()));
-        }
-
-        /// <summary>
-        /// Goes back to the cycle before on the UI thread, from the worker thread that runs the cycles.
-        /// </summary>
-        private void RevertToEarlierCycleOnUIThread() {
-            Application.Current.Dispatcher.Invoke(new Action(() => OnRevertToEarlierCycleCommand()));
+        private static void OnUIThread(Action action) {
+            Application.Current.Dispatcher.Invoke(action);
         }
     }
 }

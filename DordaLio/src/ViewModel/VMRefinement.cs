@@ -1747,7 +1747,7 @@ CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
             if (status == RefinementCycleStatus.RefinementCycleDecreasingChi2Failed) {
                 // Failed to decrease Chi2. Revert to stored ...
                 SaveCycleWithChi2(ref chi2Stack, 0, 0, 0, false);
-                RevertToEarlierCycleOnUIThread();
+                OnUIThread(OnRevertToEarlierCycleCommand);
                 RefinementTimeline?.Pop();
                 if (showErrors && error != null) {
                     ShowAlertForError(error);
@@ -1756,7 +1756,7 @@ CurrentObservedPattern.InternalObservedSerie.PointsToPlot();
             else if (replotPatterns) {
                 // This method runs inside Task.Run for manual and automatic cycles, and the replot
                 // touches plot series, so the replot is marshalled to the UI thread.
-                ReplotCalculatedPatternOnUIThread();
+                OnUIThread(ReplotCalculatedPatternAfterRefinementCycle);
             }
             return status == RefinementCycleStatus.RefinementCycleConverged;
         }
