@@ -56,6 +56,11 @@ namespace DordaLio.Tests
             Assert.Equal(new[] { "Cl1", "Na1" }, salt.Sites.Select(s => s.Label));
             Assert.Equal(0.012, salt.Sites[0].ThermalEllipsoid.UIso, 6);
             Assert.Equal(2.82, salt.Reflexions.Single(r => r.Multiplicity == 6 && r.DSpacing > 2).DSpacing, 3);
+
+            // Sites numbered after their symbol, lines of blanks, and an END card closing the file.
+            setup.Import(".cmtx", "CELL 5.64 5.64 5.64 90 90 90\n   \nSPGR F m -3 m\nATOM\nNa 1 0 0 0\nNa 12 0.5 0.5 0.5\nUISO\nNa1 0.01\n \t \nNa12 0.02\nEND\n", out imported);
+            Assert.True(imported);
+            Assert.Equal(new object[] { "Na1", 0.01, "Na12", 0.02 }, setup.Crystals.Last().Sites.SelectMany(s => new object[] { s.Label, s.ThermalEllipsoid.UIso }));
         }
 
         // ---- CMDX: chunks of a 4-character tag, an Int32 size and the data, little-endian ----

@@ -119,15 +119,15 @@ namespace DordaLio.Files
             while (!DataFile.EndOfStream)
             {
                 line = DataFile.ReadLine();
-                // Lines shorter than 3 characters are skipped. A 3-character line such as "END"
-                // reaches Substring(0, 4) below and throws, which is caught in Import.
-                if (line.Length >= 3)
+                string cs = line.ToUTF8(true);
+                // Lines shorter than 3 characters once trimmed are skipped. A 3-character card
+                // such as "END" is padded to the four characters of the card names below.
+                if (cs.Length >= 3)
                 {
-                    string cs = line.ToUTF8(true);
                     if (!IsCommentCard(cs))
                     {
                         bool result = true;
-                        switch (cs.Substring(0, 4))
+                        switch (cs.PadRight(4).Substring(0, 4))
                         {
                             // Returning false here aborts the whole import.
                             case "MOLE":
@@ -151,10 +151,14 @@ namespace DordaLio.Files
                                 break;
 
                             case "ATOM":
-                            // "END " also starts an atom block, so atom lines following an END
-                            // card are read as atoms.
-                            case "END ":
                                 result = ReadAtoms();
+                                break;
+
+                            // "END " also starts an atom block, so atom lines following an END
+                            // card are read as atoms; an END card with none after it ends the
+                            // atoms read before it.
+                            case "END ":
+                                result = ReadAtoms() || HasAsymmetricUnit;
                                 break;
 
                             case "OCCU":
@@ -327,10 +331,10 @@ namespace DordaLio.Files
             // Label (SYMB) and a coordinate.
             if (tokens.Length == 5)
             {
-                // When the second token starts with a digit, only its first character is appended
-                // to the symbol. For example, "Fe 12 0 0 0" gives the label "Fe1".
+                // When the second token starts with a digit, it is a site number appended to the
+                // symbol. For example, "Fe 12 0 0 0" gives the label "Fe12".
                 if (tokens[1][0] >= '0' && tokens[1][0] <= '9')
-                    label = string.Format("{0}{1}", tokens[0], tokens[1][0]);
+                    label = string.Format("{0}{1}", tokens[0], tokens[1]);
                 else
                     label = tokens[1].FromUTF8();
                 try
@@ -380,13 +384,12 @@ namespace DordaLio.Files
             {
                 long checkpoint = CMTXFileImporter.GetActualPosition(DataFile);
                 string line = DataFile.ReadLine();
+                string cs = line.ToUTF8(true);
 
-                if (line.Length < 3)
+                if (cs.Length < 3)
                 {
                     continue;
                 }
-
-                string cs = line.ToUTF8(true);
 
                 if (IsCommentCard(cs))
                 {
@@ -461,13 +464,12 @@ namespace DordaLio.Files
             {
                 long checkpoint = CMTXFileImporter.GetActualPosition(DataFile);
                 string line = DataFile.ReadLine();
+                string cs = line.ToUTF8(true);
 
-                if (line.Length < 3)
+                if (cs.Length < 3)
                 {
                     continue;
                 }
-
-                string cs = line.ToUTF8(true);
 
                 if (IsCommentCard(cs))
                 {
