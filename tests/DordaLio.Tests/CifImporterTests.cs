@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using DordaLio.Files;
 using DordaLio.Model;
 using Xunit;
@@ -54,6 +55,11 @@ namespace DordaLio.Tests
             Assert.Equal(new[] { 4, 4 }, salt.Sites.Select(s => s.Atoms.Count));
             Assert.Contains(salt.Sites[1].Atoms, atom => atom.X == 0.5 && atom.Y == 0 && atom.Z == 0.5);
             Assert.NotEmpty(salt.Reflexions);
+
+            // Anisotropic B(ij) are 8π² times U(ij): 0.79 on the diagonal gives U(iso) 0.79/8π².
+            setup.Import(".cif", cif + "loop_\n_atom_site_aniso_label\n_atom_site_aniso_B_11\n_atom_site_aniso_B_22\n_atom_site_aniso_B_33\n" +
+                "_atom_site_aniso_B_12\n_atom_site_aniso_B_13\n_atom_site_aniso_B_23\nCl1 0.79 0.79 0.79 0 0 0\n", out imported);
+            Assert.Equal(0.79 / (8 * Math.PI * Math.PI), setup.Crystals.Last().Sites[0].ThermalEllipsoid.UIso, 9);
         }
 
         [Fact]
@@ -76,6 +82,11 @@ namespace DordaLio.Tests
             Assert.Equal("Item: '_cell_length_a'\\nDatum: '5.6q4'", importer.ErrorDetail);
             Assert.Equal(new[] { "Error reading CIF File: Item: '_cell_length_a'\\nDatum: '5.6q4'" }, setup.Messages);
             Assert.Empty(setup.Crystals);
+
+            // A loop_ followed by values without tags has no rows, and the block after it is read.
+            var import = Task.Run(() => { setup.Import(".cif", "data_NaCl\nloop_\n1 2 3\n" + Cell + Atoms, out bool read); return read; });
+            Assert.True(import.Wait(TimeSpan.FromMinutes(1)) && import.Result);
+            Assert.Single(setup.Crystals);
         }
 
         /// <summary>
@@ -86,6 +97,7 @@ namespace DordaLio.Tests
         [InlineData("_symmetry_space_group_name_H-M 'F m -3 m [origin 1]'", "F 4/m -3 2/m")]
         [InlineData("_space_group_name_H-M_alt \"F m -3 m\"", "F 4/m -3 2/m")]
         [InlineData("_symmetry_Int_Tables_number 225", "F m-3m")]
+        [InlineData("_symmetry_Int_Tables_number ?\n_symmetry_space_group_name_H-M 'F m -3 m'", "F 4/m -3 2/m")]
         public void WithoutOperatorsTheGroupComesFromTheSymbolOrTheTableNumber(string item, string symbol)
         {
             var setup = new ImporterSetup();

@@ -660,7 +660,7 @@ namespace DordaLio.Files
 			// determine number of columns per loop
 			lengthLoop = items.Count;
 			// The row count is found by a dry run over the values, so ProcessItem is never called
-			// for a partial row. Note that items[0] throws if the loop has no tags.
+			// for a partial row.
 			if (!GetLoopSizeWithNumberOfItems(lengthLoop, ref numLoops))
 			{
 				Error = "Syntax error in CIF File";
@@ -801,10 +801,10 @@ namespace DordaLio.Files
             else if ((item == "_symmetry_int_tables_number") ||
                      (item == "_space_group_it_number"))
             {
-                // The table number is used only when there are no operators and no valid symbol.
-                // Convert.ToInt32 throws on text such as "14(2)", and the exception aborts the
-                // whole import.
-                if ((Crystal.Geps.Count == 0) && (HasValidSpacegroup == false))
+                // The table number is used only when there are no operators and no valid symbol,
+                // and is ignored when unknown ('?' or '.', which arrive as ""). Convert.ToInt32
+                // throws on text such as "14(2)", and the exception aborts the whole import.
+                if ((Crystal.Geps.Count == 0) && (HasValidSpacegroup == false) && (theString.Length > 0))
                 {
                     int it = Convert.ToInt32(theString);
 
@@ -1221,7 +1221,8 @@ namespace DordaLio.Files
             // had no buffered data at startPos.
             long startPos = DataFile.BaseStream.Position;
             numLines = 0;
-            while (StillInLoop() == true)
+            // A loop without tags has no rows; its values are then read past as stray text.
+            while (numItems > 0 && StillInLoop() == true)
             {
                 for (int i = 0; i < numItems; i++)
                 {
@@ -1471,9 +1472,8 @@ namespace DordaLio.Files
                 }
                 else if (theSite.B11 != null)
                 {
-                    // B = 8π²U, so multiplying B(ij) by 8π² (about 78.96) gives the same matrix a
-                    // U tensor would.
-                    double constant = 8.0 * Math.PI * Math.PI;
+                    // B = 8π²U, so dividing B(ij) by 8π² (about 78.96) gives the U tensor.
+                    double constant = 1.0 / (8.0 * Math.PI * Math.PI);
 
                     CMMatrix m = new CMMatrix();
                     m.Matrix[0, 0] = constant * (double)theSite.B11;
