@@ -128,7 +128,15 @@ namespace CymeTec
         /// </summary>
         ~RecentFilesManager()
         {
-            Save();
+            // A list that cannot be saved here is left as last saved: an exception thrown from a
+            // finalizer would end the process.
+            try
+            {
+                Save();
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using CymeTec;
 using Xunit;
 
@@ -19,6 +21,19 @@ namespace DordaLio.Tests
             loaded.Load();
 
             Assert.Equal(new[] { "/data/calcite.cmtx", "/data/quartz.cif" }, loaded.Files);
+
+            // Where the list cannot be written, its finalizer leaves it unsaved rather than end the program.
+            string path = (string)typeof(RecentFilesManager).GetProperty("FileName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(loaded);
+            File.Delete(path);
+            Directory.CreateDirectory(path);
+            try
+            {
+                typeof(RecentFilesManager).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(loaded, null);
+            }
+            finally
+            {
+                Directory.Delete(path);
+            }
         }
 
         [Fact]
