@@ -101,7 +101,7 @@ namespace DordaLio.ViewModel.Refinement
                 return;
             }
 
-            Flags |= CDRefinementParameterFlags.kRefinementParameterAllowIncludeFlag;
+            Flags &= ~CDRefinementParameterFlags.kRefinementParameterAllowIncludeFlag;
             // This releases the primary from tracking the master, so in dual mode it is refined
             // independently.
             if (LinkedObjects != null)
@@ -119,7 +119,7 @@ namespace DordaLio.ViewModel.Refinement
 
         public void ConvertToMonochromaticWavelength()
         {
-            Flags &= ~CDRefinementParameterFlags.kRefinementParameterAllowIncludeFlag;
+            Flags |= CDRefinementParameterFlags.kRefinementParameterAllowIncludeFlag;
             // The master copies the primary before linking, so the tracked value starts unchanged.
             // LinkFactor 1 then keeps the primary equal to the master.
             Value = primaryWavelength.Value;
