@@ -692,15 +692,15 @@ namespace DordaLio.Wpf
     public class ReadOnlyPanel
     {
         /// <summary>
-        /// Inherits lets one value set on a panel reach every descendant, and the default is true.
+        /// Inherits lets one value set on a panel reach every descendant, and the default is false.
         /// The change callback runs on each element whose effective value changes, but only
-        /// controls have IsEnabled updated.
+        /// controls have IsEnabled updated: a read-only control is disabled.
         /// </summary>
         public static readonly DependencyProperty IsReadOnlyProperty =
         DependencyProperty.RegisterAttached("IsReadOnly",
                                             typeof(bool),
                                             typeof(ReadOnlyPanel),
-                                            new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.Inherits, ReadOnlyPropertyChanged));
+                                            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.Inherits, ReadOnlyPropertyChanged));
 
 
         public static bool GetIsReadOnly(DependencyObject o)
@@ -717,7 +717,7 @@ namespace DordaLio.Wpf
         {
             if (!(o is CheckBox) && o is Control)   //Checkboxes can become readonly
             {
-                (o as Control).IsEnabled = (bool)e.NewValue;
+                (o as Control).IsEnabled = !(bool)e.NewValue;
             }
         }
     }

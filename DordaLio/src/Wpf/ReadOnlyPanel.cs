@@ -8,12 +8,12 @@ namespace DordaLio.Wpf {
   /// </summary>
   public class ReadOnlyPanel {
      /// <summary>
-     /// Default is true and the value inherits, so every control under a container gets IsEnabled
-     /// from the value set on that container.
+     /// Default is false and the value inherits, so every control under a container set read-only
+     /// is disabled.
      /// </summary>
      public static readonly DependencyProperty IsReadOnlyProperty =
         DependencyProperty.RegisterAttached("IsReadOnly", typeof(bool), typeof(ReadOnlyPanel),
-        new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.Inherits, ReadOnlyPropertyChanged));
+        new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.Inherits, ReadOnlyPropertyChanged));
 
      public static bool GetIsReadOnly(DependencyObject o) {
         return (bool) o.GetValue(IsReadOnlyProperty);
@@ -27,7 +27,7 @@ namespace DordaLio.Wpf {
         // disabling checkboxes on read-only property change doesn't make much sense, so
         // let's just skip them all together
         if (!(o is CheckBox) && o is Control) {
-           ((Control) o).IsEnabled = (bool) e.NewValue;
+           ((Control) o).IsEnabled = !(bool) e.NewValue;
         }
      }
   }
